@@ -421,7 +421,7 @@ namespace IslandsOfValheim;
             // lines.
             if (who == null || who.GetComponent<ValhallaSpeaker>() != null) return;
             ValhallaSpeaker says = who.gameObject.AddComponent<ValhallaSpeaker>();
-            says.who = 17;     // Valkyrie
+            says.who = 17;     // Drowned: its own title, its lines in turn
             says.lines = lines;
             says.title = name;
             says.height = height;

@@ -23,6 +23,14 @@ namespace IslandsOfValheim
         public bool village;
         bool here;
 
+        // What each talking soul is to its ValhallaSpeaker: Sævar in the village or at the harbour,
+        // the elder who mourns, and the other Brim souls.
+        static class V
+        {
+            internal const int Village = ValhallaSpeaker.SaevarVillage, Saevar = ValhallaSpeaker.SaevarHarbour,
+                Mourner = ValhallaSpeaker.BrimElder, BrimNe = ValhallaSpeaker.BrimSoul;
+        }
+
         /// <summary>
         /// 1 once given, else 2 if kept, else 0; compared with madeFor to notice a change.
         /// </summary>

@@ -11,40 +11,6 @@ namespace IslandsOfValheim
 {
     internal static partial class IsletBuilder
     {
-        /// <summary>
-        /// Set only while RegisterHarbour builds its ground, and put back to 0 afterwards.
-        /// </summary>
-        private static float riseRadius;
-
-        // THE GROUND AS THE UNDERGROUND DESIGNED IT.
-        // The vanilla dungeon levels its own ground around its entrance. Those levellings are read from its
-        // prefab, moved onto the plateau and applied to the heights there (ApplyCuts).
-        private sealed class TerrainCut { public float X, Z, Y, Level, Smooth, Yaw; public int Order; public bool Square; }
-
-        // THEIR SHELTER, MEASURED.
-        // How far the entrance reaches from its middle, where its way in faces, and the interior its
-        // location carries.
-        private sealed class DungeonInterior
-        {
-            /// <summary>
-            /// 0 when the entrance has no meshes.
-            /// </summary>
-            public float Footprint;
-            /// <summary>
-            /// Stays NaN when no teleport trigger was found.
-            /// </summary>
-            public float DoorDeg = float.NaN;
-
-            // The location's own interior settings, taken over from the vanilla location.
-            public bool HasInterior;
-            public float Radius, ExteriorRadius;
-            public string Environment;
-            public DungeonGenerator Generator;
-            public GameObject InteriorPrefab;
-            public Transform InteriorTransform;
-            public bool UseCustomTransform, NoBuild;
-        }
-
         // How far from the middle the levellings reach, blending included.
         private static float CutsReach()
         {

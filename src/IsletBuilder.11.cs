@@ -344,7 +344,7 @@ namespace IslandsOfValheim
         private static void Inhabit(LargeKind kind, DungeonInterior interior)
         {
             Vector2 orator;
-            if (kind.Layout == Layout.RingOfBuildings)
+            if (kind.Layout == Layout.Village)
             {
                 var items = VillageOf(kind);
                 float widest = 0f;
@@ -380,6 +380,34 @@ namespace IslandsOfValheim
             PlaceWreck(cliffDeg + 194f);
             PlaceHints();
             PlaceOutsideGuard();
+        }
+
+        // A large islet's nature. The small islet's shrubs, trees and pickables come first, below
+        // the crest and along the shore, which both grow with the islet. Its slope is kind.Scale
+        // times as wide, so groves stand halfway down it as well, four for every step of scale:
+        // a tree (every third a small one), a bush further down, and berries by every other
+        // grove. The 80° facing the cliff stay bare. The animals are not placed here: the
+        // keeper spawns kind.Life on the first visit.
+        private static void LargeNature(LargeKind kind)
+        {
+            PlacePlants();
+            PlacePickables();
+            int groves = Mathf.RoundToInt(4f * kind.Scale);
+            for (int i = 0; i < groves; i++)
+            {
+                float a = cliffDeg + 40f + (i + 0.5f) * 280f / groves;
+                float crest = PlateauAt(a), shore = ShoreAt(a);
+                var trees = i % 3 == 2 ? tier.SmallTrees : tier.Trees;
+                var tree = Polar(a, Mathf.Lerp(crest, shore, 0.35f));
+                var bush = Polar(a + 3f, Mathf.Lerp(crest, shore, 0.6f));
+                var berries = Polar(a - 3f, Mathf.Lerp(crest, shore, 0.5f));
+                bool withBerries = i % 2 == 0;
+                // Plants keep their scripts, as in PlacePlants.
+                Optional(0.75f, () => OnGround(trees, tree, a * 5f, 0f, 0.05f, false));
+                Optional(0.7f, () => OnGround(tier.Bushes, bush, a * 7f, 0f, 0.15f, false));
+                if (withBerries) Optional(0.6f, () => PlaceNetworked(tier.Berries, berries, a, 0f));
+            }
+            Plugin.Debug(locationName + ": " + groves + " groves on the slope");
         }
 
         private static void Finish(LargeKind kind, int quantity, DungeonInterior interior, bool empty)

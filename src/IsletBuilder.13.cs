@@ -78,7 +78,7 @@ namespace IslandsOfValheim
             At(beam, new Vector3(third.x, Height(third.x, third.y) - 0.05f, third.y), new Vector3(4f, 10f, -3f), false);
         }
 
-        private static void Prop(string[] candidates, Vector2 at, float rotY, float sink)
+        private static void Prop(string[] candidates, Vector2 at, float rotY = 0f, float sink = 0f)
         {
             OnGround(candidates, at, rotY, 0f, sink, true);
         }

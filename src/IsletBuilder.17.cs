@@ -264,7 +264,7 @@ namespace IslandsOfValheim
         /// squared to face; if up runs along face, forward is used instead.
         /// </summary>
         private static GameObject SkyItem(string name, Vector3 at, Vector3 face, Vector3 up,
-            bool byTop, bool otherEndUp = false)
+            bool byTop = false, bool otherEndUp = false)
         {
             var prefab = PrefabManager.Instance.GetPrefab(name);
             if (prefab == null)
@@ -451,7 +451,7 @@ namespace IslandsOfValheim
         /// first runs before LightFires and Strip, and Put runs last so it measures the final
         /// shape. usedNames records only prefabs that were found.
         /// </summary>
-        private static GameObject SkyProp(string name, Vector3 at, Vector3 euler,
+        private static GameObject SkyProp(string name, Vector3 at, Vector3 euler = default,
             bool byTop = false, Action<GameObject> first = null)
         {
             var prefab = PrefabManager.Instance.GetPrefab(name);
@@ -496,7 +496,7 @@ namespace IslandsOfValheim
             return SkyProp(picked, at, Vector3.zero);
         }
 
-        private static void Put(GameObject go, Vector3 at, bool byTop)
+        private static void Put(GameObject go, Vector3 at, bool byTop = false)
         {
             go.transform.localPosition = Vector3.zero;
             Move(go, SkyBounds(go), at, byTop);

@@ -706,7 +706,7 @@ namespace IslandsOfValheim
 
         /// <summary>Registers the Isle of Spirits as a location the mod always fills once.</summary>
         internal static void RegisterSpiritsIslet() {
-            BuildLarge(SpiritsKind, SpiritsName, true, 0);
+            BuildLarge(SpiritsKind, SpiritsName, true, 0, false);
         }
     }
 }

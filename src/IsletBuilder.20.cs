@@ -179,14 +179,14 @@ internal static partial class IsletBuilder
             for (int course = 0; course < over2; course++)
 
                 for (float at = first; at < last; at += spacing)
-                    SkyPivot(shingle, new Vector3(side * beamOuter, beamTop, at) + new Vector3(-side * reach, rise, 0f) * course - look * Mid(edges), look);
+                    SkyPivot(shingle, new Vector3(side * beamOuter, beamTop, at) + new Vector3(-side * reach, rise, 0f) * course - look * Mid(edges, true), look);
         }
 
         List<Vector3> capEdges = over != null ? SnapPoints(over) : new List<Vector3>();
         if (capEdges.Count < 2) return;// No cap piece to lay along the ridge.
 
         Quaternion ridge = Quaternion.Euler(0f, left, 0f);
-        Vector3 seam = Mid(capEdges);
+        Vector3 seam = Mid(capEdges, true);
         float half = 0f;
         foreach (Vector3 cap in capEdges) half = Mathf.Max(half, Mathf.Abs((ridge * cap).x - (ridge * seam).x));
         // The slope is carried on from the beam to within the cap's half width of the ridge, so

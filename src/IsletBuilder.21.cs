@@ -18,8 +18,8 @@ namespace IslandsOfValheim
 
             if (stage == 0)
             {
-                Rubble(length, width, trade == Trade.Village ? 6 : 3);
-                if (trade == Trade.Village)
+                Rubble(length, width, trade == Trade.Hall ? 6 : 3);
+                if (trade == Trade.Hall)
                 {
                     SpProp(new[] { "hearth" }, new Vector3(0f, 0f, -side + 7f), 0f, false, -1, false, true);
                 }
@@ -27,7 +27,7 @@ namespace IslandsOfValheim
             }
 
             // The village: feast tables down both sides and a high seat.
-            if (trade == Trade.Village)
+            if (trade == Trade.Hall)
             {
                 if (stage == 1)
                 {

@@ -130,7 +130,7 @@ namespace IslandsOfValheim
         private static void Outside(Trade trade, int stage, float length, float width)
         {
             // Plain and Home have no yard work, and stage 0 has none for any trade.
-            if (trade == Trade.Plain || trade == Trade.Home || stage == 0) return;
+            if (trade == Trade.Hall || trade == Trade.Home || stage == 0) return;
             // Things start a metre past the wall, and Out then draws each one back until it just
             // clears the wall.
             float off = width * 0.5f + 0.15f;

@@ -33,8 +33,8 @@ namespace IslandsOfValheim
         /// </summary>
         private static List<Vector3> taken = new List<Vector3>();
 
-        private static readonly Vector2 RingAt = new Vector2(0, 4);
-        private static readonly string[] DaughterNames =
+        internal static readonly Vector2 RingAt = new Vector2(0, 4);
+        internal static readonly string[] DaughterNames =
             { "Himinglæva", "Dúfa", "Blóðughadda", "Hefring", "Uðr",
               "Hrönn", "Bylgja", "Dröfn", "Kólga" };
 
@@ -47,7 +47,7 @@ namespace IslandsOfValheim
             342, GlasirTallest, 67, 112, 158, 198, 234, 306, 270 };
 
         private static List<Bounds> netOver = new List<Bounds>();
-        private static readonly Color NetStrand = new Color(0.17f, 0.16f, 0.11f, 0.88f);
+        internal static readonly Color NetStrand = new Color(0.17f, 0.16f, 0.11f, 0.88f);
         private static readonly Vector2[] NetFloats =
             { new Vector2(-3.6f, 2.8f), new Vector2(3.5f, LargeScale), new Vector2(0.7f, -3f) };
 
@@ -89,16 +89,16 @@ namespace IslandsOfValheim
             "CookedEgg" };
         private static readonly string[] RackMeat = { "RawMeat", "FishRaw" };
 
-        private static readonly Vector4[] ArenaHollows = {
+        internal static readonly Vector4[] ArenaHollows = {
             new Vector4(0, -46, 7, GlasirStature), new Vector4(0, -21, 12.5f, 3),
             new Vector4(-2, 6, 9.5f, 7.5f), new Vector4(0, 35, 14, 13) };
         /// <summary>
         /// Pairs with ArenaSpotsAbove by index, three each. The last two spots sit exactly at the
         /// centres of the last two ArenaHollows.
         /// </summary>
-        private static readonly Vector2[] ArenaSpots =
+        internal static readonly Vector2[] ArenaSpots =
             { new Vector2(0, -13.5f), new Vector2(-2, 6), new Vector2(0, 35) };
-        private static readonly float[] ArenaSpotsAbove = { 0.4f, 0.9f, DuelRadius };
+        internal static readonly float[] ArenaSpotsAbove = { 0.4f, 0.9f, DuelRadius };
 
         /// <summary>
         /// Each inner array is one chain of points, and GorgeWidths holds one width per chain, so
@@ -117,7 +117,7 @@ namespace IslandsOfValheim
         private static List<GameObject> summitPillars =
             new List<GameObject>();
 
-        private static float PlateauHeight = 3f;
+        internal static float PlateauHeight = 3f;
         /// <summary>
         /// Starts as NaN, as does hillDeg. Every comparison with NaN is false, so tests need
         /// float.IsNaN rather than ==.
@@ -159,7 +159,7 @@ namespace IslandsOfValheim
         /// 2 and Design 3. Entries are grouped by tier but not in tier order, since 5 comes before
         /// 3 and 4. Dungeon and DungeonAt are always given together.
         /// </summary>
-        private static readonly List<LargeKind> LargeKinds = new List<LargeKind>
+        internal static readonly List<LargeKind> LargeKinds = new List<LargeKind>
         {
             new LargeKind { Tier = IsletTier.All[0], Variant = 0, Height = 5, Scale = 3.2f,
                 Dungeon = new[] { "Crypt4", "Crypt3", "Crypt2" }, Layout = Layout.Village,
@@ -252,18 +252,18 @@ namespace IslandsOfValheim
         private static readonly string[] UnderRockNames =
             { "rock1_mountain", "rock3_mountain", "Rock_7", "rock4_coast" };
 
-        private static readonly Vector3 ValhallaArrival = new Vector3(0, 0, -64);
+        internal static readonly Vector3 ValhallaArrival = new Vector3(0, 0, -64);
         private static readonly Vector2 DuelRing = new Vector2(40, 6);
         /// <summary>
         /// Derived from DuelRing, so DuelRing must stay declared above it. Static initializers in
         /// one file run in textual order, and an unset DuelRing would read as (0, 0). The y works
         /// out to 6 - 15.5 = -9.5.
         /// </summary>
-        private static readonly Vector2 RingMasterAt =
+        internal static readonly Vector2 RingMasterAt =
             new Vector2(DuelRing.x + RingR, DuelRing.y - 15.5f);
         private static readonly Vector2 Feast = new Vector2(-42, 8);
         private static readonly Vector2 Yard = new Vector2(40, -18.5f);
-        private static readonly Vector2 Kitchen = new Vector2(-20, 7);
+        internal static readonly Vector2 Kitchen = new Vector2(-20, 7);
 
         private static readonly string[] ShieldNames = { "ShieldBanded", "ShieldWood",
             "ShieldIronSquare", "ShieldSilver", "ShieldGold", "ShieldSerpentscale",
@@ -303,8 +303,8 @@ namespace IslandsOfValheim
 
         private static Dictionary<string, bool> readable = new Dictionary<string, bool>();
 
-        private static readonly Vector2 GlasirAt = new Vector2(18, -1);
-        private static readonly Vector2[] HartRoute =
+        internal static readonly Vector2 GlasirAt = new Vector2(18, -1);
+        internal static readonly Vector2[] HartRoute =
             { new Vector2(18, 36), new Vector2(21.5f, StaveFront), new Vector2(18.5f, NoBuildRadius) };
         private static readonly Color Roasted = new Color(0.85f, 0.56f, 0.32f);
 
@@ -324,10 +324,10 @@ namespace IslandsOfValheim
         private static float floorHeight = SkyHeight;
         private static Dictionary<string, string> found = new Dictionary<string, string>();
 
-        private static readonly Vector2 Smithy = new Vector2(CragRim, -20.5f);
-        private static readonly Vector2 SmithAnvil = new Vector2(2.6f, 2.6f);
-        private static readonly Vector2 SmithBellows = new Vector2(-3, 3.7f);
-        private static readonly Vector2 GullinburstiAt = new Vector2(3.5f, 6.2f);
+        internal static readonly Vector2 Smithy = new Vector2(CragRim, -20.5f);
+        internal static readonly Vector2 SmithAnvil = new Vector2(2.6f, 2.6f);
+        internal static readonly Vector2 SmithBellows = new Vector2(-3, 3.7f);
+        internal static readonly Vector2 GullinburstiAt = new Vector2(3.5f, 6.2f);
 
         /// <summary>
         /// Stern alternates false, true through the six wrecks, giving three of each.
@@ -350,20 +350,20 @@ namespace IslandsOfValheim
         /// Not part of LargeKinds, so nothing that walks that list sees it. Life and Guardian are
         /// empty arrays rather than null, so loops over them run zero times.
         /// </summary>
-        private static readonly LargeKind SpiritsKind = new LargeKind
+        internal static readonly LargeKind SpiritsKind = new LargeKind
         {
             Tier = IsletTier.All[0], Variant = 1, Height = SpiritsHeight, Scale = SmithyPostX,
             Layout = Layout.Village, Peaceful = true, Guardian = new string[0],
             Life = new Life[0], Custom = BuildVillage
         };
 
-        private static readonly List<HomePiece> HomePieces = new List<HomePiece>();
-        private static readonly List<HomePiece> DoorPieces = new List<HomePiece>();
+        internal static readonly List<HomePiece> HomePieces = new List<HomePiece>();
+        internal static readonly List<HomePiece> DoorPieces = new List<HomePiece>();
         private static Transform[] stageGroups = new Transform[3];
         private static List<FramePose> frames = new List<FramePose>();
         private static float planScale = 1f;
         private static Dictionary<string, Vector3> pieceSize = new Dictionary<string, Vector3>();
-        private static readonly List<Vector4> WorkSpots = new List<Vector4>();
+        internal static readonly List<Vector4> WorkSpots = new List<Vector4>();
         private static float doorWide = 2f;
         private static float doorHigh = 2f;
         private static float wallsTop = 3f;
@@ -412,7 +412,7 @@ namespace IslandsOfValheim
             new[] { "piece_groundtorch", "piece_groundtorch_wood" } };
 
         private static List<LaneDef> lanes = new List<LaneDef>();
-        private static readonly List<HomePiece> MeadowPickables = new List<HomePiece>();
+        internal static readonly List<HomePiece> MeadowPickables = new List<HomePiece>();
 
         private static HashSet<string> pickable = new HashSet<string>
         {

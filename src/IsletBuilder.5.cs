@@ -402,9 +402,9 @@ namespace IslandsOfValheim
             mn.gravityModifier = -.02f;
             // Any size below 1 gets the small budget of 12 particles at 2.2 per second.
             mn.maxParticles = size >= 1f ? 40 : 12;
-            var em = ps.emission;
-            em.enabled = true;
-            em.rateOverTime = size >= 1f ? 7f : 2.2f;
+            var ee = ps.emission;
+            ee.enabled = true;
+            ee.rateOverTime = size >= 1f ? 7f : 2.2f;
             var sh = ps.shape;
             if (sh.enabled)
             {

@@ -337,7 +337,7 @@ namespace IslandsOfValheim
         ///     One unscaled copy at a given position and rotation, measured by
         ///     its colliders; with alignTop its top is put at the position.
         /// </summary>
-        private static GameObject At(string name, Vector3 pos, Vector3 euler, bool alignTop)
+        private static GameObject At(string name, Vector3 pos, Vector3 euler = default, bool alignTop = false)
         {
             var go = Copy(new[] { name }, euler, 0f, false);
             if (go == null) return null;
@@ -405,7 +405,7 @@ namespace IslandsOfValheim
             return go;
         }
 
-        private static void Move(GameObject go, Bounds b, Vector3 pos, bool alignTop)
+        private static void Move(GameObject go, Bounds b, Vector3 pos, bool alignTop = false)
         {
             // Move replaces the local position, so the copy must have been measured at the local
             // origin, as Copy leaves it. With alignTop the top of the bounds goes to pos.y,

@@ -623,7 +623,7 @@ internal static partial class IsletBuilder
     /// cold, handed to <paramref name="first"/> before anything else, its crafting station signs hidden,
     /// stripped, and moved to <paramref name="at"/> by its bounds.
     /// </summary>
-    private static GameObject SpProp(string[] names, Vector3 at, float yaw, bool byTop, int wear = -1, bool lit = false, bool cold = false, Action<GameObject> first = null)
+    private static GameObject SpProp(string[] names, Vector3 at, float yaw = 0f, bool byTop = false, int wear = -1, bool lit = false, bool cold = false, Action<GameObject> first = null)
     {
         GameObject prefab = Find(names);
         if (prefab == null) { missing++; Plugin.Debug("Brim village: none of " + string.Join(", ", names)); return null; }

@@ -137,7 +137,7 @@ internal static class IsletPlacement
             {
                 // Tiers of either side are not recorded, so their locations never count as being
                 // on the wrong half.
-                if (tier.Side == IsletSide.Either)
+                if (tier.Side == IsletTier.Half.Any)
                 {
                     continue;
                 }

@@ -96,7 +96,7 @@ internal class BakedGround : MonoBehaviour
         // it under any rotation; 4 more catches heightmaps whose edge vertices sit just past it.
         Heightmap.FindHeightmap(transform.position, half * 1.42f + 4f, near);
         foreach (Heightmap h in near)
-            if (h != null) h.Poke();
+            if (h != null) h.Poke(false);
     }
 
     internal static bool Covers(Vector3 p)
@@ -311,6 +311,36 @@ internal static class OdinBlessing
 
     internal static bool Has(Player player) =>
         player != null && player.HaveSeenTutorial(Key);
+
+    private const string Page = "$iov_blessing_page";
+    private static readonly FieldInfo knownTexts = AccessTools.Field(typeof(Player), "m_knownTexts");
+    // When a blessed player was first seen without the blessing's page, or -1.
+    private static float missingSince = -1f;
+
+    /// <summary>
+    /// Run with the other gifts' checks, four times a second. Give leaves the words and the page
+    /// to a coroutine on Odin, which stops if he goes before his speech ends; a blessed player
+    /// still without the page a while after that speech would have ended is told now, as the
+    /// other gifts are told, and the page is written to their notes.
+    /// </summary>
+    internal static void Remind(Player player)
+    {
+        var notes = knownTexts != null ? knownTexts.GetValue(player) as Dictionary<string, string> : null;
+        // Without the field there is no telling whether the page is there, so nothing is repeated.
+        if (!Has(player) || notes == null || notes.ContainsKey(Page))
+        {
+            missingSince = -1f;
+            return;
+        }
+        // The first pass only starts the clock, so Odin's own words, Speaks seconds after Give,
+        // come first. Like the other gifts' words, these are held back while a duel runs.
+        if (missingSince < 0f) { missingSince = Time.time; return; }
+        if (Time.time - missingSince < Speaks + 1f || ValhallaDuel.Active) return;
+        missingSince = -1f;
+        player.Message(MessageHud.MessageType.Center, "$iov_blessing_given");
+        player.AddKnownText(Page, "$iov_blessing_page_text");
+        Plugin.Debug("Odin's blessing: the player reminded of it");
+    }
 
     // The start effect of the first of these guardian powers that has one marks the giving.
     private static readonly string[] chant =

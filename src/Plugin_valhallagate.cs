@@ -135,7 +135,7 @@ internal class ValhallaGate : MonoBehaviour
         }
         else
         {
-            if (!ValhallaWhere.Valhalla(out Vector3 high, noticeMissing: true))
+            if (!ValhallaWhere.Valhalla(out Vector3 high, place: true))
             {
                 // Not known here: a client asks for it and waits, like the other gate.
                 if (!host) { ValhallaWhere.WaitFor(this); return; }

@@ -479,9 +479,9 @@ namespace IslandsOfValheim
         {
             // The facing is flattened; a near-zero facing falls back to world forward.
             facing.y = 0f;
-            var ghost = SpiritHuman.MakeLocal(look, pose, sit, sitPivot: 1, at: at,
-                rot: Quaternion.LookRotation(facing.sqrMagnitude > 0.01f ? facing.normalized : Vector3.forward),
-                right: right, left: left);
+            var ghost = SpiritHuman.MakeLocal(look, pose, sit, 1, null, at: at,
+                turn: Quaternion.LookRotation(facing.sqrMagnitude > 0.01f ? facing.normalized : Vector3.forward),
+                rightHand: right, leftHand: left);
             if (ghost) ghost.Fade(0f);
             return ghost;
         }
@@ -777,7 +777,7 @@ namespace IslandsOfValheim
             place.y = water - 2f; // under the water to start
             // She appears hidden, in her tint:
             SpiritHuman.NextTint = KolgaColour;
-            var ghost = SpiritHuman.MakeLocal(KolgaLook(), 0, "", 1, at: place, rot: Quaternion.identity);
+            var ghost = SpiritHuman.MakeLocal(KolgaLook(), 0, "", 1, null, at: place, turn: Quaternion.identity);
             SpiritHuman.NextTint = null;
             if (ghost) ghost.Fade(0f);
             // The surfacing foam where she is:
@@ -1044,8 +1044,8 @@ namespace IslandsOfValheim
                 var look = KolgaLook();
                 look.Hair = names[i];
                 SpiritHuman.NextTint = KolgaColour;
-                var kolga = SpiritHuman.MakeLocal(look, 0, "", 1, at: at,
-                    rot: Quaternion.LookRotation(-facing));
+                var kolga = SpiritHuman.MakeLocal(look, 0, "", 1, null, at: at,
+                    turn: Quaternion.LookRotation(-facing));
                 SpiritHuman.NextTint = null;
                 if (kolga) ghosts.Add(kolga);
             }

@@ -321,13 +321,20 @@ namespace IslandsOfValheim
 
         private static SE_Stats Effect(string name, string token) => Effect(name, token, false);
 
-        internal static SE_Stats Effect(string name, string token, bool hidden)
+        /// <summary>
+        /// The effects that keep their bearer from sleeping while they run, by name hash; only
+        /// those made with breaksSleep.
+        /// </summary>
+        internal static readonly HashSet<int> Restless = new HashSet<int>();
+
+        internal static SE_Stats Effect(string name, string token, bool hidden = false, bool breaksSleep = false)
         {
             SE_Stats effect = ScriptableObject.CreateInstance<SE_Stats>();
             effect.name = name;
             effect.m_name = "$" + token;
             effect.m_tooltip = "$" + token + "_tooltip";
             effect.m_hidden = hidden;
+            if (breaksSleep) Restless.Add(name.GetStableHashCode());
             // Registered at creation, whether or not an item ends up using it.
             ItemManager.Instance.AddStatusEffect(new CustomStatusEffect(effect, false));
             return effect;
@@ -396,11 +403,11 @@ namespace IslandsOfValheim
             if (effect != null) effect.m_icon = custom.ItemDrop.m_itemData.GetIcon();
         }
 
-        private static void Food(string name, string[] bases, string token,
+        internal static CustomItem Food(string name, string[] bases, string token,
             float health, float stamina, float seconds, float regen, Recolor.Shift shift)
         {
             CustomItem custom = Clone(name, bases, token, shift);
-            if (custom == null) return;
+            if (custom == null) return null;
             ItemDrop.ItemData.SharedData shared = custom.ItemDrop.m_itemData.m_shared;
             shared.m_food = health;
             shared.m_foodStamina = stamina;
@@ -410,13 +417,14 @@ namespace IslandsOfValheim
             // Cleared so no status effect from the base food comes along.
             shared.m_consumeStatusEffect = null;
             shared.m_maxStackSize = 20;
+            return custom;
         }
 
-        internal static CustomItem Simple(string name, string[] bases, string token, int stack, float weight, Recolor.Shift shift)
+        internal static CustomItem Simple(string name, string[] bases, string token, int stackSize, float weight, Recolor.Shift shift)
         {
             CustomItem custom = Clone(name, bases, token, shift);
             if (custom == null) return null;
-            custom.ItemDrop.m_itemData.m_shared.m_maxStackSize = stack;
+            custom.ItemDrop.m_itemData.m_shared.m_maxStackSize = stackSize;
             custom.ItemDrop.m_itemData.m_shared.m_weight = weight;
             custom.ItemDrop.m_itemData.m_shared.m_attackForce = 0;
             return custom;

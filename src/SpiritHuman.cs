@@ -252,7 +252,7 @@ namespace IslandsOfValheim
 
         // One swing of the held weapon; near, its sound, and the blow landing a
         // moment later on the guard's shield or in the air.
-        internal void Strike(int n, SpiritHuman guard)
+        internal void Strike(int n, SpiritHuman guard = null)
         {
             if (attack.Length == 0) return;
             // With 3 chain levels, swing 4 asks for attack + "1".

@@ -136,6 +136,8 @@ namespace IslandsOfValheim
         float nextDetail;
         SpiritHuman eitri;
         SpiritHuman brokkr;
+        // The two who spar in the yard, one actor striking and blocking by turns.
+        Actor ringPair;
 
         readonly List<RingSeat> seats = new List<RingSeat>();
         readonly RingSeat[] pair = new RingSeat[2];
@@ -718,6 +720,131 @@ namespace IslandsOfValheim
             if (devAfter >= 0) return devAfter == 1;
 
             return ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey(DoneKey);
+        }
+
+        /// <summary>
+        /// Sets the people up a group at a time, a frame apart, so arriving doesn't stall. The
+        /// captains take their benches before the souls, who leave those benches empty, and the
+        /// hall's einherjar sit down before the valkyries look for drinkers among them. making is
+        /// cleared at the end, so Update may rebuild the hall when the gift at the feast changes.
+        /// </summary>
+        IEnumerator Make()
+        {
+            bool after = After();
+            // The hall's thrones and the guards on their posts, as the tale stands.
+            Thrones(after);
+            SeatsGuard(after);
+
+            // The captains once the duel is won, the Brim Folk at their feast, and Hafdís at the
+            // rock's edge, or her spear beyond the ring once her bout is won.
+            CaptainsAtTable();
+            SoulsAtTheFeast();
+            HafdisAtTheEdge();
+            HafdisSpear();
+            yield return null;
+
+            // The einherjar at the hall's benches, without helmets, every third with a tankard.
+            // About 28% of places stay empty, the same places for every player.
+            int feasters = 0;
+            int bench = 0;
+            foreach (Transform t in Children("piece_bench01"))
+            {
+                Vector3 p = t.localPosition;
+                if (p.z < 8f || p.z > 34f || Mathf.Abs(p.x) > 7f) continue;
+
+                bench++;
+                foreach (float along in new[] {-0.55f, 0.55f})
+                {
+                    if (Pick(bench * 2 + (along > 0f ? 1 : 0), 67) > 0.72f) continue;
+
+                    SpiritHuman einherji = Seat(Warrior(feasters, false), t, along, feasters % 3 == 1 ? "Tankard" : "", Solid);
+                    Act(einherji, Feaster, feasters * 3.7f + 1f);
+                    feasters++;
+                }
+            }
+            Plugin.Debug("Valhalla: " + feasters + " einherjar at the hall's tables");
+            Valkyries();
+            yield return null;
+
+            // The ring master on his own rock beside the ring, facing it.
+            Vector2 plinth = IsletBuilder.RingMasterAt;
+            Speaks(Stand(RingMaster(), new Vector3(plinth.x, 0f, plinth.y), new Vector3(Ring.x - plinth.x, 0f, Ring.y - plinth.y),
+                4f, "SwordChitin", ""), 5, 2.4f);
+
+            // Six einherjar watch the ring from just outside its columns, in the gaps between
+            // them, armed and helmed. Each is a seat for the bouts: two at a time walk in and
+            // fight, the others cheer. From 12.2 m out the walk in takes under the 8 s before the
+            // fighters come.
+            float[] watchFrom = {54f, 126f, 162f, 198f, 270f, 342f};
+            for (int i = 0; i < watchFrom.Length; i++)
+            {
+                float a = watchFrom[i] * Mathf.Deg2Rad;
+                Vector2 at = Ring + new Vector2(Mathf.Cos(a), Mathf.Sin(a)) * 12.2f;
+                SpiritHuman.Look look = Warrior(30 + i, true);
+                SpiritHuman watcher = Stand(look, new Vector3(at.x, 0f, at.y), new Vector3(Ring.x - at.x, 0f, Ring.y - at.y), 4f,
+                    Watching[i], WatchingShields[i]);
+                Speaks(watcher, 3, 2.3f);
+                Act(watcher, Watcher, i * 5.3f);
+                BoutSeat(watcher, look, Watching[i], WatchingShields[i], at);
+            }
+
+            Speaks(Stand(Guard(1), new Vector3(Ring.x - 7.9f, 0f, Ring.y),
+                new Vector3(1f, 0f, 0f), 4f, GuardWeapon, ""),
+                4, 2.3f);
+            Speaks(Walk(Guard(9), Solid, 0.28f, 0f, true,
+                new Vector2(Ring.x + 10f, Ring.y - 1.5f), new Vector2(Ring.x + 1.5f, Ring.y - 10f),
+                new Vector2(Ring.x - 9.2f, Ring.y + 0.8f), new Vector2(Ring.x + 3.5f, Ring.y + 9.6f)),
+                4, 2.3f);
+            Plugin.Debug("Valhalla: the ring, its master, " + seats.Count + " watchers for the bouts and the horse patrol");
+            yield return null;
+
+            // Two einherjar spar in the yard by its dummies, taking turns to strike and to block,
+            // since the ring itself is kept for the bouts and the duels.
+            SpiritHuman first = null;
+            for (int n = 0; n < 2; n++)
+            {
+                Vector3 at = new Vector3(Yard.x + (n == 0 ? -1.4f : 1.4f), 0f, Yard.y + 1.7f);
+                SpiritHuman s = Stand(Warrior(n, true), at, new Vector3(Yard.x - at.x, 0f, 0f), 4f, "AtgeirBlackmetal", "");
+                Speaks(s, 3, 2.3f);
+                if (n == 0) first = s;
+                else if (first != null && s != null)
+                {
+                    ringPair = new Actor {who = first, partner = s, kind = Duel};
+                    actors.Add(ringPair);
+                }
+            }
+            Plugin.Debug("Valhalla: two einherjar sparring in the yard");
+
+            // Eitri and Brokkr at their forge with Gullinbursti, and the cook at Eldhrímnir in the
+            // kitchen, facing the cauldron.
+            Smiths();
+            Vector2 kitchen = IsletBuilder.Kitchen;
+            Speaks(Stand(Cook(), new Vector3(kitchen.x + 1.8f, 0f, kitchen.y + 0.9f), new Vector3(-1.8f, 0f, -0.9f), 3f, "", ""), 12, 2.2f);
+            yield return null;
+
+            // The players' own hall, a post in each doorway.
+            Speaks(Stand(Guard(3), new Vector3(0f, 0f, 4.8f), new Vector3(0f, 0f, -1f), 4f, ""), 4, 2.3f);
+            Speaks(Stand(Guard(34), new Vector3(-4.1f, 0f, HallEnd + 0.6f), Vector3.back, 4f, "", ""), 3, 2.3f);
+            Speaks(Stand(Guard(40), new Vector3(4.1f, 0f, HallEnd + 0.6f), Vector3.back, 4f, "", ""), 3, 2.3f);
+
+            // The brotherhood at the yard's edge, watching the ring.
+            for (int i = 0; i < 4; i++)
+            {
+                Vector2 post = Yard + new Vector2(i < 2 ? -17.5f : 17.5f, i % 2 == 0 ? -11.8f : -25.4f);
+                Vector3 where = new Vector3(post.x, 0f, post.y);
+                Vector3 peer = new Vector3(Ring.x - post.x, 0f, Ring.y - post.y).normalized;
+                SpiritHuman yard = Stand(Guard(37 + i), where, peer, 4f, "KnifeFlint", "");
+                Speaks(yard, 4, 2.4f);
+                Act(yard, Watcher, 4f + i * 9.1f);
+            }
+            Plugin.Debug("T5: the brotherhood at the yard's edge");
+
+            // A lox lying by each table cloth, and the hall's wolves.
+            foreach (Transform cloth in Children("iov_table_cloth"))
+                Tale(Beast("Lox", cloth.localPosition + new Vector3(2.4f, 0f, -1.5f), new Vector3(1f, 0f, 0.3f),
+                    6, 1f, Color.white, "lying"));
+            Wolves(after);
+            making = null;
         }
 
         // The people that go when the tale ends—kept aside as they're made, cleared by TaleEnds.

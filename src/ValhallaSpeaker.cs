@@ -22,7 +22,7 @@ internal class ValhallaSpeaker : MonoBehaviour, Hoverable, Interactable
     internal const int Bragi = 0, Saevar = 1, Odin = 2, Guard = 3, HighSeatGuard = 4,
         RingMaster = 5, Captain = 6, Hafdis = 7, BrimSoul = 8, BrimElder = 9,
         SaevarHarbour = 10, SaevarVillage = 11, Cook = 12, Valkyrie = 13,
-        Eitri = 14, Brokkr = 15, Hermod = 16, Drowned = 17;
+        Eitri = 14, Brokkr = 15, Hermod = 16, Drowned = 17, Aegir = 18;
     /// <summary>
     /// One counter is shared by the harbour and village Saevar and by every instance, so both walk
     /// their lists from a common count. After three harbour chats the counter is 3, and the village
@@ -179,7 +179,8 @@ internal class ValhallaSpeaker : MonoBehaviour, Hoverable, Interactable
     private static bool Welcomed => Story.Key(WelcomedKey);
 
     /// <summary>
-    /// A Drowned figure shows its title when one is set, otherwise the brother's name.
+    /// A Drowned figure shows its title when one is set, otherwise the brother's name; one of
+    /// Ægir's drowned likewise, otherwise the drowned's name.
     /// </summary>
     private string Name =>
         who == Captain ? TaleCaptains.Of(captain).Name :
@@ -192,6 +193,7 @@ internal class ValhallaSpeaker : MonoBehaviour, Hoverable, Interactable
         who == Brokkr ? "$iov_brokkr" :
         who == Hermod ? "$iov_hermod" :
         who == Drowned ? (string.IsNullOrEmpty(title) ? "$iov_p3_brother" : title) :
+        who == Aegir ? (string.IsNullOrEmpty(title) ? "$iov_p3_drowned" : title) :
         who == SaevarHarbour || who == SaevarVillage ? "$iov_trader_name" :
         who == Bragi ? "$iov_bragi" :
         who == Saevar ? "$iov_trader_name" :
@@ -301,9 +303,9 @@ internal class ValhallaSpeaker : MonoBehaviour, Hoverable, Interactable
             return true;
         }
 
-        if (who == Drowned)
+        if (who == Drowned || who == Aegir)
         {
-            // His lines run in turn
+            // His lines run in turn, as do those of Ægir's drowned
             if (lines != null && lines.Length > 0)
             {
                 Say(lines[ownTurn++ % lines.Length]);
