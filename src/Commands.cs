@@ -139,6 +139,36 @@ namespace IslandsOfValheim
                 // check accept, or suggested names would be rejected.
                 for (int i = 1; i <= Story.Islets.Length; i++) names.Add("story" + i); names.Add("graveyard"); names.Add("village");
                 foreach (IsletBuilder.LargeKind k in IsletBuilder.LargeKinds) names.Add(LargeArg(k)); return names; });
+
+      // The tales' own dev handlers, each under the name its usage line gives (all need devcommands).
+      new Terminal.ConsoleCommand("iov_p3", "[call|reset|state|hermod|echo1|echo2|kolga|pool|hall|scene|unchoose|looks|weather <which>] - IslandsOfValheim: Rán's price",
+        args =>
+        {
+          if (Arg(args, 1) == "weather") AegirHallWeather.Hold(Arg(args, 2), args.Context);
+          else RanPrice.Dev(Arg(args, 1), args.Context);
+        }, true);
+      new Terminal.ConsoleCommand("iov_t2", "[found|free|reset] [id|all] - IslandsOfValheim: the captains' tale", args => TaleCaptains.Dev(Arg(args, 1), Arg(args, 2), args.Context), true);
+      new Terminal.ConsoleCommand("iov_t3", "[start|reset|done|map|boat] - IslandsOfValheim: Rán's net", args => RanNet.Dev(Arg(args, 1), args.Context), true);
+      new Terminal.ConsoleCommand("iov_t4", "[stage 0|1|2|reset|place|map] - IslandsOfValheim: the Brim village", args => SpiritsIslet.Dev(Arg(args, 1), Arg(args, 2), args.Context), true);
+      new Terminal.ConsoleCommand("iov_gate", "here - IslandsOfValheim: moves the harbour gate near you to where you stand", args =>
+        {
+          if (Arg(args, 1) == "here") ValhallaGate.MoveHere(args.Context);
+          else args.Context.AddString("iov_gate here");
+        }, true);
+      new Terminal.ConsoleCommand("iov_sky", "[0-1|weather|off] - IslandsOfValheim: holds Valhalla's time of day or weather; off lets both turn again", args =>
+        {
+          string what = Arg(args, 1);
+          if (float.TryParse(what, NumberStyles.Float, CultureInfo.InvariantCulture, out float time)) ValhallaWeather.heldTime = Mathf.Clamp01(time);
+          else if (what == "" || what == "off") { ValhallaWeather.heldTime = -1f; ValhallaWeather.heldWeather = null; }
+          else ValhallaWeather.heldWeather = what;
+          args.Context.AddString("Valhalla's sky: time " + (ValhallaWeather.heldTime >= 0f ? ValhallaWeather.heldTime.ToString("0.00", CultureInfo.InvariantCulture) : "by the clock") + ", weather " + (ValhallaWeather.heldWeather ?? "by the clock"));
+        }, true);
+    }
+
+    // The argument at index i, or "" when the line has fewer.
+    static string Arg(Terminal.ConsoleEventArgs args, int i)
+    {
+      return args.Length > i ? args[i] : "";
     }
 
     // Console argument form of a small islet design: small_<tier>_<design>.

@@ -112,9 +112,10 @@ namespace IslandsOfValheim
                 {
                     if (raven == null) continue;
 
-                    RanPrice.LocalFx("fx_raven_despawn", raven.transform.position);
-                    RanPrice.LocalFx("vfx_raven_feathers", raven.transform.position);
+                    Vector3 gone = raven.transform.position;
                     Object.Destroy(raven);
+                    RanPrice.LocalFx("fx_raven_despawn", gone);
+                    RanPrice.LocalFx("vfx_raven_feathers", gone);
                 }
             }
         }

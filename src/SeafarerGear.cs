@@ -322,11 +322,9 @@ namespace IslandsOfValheim
         private static SE_Stats Effect(string name, string token) => Effect(name, token, false);
 
         /// <summary>
-        /// The effects that keep their bearer from sleeping while they run, by name hash; only
-        /// those made with breaksSleep.
+        /// breaksSleep: whether the effect keeps its bearer awake. The tale's effects all pass false,
+        /// so none does, and nothing more is kept for it.
         /// </summary>
-        internal static readonly HashSet<int> Restless = new HashSet<int>();
-
         internal static SE_Stats Effect(string name, string token, bool hidden = false, bool breaksSleep = false)
         {
             SE_Stats effect = ScriptableObject.CreateInstance<SE_Stats>();
@@ -334,7 +332,6 @@ namespace IslandsOfValheim
             effect.m_name = "$" + token;
             effect.m_tooltip = "$" + token + "_tooltip";
             effect.m_hidden = hidden;
-            if (breaksSleep) Restless.Add(name.GetStableHashCode());
             // Registered at creation, whether or not an item ends up using it.
             ItemManager.Instance.AddStatusEffect(new CustomStatusEffect(effect, false));
             return effect;

@@ -22,11 +22,11 @@ public class Aoe : MonoBehaviour, IProjectile
     public string m_statusEffect = "";
     public EffectList m_hitEffects = new EffectList();
 
-    public Character m_owner;
-    public HitData m_hitData;
-    public float m_age;
-    public float m_hitTimer;
-    public bool m_hitOnce;
+    [System.NonSerialized] public Character m_owner;
+    [System.NonSerialized] public HitData m_hitData;
+    [System.NonSerialized] public float m_age;
+    [System.NonSerialized] public float m_hitTimer;
+    [System.NonSerialized] public bool m_hitOnce;
     public List<Character> m_hitList = new List<Character>();
 
     public void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo)

@@ -37,10 +37,10 @@ public class BaseAI : MonoBehaviour
     public EffectList m_idleSound = new EffectList();
     public EffectList m_alertedEffects = new EffectList();
 
-    public Character m_character;
-    public ZNetView m_nview;
-    public bool m_alerted;
-    public bool m_aggravated;
+    [System.NonSerialized] public Character m_character;
+    [System.NonSerialized] public ZNetView m_nview;
+    [System.NonSerialized] public bool m_alerted;
+    [System.NonSerialized] public bool m_aggravated;
     public bool m_huntPlayer;
     public Vector3 m_patrolPoint;
     public bool m_patrol;

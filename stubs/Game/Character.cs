@@ -36,14 +36,14 @@ public class Character : MonoBehaviour
     public EffectList m_hitEffects = new EffectList();
     public EffectList m_deathEffects = new EffectList();
 
-    public ZNetView m_nview;
-    public SEMan m_seman;
-    public BaseAI m_baseAI;
+    [System.NonSerialized] public ZNetView m_nview;
+    [System.NonSerialized] public SEMan m_seman;
+    [System.NonSerialized] public BaseAI m_baseAI;
     public bool m_blocking;
-    public bool m_dead;
+    [System.NonSerialized] public bool m_dead;
     public int m_level = 1;
-    public float m_localHealth = -1f;
-    public float m_localMaxHealth = -1f;
+    [System.NonSerialized] public float m_localHealth = -1f;
+    [System.NonSerialized] public float m_localMaxHealth = -1f;
     public Vector3 m_moveDir;
     public Vector3 m_lookDir = Vector3.forward;
     public Vector3 m_currentVel;
@@ -327,7 +327,7 @@ public class Character : MonoBehaviour
         CheckDeath();
     }
 
-    public HitData m_lastHit;
+    [System.NonSerialized] public HitData m_lastHit;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void CheckDeath()

@@ -11,9 +11,9 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     public bool m_checkGuardStone;
     public DropTable m_defaultItems = new DropTable();
 
-    public Inventory m_inventory;
-    public ZNetView m_nview;
-    public bool m_addedDefaultItems;
+    [System.NonSerialized] public Inventory m_inventory;
+    [System.NonSerialized] public ZNetView m_nview;
+    [System.NonSerialized] public bool m_addedDefaultItems;
 
     public void Awake()
     {

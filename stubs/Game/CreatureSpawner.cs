@@ -17,9 +17,9 @@ public class CreatureSpawner : MonoBehaviour
     public bool m_setPatrolSpawnPoint;
     public bool m_wakeUpAnimation;
 
-    public ZNetView m_nview;
-    public Character m_spawned;
-    public float m_checkTimer;
+    [System.NonSerialized] public ZNetView m_nview;
+    [System.NonSerialized] public Character m_spawned;
+    [System.NonSerialized] public float m_checkTimer;
     public const float CheckInterval = 2f;
 
     public void Awake()

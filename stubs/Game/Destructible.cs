@@ -12,9 +12,9 @@ public class Destructible : MonoBehaviour
     public EffectList m_destroyedEffect = new EffectList();
     public EffectList m_hitEffect = new EffectList();
 
-    public ZNetView m_nview;
-    public float m_localHealth = -1f;
-    public bool m_destroyed;
+    [System.NonSerialized] public ZNetView m_nview;
+    [System.NonSerialized] public float m_localHealth = -1f;
+    [System.NonSerialized] public bool m_destroyed;
 
     public void Awake()
     {

@@ -10,9 +10,9 @@ public class Door : MonoBehaviour, Hoverable, Interactable
     public EffectList m_openEffects = new EffectList();
     public EffectList m_closeEffects = new EffectList();
 
-    public ZNetView m_nview;
+    [System.NonSerialized] public ZNetView m_nview;
     // 0 closed, 1 or -1 open (to either side).
-    public int m_state;
+    [System.NonSerialized] public int m_state;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake()

@@ -19,8 +19,8 @@ public class Fireplace : MonoBehaviour
     public GameObject m_playerBaseObject;
 
     public EffectList m_fuelAddedEffects = new EffectList();
-    public ZNetView m_nview;
-    public float m_fuel;
+    [System.NonSerialized] public ZNetView m_nview;
+    [System.NonSerialized] public float m_fuel;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake()

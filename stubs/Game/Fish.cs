@@ -23,10 +23,10 @@ public class Fish : MonoBehaviour, Interactable, Hoverable
     public float m_staminaUse = 10f;
     public GameObject m_pickupItem;
 
-    public ZNetView m_nview;
+    [System.NonSerialized] public ZNetView m_nview;
     public ItemDrop m_itemDrop;
-    public FishingFloat m_hookedTo;
-    public float m_baitTimer;
+    [System.NonSerialized] public FishingFloat m_hookedTo;
+    [System.NonSerialized] public float m_baitTimer;
 
     public void Awake()
     {

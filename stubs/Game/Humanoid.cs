@@ -13,21 +13,21 @@ public class Humanoid : Character
     public EffectList m_consumeItemEffects = new EffectList();
     public EffectList m_equipEffects = new EffectList();
 
-    public Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
-    public ItemDrop.ItemData m_rightItem;
-    public ItemDrop.ItemData m_leftItem;
-    public ItemDrop.ItemData m_chestItem;
-    public ItemDrop.ItemData m_legItem;
-    public ItemDrop.ItemData m_helmetItem;
-    public ItemDrop.ItemData m_shoulderItem;
-    public ItemDrop.ItemData m_utilityItem;
+    [System.NonSerialized] public Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
+    [System.NonSerialized] public ItemDrop.ItemData m_rightItem;
+    [System.NonSerialized] public ItemDrop.ItemData m_leftItem;
+    [System.NonSerialized] public ItemDrop.ItemData m_chestItem;
+    [System.NonSerialized] public ItemDrop.ItemData m_legItem;
+    [System.NonSerialized] public ItemDrop.ItemData m_helmetItem;
+    [System.NonSerialized] public ItemDrop.ItemData m_shoulderItem;
+    [System.NonSerialized] public ItemDrop.ItemData m_utilityItem;
     public string m_hairItem = "";
     public string m_beardItem = "";
     public VisEquipment m_visEquipment;
     public ZSyncAnimation m_zanim;
     public CharacterAnimEvent m_animEvent;
-    public Attack m_currentAttack;
-    public Attack m_previousAttack;
+    [System.NonSerialized] public Attack m_currentAttack;
+    [System.NonSerialized] public Attack m_previousAttack;
     public float m_lastAttackTime = -1000f;
     public List<StatusEffect> m_equipmentStatusEffects = new List<StatusEffect>();
 

@@ -241,7 +241,7 @@ public class ItemDrop : MonoBehaviour
     public ItemData m_itemData = new ItemData();
     public bool m_autoPickup = true;
     public bool m_autoDestroy = true;
-    public ZNetView m_nview;
+    [System.NonSerialized] public ZNetView m_nview;
 
     public void Awake()
     {

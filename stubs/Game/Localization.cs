@@ -32,11 +32,12 @@ public class Localization
 
     public string GetSelectedLanguage() => m_selectedLanguage;
 
-    // Called when the game sets up a language. The game loads its own words here; the
-    // stand-in has none, so the words added so far stay.
+    // Called when the game sets up a language. The game loads its own words here (the
+    // stand-in has none, so the words added so far stay); then Jotunn adds the mods' words.
     public bool SetupLanguage(string language)
     {
         m_language = language;
+        Jotunn.Managers.LocalizationManager.ApplyTranslations(this, language);
         return true;
     }
 

@@ -26,10 +26,10 @@ public class MonsterAI : BaseAI
     public EffectList m_sleepEffects = new EffectList();
     public EffectList m_wakeupEffects = new EffectList();
 
-    public Character m_targetCreature;
-    public Vector3 m_lastKnownTargetPos;
+    [System.NonSerialized] public Character m_targetCreature;
+    [System.NonSerialized] public Vector3 m_lastKnownTargetPos;
     public GameObject m_follow;
-    public float m_lastAttackTime = -1000f;
+    [System.NonSerialized] public float m_lastAttackTime = -1000f;
 
     public override Character GetTargetCreature()
     {

@@ -13,6 +13,13 @@ public class ObjectDB : MonoBehaviour
     public void Awake()
     {
         instance = this;
+        // The game's own items and status effects (placeholders, see VanillaPrefabs).
+        var have = new HashSet<GameObject>(m_items);
+        foreach (GameObject item in VanillaPrefabs.Items)
+            if (have.Add(item)) m_items.Add(item);
+        var known = new HashSet<StatusEffect>(m_StatusEffects);
+        foreach (StatusEffect effect in VanillaPrefabs.Effects)
+            if (known.Add(effect)) m_StatusEffects.Add(effect);
         UpdateRegisters();
     }
 

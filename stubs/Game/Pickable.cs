@@ -18,9 +18,9 @@ public class Pickable : MonoBehaviour, Hoverable, Interactable
     public bool m_dontScale;
     public GameObject m_hideWhenPicked;
 
-    public bool m_picked;
-    public float m_pickedTime;
-    public ZNetView m_nview;
+    [System.NonSerialized] public bool m_picked;
+    [System.NonSerialized] public float m_pickedTime;
+    [System.NonSerialized] public ZNetView m_nview;
 
     public void Awake()
     {

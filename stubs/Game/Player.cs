@@ -26,11 +26,11 @@ public class Player : Humanoid
     public Dictionary<string, string> m_knownTexts = new Dictionary<string, string>();
     public HashSet<string> m_shownTutorials = new HashSet<string>();
     public Dictionary<string, string> m_customData = new Dictionary<string, string>();
-    public List<Food> m_foods = new List<Food>();
+    [System.NonSerialized] public List<Food> m_foods = new List<Food>();
     public Skills m_skills;
     public int m_comfortLevel = 1;
-    public Ship m_controlledShip;
-    public bool m_attached;
+    [System.NonSerialized] public Ship m_controlledShip;
+    [System.NonSerialized] public bool m_attached;
     public bool m_firstSpawn = true;
     public float m_baseHP = 25f;
     public float m_autoPickupRange = 2f;

@@ -13,11 +13,11 @@ public class Ship : MonoBehaviour
     public float m_ashlandsDamage = 5f;
     public float m_ashlandsDamageInterval = 1f;
 
-    public ZNetView m_nview;
+    [System.NonSerialized] public ZNetView m_nview;
     public WearNTear m_wearNTear;
     public Rigidbody m_body;
     public List<Player> m_players = new List<Player>();
-    public float m_ashTimer;
+    [System.NonSerialized] public float m_ashTimer;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake()

@@ -8,7 +8,7 @@ public class StaticPhysics : MonoBehaviour
     public bool m_fall = true;
     public bool m_checkSolids;
 
-    public ZNetView m_nview;
+    [System.NonSerialized] public ZNetView m_nview;
 
     public void Awake()
     {

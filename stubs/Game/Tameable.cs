@@ -6,7 +6,7 @@ public class Tameable : MonoBehaviour
 {
     public EffectList m_petEffect = new EffectList();
     public EffectList m_tamedEffect = new EffectList();
-    public ZNetView m_nview;
+    [System.NonSerialized] public ZNetView m_nview;
     public bool m_tamed;
 
     public void Awake()

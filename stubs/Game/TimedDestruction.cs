@@ -6,7 +6,7 @@ public class TimedDestruction : MonoBehaviour
     public float m_timeout = 1f;
     public bool m_triggerOnAwake;
 
-    public ZNetView m_nview;
+    [System.NonSerialized] public ZNetView m_nview;
 
     public void Awake()
     {

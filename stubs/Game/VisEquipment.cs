@@ -19,7 +19,7 @@ public class VisEquipment : MonoBehaviour
     public bool m_randomModelIndex;
     public bool m_disableHairShadows;
 
-    public ZNetView m_nview;
+    [System.NonSerialized] public ZNetView m_nview;
     public int m_modelIndex;
     public Vector3 m_skinColor = Vector3.one;
     public Vector3 m_hairColor = Vector3.one;

@@ -25,9 +25,9 @@ public class WearNTear : MonoBehaviour
     public EffectList m_destroyedEffect = new EffectList();
     public EffectList m_hitEffect = new EffectList();
 
-    public ZNetView m_nview;
-    public Piece m_piece;
-    public float m_localHealth = -1f;
+    [System.NonSerialized] public ZNetView m_nview;
+    [System.NonSerialized] public Piece m_piece;
+    [System.NonSerialized] public float m_localHealth = -1f;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake()

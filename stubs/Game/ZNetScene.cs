@@ -14,6 +14,10 @@ public class ZNetScene : MonoBehaviour
     public void Awake()
     {
         instance = this;
+        // The game's own prefabs (placeholders, see VanillaPrefabs).
+        var have = new HashSet<GameObject>(m_prefabs);
+        foreach (GameObject prefab in VanillaPrefabs.Prefabs)
+            if (have.Add(prefab)) m_prefabs.Add(prefab);
         foreach (GameObject prefab in m_prefabs) AddNamed(prefab);
         foreach (GameObject prefab in m_nonNetViewPrefabs) AddNamed(prefab);
     }

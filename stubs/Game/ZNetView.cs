@@ -12,7 +12,7 @@ public class ZNetView : MonoBehaviour
     public bool m_persistent;
     public bool m_syncInitialScale;
 
-    public ZDO m_zdo;
+    [System.NonSerialized] public ZDO m_zdo;
     public Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();
 
     public void Awake()

@@ -81,21 +81,20 @@ public class ZoneSystem : MonoBehaviour
             Heightmap template = m_zonePrefab.AddComponent<Heightmap>();
             template.m_material = new Material(Shader.Find("Custom/Heightmap")) { name = "Terrain" };
         }
-    }
-
-    public void Start()
-    {
         SetupLocations();
     }
+
 
     public void OnDestroy()
     {
         if (instance == this) instance = null;
     }
 
-    // Where the host loads its list of locations; the list is m_locations as it stands.
+    // Where the host loads its list of locations: the game's own (placeholders, see VanillaPrefabs) join m_locations.
     public void SetupLocations()
     {
+        foreach (ZoneLocation location in VanillaPrefabs.ZoneLocations)
+            if (!m_locations.Contains(location)) m_locations.Add(location);
     }
 
     // On the server the locations are placed on the first update; then the zones around the player are made.
@@ -232,7 +231,12 @@ public class ZoneSystem : MonoBehaviour
         GameObject go;
         try
         {
+            // The copy is made inactive, its chance objects rolled (RandomSpawn), then woken.
+            bool wasActive = prefab.activeSelf;
+            if (!prefab.activeInHierarchy) prefab.SetActive(false);
             go = Instantiate(prefab, pos, rot);
+            if (wasActive) prefab.SetActive(true);
+            foreach (RandomSpawn chance in go.GetComponentsInChildren<RandomSpawn>(true)) chance.Randomize();
             go.SetActive(true);
         }
         finally

@@ -27,7 +27,7 @@ namespace UnityEngine
         // Exceptions thrown by script messages, coroutines and invokes (logged and kept going, as Unity does).
         public static readonly List<Exception> Exceptions = new List<Exception>();
 
-        // One frame: Start (once), FixedUpdate (per fixed step), Update, due Invokes, coroutines, LateUpdate,
+        // One frame: Start (once), FixedUpdate and a physics step (per fixed step), Update, due Invokes, coroutines, LateUpdate,
         // then the Destroys that are due.
         public static void RunFrame(float dt = 0.02f)
         {
@@ -49,6 +49,7 @@ namespace UnityEngine
             {
                 fixedAccumulator -= Time.fixedDeltaTime;
                 Send(frame, "FixedUpdate");
+                Physics.Simulate(Time.fixedDeltaTime);
             }
             if (fixedAccumulator < 0) fixedAccumulator = 0;
             Time.SetDelta(dt);

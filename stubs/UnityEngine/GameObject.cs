@@ -112,6 +112,10 @@ namespace UnityEngine
                 ReplaceTransform((Transform)Engine.CreateInstance(componentType));
                 return transformValue;
             }
+            // Components the type requires come first, when the object lacks them.
+            foreach (RequireComponent required in componentType.GetCustomAttributes(typeof(RequireComponent), true))
+                foreach (Type needed in new[] { required.m_Type0, required.m_Type1, required.m_Type2 })
+                    if (needed != null && GetComponent(needed) == null) AddComponent(needed);
             Component component = (Component)Engine.CreateInstance(componentType);
             component.EngineAttach(this);
             if (component is MonoBehaviour mb && activeInHierarchy) mb.EngineActivate();
