@@ -28,6 +28,8 @@ namespace Example
 
             Chainloader.Load(typeof(Plugin));
             new GameObject("FejdStartup").AddComponent<FejdStartup>();
+            // The start screen shows for a frame before a world is entered.
+            Engine.RunFrame();
         }
 
         /// <summary>Entering a world: the game's systems, its prefabs and locations, the HUD, the
@@ -71,11 +73,11 @@ namespace Example
             return player;
         }
 
-        /// <summary>A line typed into the game's console.</summary>
+        /// <summary>A line typed into the game's console, then a second of play.</summary>
         public static void Type(string line)
         {
             global::Console.instance.TryRunCommand(line);
-            Engine.RunFrames(5);
+            Engine.RunFor(1f);
         }
     }
 

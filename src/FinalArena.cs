@@ -93,7 +93,7 @@ namespace IslandsOfValheim
             // Only the owner of the arena spawns, and only once, because coming stays set through
             // the warm-up.
             if (coming || !nview.IsOwner()) return;
-            if (Find(waiting) != null) return;
+            if (Find(waiting) != null || !Story.MayCome(nview, waiting)) return;
             foreach (Player adventurer in Player.GetAllPlayers())
                 if (InHollow(adventurer, i)) { StartCoroutine(Come(i, waiting)); return; }
         }
@@ -132,6 +132,7 @@ namespace IslandsOfValheim
             GameObject go = Instantiate(prefab, at, to.sqrMagnitude > 0.01f ? Quaternion.LookRotation(to) : transform.rotation);
             Character character = go.GetComponent<Character>();
             if (character != null) character.SetLevel(keeper.Level);
+            Story.Came(nview, keeper);
             BaseAI ai = go.GetComponent<BaseAI>();
             // Hafdís is left unalerted so she can speak her offers before the fight.
             if (ai != null && keeper.Prefab != "IoV_Hafdis") ai.Alert();

@@ -3,12 +3,13 @@ using UnityEngine;
 namespace IslandsOfValheim
 {
     // While a story piece is carried and not calmed, the weather worsens step by step and serpents
-    // come on the open sea; when it is no longer carried the calm returns the same way.
+    // come on the open sea; when it is no longer carried the calm returns the same way. The
+    // RestlessSea config says how much of it: Full both, StormOnly no serpents, Off neither.
     //
     // Weather is pushed through EnvMan's forced environment; "" restores the zone's own.
     internal class RestlessSea : MonoBehaviour
     {
-        private const float SerpentEvery = 120f;
+        private const float SerpentNear = 120f;
         private const float SerpentChance = 0.5f;
         private const float SerpentDistance = 45f;
 
@@ -36,8 +37,10 @@ namespace IslandsOfValheim
         private void Tick()
         {
             Player player = Player.m_localPlayer;
+            // The tale's fragments are tracked on the same beat: found days, duplicates, an owed heart.
+            Story.Track(player);
             bool carried = player != null && !player.IsDead() && Story.CarriesPiece(player)
-                           && !Story.Calmed(player);
+                           && !Story.Calmed(player) && Plugin.RestlessSeaMode.Value != Plugin.RestlessOff;
 
             // A death drops the piece, and with it the watching.
             if (carried != active)
@@ -74,9 +77,9 @@ namespace IslandsOfValheim
                 savedTransition = -1f;
             }
 
-            if (!active || Time.time < nextSerpent) return;
-            // One roll every two minutes, half of them sending a serpent.
-            nextSerpent = Time.time + SerpentEvery;
+            if (!active || Time.time < nextSerpent || Plugin.RestlessSeaMode.Value == Plugin.RestlessStormOnly) return;
+            // One roll every RestlessSeaSerpentMinutes (2 by default), half of them sending a serpent.
+            nextSerpent = Time.time + Plugin.SerpentMinutes.Value * 60f;
 
             // Not sent to a player warded against serpents.
             if (Random.value < SerpentChance && !Story.SerpentWarded(player)) SendSerpent(player);
@@ -116,9 +119,8 @@ namespace IslandsOfValheim
 
             foreach (Character c in Character.GetAllCharacters())
             {
-                // Any serpent within 120 metres, the same number as the seconds between rolls,
-                // stops another.
-                if (c.m_name == "$enemy_serpent" && Vector3.Distance(c.transform.position, near) < SerpentEvery) return;
+                // Any serpent within 120 metres stops another.
+                if (c.m_name == "$enemy_serpent" && Vector3.Distance(c.transform.position, near) < SerpentNear) return;
             }
 
             GameObject serpent = ZNetScene.instance.GetPrefab("Serpent");

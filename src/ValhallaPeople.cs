@@ -734,6 +734,8 @@ namespace IslandsOfValheim
             // The hall's thrones and the guards on their posts, as the tale stands.
             Thrones(after);
             SeatsGuard(after);
+            // Sævar meets the newcomer a few steps inside the gate.
+            Speaks(Stand(Saevar(), new Vector3(2f, 0f, IsletBuilder.ValhallaGateZ + 8f), Vector3.back, 4f), ValhallaSpeaker.Saevar, 2.2f);
 
             // The captains once the duel is won, the Brim Folk at their feast, and Hafdís at the
             // rock's edge, or her spear beyond the ring once her bout is won.

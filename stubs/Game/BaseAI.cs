@@ -156,9 +156,13 @@ public class BaseAI : MonoBehaviour
         return null;
     }
 
-    /// <summary>Hurt: alerted, and the attacker becomes the target.</summary>
+    /// <summary>Hurt: alerted, and the attacker becomes the target; a player's blow aggravates the aggravatable.</summary>
     public virtual void OnDamaged(float damage, Character attacker)
     {
         Alert();
+        if (m_aggravatable && attacker != null && attacker.IsPlayer())
+        {
+            SetAggravated(true, AggravatedReason.Damage);
+        }
     }
 }

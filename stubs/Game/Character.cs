@@ -94,6 +94,12 @@ public class Character : MonoBehaviour
         {
             return;
         }
+        // Health set to nothing on the owner's machine (not only by a blow) ends the creature.
+        if ((m_nview == null || !m_nview.IsValid() || m_nview.IsOwner()) && GetHealth() <= 0f)
+        {
+            CheckDeath();
+            return;
+        }
         float dt = Time.deltaTime;
         m_seman.Update(dt);
         if (m_staggerTimer > 0f)

@@ -19,6 +19,23 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     {
         m_nview = GetComponent<ZNetView>();
         m_inventory = new Inventory(m_name, m_bkg, m_width, m_height);
+        // What the chest holds is kept in its ZDO ("addedDefaultItems", "items").
+        if (m_nview != null && m_nview.IsValid())
+        {
+            ZDO zdo = m_nview.GetZDO();
+            m_addedDefaultItems = zdo.GetBool("addedDefaultItems", false);
+            byte[] items = zdo.GetByteArray("items", null);
+            if (items != null) m_inventory.Load(new ZPackage(items));
+        }
+        m_inventory.m_onChanged = Save;
+    }
+
+    public void Save()
+    {
+        if (m_nview == null || !m_nview.IsValid()) return;
+        ZPackage pkg = new ZPackage();
+        m_inventory.Save(pkg);
+        m_nview.GetZDO().Set("items", pkg.GetArray());
     }
 
     public Inventory GetInventory()
@@ -42,6 +59,7 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     public void AddDefaultItems()
     {
         m_addedDefaultItems = true;
+        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set("addedDefaultItems", true);
         Inventory inventory = GetInventory();
         foreach (GameObject item in m_defaultItems.GetDropList()) inventory.AddItem(item, 1);
     }

@@ -51,6 +51,7 @@ public class Destructible : MonoBehaviour
         float damage = hit.GetTotalDamage();
         if (damage <= 0f) return;
         m_hitEffect.Create(hit.m_point, Quaternion.identity, transform);
+        if (m_triggerPrivateArea) PrivateArea.OnObjectDamaged(transform.position, hit.GetAttacker(), false);
         float health = GetHealth() - damage;
         SetHealth(health);
         if (health <= 0f) Destroy(hit);

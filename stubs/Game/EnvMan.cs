@@ -27,6 +27,7 @@ public class EnvMan : MonoBehaviour
             AppendEnvironment(new EnvSetup { m_name = "Clear", m_default = true, m_musicMorning = "morning", m_musicEvening = "evening" });
             AppendEnvironment(new EnvSetup { m_name = "Twilight_Clear", m_isCold = true, m_auroraIntensityNight = 1f, m_auroraIntensityEvening = 0.3f, m_auroraColors = new Gradient() });
             AppendEnvironment(new EnvSetup { m_name = "Misty", m_fogDensityDay = 0.05f, m_fogDensityNight = 0.05f });
+            AppendEnvironment(new EnvSetup { m_name = "LightRain", m_isWet = true, m_rainCloudAlpha = 0.5f });
             AppendEnvironment(new EnvSetup { m_name = "Rain", m_isWet = true, m_rainCloudAlpha = 1f });
             AppendEnvironment(new EnvSetup { m_name = "ThunderStorm", m_isWet = true, m_rainCloudAlpha = 1f, m_windMin = 0.6f });
             AppendEnvironment(new EnvSetup { m_name = "SnowStorm", m_isFreezing = true, m_snowBuildup = 1f, m_windMin = 0.6f });

@@ -1,5 +1,6 @@
 // Stand-in for the host game's Heightmap: a zone's terrain grid. It samples the world's height (WorldGenerator), applies the
-// terrain modifiers around it (ApplyModifiers) and builds its render mesh and paint mask (RebuildRenderMesh); Poke rebuilds it.
+// terrain modifiers around it (ApplyModifiers), builds its render mesh and paint mask (RebuildRenderMesh) and a terrain collider
+// over that mesh; Poke rebuilds it.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -42,6 +43,8 @@ public class Heightmap : MonoBehaviour
     public float[] m_heights;
     public Texture2D m_paintMask;
     public Mesh m_renderMesh;
+    // The ground others stand on and cast rays at: a terrain-layer collider over the rebuilt mesh.
+    public MeshCollider m_collider;
     public bool m_dirty;
 
     public void Awake()
@@ -78,6 +81,12 @@ public class Heightmap : MonoBehaviour
         Generate();
         ApplyModifiers();
         RebuildRenderMesh();
+        if (m_collider == null)
+        {
+            gameObject.layer = LayerMask.NameToLayer("terrain");
+            m_collider = gameObject.AddComponent<MeshCollider>();
+        }
+        m_collider.sharedMesh = m_renderMesh;
     }
 
     // The world's own ground.

@@ -15,6 +15,8 @@ public class Hud : MonoBehaviour
     public void Awake()
     {
         instance = this;
+        // The game's GUI carries the popup stack along with the HUD.
+        if (UnifiedPopup.instance == null) gameObject.AddComponent<UnifiedPopup>();
     }
 
     public void OnDestroy()

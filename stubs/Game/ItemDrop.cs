@@ -248,6 +248,9 @@ public class ItemDrop : MonoBehaviour
         m_nview = GetComponent<ZNetView>();
         // Each drop gets its own stack; the shared data stays the kind's.
         m_itemData = m_itemData != null ? m_itemData.Clone() : new ItemData();
+        // The item's kind is the ObjectDB prefab, not this copy (copying points the reference at the copy).
+        GameObject kind = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(Utils.GetPrefabName(gameObject)) : null;
+        if (kind != null) m_itemData.m_dropPrefab = kind;
         s_instances.Add(this);
     }
 

@@ -20,12 +20,16 @@ public static class Utils
 
     public static string GetPrefabName(GameObject gameObject) => GetPrefabName(gameObject.name);
 
+    private static int s_cameraLookAt = -1;
+
     public static Camera GetMainCamera()
     {
-        if (s_mainCamera == null)
+        // Looked for again only once objects have come, gone or changed since the last look.
+        if (s_mainCamera == null && s_cameraLookAt != Object.engineChanges)
         {
             Camera[] cameras = Object.FindObjectsByType<Camera>(FindObjectsSortMode.None);
             s_mainCamera = cameras.Length > 0 ? cameras[0] : null;
+            s_cameraLookAt = Object.engineChanges;
         }
         return s_mainCamera;
     }

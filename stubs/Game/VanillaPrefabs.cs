@@ -11,7 +11,7 @@ public static class VanillaPrefabs
     // One line each: name, kind, values. Kinds and their values:
     //   item      <ItemType> [stack] [fish]: ItemDrop ("$item_<name>"), body, collider, ZNetView
     //   piece     [health] [flags]: Piece ("$piece_<name>"), WearNTear, collider, ZNetView
-    //   creature  <health> <Faction> [char] [tame]: Humanoid ("$enemy_<name>") with an attack item, or a Character
+    //   creature  <health> <Faction> [char] [tame] [attacks=<a>,..]: Humanoid ("$enemy_<name>") with an attack item, or a Character
     //             (char); MonsterAI, CharacterDrop, VisEquipment, body, collider, ZNetView; "Player" is the player
     //   plain     [local] [flags]: a networked object (local: without ZNetView) with a renderer and collider
     //   fx        [aoe[=<status effect>]]: a local effect object; aoe gives it an Aoe
@@ -342,7 +342,7 @@ public static class VanillaPrefabs
         "Ulv                                    creature 100 ForestMonsters",
         "Fenring                                creature 300 ForestMonsters",
         "Fenring_Cultist                        creature 200 ForestMonsters",
-        "FallenValkyrie                         creature 3000 Undead",
+        "FallenValkyrie                         creature 3000 Undead attacks=spin,claw",
         "JotunWarrior                           creature 2000 ForestMonsters",
         "Morgen                                 creature 5000 ForestMonsters",
         "Morgen_NonSleeping                     creature 5000 ForestMonsters",
@@ -477,7 +477,7 @@ public static class VanillaPrefabs
         "goblin_trashpile                       piece",
         "goblin_woodwall_2m                     piece",
         "goblin_woodwall_2m_ribs                piece",
-        "dvergrprops_barrel                     piece",
+        "dvergrprops_barrel                     plain    destruct",
         "dvergrprops_bed                        piece    400 bed",
         "dvergrprops_chair                      piece    400 chair",
         "dvergrprops_stool                      piece    400 chair",
@@ -799,10 +799,10 @@ public static class VanillaPrefabs
         "Runestone_Meadows             Runestone",
     };
 
-    // Status effects the mod reads from ObjectDB: name and type.
+    // Status effects the mod reads from ObjectDB: name, type and how long it lasts (none: until taken off).
     public static readonly string[] StatusEffects =
     {
-        "Wet          SE_Stats",
+        "Wet          SE_Stats 120",
         "Cold         SE_Stats",
         "Frost        SE_Stats",
         "Rested       SE_Rested",
@@ -820,6 +820,7 @@ public static class VanillaPrefabs
     private static readonly List<ZoneSystem.ZoneLocation> locations = new List<ZoneSystem.ZoneLocation>();
     private static Mesh mesh;
     private static Material material;
+    private static Material skin;
     private static Sprite icon;
 
     /// <summary>Every placeholder prefab, items included (ZNetScene's).</summary>
@@ -856,6 +857,8 @@ public static class VanillaPrefabs
         root.SetActive(false);
         mesh = new Mesh { name = "Placeholder", bounds = new Bounds(Vector3.zero, Vector3.one) };
         material = new Material(Shader.Find("Standard")) { name = "Placeholder" };
+        // A creature's skin has a texture of its own, as the host's creature materials do.
+        skin = new Material(Shader.Find("Standard")) { name = "PlaceholderSkin", mainTexture = new Texture2D(4, 4) { name = "PlaceholderSkin" } };
         icon = Sprite.Create(new Texture2D(32, 32), new Rect(0f, 0f, 32f, 32f), new Vector2(0.5f, 0.5f), 100f);
         icon.name = "Placeholder";
 
@@ -1040,7 +1043,9 @@ public static class VanillaPrefabs
                 shared.m_animationState = two ? ItemDrop.ItemData.SharedData.AnimationState.TwoHanded
                     : shared.m_itemType == ItemDrop.ItemData.ItemType.Torch ? ItemDrop.ItemData.SharedData.AnimationState.Torch
                     : ItemDrop.ItemData.SharedData.AnimationState.OneHanded;
-                shared.m_damages.m_slash = two ? 40f : 20f;
+                // Spears pierce; the rest cut.
+                if (go.name.StartsWith("Spear")) shared.m_damages.m_pierce = 20f;
+                else shared.m_damages.m_slash = two ? 40f : 20f;
                 shared.m_attack.m_attackAnimation = two ? "swing_longsword" : "swing_sword";
                 break;
             case ItemDrop.ItemData.ItemType.Shield:
@@ -1058,6 +1063,8 @@ public static class VanillaPrefabs
         }
         if (Has(f, "fish"))
         {
+            // A fish comes in levels (its stars).
+            shared.m_maxQuality = 5;
             Fish fish = go.AddComponent<Fish>();
             fish.m_name = shared.m_name;
             fish.m_itemDrop = drop;
@@ -1078,9 +1085,9 @@ public static class VanillaPrefabs
         CapsuleCollider body = go.AddComponent<CapsuleCollider>();
         body.center = new Vector3(0f, 0.9f, 0f);
         GameObject visual = New("Visual", go.transform);
-        SkinnedMeshRenderer skin = visual.AddComponent<SkinnedMeshRenderer>();
-        skin.sharedMesh = mesh;
-        skin.sharedMaterial = material;
+        SkinnedMeshRenderer look = visual.AddComponent<SkinnedMeshRenderer>();
+        look.sharedMesh = mesh;
+        look.sharedMaterial = skin;
         visual.AddComponent<Animator>();
         go.AddComponent<ZSyncTransform>();
         go.AddComponent<ZSyncAnimation>();
@@ -1088,24 +1095,40 @@ public static class VanillaPrefabs
         {
             VisEquipment looks = go.AddComponent<VisEquipment>();
             looks.m_isPlayer = player;
-            looks.m_bodyModel = skin;
+            looks.m_bodyModel = look;
             // A creature's attack is an item it holds: it hits for a twentieth of its health.
+            // attacks=<a>,<b> gives it one such item per name, the last one held.
             if (!player)
             {
-                GameObject attack = MakePrefab(new[] { go.name + "_attack", "item", "OneHandedWeapon" }, null);
-                ItemDrop drop = attack.GetComponent<ItemDrop>();
-                drop.m_itemData.m_shared.m_useDurability = false;
-                drop.m_itemData.m_shared.m_damages.m_slash = Mathf.Clamp(character.m_health / 20f, 5f, 80f);
-                drop.m_itemData.m_shared.m_attack.m_attackAnimation = "attack";
-                drop.m_itemData.m_shared.m_attack.m_attackRange = 2f;
-                drop.m_itemData.m_shared.m_aiAttackRange = 2f;
-                humanoid.m_defaultItems = new[] { attack };
+                string[] names = (Value(f, "attacks") ?? "attack").Split(',');
+                humanoid.m_defaultItems = new GameObject[names.Length];
+                for (int i = 0; i < names.Length; i++)
+                {
+                    GameObject attack = MakePrefab(new[] { go.name + "_" + names[i], "item", "OneHandedWeapon" }, null);
+                    ItemDrop drop = attack.GetComponent<ItemDrop>();
+                    drop.m_itemData.m_shared.m_useDurability = false;
+                    drop.m_itemData.m_shared.m_damages.m_slash = Mathf.Clamp(character.m_health / 20f, 5f, 80f);
+                    drop.m_itemData.m_shared.m_attack.m_attackAnimation = "attack";
+                    drop.m_itemData.m_shared.m_attack.m_attackRange = 2f;
+                    drop.m_itemData.m_shared.m_aiAttackRange = 2f;
+                    humanoid.m_defaultItems[i] = attack;
+                }
             }
         }
         if (!player)
         {
-            go.AddComponent<MonsterAI>();
+            // The dvergr keep the peace until angered.
+            go.AddComponent<MonsterAI>().m_aggravatable = character.m_faction == Character.Faction.Dverger;
             go.AddComponent<CharacterDrop>();
+            // Its body left when it dies (<name>_ragdoll), in the creature's skin.
+            GameObject ragdoll = New(go.name + "_ragdoll", root.transform);
+            ragdoll.AddComponent<ZNetView>();
+            SkinnedMeshRenderer remains = New("Visual", ragdoll.transform).AddComponent<SkinnedMeshRenderer>();
+            remains.sharedMesh = mesh;
+            remains.sharedMaterial = skin;
+            ragdoll.AddComponent<Ragdoll>();
+            prefabs.Add(ragdoll);
+            character.m_deathEffects.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = ragdoll, m_enabled = true } };
         }
         if (Has(f, "tame")) go.AddComponent<Tameable>();
     }
@@ -1123,6 +1146,7 @@ public static class VanillaPrefabs
         effect.name = f[0];
         effect.m_name = "$se_" + f[0].ToLowerInvariant() + "_name";
         effect.m_icon = icon;
+        effect.m_ttl = Number(f, 2, 0f);
         return effect;
     }
 

@@ -80,6 +80,7 @@ public class WearNTear : MonoBehaviour
         float damage = hit.GetTotalDamage();
         if (damage <= 0f) return;
         m_hitEffect.Create(hit.m_point, Quaternion.identity, transform);
+        if (m_triggerPrivateArea) PrivateArea.OnObjectDamaged(transform.position, hit.GetAttacker(), false);
         ApplyDamage(damage, hit);
     }
 

@@ -75,7 +75,7 @@ namespace UnityEngine
         }
     }
 
-    // Treated as the bounding box of its mesh.
+    // Bounds and overlaps from the bounding box of its mesh; rays meet the mesh's own triangles.
     public class MeshCollider : Collider
     {
         public Mesh sharedMesh;
@@ -85,6 +85,24 @@ namespace UnityEngine
         {
             box = sharedMesh != null ? sharedMesh.bounds : default;
             return sharedMesh != null;
+        }
+
+        public override bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
+        {
+            hitInfo = default;
+            if (sharedMesh == null) return false;
+            Vector3 direction = ray.direction.normalized;
+            // The ray in local space, its step one world unit long, so distances stay in world units.
+            Vector3 o = transform.InverseTransformPoint(ray.origin);
+            Vector3 d = transform.InverseTransformPoint(ray.origin + direction) - o;
+            if (!Shapes.RayMeetsBox(sharedMesh.bounds, o, d, maxDistance)) return false;
+            if (!sharedMesh.RaycastTriangles(o, d, maxDistance, out float distance, out Vector3 a, out Vector3 b, out Vector3 c))
+                return false;
+            Vector3 normal = Vector3.Cross(transform.TransformPoint(b) - transform.TransformPoint(a),
+                transform.TransformPoint(c) - transform.TransformPoint(a)).normalized;
+            if (Vector3.Dot(normal, direction) > 0f) normal = -normal;
+            hitInfo = new RaycastHit { point = ray.origin + direction * distance, normal = normal, distance = distance, collider = this };
+            return true;
         }
     }
 
@@ -189,6 +207,27 @@ namespace UnityEngine
             Vector3 p = o + d * enter;
             normal = Vector3.Cross(t.TransformPoint(p + ea) - t.TransformPoint(p), t.TransformPoint(p + eb) - t.TransformPoint(p)).normalized;
             if (Vector3.Dot(normal, direction) > 0f) normal = -normal;
+            return true;
+        }
+
+        // Whether the local-space ray o + s·d, s in [0, maxDistance], passes through the box (starting inside counts).
+        public static bool RayMeetsBox(Bounds box, Vector3 o, Vector3 d, float maxDistance)
+        {
+            Vector3 min = box.min - new Vector3(1e-3f, 1e-3f, 1e-3f), max = box.max + new Vector3(1e-3f, 1e-3f, 1e-3f);
+            float enter = 0f, exit = maxDistance;
+            for (int i = 0; i < 3; i++)
+            {
+                if (Mathf.Abs(d[i]) < 1e-9f)
+                {
+                    if (o[i] < min[i] || o[i] > max[i]) return false;
+                    continue;
+                }
+                float t1 = (min[i] - o[i]) / d[i], t2 = (max[i] - o[i]) / d[i];
+                if (t1 > t2) { float s = t1; t1 = t2; t2 = s; }
+                enter = Mathf.Max(enter, t1);
+                exit = Mathf.Min(exit, t2);
+                if (enter > exit) return false;
+            }
             return true;
         }
 

@@ -50,6 +50,7 @@ namespace UnityEngine
             if (activeSelfValue == value || !engineAlive) return;
             bool before = activeInHierarchy;
             activeSelfValue = value;
+            engineChanges++;
             bool after = activeInHierarchy;
             if (before == after) return;
             if (after) ActivateTree();
@@ -91,11 +92,11 @@ namespace UnityEngine
         {
             destroying = true;
             foreach (Transform child in transformValue.children.ToArray()) child.engineGameObject.DestroyTree();
-            foreach (Component c in components.ToArray())
-            {
+            // Every OnDestroy runs while the object's other components are still there, as in Unity.
+            Component[] all = components.ToArray();
+            foreach (Component c in all)
                 if (c is MonoBehaviour mb && mb.engineAwoken) mb.CallMessage("OnDestroy");
-                c.MarkDestroyed();
-            }
+            foreach (Component c in all) c.MarkDestroyed();
             MarkDestroyed();
         }
 

@@ -138,6 +138,117 @@ namespace UnityEngine
             for (int i = 0; i < tangents.Length; i++) tangents[i] = new Vector4(1f, 0f, 0f, 1f);
         }
 
+        // For MeshCollider: the nearest triangle (either face) that the local-space ray o + s·d meets for s in [0, maxDistance];
+        // its corners in a, b, c.
+        internal bool RaycastTriangles(Vector3 o, Vector3 d, float maxDistance, out float distance, out Vector3 a, out Vector3 b, out Vector3 c)
+        {
+            distance = float.PositiveInfinity;
+            a = b = c = Vector3.zero;
+            Grid();
+            if (gridTris.Length == 0) return false;
+            // The part of the ray over the grid's x-z extent, then the cells under that part.
+            float from = 0f, to = maxDistance;
+            if (!Slab(o.x, d.x, gridMinX, gridMinX + gridCellX * GridSide, ref from, ref to)
+                || !Slab(o.z, d.z, gridMinZ, gridMinZ + gridCellZ * GridSide, ref from, ref to)) return false;
+            Vector3 p = o + d * from, q = o + d * to;
+            int x0 = Cell(Mathf.Min(p.x, q.x), gridMinX, gridCellX), x1 = Cell(Mathf.Max(p.x, q.x), gridMinX, gridCellX);
+            int z0 = Cell(Mathf.Min(p.z, q.z), gridMinZ, gridCellZ), z1 = Cell(Mathf.Max(p.z, q.z), gridMinZ, gridCellZ);
+            gridStamp++;
+            for (int cx = x0; cx <= x1; cx++)
+                for (int cz = z0; cz <= z1; cz++)
+                {
+                    List<int> cell = gridCells[cx * GridSide + cz];
+                    if (cell == null) continue;
+                    foreach (int tri in cell)
+                    {
+                        if (gridSeen[tri] == gridStamp) continue;
+                        gridSeen[tri] = gridStamp;
+                        Vector3 p0 = points[gridTris[tri * 3]], p1 = points[gridTris[tri * 3 + 1]], p2 = points[gridTris[tri * 3 + 2]];
+                        // Moller-Trumbore.
+                        Vector3 e1 = p1 - p0, e2 = p2 - p0;
+                        Vector3 h = Vector3.Cross(d, e2);
+                        float det = Vector3.Dot(e1, h);
+                        if (Mathf.Abs(det) < 1e-9f) continue;
+                        float f = 1f / det;
+                        Vector3 s = o - p0;
+                        float u = f * Vector3.Dot(s, h);
+                        if (u < 0f || u > 1f) continue;
+                        Vector3 r = Vector3.Cross(s, e1);
+                        float v = f * Vector3.Dot(d, r);
+                        if (v < 0f || u + v > 1f) continue;
+                        float t = f * Vector3.Dot(e2, r);
+                        if (t < 0f || t > maxDistance || t >= distance) continue;
+                        distance = t;
+                        a = p0;
+                        b = p1;
+                        c = p2;
+                    }
+                }
+            return !float.IsPositiveInfinity(distance);
+        }
+
+        // The triangles sorted into a grid of cells over the vertices' x-z extent, so that a ray tests only the
+        // triangles of the cells it passes over. Made on the first ray and again once the vertices or triangles
+        // have been replaced.
+        private const int GridSide = 32;
+        private Vector3[] gridPoints;
+        private List<int[]> gridParts;
+        private int[] gridTris = new int[0];
+        private List<int>[] gridCells;
+        private int[] gridSeen;
+        private int gridStamp;
+        private float gridMinX, gridMinZ, gridCellX, gridCellZ;
+
+        private void Grid()
+        {
+            bool same = gridCells != null && ReferenceEquals(gridPoints, points) && gridParts.Count == subMeshes.Count;
+            for (int i = 0; same && i < subMeshes.Count; i++) same = ReferenceEquals(gridParts[i], subMeshes[i]);
+            if (same) return;
+            gridPoints = points;
+            gridParts = new List<int[]>(subMeshes);
+            var all = new List<int>();
+            foreach (int[] part in subMeshes)
+                for (int i = 0; i + 2 < part.Length; i += 3) all.AddRange(new[] { part[i], part[i + 1], part[i + 2] });
+            gridTris = all.ToArray();
+            gridCells = new List<int>[GridSide * GridSide];
+            gridSeen = new int[gridTris.Length / 3];
+            gridStamp = 0;
+            if (points.Length == 0) return;
+            float minX = float.MaxValue, maxX = float.MinValue, minZ = float.MaxValue, maxZ = float.MinValue;
+            foreach (Vector3 v in points)
+            {
+                minX = Mathf.Min(minX, v.x); maxX = Mathf.Max(maxX, v.x);
+                minZ = Mathf.Min(minZ, v.z); maxZ = Mathf.Max(maxZ, v.z);
+            }
+            gridMinX = minX - 1e-3f;
+            gridMinZ = minZ - 1e-3f;
+            gridCellX = (maxX - minX + 2e-3f) / GridSide;
+            gridCellZ = (maxZ - minZ + 2e-3f) / GridSide;
+            for (int tri = 0; tri < gridTris.Length / 3; tri++)
+            {
+                Vector3 p0 = points[gridTris[tri * 3]], p1 = points[gridTris[tri * 3 + 1]], p2 = points[gridTris[tri * 3 + 2]];
+                int x0 = Cell(Mathf.Min(p0.x, Mathf.Min(p1.x, p2.x)), gridMinX, gridCellX), x1 = Cell(Mathf.Max(p0.x, Mathf.Max(p1.x, p2.x)), gridMinX, gridCellX);
+                int z0 = Cell(Mathf.Min(p0.z, Mathf.Min(p1.z, p2.z)), gridMinZ, gridCellZ), z1 = Cell(Mathf.Max(p0.z, Mathf.Max(p1.z, p2.z)), gridMinZ, gridCellZ);
+                for (int cx = x0; cx <= x1; cx++)
+                    for (int cz = z0; cz <= z1; cz++)
+                        (gridCells[cx * GridSide + cz] ??= new List<int>()).Add(tri);
+            }
+        }
+
+        private static int Cell(float v, float min, float size) =>
+            size > 0f ? Mathf.Clamp((int)((v - min) / size), 0, GridSide - 1) : 0;
+
+        // Narrows [from, to] of o + s·d to where the coordinate lies in [min, max]; false when nothing is left.
+        private static bool Slab(float o, float d, float min, float max, ref float from, ref float to)
+        {
+            if (Mathf.Abs(d) < 1e-9f) return o >= min && o <= max;
+            float t1 = (min - o) / d, t2 = (max - o) / d;
+            if (t1 > t2) { float swap = t1; t1 = t2; t2 = swap; }
+            from = Mathf.Max(from, t1);
+            to = Mathf.Min(to, t2);
+            return from <= to;
+        }
+
         // A copy with its own arrays, as Unity makes for MeshFilter.mesh.
         public Mesh Copy()
         {

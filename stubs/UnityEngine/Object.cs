@@ -8,6 +8,12 @@ namespace UnityEngine
     {
         static int nextInstanceId;
         static readonly SortedDictionary<int, Object> live = new SortedDictionary<int, Object>();
+        // The live colliders again, so that the physics step (which looks them up every step) needn't walk every object.
+        static readonly SortedDictionary<int, Object> liveColliders = new SortedDictionary<int, Object>();
+
+        // Counts objects made and destroyed, activations and re-parentings, so a query may keep what it found
+        // while nothing has changed (the physics queries keep their list of live colliders so).
+        internal static int engineChanges;
 
         internal int engineId;
         internal bool engineAlive;
@@ -22,6 +28,8 @@ namespace UnityEngine
             engineAlive = true;
             if (engineName == null) engineName = "";
             live[engineId] = this;
+            engineChanges++;
+            if (this is Collider) liveColliders[engineId] = this;
         }
 
         // Stand-in only: every live Object in creation order (for FindObjectsOfType and Resources).
@@ -84,6 +92,8 @@ namespace UnityEngine
         {
             engineAlive = false;
             live.Remove(engineId);
+            liveColliders.Remove(engineId);
+            engineChanges++;
         }
 
         // Only objects on active GameObjects (like Unity; assets and plain objects always count).
@@ -97,7 +107,7 @@ namespace UnityEngine
         public static T[] FindObjectsOfType<T>() where T : Object
         {
             List<T> found = new List<T>();
-            foreach (Object o in live.Values)
+            foreach (Object o in (typeof(Collider).IsAssignableFrom(typeof(T)) ? liveColliders : live).Values)
                 if (o is T t && IsFindable(o)) found.Add(t);
             return found.ToArray();
         }
@@ -116,6 +126,7 @@ namespace UnityEngine
         {
             foreach (Object o in new List<Object>(live.Values)) o.engineAlive = false;
             live.Clear();
+            liveColliders.Clear();
             nextInstanceId = 0;
         }
     }

@@ -182,7 +182,19 @@ namespace UnityEngine
             return query == QueryTriggerInteraction.Collide || (query == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
         }
 
-        private static Collider[] LiveColliders() => Object.FindObjectsByType<Collider>(FindObjectsSortMode.None);
+        // Kept until an object is made, destroyed, activated or re-parented.
+        private static Collider[] liveColliders;
+        private static int liveCollidersAt = -1;
+
+        private static Collider[] LiveColliders()
+        {
+            if (liveColliders == null || liveCollidersAt != Object.engineChanges)
+            {
+                liveColliders = Object.FindObjectsByType<Collider>(FindObjectsSortMode.None);
+                liveCollidersAt = Object.engineChanges;
+            }
+            return liveColliders;
+        }
     }
 
     public class Rigidbody : Component

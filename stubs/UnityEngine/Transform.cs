@@ -171,6 +171,7 @@ namespace UnityEngine
         {
             if ((object)parentTransform != null) parentTransform.children.Remove(this);
             parentTransform = parent;
+            engineChanges++;
             if ((object)parent != null) parent.children.Add(this);
         }
 
