@@ -67,7 +67,7 @@ namespace Example
             hud.AddComponent<Console>();
 
             main.AddComponent<Game>();
-            Player player = Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), new Vector3(0f, 32f, 0f), Quaternion.identity).GetComponent<Player>();
+            Player player = Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), new Vector3(0f, ZoneSystem.instance.GetGroundHeight(Vector3.zero), 0f), Quaternion.identity).GetComponent<Player>();
             Player.m_localPlayer = player;
             Engine.RunFrames(10);
             return player;

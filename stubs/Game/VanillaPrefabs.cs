@@ -14,7 +14,7 @@ public static class VanillaPrefabs
     //   creature  <health> <Faction> [char] [tame] [attacks=<a>,..]: Humanoid ("$enemy_<name>") with an attack item, or a Character
     //             (char); MonsterAI, CharacterDrop, VisEquipment, body, collider, ZNetView; "Player" is the player
     //   plain     [local] [flags]: a networked object (local: without ZNetView) with a renderer and collider
-    //   fx        [aoe[=<status effect>]]: a local effect object; aoe gives it an Aoe
+    //   fx        [aoe[=<status effect>]] [projectile]: a local effect object; aoe gives it an Aoe, projectile a Projectile
     // Flags: fire chest door bed chair stand craft cook ferment feast offer ward portal ship trader rune destruct
     // spawner pick=<item>; snap points: roof (a 45° slope), ridge, wall (a sconce's peg).
     public static readonly string[] List =
@@ -714,7 +714,7 @@ public static class VanillaPrefabs
         "FenringIceNova_aoe                     fx       aoe",
         "troll_groundslam_aoe                   fx       aoe",
         "lightningAOE                           fx       aoe",
-        "fallenvalkyrie_feather_projectile      fx       aoe",
+        "fallenvalkyrie_feather_projectile      fx       projectile",
         "fx_JotunWitch_Dodge                    fx",
         "fx_WaterImpact_Big                     fx",
         "fx_fenring_icenova                     fx",
@@ -1014,6 +1014,7 @@ public static class VanillaPrefabs
         if (pick != null) links.Add(new KeyValuePair<Component, string>(go.AddComponent<Pickable>(), pick));
         string aoe = Value(f, "aoe");
         if (aoe != null) go.AddComponent<Aoe>().m_statusEffect = aoe;
+        if (Has(f, "projectile")) go.AddComponent<Projectile>();
 
         prefabs.Add(go);
         return go;
@@ -1084,6 +1085,8 @@ public static class VanillaPrefabs
         go.AddComponent<Rigidbody>();
         CapsuleCollider body = go.AddComponent<CapsuleCollider>();
         body.center = new Vector3(0f, 0.9f, 0f);
+        // Bodies are on the character layer, which the game's ground casts leave out.
+        go.layer = LayerMask.NameToLayer("character");
         GameObject visual = New("Visual", go.transform);
         SkinnedMeshRenderer look = visual.AddComponent<SkinnedMeshRenderer>();
         look.sharedMesh = mesh;
