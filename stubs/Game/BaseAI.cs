@@ -127,20 +127,10 @@ public class BaseAI : MonoBehaviour
         m_huntPlayer = hunt;
     }
 
-    public bool HuntPlayer()
-    {
-        return m_huntPlayer;
-    }
-
     public void SetPatrolPoint(Vector3 point)
     {
         m_patrol = true;
         m_patrolPoint = point;
-    }
-
-    public void ResetPatrolPoint()
-    {
-        m_patrol = false;
     }
 
     public void LookTowards(Vector3 dir)

@@ -477,11 +477,6 @@ public class Character : MonoBehaviour
         return m_inWater || m_swimming;
     }
 
-    public bool IsOnGround()
-    {
-        return m_onGround;
-    }
-
     public virtual bool IsAttached()
     {
         return false;

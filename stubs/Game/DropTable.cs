@@ -22,8 +22,6 @@ public class DropTable
     public float m_dropChance = 1f;
     public bool m_oneOfEach;
 
-    public bool IsEmpty() => m_drops.Count == 0;
-
     // A drop count between m_dropMin and m_dropMax, then that many weighted picks.
     public List<GameObject> GetDropList()
     {

@@ -171,11 +171,6 @@ public class ItemDrop : MonoBehaviour
             return damage;
         }
 
-        public float GetWeight()
-        {
-            return m_shared.m_weight * m_stack;
-        }
-
         public string GetTooltip()
         {
             return GetTooltip(this, m_quality, false, 0f, 0, true);

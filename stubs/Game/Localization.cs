@@ -46,11 +46,6 @@ public class Localization
         m_translations[key] = value;
     }
 
-    public bool TryTranslate(string word, out string translated)
-    {
-        return m_translations.TryGetValue(word, out translated);
-    }
-
     // Replaces every $token with its translation; a token without one stays as it is.
     public string Localize(string text)
     {

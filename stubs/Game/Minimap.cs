@@ -167,10 +167,4 @@ public class Minimap : MonoBehaviour
         m_explored.Add(new KeyValuePair<Vector3, float>(p, radius));
     }
 
-    public bool IsExplored(Vector3 p)
-    {
-        foreach (var circle in m_explored)
-            if (Utils.DistanceXZ(p, circle.Key) <= circle.Value) return true;
-        return false;
-    }
 }

@@ -41,11 +41,6 @@ public class MonsterAI : BaseAI
         m_follow = go;
     }
 
-    public GameObject GetFollowTarget()
-    {
-        return m_follow;
-    }
-
     public override void OnDamaged(float damage, Character attacker)
     {
         base.OnDamaged(damage, attacker);

@@ -211,17 +211,6 @@ public class Player : Humanoid
         }
     }
 
-    /// <summary>Shows a tutorial (as a centre message) once, unless forced.</summary>
-    public void ShowTutorial(string name, bool force = false)
-    {
-        if (HaveSeenTutorial(name) && !force)
-        {
-            return;
-        }
-        SetSeenTutorial(name);
-        Message(MessageHud.MessageType.Center, "$tutorial_" + name + "_topic");
-    }
-
     // ---- movement
 
     /// <summary>Moves the player to the point at once (the stand-in has no loading to wait for).</summary>

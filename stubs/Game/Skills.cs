@@ -62,11 +62,6 @@ public class Skills : MonoBehaviour
         return level;
     }
 
-    public float GetSkillFactor(SkillType type)
-    {
-        return Mathf.Clamp01(GetSkillLevel(type) / MaxLevel);
-    }
-
     /// <summary>Use of a skill: a level is gained each time the accumulated use reaches the next level's need.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RaiseSkill(SkillType skillType, float factor = 1f)

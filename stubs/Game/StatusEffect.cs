@@ -62,11 +62,6 @@ public class StatusEffect : ScriptableObject
         m_time = 0f;
     }
 
-    public float GetRemaningTime()
-    {
-        return m_ttl > 0f ? m_ttl - m_time : 0f;
-    }
-
     public virtual void Stop()
     {
         if (m_startEffectInstances != null)

@@ -19,13 +19,4 @@ public class Tameable : MonoBehaviour
         return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetBool("tamed", m_tamed) : m_tamed;
     }
 
-    public void Tame()
-    {
-        m_tamed = true;
-        if (m_nview != null && m_nview.IsValid())
-        {
-            m_nview.GetZDO().Set("tamed", true);
-        }
-        m_tamedEffect.Create(transform.position, transform.rotation);
-    }
 }

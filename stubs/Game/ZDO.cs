@@ -31,8 +31,6 @@ public class ZDO
 
     public int GetPrefab() => m_prefab;
 
-    public void SetPrefab(int prefab) => m_prefab = prefab;
-
     public Vector3 GetPosition() => m_position;
 
     public void SetPosition(Vector3 pos) => m_position = pos;
@@ -44,8 +42,6 @@ public class ZDO
     public long GetOwner() => m_owner;
 
     public void SetOwner(long uid) => m_owner = uid;
-
-    public bool HasOwner() => m_owner != 0L;
 
     public bool IsOwner() => m_owner == ZDOMan.GetSessionID();
 

@@ -31,13 +31,7 @@ public class ZNet : MonoBehaviour
 
     public bool IsServer() => true;
 
-    public bool IsDedicated() => false;
-
-    public long GetUID() => ZDOMan.GetSessionID();
-
     public long GetWorldUID() => m_worldUID;
-
-    public string GetWorldName() => m_worldName;
 
     public double GetTimeSeconds() => m_startTime + Time.timeAsDouble;
 

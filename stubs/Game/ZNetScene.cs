@@ -36,16 +36,12 @@ public class ZNetScene : MonoBehaviour
 
     public GameObject GetPrefab(int hash) => m_namedPrefabs.TryGetValue(hash, out GameObject prefab) ? prefab : null;
 
-    public int GetPrefabHash(GameObject go) => Utils.GetPrefabName(go).GetStableHashCode();
-
     public void AddInstance(ZDO zdo, ZNetView nview) => m_instances[zdo] = nview;
 
     public void RemoveInstance(ZDO zdo, ZNetView nview)
     {
         if (m_instances.TryGetValue(zdo, out ZNetView have) && have == nview) m_instances.Remove(zdo);
     }
-
-    public ZNetView FindInstance(ZDO zdo) => zdo != null && m_instances.TryGetValue(zdo, out ZNetView nview) ? nview : null;
 
     // Removes an object with the ZDOs of its networked parts.
     public void Destroy(GameObject go)

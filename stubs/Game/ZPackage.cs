@@ -46,10 +46,6 @@ public class ZPackage
         return (int)m_stream.Length;
     }
 
-    public int GetPos() => (int)m_stream.Position;
-
-    public void SetPos(int pos) => m_stream.Position = pos;
-
     public void Write(int data) => m_writer.Write(data);
     public void Write(long data) => m_writer.Write(data);
     public void Write(float data) => m_writer.Write(data);
@@ -86,7 +82,6 @@ public class ZPackage
     }
 
     public int ReadInt() => m_reader.ReadInt32();
-    public long ReadLong() => m_reader.ReadInt64();
     public float ReadSingle() => m_reader.ReadSingle();
     public bool ReadBool() => m_reader.ReadBoolean();
     public string ReadString() => m_reader.ReadString();
@@ -97,12 +92,6 @@ public class ZPackage
         return m_reader.ReadBytes(length);
     }
 
-    public ZPackage ReadPackage() => new ZPackage(ReadByteArray());
-
     public Vector3 ReadVector3() => new Vector3(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle());
 
-    public Quaternion ReadQuaternion() =>
-        new Quaternion(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle());
-
-    public ZDOID ReadZDOID() => new ZDOID(m_reader.ReadInt64(), m_reader.ReadUInt32());
 }

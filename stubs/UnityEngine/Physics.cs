@@ -43,8 +43,6 @@ namespace UnityEngine
         public static int NameToLayer(string layerName) =>
             string.IsNullOrEmpty(layerName) ? -1 : System.Array.IndexOf(Names, layerName);
 
-        public static string LayerToName(int layer) => layer >= 0 && layer < Names.Length ? Names[layer] : "";
-
         public static int GetMask(params string[] layerNames)
         {
             int mask = 0;
