@@ -95,6 +95,7 @@ namespace IslandsOfValheim
             GameObject go = UnityEngine.Object.Instantiate(src, parent, false);
             // Instantiate adds "(Clone)" to the name; this gives the copy the prefab's own name.
             go.name = src.name;
+            if (go.GetComponent<Container>() != null) IsletPrefabs.placedChests.Add(go.GetComponent<Container>());
             go.transform.localPosition = pos;
             go.transform.localRotation = Quaternion.Euler(0f, rotY, 0f);
             built++;

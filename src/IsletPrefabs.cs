@@ -179,6 +179,7 @@ internal static class IsletPrefabs
     /// always applied to those and never on top of an earlier run.</summary>
     private static readonly Dictionary<string, Vector2Int[]> baseStacks = new Dictionary<string, Vector2Int[]>();
     private static readonly List<string> chestNames = new List<string>();
+    internal static readonly List<Container> placedChests = new List<Container>();   // the copies in the islets' locations
 
     /// <summary>The islets' chests, their stacks times the configured loot multiplier.</summary>
     internal static void ApplyLootMultiplier()
@@ -220,6 +221,15 @@ internal static class IsletPrefabs
                 drop.m_stackMin = chart ? raw[i].x : Mathf.Max(1, Mathf.RoundToInt(raw[i].x * factor));
                 drop.m_stackMax = chart ? raw[i].y : Mathf.Max(drop.m_stackMin, Mathf.RoundToInt(raw[i].y * factor));
                 drops[i] = drop;
+            }
+
+            // The islets not yet reached hold their own copies, made when their locations were registered.
+            foreach (var copy in placedChests)
+            {
+                if (copy != null && copy.name == name && copy.m_defaultItems.m_drops.Count == drops.Count)
+                {
+                    copy.m_defaultItems.m_drops = new List<DropTable.DropData>(drops);
+                }
             }
         }
 

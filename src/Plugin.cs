@@ -99,8 +99,8 @@ namespace IslandsOfValheim
             LootMultiplier = Config.Bind("3 - Gameplay", "ChestLootMultiplier", 1f,
                 new ConfigDescription("How much the islets' chests give: the stacks of every chest, small, hidden and large, times this. Only chests on islets nobody has come near yet (a chest's treasure is put in when its islet is first reached).",
                     new AcceptableValueRange<float>(0.25f, 4f), admin));
-            // Changes made while the game runs go straight to the prefabs. Islets already reached
-            // keep what they were given.
+            // Changes made while the game runs go straight to the prefabs and to the chests of the
+            // islets nobody has reached yet. Islets already reached keep what they were given.
             LootMultiplier.SettingChanged += (s, e) => IsletPrefabs.ApplyLootMultiplier();
 
             // Read our own translation files (Texts.LoadOwn) before Jotunn registers the language

@@ -269,6 +269,13 @@ namespace Tests
             player.transform.position = at + new Vector3(0f, 0f, 200f);
             Engine.RunFor(100f, 1f);
             Assert.Equal(8, GroundFish(at, IsletFishing.Radius).Count);
+
+            // Back beside them, a float with the game's bait is soon taken and its catch landed.
+            player.transform.position = at + new Vector3(0f, 0f, 10f);
+            FishingFloat line = FloatAt(GroundFish(at, IsletFishing.Radius)[0].transform.position + Vector3.forward, "FishingBait", player);
+            Engine.RunFor(10f, 0.5f);
+            Assert.True(line == null);
+            Assert.NotEmpty(player.GetInventory().GetAllItems());
             NoExceptions();
         }
 
@@ -281,8 +288,6 @@ namespace Tests
             player.transform.position = sea + Vector3.up * 2f;
             Fish plain = FishAt(sea, false);
             Fish tagged = FishAt(sea + Vector3.right, true);
-            ItemDrop bait = ObjectDB.instance.GetItemPrefab("FishingBait").GetComponent<ItemDrop>();
-            foreach (Fish f in new[] { plain, tagged }) f.m_baits.Add(new Fish.BaitSetting { m_bait = bait, m_chance = 0.5f });
             FishingFloat ff = FloatAt(sea + Vector3.forward * 2f, "FishingBait", player);
 
             UnityEngine.Random.InitState(7);

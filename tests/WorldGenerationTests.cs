@@ -271,6 +271,14 @@ namespace Tests
             Assert.Equal(tripled, Stacks());
             Assert.Equal(first.Select((s, i) => Scaled(s, 3f, Table().m_drops[i].m_item == SeaChart.Prefab)), tripled);
             Assert.Contains(Table().m_drops, d => d.m_item == SeaChart.Prefab);
+
+            // An islet nobody had reached gets the stacks of the change: its chest is its location's own copy.
+            Player player = Player.m_localPlayer;
+            Example.Host.Type("iov_goto meadows");
+            World.Run(1f);
+            Container chest = Object.FindObjectsOfType<Container>()
+                .Single(c => c.name == "IoV_TreasureChest_Meadows" && Apart(c.transform.position, player.transform.position) < 70f);
+            Assert.Equal(tripled, chest.m_defaultItems.m_drops.Select(d => new Vector2Int(d.m_stackMin, d.m_stackMax)));
             Assert.Empty(Engine.Exceptions);
         }
 

@@ -869,13 +869,14 @@ public static class VanillaPrefabs
             GameObject prefab = MakePrefab(Fields(line), links);
             byName[prefab.name] = prefab;
         }
-        // What one placeholder takes from another: a pickable's item, a fire's fuel.
+        // What one placeholder takes from another: a pickable's item, a fire's fuel, a fish's bait (at one in two).
         foreach (KeyValuePair<Component, string> link in links)
         {
             byName.TryGetValue(link.Value, out GameObject other);
             ItemDrop drop = other != null ? other.GetComponent<ItemDrop>() : null;
             if (link.Key is Pickable pickable) pickable.m_itemPrefab = other;
             else if (link.Key is Fireplace fire) fire.m_fuelItem = drop;
+            else if (link.Key is Fish fish) fish.m_baits.Add(new Fish.BaitSetting { m_bait = drop, m_chance = 0.5f });
         }
         foreach (string line in StatusEffects) effects.Add(MakeStatusEffect(Fields(line)));
         foreach (string line in Locations) locations.Add(MakeLocation(Fields(line)));
@@ -1012,6 +1013,7 @@ public static class VanillaPrefabs
         if (Has(f, "spawner")) go.AddComponent<SpawnArea>();
         string pick = Value(f, "pick");
         if (pick != null) links.Add(new KeyValuePair<Component, string>(go.AddComponent<Pickable>(), pick));
+        if (Has(f, "fish")) links.Add(new KeyValuePair<Component, string>(go.GetComponent<Fish>(), "FishingBait"));
         string aoe = Value(f, "aoe");
         if (aoe != null) go.AddComponent<Aoe>().m_statusEffect = aoe;
         if (Has(f, "projectile")) go.AddComponent<Projectile>();
