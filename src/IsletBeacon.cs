@@ -42,7 +42,7 @@ namespace IslandsOfValheim
                 flames = t.gameObject;
             }
 
-            nview.Register<long>("IoV_BeaconLight", RPC_Light);
+            nview.Register("IoV_BeaconLight", RPC_Light);
             // Check runs once a second on every client, not only on the owner, because each client
             // shows its own flames and asks for its own reward.
             InvokeRepeating(nameof(Check), 0.5f, 1f);
