@@ -474,14 +474,20 @@ namespace IslandsOfValheim
             {
                 // Centres a 68-degree door gap on doorDeg, shifted into the range from start to
                 // start plus 360. With cliffDeg 0 and the door at 100, the gap runs from 66 to
-                // 134. With the door at 10 it would start at 336, past end, so no gap is kept.
+                // 134. With the door at 10 it would start at 336, past end, so it is moved back by
+                // 360 and kept from start to 44.
                 arcFrom = start + Mathf.Repeat(doorDeg - 34f - start, 360f);
                 arcTo = arcFrom + 68f;
-                if (arcFrom > end) arcFrom = arcTo = float.NaN;   // the door's gap falls outside the span
+                if (arcFrom > end)
+                {
+                    arcFrom -= 360f;
+                    arcTo -= 360f;
+                    if (arcTo <= start) arcFrom = arcTo = float.NaN;   // the door's gap falls outside the span
+                }
             }
-            // The gap is cut off at end, so only the part inside the span is taken off the usable
-            // arc.
-            var arc = float.IsNaN(arcFrom) ? 0f : Mathf.Min(arcTo, end) - arcFrom;
+            // The gap is cut off at start and end, so only the part inside the span is taken off
+            // the usable arc.
+            var arc = float.IsNaN(arcFrom) ? 0f : Mathf.Min(arcTo, end) - Mathf.Max(arcFrom, start);
             // Turns the usable arc into metres along the ring.
             var span = (end - start - arc) * Mathf.Deg2Rad * ring;
             var spanned = 0f;

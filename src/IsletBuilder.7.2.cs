@@ -440,15 +440,20 @@ namespace IslandsOfValheim
                 // Maps the door's gap start into the window that begins at the ring's start, so
                 // the comparison with end is not disturbed by wrapping past 360. Example: cliffDeg
                 // 0, door at 10 gives 28 + Repeat(-52, 360) = 336, which lies past end (332), so
-                // the gap is dropped.
+                // the gap is moved back by 360 and kept only if it still reaches past start.
                 gapFrom = start + Mathf.Repeat(doorDeg - 34f - start, 360f);
                 gapTo = gapFrom + 68f;
                 if (gapFrom > end)
-                    gapFrom = gapTo = float.NaN;
+                {
+                    gapFrom -= 360f;
+                    gapTo -= 360f;
+                    if (gapTo <= start)
+                        gapFrom = gapTo = float.NaN;
+                }
             }
-            // The gap is clipped to end, so a gap that runs past the cliff side only removes the
-            // part inside the ring's arc.
-            float gap = float.IsNaN(gapFrom) ? 0f : Mathf.Min(gapTo, end) - gapFrom;
+            // The gap is clipped to start and end, so a gap that runs past the cliff side only
+            // removes the part inside the ring's arc.
+            float gap = float.IsNaN(gapFrom) ? 0f : Mathf.Min(gapTo, end) - Mathf.Max(gapFrom, start);
             float length = (end - start - gap) * Mathf.Deg2Rad * ring;
             float needed = 0f;
             foreach (RingItem item in items)
