@@ -734,9 +734,9 @@ namespace IslandsOfValheim
             // The top face: rings out to the rim, dipping a little at the edge
             for (int ring = 0; ring <= TopRings; ring++)
             {
-                // t runs 0..1 only when FleetReach equals TopRings. The rim dip uses t from 0.9 to
+                // t runs 0..1 from the centre to the rim. The rim dip uses t from 0.9 to
                 // 1.
-                float t = ring / (float)FleetReach;
+                float t = ring / (float)TopRings;
                 for (int seg = 0; seg < cols; seg++)
                 {
                     float angle = seg * Mathf.PI * 2f / RockSegments;
