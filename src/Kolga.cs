@@ -86,6 +86,7 @@ internal static class Kolga
                 kept.Add(item);
             }
 
+            List<GameObject> unscaled = new(kept);
             for (int i = 0; i < kept.Count; i++)
             {
                 kept[i] = Further(kept[i]);
@@ -94,7 +95,7 @@ internal static class Kolga
             humanoid.m_defaultItems = kept.ToArray();
 
             // The bite animation: taken from the first attack that reaches no further than ten metres.
-            foreach (GameObject item in kept)
+            foreach (GameObject item in unscaled)
             {
                 ItemDrop drop = item.GetComponent<ItemDrop>();
                 ItemDrop.ItemData.SharedData shared = drop != null ? drop.m_itemData.m_shared : null;
