@@ -337,6 +337,7 @@ internal class LargeIslet : MonoBehaviour
         var mask = LayerMask.GetMask("static_solid", "terrain");
         var hits = Physics.RaycastAll(new Vector3(q.x, ZoneSystem.instance.m_waterLevel + 60f, q.z),
             Vector3.down, CountRange, mask, QueryTriggerInteraction.Ignore);
+        System.Array.Sort(hits, (a, b) => a.distance.CompareTo(b.distance));
         foreach (var hit in hits)
         {
             // The islet's own ground or the terrain; anything else is passed through.
