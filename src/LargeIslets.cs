@@ -208,9 +208,15 @@ namespace IslandsOfValheim
             // Rays start 60 above the water and reach 90 down, so ground lower than 30 under the
             // water is never found.
             Vector3 q2 = new Vector3(q.x, ZoneSystem.instance.m_waterLevel + 60f, q.z);
+            bool hit = false;
+            Vector3 top = Vector3.zero;
             foreach (RaycastHit h in Physics.RaycastAll(q2, Vector3.down, CountRange, mask, QueryTriggerInteraction.Ignore))
-                if (h.collider != null && (h.collider.name == "IoV_Ground" || h.collider.GetComponentInParent<Heightmap>() != null))
-                    return h.point + Vector3.up * 0.3f;
+                if (h.collider != null && (h.collider.name == "IoV_Ground" || h.collider.GetComponentInParent<Heightmap>() != null) && (!hit || h.point.y > top.y))
+                {
+                    hit = true;
+                    top = h.point;
+                }
+            if (hit) return top + Vector3.up * 0.3f;
             // Five under the water is low enough for the land checks in Point to reject it.
             return new Vector3(q.x, ZoneSystem.instance.m_waterLevel - 5f, q.z);
         }
