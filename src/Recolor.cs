@@ -110,16 +110,16 @@ internal static class Recolor
     }
 
     /// <summary>
-    /// Keyed by source texture only, so a texture already recoloured with one shift is reused even
-    /// if a later call passes another shift.
+    /// Keyed by source texture and shift, so a texture is recoloured once for each shift that
+    /// uses it.
     /// </summary>
-    private static readonly Dictionary<Texture, Texture2D> textures = new Dictionary<Texture, Texture2D>();
+    private static readonly Dictionary<(Texture, Shift), Texture2D> textures = new Dictionary<(Texture, Shift), Texture2D>();
 
     private static readonly string[] textureNames = { "_MainTex", "_ChestTex", "_LegsTex" };
 
     private static Texture2D Texture(Texture source, Shift shift)
     {
-        if (textures.TryGetValue(source, out Texture2D cached)) return cached;
+        if (textures.TryGetValue((source, shift), out Texture2D cached)) return cached;
 
         // Copying through a render target works even when the source texture is not CPU-readable.
         Texture2D copy = Copy(source, new Rect(0, 0, source.width, source.height), true);
@@ -131,7 +131,7 @@ internal static class Recolor
         // Builds mipmaps and marks the copy non-readable, freeing its CPU-side pixels.
         copy.Apply(true, true);
 
-        textures[source] = copy;
+        textures[(source, shift)] = copy;
         return copy;
     }
 

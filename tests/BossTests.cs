@@ -322,6 +322,9 @@ namespace Tests
             Run(0.5f);
             Ragdoll plain = Object.FindObjectsOfType<Ragdoll>().Single(r => r != body);
             Assert.Equal("PlaceholderSkin", plain.GetComponentInChildren<SkinnedMeshRenderer>().sharedMaterial.name);
+            // Keepers cast in other colours from one skin keep a texture each.
+            Texture Skin(string keeper) => ZNetScene.instance.GetPrefab(keeper).GetComponentInChildren<SkinnedMeshRenderer>(true).sharedMaterial.mainTexture;
+            Assert.NotSame(Skin(Story.Grimr), Skin(Story.Hafdis));
             Assert.Empty(Engine.Exceptions);
         }
     }
