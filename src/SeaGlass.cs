@@ -251,7 +251,7 @@ namespace IslandsOfValheim
         {
           float across = Mathf.Sin(u * Mathf.PI);
           // Zero at v = 0, eased in over the first quarter, and full at v = 1.
-          float along = Mathf.Pow(v, 1.6f) * Mathf.SmoothStep(0f, 0.25f, v);
+          float along = Mathf.Pow(v, 1.6f) * Mathf.SmoothStep(0f, 1f, v * 4f);
           return new Color(1f, 1f, 1f, across * across * along);
         }, TextureWrapMode.Clamp);
       }
