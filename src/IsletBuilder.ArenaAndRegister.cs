@@ -27,10 +27,10 @@ namespace IslandsOfValheim
             // bearing, so the outline isn't a clean ellipse.
             float radial = Mathf.Sqrt(a * a + b * b) * (1f + 0.06f * Mathf.Sin(t * 3f + 1.3f) + 0.04f * Mathf.Sin(t * 7f + 0.4f));
             // behind the court the yard takes over, just above its floor
-            float crag = CragRim + LargeScale * CragNoise(x, z, 0.09f, 31f);
+            float crag = CragRim + 2.5f * CragNoise(x, z, 0.09f, 31f);
             // The weight is 0 up to z = 27 and 1 from z = 35, so the yard's floor (hollow 3) takes
             // over across 8 m.
-            crag = Mathf.Lerp(crag, ArenaHollows[3].w + 0.5f + FloorRise * CragNoise(x, z, 0.25f, 77f),
+            crag = Mathf.Lerp(crag, ArenaHollows[3].w + 0.5f + 0.6f * CragNoise(x, z, 0.25f, 77f),
                 Mathf.Clamp01((z - 27f) / 8f));
             if (radial <= 0.82f)
             {
@@ -231,7 +231,7 @@ namespace IslandsOfValheim
                 Paved(h.x, h.y, h.z * 0.55f);
                 for (int k = 0; k < 6; k++)
                 {
-                    Vector2 at = new Vector2(h.x, h.y) + Polar(k * 60f + NoBuildRadius, h.z * 0.62f);
+                    Vector2 at = new Vector2(h.x, h.y) + Polar(k * 60f + 15f, h.z * 0.62f);
                     Paved(at.x, at.y, h.z * 0.45f);
                 }
             }
@@ -243,9 +243,9 @@ namespace IslandsOfValheim
                 {
                     Vector3 a = Gorges[g][i], b = Gorges[g][i + 1];
                     float len = Vector2.Distance(new Vector2(a.x, a.y), new Vector2(b.x, b.y));
-                    // Discs are laid every LargeScale metres along each segment from its start, so
-                    // LargeScale has to be above zero or this loop never ends.
-                    for (float d = 0f; d <= len; d += LargeScale)
+                    // Discs are laid every 2.5 metres along each segment from its start, so
+                    // 2.5 has to be above zero or this loop never ends.
+                    for (float d = 0f; d <= len; d += 2.5f)
                     {
                         float t = len > 0f ? d / len : 0f;
                         Paved(Mathf.Lerp(a.x, b.x, t), Mathf.Lerp(a.y, b.y, t), GorgeWidths[g] * 0.75f);
@@ -276,7 +276,7 @@ namespace IslandsOfValheim
             // trees across the ground
             Vector2[] trees = {
                 new Vector2(-18f, 0f),
-                new Vector2(20f, 8f), new Vector2(-20f, DuelRadius), new Vector2(20f, 20f), new Vector2(-16f, 32f),
+                new Vector2(20f, 8f), new Vector2(-20f, 10f), new Vector2(20f, 20f), new Vector2(-16f, 32f),
             };
             for (int i = 0; i < trees.Length; i++)
             {
@@ -326,11 +326,11 @@ namespace IslandsOfValheim
             foreach (float a in new[] { 55f, 125f, 240f, 300f })
             {
                 string[] rock = { "Rock_7_deepnorth", "Rock_4_deepnorth" };
-                OnGround(rock, g + Polar(a, a < 180f ? 11.4f : GlasirCrown), a * 2f + CragAx, 5f, 0.1f);
+                OnGround(rock, g + Polar(a, a < 180f ? 11.4f : 10.5f), a * 2f + 30f, 5f, 0.1f);
             }
 
             // frost trolls' remains in the crag
-            StaticPart(sources, "DN_gammeltrollFrac01", "TrollFrost_Frac_legs", new Vector2(CragRim, -28f), 0f, 1f, true, 4.8f);
+            StaticPart(sources, "DN_gammeltrollFrac01", "TrollFrost_Frac_legs", new Vector2(19f, -28f), 0f, 1f, true, 4.8f);
             StaticPart(sources, "DN_gammeltrollFrac02", "TrollFrost_Frac_arm", new Vector2(-19f, -16f), 90f, 1f, true, 4.6f);
             if (!arenaBare)
             {
@@ -341,7 +341,7 @@ namespace IslandsOfValheim
             Vector4 ormr = ArenaHollows[2];
             Vector2 o = new Vector2(ormr.x, ormr.y);
             StaticPart(sources, "FaderLocation", "center", o, 0f, 0.88f, true, 0.45f);
-            StaticPart(sources, "GDKing", "offeraltar_gdking", o + new Vector2(0f, NaveHalf), 180f, GlasirStature, false, 0.3f);
+            StaticPart(sources, "GDKing", "offeraltar_gdking", o + new Vector2(0f, 5.6f), 180f, 1.2f, false, 0.3f);
             foreach (float a in new[] { 45f, 135f, 225f, 315f })
             {
                 Brazier(o + Polar(a, 7.8f));
@@ -658,12 +658,12 @@ namespace IslandsOfValheim
 
         private static void PlaceBeaconTower()
         {
-            // A third of the time, a beacon tower stands 28 degrees from the cliff, one LargeScale
+            // A third of the time, a beacon tower stands 28 degrees from the cliff, 2.5 m
             // beyond the plateau's edge, each level on top of the one below.
             Optional(0.33f, () =>
             {
                 float angle = cliffDeg - 28f;
-                float radius = PlateauAt(angle) + LargeScale;
+                float radius = PlateauAt(angle) + 2.5f;
                 Vector2 at = Polar(angle, radius);
                 Vector3 rot = new Vector3(0f, 90f - angle, 0f);
                 float y = GroundMin(at.x, at.y, 1f) - 0.3f;
@@ -672,7 +672,7 @@ namespace IslandsOfValheim
                 At(IsletBeacons.PrefabName(tier), new Vector3(at.x, top, at.y), rot, false);
 
                 Vector2 rubble = Polar(angle + 8f, radius + 2.2f);
-                At(tier.BeaconRubble, new Vector3(rubble.x, Height(rubble.x, rubble.y) - 0.15f, rubble.y), new Vector3(DuelRadius, angle * 2f, 80f), false);
+                At(tier.BeaconRubble, new Vector3(rubble.x, Height(rubble.x, rubble.y) - 0.15f, rubble.y), new Vector3(10f, angle * 2f, 80f), false);
                 Vector2 rubble2 = Polar(angle - 9f, radius - 1.6f);
                 At(tier.BeaconRubble, new Vector3(rubble2.x, Height(rubble2.x, rubble2.y) - 0.1f, rubble2.y), new Vector3(0f, angle, 0f), false);
             });
@@ -711,7 +711,7 @@ namespace IslandsOfValheim
                 default:
                     size = 0.95f;
                     stretchX = 0.85f;
-                    stretchZ = GlasirStature;
+                    stretchZ = 1.2f;
                     cliffDeg = 110f;
                     hillDeg = cliffDeg + 170f;
                     break;
@@ -720,8 +720,8 @@ namespace IslandsOfValheim
             plateauRadius = 9.5f * size;
             shoreRadius = 20f * size;
             // For example, variant 1 has shore 22 and a widest stretch of 1.3, giving 28.6 plus
-            // StaveFront.
-            maxRadius = shoreRadius * Mathf.Max(stretchX, stretchZ) + StaveFront;
+            // 26.
+            maxRadius = shoreRadius * Mathf.Max(stretchX, stretchZ) + 26f;
         }
 
         internal static void Register(IsletTier islet, int variant)
@@ -873,7 +873,7 @@ namespace IslandsOfValheim
             // Test copies keep the drafted orientation.
             config.RandomRotation = onlyDesign <= 0;
             config.ClearArea = false;
-            config.ExteriorRadius = CragAx;
+            config.ExteriorRadius = 30f;
             config.MinAltitude = -1000f;
             config.MaxAltitude = -6f;
             config.MinTerrainDelta = 0f;

@@ -51,7 +51,7 @@ namespace IslandsOfValheim
             // A plateau of 33 m keeps building clear out to 37 m.
             kind.NoBuildRadius = plateau + 4f;
             // The plan is in metres about the altar, scaled with the plateau.
-            planScale = Mathf.Clamp(plateau / 33f, 0.8f, GlasirStature);
+            planScale = Mathf.Clamp(plateau / 33f, 0.8f, 1.2f);
             Plugin.Debug(
                 $"Brim village: plateau {plateau:F1} m, shore {kind.Shore:F1} m, plan scaled {planScale:F2}");
             Vector2 altarAt = At(0f, 23f);
@@ -60,10 +60,10 @@ namespace IslandsOfValheim
                 At(-19.5f, -9f),
                 At(0f, -23f),
                 At(19.5f, -9f),
-                At(CragRim, 9f)
+                At(19f, 9f)
             };
             Style altarHouse = new Style {
-                Trade = Trade.Hall, Length = GlasirTallest, Width = 14f, Yaw = 0f,
+                Trade = Trade.Hall, Length = 22f, Width = 14f, Yaw = 0f,
                 Rows = new[] { Stone, Planks, Planks },
                 Light = new[] { "MountainKit_brazier", "piece_brazierfloor02" }
             };
@@ -75,13 +75,13 @@ namespace IslandsOfValheim
                     Light = new[] { "piece_groundtorch", "piece_groundtorch_wood" }
                 },
                 new Style {
-                    Trade = Trade.Weaver, Length = DuelRadius, Width = 8f, Yaw = -93f,
+                    Trade = Trade.Weaver, Length = 10f, Width = 8f, Yaw = -93f,
                     Rows = new[] { Planks, Planks },
                     Shingle = Thatch, Cap = ThatchCap,
                     Light = new[] { "piece_groundtorch_wood" }
                 },
                 new Style {
-                    Trade = Trade.Fisher, Length = DuelRadius, Width = 6f, Yaw = 182f,
+                    Trade = Trade.Fisher, Length = 10f, Width = 6f, Yaw = 182f,
                     Rows = new[] { Planks, Planks },
                     Shingle = Thatch, Cap = ThatchCap,
                     Light = new[] { "piece_groundtorch_blue", "piece_groundtorch_wood" }
@@ -100,7 +100,7 @@ namespace IslandsOfValheim
             };
 
             Vector2 boardAt = At(-21f, 23f);
-            Vector2 yardAt = At(ArenaTop, 23f);
+            Vector2 yardAt = At(21f, 23f);
             Vector2 memorialAt = At(17f, -22f);
             Vector2 fieldAt = At(-17f, -22f);
             Building(altarAt, altarHouse);
@@ -114,7 +114,7 @@ namespace IslandsOfValheim
             // each home one, in homeSites order.
             WorkSpots.Clear();
             Work(altarAt, altarHouse, -1.8f);
-            Work(altarAt, altarHouse, FishLong);
+            Work(altarAt, altarHouse, 1.8f);
             for (int i = 0; i < homeSites.Length; i++) {
                 Work(homeSites[i], homeTrades[i], 0.9f);
             }
@@ -133,10 +133,10 @@ namespace IslandsOfValheim
             Taken(yardAt, 7f);
             Taken(memorialAt, 5f);
             // The field takes a rectangle instead of a circle.
-            occupied.Add(new Footprint { At = fieldAt, Yaw = 0f, Half = new Vector2(5.5f, SpiritsHeight) });
+            occupied.Add(new Footprint { At = fieldAt, Yaw = 0f, Half = new Vector2(5.5f, 4.5f) });
 
             // The way from the pier in, turned away from the cliff.
-            float arrivalReach = Mathf.Abs(Mathf.DeltaAngle(270f, cliffDeg)) < FleetReach ? 90f : 270f;
+            float arrivalReach = Mathf.Abs(Mathf.DeltaAngle(270f, cliffDeg)) < 70f ? 90f : 270f;
             Vector2 hanaBed = At(-11.4f, 14.35f);
             Vector2 arvidBed = At(11.4f, 14.35f);
             Vector2 sorrelHouse = At(-8.75f, -15.5f);
@@ -148,11 +148,11 @@ namespace IslandsOfValheim
             for (int i = 0; i < homeSites.Length; i++) {
                 Lane(i + 1, false, Vector2.zero, Door(homeSites[i], homeTrades[i]));
             }
-            Lane(6, false, Vector2.zero, hanaBed, boardAt - (boardAt - hanaBed).normalized * SpiritsHeight);
+            Lane(6, false, Vector2.zero, hanaBed, boardAt - (boardAt - hanaBed).normalized * 4.5f);
             Lane(7, false, Vector2.zero, arvidBed, yardAt - (yardAt - arvidBed).normalized * 6.5f);
             Lane(8, false, Vector2.zero, sorrelHouse, fieldAt - (fieldAt - sorrelHouse).normalized * 5f);
             Lane(9, false, Vector2.zero, arnvaldarBed,
-                memorialAt - (memorialAt - arnvaldarBed).normalized * SpiritsHeight);
+                memorialAt - (memorialAt - arnvaldarBed).normalized * 4.5f);
             // The player's own house gets a path like every other, from its doorway to the altar.
             HomeWay(arnvaldarBed, Door(altarAt, altarHouse));
 
@@ -170,9 +170,9 @@ namespace IslandsOfValheim
             SoulWalk(0.9f, 5f, false, gate.normalized * 7.6f, gate);
             SoulWalk(1f, 6f, false, ushers.normalized * 7.6f, ushers, pierTop, pier);
             SoulWalk(0.85f, 8f, false, arnvaldarBed.normalized * 7.6f, arnvaldarBed,
-                memorialAt - (memorialAt - arnvaldarBed).normalized * SpiritsHeight);
+                memorialAt - (memorialAt - arnvaldarBed).normalized * 4.5f);
             SoulWalk(0.9f, 5f, false, hanaBed.normalized * 7.6f, hanaBed,
-                boardAt - (boardAt - hanaBed).normalized * SpiritsHeight);
+                boardAt - (boardAt - hanaBed).normalized * 4.5f);
 
             // Twelve points 30° apart on a 7.2 m circle form a closed loop, also inside the 9 m
             // clear circle.
@@ -224,7 +224,7 @@ namespace IslandsOfValheim
             Vector3 ringward = Quaternion.Euler(0f, style.Yaw, 0f) * Vector3.right;
             // Each entry holds the spot in x,y and, in z,w, the unit direction from the doorsill
             // toward the house's centre.
-            Vector2 spot = outside + outward * FloorRise + new Vector2(ringward.x, ringward.z) * aside;
+            Vector2 spot = outside + outward * 0.6f + new Vector2(ringward.x, ringward.z) * aside;
             WorkSpots.Add(new Vector4(spot.x, spot.y, outward.x, outward.y));
         }
 
@@ -410,7 +410,7 @@ namespace IslandsOfValheim
             parent = keep;
             if (probe == null) {
                 // Used when the leaf could not be probed, scaled like a measured one.
-                return new Vector3(1.6f, LargeScale, 0.2f) * scale;
+                return new Vector3(1.6f, 2.5f, 0.2f) * scale;
             }
 
             Bounds bounds = LocalBounds(probe);
@@ -483,8 +483,8 @@ namespace IslandsOfValheim
             // Four corner pillars: a base everywhere, a shaft on three of them, and a top on the last.
             for (int a = -1; a <= 1; a += 2) {
                 for (int b = -1; b <= 1; b += 2) {
-                    float x = a * GlasirCrown;
-                    float z = b * GlasirCrown;
+                    float x = a * 10.5f;
+                    float z = b * 10.5f;
                     float top = Top(At("Ashlands_Fortress_Wall_Pillar_base", new Vector3(x, ground, z),
                         Vector3.zero), ground + 2f);
                     if (a > 0 || b > 0) {
@@ -509,7 +509,7 @@ namespace IslandsOfValheim
             Prop(new[] { "grausten_pile" }, new Vector2(-7f, -6f), 0f, 0.2f);
             Prop(new[] { "grausten_pile" }, new Vector2(7.5f, 5f), 80f, 0.2f);
             Prop(new[] { "ashland_pot1_red" }, new Vector2(6f, -7f), 0f, 0.02f);
-            Prop(new[] { "ashland_pot2_green" }, new Vector2(-6.5f, 7f), CragAx, 0.02f);
+            Prop(new[] { "ashland_pot2_green" }, new Vector2(-6.5f, 7f), 30f, 0.02f);
             Prop(new[] { "ashland_pot3_red" }, new Vector2(7f, -6.2f), 60f, 0.02f);
         }
 
@@ -524,7 +524,7 @@ namespace IslandsOfValheim
             top = Top(At("blackmarble_column_3", new Vector3(0f, top, 0f), Vector3.zero), top + 3f);
             top = Top(At("blackmarble_column_3", new Vector3(0f, top, 0f), Vector3.zero), top + 3f);
             At("blackmarble_tip", new Vector3(0f, top, 0f), Vector3.zero);
-            Prop(new[] { "blackmarble_pile" }, new Vector2(1.6f, -1.2f), CragAx, 0.2f);
+            Prop(new[] { "blackmarble_pile" }, new Vector2(1.6f, -1.2f), 30f, 0.2f);
             Prop(new[] { "blackmarble_head01", "blackmarble_pile" },
                 new Vector2(-1.8f, 1f), 140f, 0.2f);
         }
@@ -559,8 +559,8 @@ namespace IslandsOfValheim
             // Fallen stones on the ground about the tower.
             At("stone_wall_1x1", new Vector3(3.4f, PlateauHeight - 0.15f, -1.6f),
                 new Vector3(12f, 40f, 80f));
-            At(Stone, new Vector3(-3.6f, PlateauHeight - 0.15f, -2.4f), new Vector3(80f, FleetReach, 0f));
-            Prop(new[] { "stone_wall_1x1" }, new Vector2(FloorRise, -3.6f), CragAx, 0.2f);
+            At(Stone, new Vector3(-3.6f, PlateauHeight - 0.15f, -2.4f), new Vector3(80f, 70f, 0f));
+            Prop(new[] { "stone_wall_1x1" }, new Vector2(0.6f, -3.6f), 30f, 0.2f);
         }
 
         /////////////////////////////////////////////// The sunken fleet
@@ -634,11 +634,11 @@ namespace IslandsOfValheim
                 // The mast lies behind the bow and off to one side.
                 Vector2 mast = stern - back * 4f + new Vector2(back.y, -back.x) * 1.5f;
                 SunkFoot(new[] { "shipwreck_vikingship_mast1" }, mast,
-                    new Vector3(ship.MastLean, ship.Yaw + FleetReach, ship.MastLean * 0.4f), -2.5f, 1.6f);
+                    new Vector3(ship.MastLean, ship.Yaw + 70f, ship.MastLean * 0.4f), -2.5f, 1.6f);
                 if (ship.Stern) {
-                    // The stern piece lies RingR back along the same line.
-                    Sunk(new[] { "shipwreck_vikingship_rear", "shipwreck_karve_stern" }, stern - back * RingR,
-                        new Vector3(-ship.Pitch * FloorRise, ship.Yaw, -ship.Roll), 1.6f);
+                    // The stern piece lies 11 m back along the same line.
+                    Sunk(new[] { "shipwreck_vikingship_rear", "shipwreck_karve_stern" }, stern - back * 11f,
+                        new Vector3(-ship.Pitch * 0.6f, ship.Yaw, -ship.Roll), 1.6f);
                 }
             }
 

@@ -17,7 +17,7 @@ namespace IslandsOfValheim
         // A guard spawner on the ridge, a little inside the plateau's edge.
         private static void RidgeGuard()
         {
-            float a = cliffDeg + IsletBuilder.CragRim;
+            float a = cliffDeg + 19f;
             // The spawner stands one metre inside the plateau's edge at that angle, 0.3 m above
             // the ground. tier.Guards needs at least five entries.
             PlaceNetworked(new string[] { IsletTier.SpawnerName(tier.Guards[4]) }, Polar(a, PlateauAt(a) - 1f), 0f, 0.3f);
@@ -562,10 +562,10 @@ namespace IslandsOfValheim
                 // The ground is searched over 35% of the piece's wider side, so a 4 m wide piece
                 // looks 1.4 m around.
                 float gy = GroundMin(e.X, e.Z, 0.35f * Mathf.Max(b.size.x, b.size.z));
-                // Pieces whose bottom is 0.1 or more below that ground, or FloorRise or more above
+                // Pieces whose bottom is 0.1 or more below that ground, or 0.6 or more above
                 // it, are left as they are. Inside that window the bottom ends 0.2 under the
                 // ground: a bottom at 5.05 over a low point of 5.0 moves down 0.25 to 4.8.
-                if (b.min.y > gy - 0.1f && b.min.y < gy + FloorRise)
+                if (b.min.y > gy - 0.1f && b.min.y < gy + 0.6f)
                     go.transform.localPosition += Vector3.up * (gy - 0.2f - b.min.y);
             }
             built++;

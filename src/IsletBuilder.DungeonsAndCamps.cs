@@ -371,7 +371,7 @@ namespace IslandsOfValheim
             // Fence off the rest with their wall of stakes.
             foreach (float deg in new[] { 160f, 200f, 235f, 305f, 340f, 20f })
             {
-                Vector2 at = Polar(deg, RingR - 5f);
+                Vector2 at = Polar(deg, 11f - 5f);
                 // Sunk 0.1 m into the ground and turned with their angle, so each section follows
                 // the ring.
                 At("dvergrprops_wood_stakewall", new Vector3(at.x, Height(at.x, at.y) - 0.1f, at.y), new Vector3(0, -deg - 90, 0), false);
@@ -527,7 +527,7 @@ namespace IslandsOfValheim
             Ice(new Vector2(-4.4f, 3.9f), 250, 2.2f);
 
             // A frozen skeleton, a frozen body and a lantern.
-            PropAtMost("FrozenSkeleton_Pose1", new Vector2(FishLong, -0.6f), 200f, 0.05f, 2.2f);
+            PropAtMost("FrozenSkeleton_Pose1", new Vector2(1.8f, -0.6f), 200f, 0.05f, 2.2f);
             PropAtMost("FrozenGD", new Vector2(-1.8f, -1.6f), 40f, 0.05f, 2f);
             Prop(new[] { "deepnorth_lantern_standing", "dvergrprops_lantern_standing" }, new Vector2(1.6f, -4.4f), 0, 0.05f);
             CourtyardGuardsAndChest(FloorTop, new Vector3(-2f, FloorTop, 1.4f), 90f);
@@ -597,9 +597,9 @@ namespace IslandsOfValheim
             SetVariant(0);
             seed = 911f;
 
-            plateauRadius = RingR;
-            shoreRadius = RingR + 12f;
-            maxRadius = shoreRadius + StaveFront;
+            plateauRadius = 11f;
+            shoreRadius = 11f + 12f;
+            maxRadius = shoreRadius + 26f;
 
             root = ZoneManager.Instance.CreateLocationContainer(locationName);
             parent = root.transform;

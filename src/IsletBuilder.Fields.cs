@@ -44,12 +44,12 @@ namespace IslandsOfValheim
         /// value meets which name.
         /// </summary>
         private static readonly float[] DaughterAt = new float[] {
-            342, GlasirTallest, 67, 112, 158, 198, 234, 306, 270 };
+            342, 22, 67, 112, 158, 198, 234, 306, 270 };
 
         private static List<Bounds> netOver = new List<Bounds>();
         internal static readonly Color NetStrand = new Color(0.17f, 0.16f, 0.11f, 0.88f);
         private static readonly Vector2[] NetFloats =
-            { new Vector2(-3.6f, 2.8f), new Vector2(3.5f, LargeScale), new Vector2(0.7f, -3f) };
+            { new Vector2(-3.6f, 2.8f), new Vector2(3.5f, 2.5f), new Vector2(0.7f, -3f) };
 
         private static List<Vector4> drowned = new List<Vector4>();
         private static List<string> drownedActs = new List<string>();
@@ -90,7 +90,7 @@ namespace IslandsOfValheim
         private static readonly string[] RackMeat = { "RawMeat", "FishRaw" };
 
         internal static readonly Vector4[] ArenaHollows = {
-            new Vector4(0, -46, 7, GlasirStature), new Vector4(0, -21, 12.5f, 3),
+            new Vector4(0, -46, 7, 1.2f), new Vector4(0, -21, 12.5f, 3),
             new Vector4(-2, 6, 9.5f, 7.5f), new Vector4(0, 35, 14, 13) };
         /// <summary>
         /// Pairs with ArenaSpotsAbove by index, three each. The last two spots sit exactly at the
@@ -98,7 +98,7 @@ namespace IslandsOfValheim
         /// </summary>
         internal static readonly Vector2[] ArenaSpots =
             { new Vector2(0, -13.5f), new Vector2(-2, 6), new Vector2(0, 35) };
-        internal static readonly float[] ArenaSpotsAbove = { 0.4f, 0.9f, DuelRadius };
+        internal static readonly float[] ArenaSpotsAbove = { 0.4f, 0.9f, 10f };
 
         /// <summary>
         /// Each inner array is one chain of points, and GorgeWidths holds one width per chain, so
@@ -110,9 +110,9 @@ namespace IslandsOfValheim
         /// </summary>
         private static readonly Vector3[][] Gorges = {
             new Vector3[] { new Vector3(0, -41, 1.4f), new Vector3(0, -32.5f, 3) },
-            new Vector3[] { new Vector3(RingR, -17, 3), new Vector3(16, -10, SpiritsHeight), new Vector3(14, -1, 6.5f), new Vector3(7, 3, 7.5f) },
-            new Vector3[] { new Vector3(-11, 9, 7.5f), new Vector3(-16, NoBuildRadius, 9.5f), new Vector3(-15, GlasirTallest, 12), new Vector3(-10, 27, 13) } };
-        private static readonly float[] GorgeWidths = { SpiritsHeight, 3.6f, 3.6f };
+            new Vector3[] { new Vector3(11, -17, 3), new Vector3(16, -10, 4.5f), new Vector3(14, -1, 6.5f), new Vector3(7, 3, 7.5f) },
+            new Vector3[] { new Vector3(-11, 9, 7.5f), new Vector3(-16, 15, 9.5f), new Vector3(-15, 22, 12), new Vector3(-10, 27, 13) } };
+        private static readonly float[] GorgeWidths = { 4.5f, 3.6f, 3.6f };
 
         private static List<GameObject> summitPillars =
             new List<GameObject>();
@@ -144,7 +144,7 @@ namespace IslandsOfValheim
             new Regex("\"(\\w+)\": (\"((?:[^\"\\\\]|\\\\.)*)\"|[-0-9.eE]+)");
 
         private static readonly Vector2[] guardSpots =
-            { new Vector2(GlasirStature, 0.4f), new Vector2(-1, -0.9f), new Vector2(0.1f, 1.3f) };
+            { new Vector2(1.2f, 0.4f), new Vector2(-1, -0.9f), new Vector2(0.1f, 1.3f) };
 
         private static HashSet<Material> fixedMaterials = new HashSet<Material>();
         private static List<TerrainCut> cuts = new List<TerrainCut>();
@@ -180,13 +180,13 @@ namespace IslandsOfValheim
             new LargeKind { Tier = IsletTier.All[1], Design = 2, Variant = 3, Height = 3.5f, Scale = 2.6f,
                 Layout = Layout.Village, Guardian = new[] { "Wraith" },
                 Life = new[] { L("Leech", 5, Where.Water), L("Crow", 2, Where.Air) } },
-            new LargeKind { Tier = IsletTier.All[1], Design = 3, Variant = 0, Height = SpiritsHeight, Scale = 2.9f,
+            new LargeKind { Tier = IsletTier.All[1], Design = 3, Variant = 0, Height = 4.5f, Scale = 2.9f,
                 Layout = Layout.Village, Guardian = new[] { "Draugr_Elite" },
                 Life = new[] { L("Leech", 3, Where.Water), L("Crow", 4, Where.Air) } },
             new LargeKind { Tier = IsletTier.All[2], Variant = 0, Height = 5,
                 Layout = Layout.FulingStronghold, Guardian = new[] { "GoblinBrute" },
                 Life = new[] { L("Lox", 2, Where.Slope), L("Deathsquito", 2, Where.Air) } },
-            new LargeKind { Tier = IsletTier.All[2], Design = 2, Variant = 1, Height = SpiritsHeight, Scale = 3,
+            new LargeKind { Tier = IsletTier.All[2], Design = 2, Variant = 1, Height = 4.5f, Scale = 3,
                 Layout = Layout.Village, Peaceful = true, Guardian = new string[0],
                 Life = new[] { L("Lox", 3, Where.Slope) } },
             new LargeKind { Tier = IsletTier.All[2], Design = 3, Variant = 2, Height = 4, Scale = 2.9f,
@@ -224,7 +224,7 @@ namespace IslandsOfValheim
             new LargeKind { Tier = IsletTier.All[4], Design = 3, Variant = 3, Height = 6, Scale = 3,
                 Layout = Layout.Village, Guardian = new[] { "Seeker" },
                 Life = new[] { L("Hare", 2, Where.Plateau) } },
-            new LargeKind { Tier = IsletTier.All[6], Variant = 0, Height = NoBuildRadius, Scale = 4,
+            new LargeKind { Tier = IsletTier.All[6], Variant = 0, Height = 15, Scale = 4,
                 Dungeon = new[] { "MorkBorg", "TheDarkestHole" },
                 Shaped = true, Layout = Layout.Village, Guardian = new[] { "JotunWarrior", "Fenring" },
                 DungeonAt = new Vector2(-6, -6),
@@ -247,7 +247,7 @@ namespace IslandsOfValheim
             AccessTools.Method(typeof(ZoneSystem), "SpawnLocation");
         private static FieldInfo generatedZonesV =
             AccessTools.Field(typeof(ZoneSystem), "m_generatedZones");
-        private static float valhallaWait = NoBuildRadius;
+        private static float valhallaWait = 15f;
 
         private static readonly string[] UnderRockNames =
             { "rock1_mountain", "rock3_mountain", "Rock_7", "rock4_coast" };
@@ -260,7 +260,7 @@ namespace IslandsOfValheim
         /// out to 6 - 15.5 = -9.5.
         /// </summary>
         internal static readonly Vector2 RingMasterAt =
-            new Vector2(DuelRing.x + RingR, DuelRing.y - 15.5f);
+            new Vector2(DuelRing.x + 11f, DuelRing.y - 15.5f);
         private static readonly Vector2 Feast = new Vector2(-42, 8);
         private static readonly Vector2 Yard = new Vector2(40, -18.5f);
         internal static readonly Vector2 Kitchen = new Vector2(-20, 7);
@@ -305,7 +305,7 @@ namespace IslandsOfValheim
 
         internal static readonly Vector2 GlasirAt = new Vector2(18, -1);
         internal static readonly Vector2[] HartRoute =
-            { new Vector2(18, 36), new Vector2(21.5f, StaveFront), new Vector2(18.5f, NoBuildRadius) };
+            { new Vector2(18, 36), new Vector2(21.5f, 26f), new Vector2(18.5f, 15f) };
         private static readonly Color Roasted = new Color(0.85f, 0.56f, 0.32f);
 
         private static Dictionary<string, GameObject> skySources = new Dictionary<string, GameObject>();
@@ -324,7 +324,7 @@ namespace IslandsOfValheim
         private static float floorHeight = SkyHeight;
         private static Dictionary<string, string> found = new Dictionary<string, string>();
 
-        internal static readonly Vector2 Smithy = new Vector2(CragRim, -20.5f);
+        internal static readonly Vector2 Smithy = new Vector2(19f, -20.5f);
         internal static readonly Vector2 SmithAnvil = new Vector2(2.6f, 2.6f);
         internal static readonly Vector2 SmithBellows = new Vector2(-3, 3.7f);
         internal static readonly Vector2 GullinburstiAt = new Vector2(3.5f, 6.2f);
@@ -333,17 +333,17 @@ namespace IslandsOfValheim
         /// Stern alternates false, true through the six wrecks, giving three of each.
         /// </summary>
         private static readonly Wreck[] Fleet = {
-            new Wreck { Deg = NoBuildRadius, Out = CragAx, Yaw = 40, Pitch = -32, Roll = 12,
-                        BowTop = 3.5f, MastLean = GlasirTallest, Stern = false },
+            new Wreck { Deg = 15, Out = 30, Yaw = 40, Pitch = -32, Roll = 12,
+                        BowTop = 3.5f, MastLean = 22, Stern = false },
             new Wreck { Deg = 85, Out = 46, Yaw = 170, Pitch = -20, Roll = -18,
                         BowTop = 2.4f, MastLean = -15, Stern = true },
-            new Wreck { Deg = RockDepth, Out = GlasirTallest, Yaw = 255, Pitch = -38, Roll = 6,
-                        BowTop = NetA, MastLean = 28, Stern = false },
+            new Wreck { Deg = 150, Out = 22, Yaw = 255, Pitch = -38, Roll = 6,
+                        BowTop = 4.2f, MastLean = 28, Stern = false },
             new Wreck { Deg = 205, Out = 52, Yaw = 80, Pitch = -25, Roll = -25,
                         BowTop = 2.8f, MastLean = -20, Stern = true },
-            new Wreck { Deg = 270, Out = 36, Yaw = 300, Pitch = Bottom, Roll = NoBuildRadius,
+            new Wreck { Deg = 270, Out = 36, Yaw = 300, Pitch = -30, Roll = 15,
                         BowTop = 3.2f, MastLean = 18, Stern = false },
-            new Wreck { Deg = 330, Out = 58, Yaw = NoBuildRadius, Pitch = -18, Roll = -10,
+            new Wreck { Deg = 330, Out = 58, Yaw = 15, Pitch = -18, Roll = -10,
                         BowTop = 2, MastLean = -25, Stern = true } };
 
         /// <summary>
@@ -352,7 +352,7 @@ namespace IslandsOfValheim
         /// </summary>
         internal static readonly LargeKind SpiritsKind = new LargeKind
         {
-            Tier = IsletTier.All[0], Variant = 1, Height = SpiritsHeight, Scale = SmithyPostX,
+            Tier = IsletTier.All[0], Variant = 1, Height = SpiritsHeight, Scale = 4.4f,
             Layout = Layout.Village, Peaceful = true, Guardian = new string[0],
             Life = new Life[0], Custom = BuildVillage
         };

@@ -170,7 +170,7 @@ namespace IslandsOfValheim
                 int k = s % segments;
                 // with terrain cuts the rings stay uniform, so cut edges are not bent
                 float wobble = cuts.Count > 0 ? 0f : 0.3f;
-                float a = (s + wobble * Noise(r * LeafWide + 0.5f, k * 1.3f + 0.5f)) * Mathf.PI * 2f / segments;
+                float a = (s + wobble * Noise(r * 1.7f + 0.5f, k * 1.3f + 0.5f)) * Mathf.PI * 2f / segments;
                 float rr = (r + wobble * Noise(k * 2.1f + 7.5f, r * 0.9f + 3.5f)) * 1f;
                 float x = Mathf.Cos(a) * rr;
                 float z = Mathf.Sin(a) * rr;
@@ -548,7 +548,7 @@ namespace IslandsOfValheim
         {
             //   large rocks along the shore, at angles from the cliff side
             float[] fenceAt = { 159f, 209f, 249f, 304f, 354f, 29f, 84f, 124f };
-            float[] fenceSize = { 7f, SpiritsHeight, 6f, 5f, 9f, 7.5f, 6f, 4f };
+            float[] fenceSize = { 7f, 4.5f, 6f, 5f, 9f, 7.5f, 6f, 4f };
             for (int i = 0; i < fenceAt.Length; i++)
             {
                 // Fence angles are offsets from cliffDeg, while the slope rocks below use absolute
@@ -559,7 +559,7 @@ namespace IslandsOfValheim
 
             //   rocks halfway down the slope
             float[] cap = { 120f, 185f, 215f, 265f, 20f };
-            float[] capSize = { 4f, 5f, SpiritsHeight, 3.5f, 3f };
+            float[] capSize = { 4f, 5f, 4.5f, 3.5f, 3f };
             for (int i = 0; i < cap.Length; i++)
             {
                 float a = cap[i];
@@ -574,20 +574,20 @@ namespace IslandsOfValheim
                 // A for loop variable is shared by all iterations, so each lambda captures its own
                 // copy.
                 int index = i;
-                Optional(FloorRise, () => OnGround(tier.SmallRocks,
+                Optional(0.6f, () => OnGround(tier.SmallRocks,
                     Polar(small[index], ShoreAt(small[index]) - 4f - index % 3), small[index],
-                    GlasirStature + (index % 3) * FloorRise, 0.3f));
+                    1.2f + (index % 3) * 0.6f, 0.3f));
             }
 
             //   ice at the water's edge, for tiers that have it
             if (tier.ShoreIce == null) return;
-            float[] ice = { SeabedRim, 200f, 280f, 330f };
+            float[] ice = { 95f, 200f, 280f, 330f };
             for (int i = 0; i < ice.Length; i++)
             {
                 int index = i;
                 Optional(0.7f, () => OnGround(tier.ShoreIce,
                     Polar(cliffDeg + ice[index], ShoreAt(cliffDeg + ice[index]) - 0.5f),
-                    ice[index] * 4f, 2f + (index % 2) * GlasirStature, 0.35f));
+                    ice[index] * 4f, 2f + (index % 2) * 1.2f, 0.35f));
             }
         }
 
@@ -692,7 +692,7 @@ namespace IslandsOfValheim
             //   a tree at the crest's edge
             Optional(0.8f, () => OnGround(tier.Trees, Polar(320f, PlateauAt(320f) + 0.5f), 45f, 0f, 0.05f, false));
             //   a tree a little further down
-            Optional(FloorRise, () => OnGround(tier.Trees, Polar(CragAx, PlateauAt(CragAx) + 2f), 160f, 0f, 0.05f, false));
+            Optional(0.6f, () => OnGround(tier.Trees, Polar(30f, PlateauAt(30f) + 2f), 160f, 0f, 0.05f, false));
             //   and a smaller tree
             Optional(0.7f, () => OnGround(tier.SmallTrees, Polar(140f, PlateauAt(140f) + 1f), 200f, 0f, 0.05f, false));
         }
@@ -701,10 +701,10 @@ namespace IslandsOfValheim
         {
             //   berries below the crest
             Optional(0.8f, () =>
-                PlaceNetworked(tier.Berries, Polar(80f, PlateauAt(80f) + 1f), CragAx, 0f));
+                PlaceNetworked(tier.Berries, Polar(80f, PlateauAt(80f) + 1f), 30f, 0f));
             Optional(0.8f, () =>
                 PlaceNetworked(tier.Berries, Polar(255f, PlateauAt(255f) + 2f), 200f, 0f));
-            Optional(FloorRise, () =>
+            Optional(0.6f, () =>
                 PlaceNetworked(tier.Berries, Polar(170f, PlateauAt(170f) + 1.5f), 90f, 0f));
             //   and two mushroom patches
             Optional(0.7f, () =>
@@ -712,7 +712,7 @@ namespace IslandsOfValheim
             Optional(0.7f, () =>
                 PlaceNetworked(tier.Mushrooms, Polar(300f, PlateauAt(300f) + 1.5f), 0f, 0f));
             //   flint and stones along the shore
-            float[] shore = { NoBuildRadius, 105f, 160f, 245f, 315f };
+            float[] shore = { 15f, 105f, 160f, 245f, 315f };
             for (int i = 0; i < shore.Length; i++)
             {
                 int index = i;

@@ -43,10 +43,10 @@ namespace IslandsOfValheim
 
             // The other cauldron, turned a little, with its own steam.
             GameObject second2 = SkyProp("piece_cauldron", second,
-                new Vector3(0f, CragAx, 0f), false, Filled);
+                new Vector3(0f, 30f, 0f), false, Filled);
             if (second2 != null)
             {
-                Steam(new Vector3(second.x, deck + DoorScale, second.z), 1f);
+                Steam(new Vector3(second.x, deck + 1.25f, second.z), 1f);
             }
 
             // The cooking station; its slots get the attach part of a cooked fish each.
@@ -161,9 +161,9 @@ namespace IslandsOfValheim
                 Mount(new[] { "ShieldSerpentscale", "ShieldBronzeBuckler" },
                     new Vector3(side * 4.85f, foot + 7.4f, back), 1.4f);
                 Mount(side < 0f ? new[] { "Fish3", "Fish1" } : new[] { "Fish6", "Fish1" },
-                    new Vector3(side * 2.8f, foot + 5.45f, back), LeafWide, FishLong);
+                    new Vector3(side * 2.8f, foot + 5.45f, back), 1.7f, FishLong);
                 Mount(side < 0f ? new[] { "Fish8", "Fish1" } : new[] { "Fish10", "Fish9", "Fish1" },
-                    new Vector3(side * 4.85f, foot + 5.45f, back), LeafWide, FishLong);
+                    new Vector3(side * 4.85f, foot + 5.45f, back), 1.7f, FishLong);
                 HallLight(new Vector3(side * 2.8f, foot + 7f, back - 2.2f),
                     new Color(0.55f, 0.8f, 0.9f), 6f, 0.9f);
             }
@@ -330,7 +330,7 @@ namespace IslandsOfValheim
                     }
                     ParticleSystem.ColorOverLifetimeModule col = ps.colorOverLifetime;
                     // Only a colour-over-lifetime that is already on is replaced. Its white keys
-                    // multiply the start colour unchanged. FloorRise serves here as a key time, so
+                    // multiply the start colour unchanged. 0.6 serves here as a key time, so
                     // it is read as a fraction of the particle's life.
                     if (col.enabled)
                     {
@@ -344,7 +344,7 @@ namespace IslandsOfValheim
                         {
                             new GradientAlphaKey(0f, 0f),
                             new GradientAlphaKey(1f, 0.12f),
-                            new GradientAlphaKey(0.7f, FloorRise),
+                            new GradientAlphaKey(0.7f, 0.6f),
                             new GradientAlphaKey(0f, 1f)
                         });
                         col.color = hold;
@@ -474,9 +474,9 @@ namespace IslandsOfValheim
                 {
                     Bounds had2 = SkyBounds(post);
                     post.transform.localScale = Vector3.Scale(post.transform.localScale,
-                        new Vector3(DoorScale,
+                        new Vector3(1.25f,
                                     3.5f / Mathf.Max(0.1f, had2.size.y),
-                                    DoorScale));
+                                    1.25f));
                     Put(post, new Vector3(side * 1.82f, foot, pathEnd), false);
                     Soaked(post, Ash);
                 }
@@ -507,7 +507,7 @@ namespace IslandsOfValheim
                 }
                 Bounds kept = SkyBounds(prop);
                 prop.transform.localScale = Vector3.Scale(prop.transform.localScale,
-                    new Vector3(4.2000003f / Mathf.Max(0.1f, kept.size.x), 1.05f, GlasirStature));
+                    new Vector3(4.2000003f / Mathf.Max(0.1f, kept.size.x), 1.05f, 1.2f));
                 Put(prop, where, false);
                 Soaked(prop, Ash);
                 // The step is the beam's height measured before the 1.05 stretch in y. Each beam
@@ -677,9 +677,9 @@ namespace IslandsOfValheim
             tile *= grow;
             // The shingles of a course centred on the stretch, one shingle's overhang past its ends.
             Vector3 halfAcross = Mid(snaps, true) * grow;
-            // Example: if end - start + FishLong is 9 and the tile is 2, there are 5 shingles, and
+            // Example: if end - start + 1.8 is 9 and the tile is 2, there are 5 shingles, and
             // the first sits 4 before the middle of the stretch.
-            int lines = Mathf.CeilToInt((end - start + FishLong) / tile);
+            int lines = Mathf.CeilToInt((end - start + 1.8f) / tile);
             float first = (start + end) * 0.5f - (lines - 1) * tile * 0.5f;
             for (int course = 0; course < courses; course++)
             {

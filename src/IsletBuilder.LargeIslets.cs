@@ -278,7 +278,7 @@ namespace IslandsOfValheim
             // compounds.
             plateauRadius *= kind.Scale;
             shoreRadius *= kind.Scale;
-            maxRadius = shoreRadius * Mathf.Max(stretchX, stretchZ) + StaveFront;
+            maxRadius = shoreRadius * Mathf.Max(stretchX, stretchZ) + 26f;
             seed += 3000f;  // a different island every time it is placed
             PlateauHeight = kind.Height;
             segments = 180;
@@ -300,7 +300,7 @@ namespace IslandsOfValheim
             var dungeonPoint = terrain ? kind.DungeonAt : Vector2.zero;
             if (dungeon != null && kind.Shaped) ReadCuts(dungeon, dungeonPoint, turn, locationName);
             else if (dungeon != null && dungeonPoint != Vector2.zero)
-                cuts.Add(new TerrainCut { X = dungeonPoint.x, Z = dungeonPoint.y, Y = PlateauHeight - 0.05f, Level = 12f, Smooth = CragRim });
+                cuts.Add(new TerrainCut { X = dungeonPoint.x, Z = dungeonPoint.y, Y = PlateauHeight - 0.05f, Level = 12f, Smooth = 19f });
             GameObject ground;
             if (terrain)
             {
@@ -360,8 +360,8 @@ namespace IslandsOfValheim
                     Plugin.Log.LogWarning(locationName + ": the plateau is small for its dungeon; buildings stand close to it.");
                 var degs = RingOf(ring, interior != null ? interior.DoorDeg : float.NaN, items);
                 if (tier.DvergrOutpost) PlaceDvergrWard();
-                // The keeper stands at the last item's bearing, SpiritsHeight inside the ring.
-                orator = Polar(degs[degs.Length - 1], ring - SpiritsHeight);
+                // The keeper stands at the last item's bearing, 4.5 inside the ring.
+                orator = Polar(degs[degs.Length - 1], ring - 4.5f);
             }
             else
             {
@@ -574,7 +574,7 @@ namespace IslandsOfValheim
             // forward away from the centre.
             var bearing = Mathf.Atan2(at.y, at.x) * Mathf.Rad2Deg;
             var rotation = new Vector3(0f, 90f - bearing, 0f);
-            var ground = GroundMin(at.x, at.y, GlasirStature) - 0.3f;
+            var ground = GroundMin(at.x, at.y, 1.2f) - 0.3f;
             var top = Top(At(tier.BeaconBase, new Vector3(at.x, ground, at.y), rotation, false), ground + 1f);
             for (var i = 0; i < pillars; i++)
                 top = Top(At(tier.BeaconPillar, new Vector3(at.x, top, at.y), rotation, false), top + 2f);
@@ -641,7 +641,7 @@ namespace IslandsOfValheim
                 if (tier.Nest != null)
                 {
                     options.Add(new System.Action(NestSite));
-                    weights.Add(GlasirStature);
+                    weights.Add(1.2f);
                 }
             }
             // When onlyDesign names no existing draft, or a tier has none, the old ward ruin is

@@ -57,19 +57,19 @@ namespace IslandsOfValheim
             switch (tier.NestCount)
             {
                 case 1: spots = new[] { Vector2.zero }; break;
-                case 2: spots = new[] { new Vector2(-1.6f, 0.3f), new Vector2(LeafWide, -0.4f) }; break;
+                case 2: spots = new[] { new Vector2(-1.6f, 0.3f), new Vector2(1.7f, -0.4f) }; break;
                 default: spots = new[]
-                    { new Vector2(-1.4f, GlasirStature), new Vector2(1.5f, 1f), new Vector2(-1.2f, -1.5f), new Vector2(1.3f, -1.3f) }; break;
+                    { new Vector2(-1.4f, 1.2f), new Vector2(1.5f, 1f), new Vector2(-1.2f, -1.5f), new Vector2(1.3f, -1.3f) }; break;
             }
             for (int i = 0; i < spots.Length; i++)
                 PlaceNetworked(new[] { tier.Nest }, spots[i], i * 77f, 0f);
-            float[] ringBearings = { CragAx, 140f, 250f, 320f };
+            float[] ringBearings = { 30f, 140f, 250f, 320f };
             // The fourth argument alternates with parity, 2.0 for even i and 2.8 for odd i.
             for (int i = 0; i < ringBearings.Length; i++)
                 OnGround(tier.BigRocks, Polar(ringBearings[i], 4.8f), ringBearings[i] * 2f, 2f + (i % 2) * 0.8f, 0.4f);
             // NestProps needs at least two entries, or this and the next line throw
             // IndexOutOfRangeException.
-            PropAtMost(tier.NestProps[0], Polar(SeabedRim, 3.6f), CragAx, 0.15f, 2.4f);
+            PropAtMost(tier.NestProps[0], Polar(95f, 3.6f), 30f, 0.15f, 2.4f);
             PropAtMost(tier.NestProps[1], Polar(290f, 3.2f), 200f, 0.05f, 1.6f);
             Vector2 chestSpot = Polar(200f, 3.2f);
             // The chest sits 3.2 out at bearing 200°, inside the rock ring at radius 4.8.
@@ -116,7 +116,7 @@ namespace IslandsOfValheim
             float col = Top(At("stone_pillar", new Vector3(4, h, 4), Vector3.zero, false), h + 2f);
             At("stone_pillar", new Vector3(4, col, 4), Vector3.zero, false);
             At("stone_pillar", new Vector3(4, h, 0), Vector3.zero, false);
-            At("stone_pillar", new Vector3(NaveHalf, PlateauHeight - 0.1f, -1.5f), new Vector3(0, 25, 90), false); // fallen drum
+            At("stone_pillar", new Vector3(5.6f, PlateauHeight - 0.1f, -1.5f), new Vector3(0, 25, 90), false); // fallen drum
 
             // Each side of the gate is two pillars stacked, with the second based on the first
             // one's Top.
@@ -129,7 +129,7 @@ namespace IslandsOfValheim
 
             At("stone_wall_1x1", new Vector3(-6f, PlateauHeight - 0.15f, 1f), new Vector3(10, 35, 80), false);
 
-            At("stone_wall_1x1", new Vector3(LargeScale, PlateauHeight - 0.15f, 6.2f), new Vector3(-8, 60f, 5f), false);
+            At("stone_wall_1x1", new Vector3(2.5f, PlateauHeight - 0.15f, 6.2f), new Vector3(-8, 60f, 5f), false);
 
             CourtyardGuardsAndChest(FloorTop, new Vector3(-2f, FloorTop, 2.8f), 180f);
         }
@@ -196,7 +196,7 @@ namespace IslandsOfValheim
 
         private static void Graves()
         {
-            RidgeSpot(LargeScale, out Vector2 origin, out Quaternion rot, out float y);
+            RidgeSpot(2.5f, out Vector2 origin, out Quaternion rot, out float y);
             float[,] plots = { { -1.5f, 0f }, { 0f, 0.3f }, { 1.5f, -0.2f }, { 0.7f, 1.6f } };
             for (int i = 0; i < plots.GetLength(0); i++)
             {
@@ -265,14 +265,13 @@ namespace IslandsOfValheim
                             At("blackmarble_floor", new Vector3(x, FloorTop, z), Vector3.zero, true);
 
             float h = FloorTop - 0.05f;
-            // Entries are matched by exact float equality against RockDepth and the literals
-            // below. If RockDepth equaled one of those angles, both branches would apply to it.
-            float[] outcrops = { CragAx, 90f, RockDepth, 210f, 255f, 285f, 330f };
+            // Entries are matched by exact float equality against the angles tested below.
+            float[] outcrops = { 30f, 90f, 150f, 210f, 255f, 285f, 330f };
             float archH = h + 4f;
             for (int i = 0; i < outcrops.Length; i++)
             {
-                Vector2 o = Polar(outcrops[i], NetA);
-                if (outcrops[i] == RockDepth)
+                Vector2 o = Polar(outcrops[i], 4.2f);
+                if (outcrops[i] == 150f)
                 {
                     // Mathf.Lerp(1f, 1.4f, 1f) is 1.4, so the fallen column lies 1.4 times further
                     // out than the standing ones.
@@ -289,8 +288,8 @@ namespace IslandsOfValheim
                 if (outcrops[i] == 255f) archH = top;
             }
             // The 255° and 285° columns lie 15° either side of 270°. The midpoint of the chord
-            // between them is at 270°, at radius NetA × cos 15° ≈ 0.966 × NetA.
-            Vector2 keyStone = Polar(270f, NetA * Mathf.Cos(15f * Mathf.Deg2Rad));
+            // between them is at 270°, at radius 4.2 × cos 15° ≈ 0.966 × 4.2.
+            Vector2 keyStone = Polar(270f, 4.2f * Mathf.Cos(15f * Mathf.Deg2Rad));
             At("blackmarble_arch", new Vector3(keyStone.x, archH, keyStone.y), Vector3.zero, true);
 
             // Low wall courses are 1 high. The half block is stacked on the left block only.
@@ -299,9 +298,9 @@ namespace IslandsOfValheim
             At("blackmarble_2x1x1", new Vector3(-1, wallTop, 3.6f), Vector3.zero, false);
 
             Prop(new[] { "blackmarble_head_big01", "blackmarble_head01" }, new Vector3(5.5f, -3f), 120f, 0.25f);
-            Prop(new[] { "dvergrprops_crate" }, new Vector3(LargeScale, 2.2f), 15f, 0.05f);
+            Prop(new[] { "dvergrprops_crate" }, new Vector3(2.5f, 2.2f), 15f, 0.05f);
             Prop(new[] { "dvergrprops_barrel" }, new Vector3(-2.8f, 1.5f));
-            Prop(new[] { "blackmarble_pile" }, new Vector3(-5f, -2.5f), FleetReach, 0.2f);
+            Prop(new[] { "blackmarble_pile" }, new Vector3(-5f, -2.5f), 70f, 0.2f);
             CourtyardGuardsAndChest(FloorTop, new Vector3(0.2f, FloorTop, 1.6f), 180f);
         }
 
@@ -327,7 +326,7 @@ namespace IslandsOfValheim
             At("Piece_grausten_wall_2x2", new Vector3(5f, PlateauHeight - 0.15f, -1f), new Vector3(0f, 30f, 85f), false);
             At("Piece_grausten_wall_1x2", new Vector3(-5.5f, PlateauHeight - 0.15f, -3.5f), new Vector3(80, 60, 0), false);
 
-            Prop(new[] { "grausten_pile" }, new Vector3(SpiritsHeight, -4f), 0f, 0.2f);
+            Prop(new[] { "grausten_pile" }, new Vector3(4.5f, -4f), 0f, 0.2f);
             // Ashlands jars standing in the old stone
             Prop(new[] { "ashland_pot1_red" }, new Vector3(-2f, 2f), 0f, 0.02f);
             Prop(new[] { "ashland_pot2_green" }, new Vector3(2.4f, 2.4f), 40f, 0.02f);
@@ -391,7 +390,7 @@ namespace IslandsOfValheim
             At("SunkenKit_int_wall_1x2", new Vector3(3.4f, wallH, 2f), new Vector3(0, 90, 0), false);
             At("SunkenKit_int_arch", new Vector3(0, wallH, -3.4f), Vector3.zero, false);
 
-            Prop(new[] { "sunken_crypt_gate" }, new Vector3(0, HookLow), 0, 0.1f);
+            Prop(new[] { "sunken_crypt_gate" }, new Vector3(0, 2.7f), 0, 0.1f);
             Prop(new[] { "crypt_skeleton_laying" }, new Vector3(2, -1), 60f, 0.05f);
             Prop(new[] { "bone_stack" }, new Vector3(-2.5f, -2.5f), 10f, 0.1f);
             Prop(new[] { "skull_pile" }, new Vector3(4.5f, -3f), 140f, 0.1f);

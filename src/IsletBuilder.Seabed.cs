@@ -34,10 +34,10 @@ namespace IslandsOfValheim
                 float wx = ((x + 0.5f) / res - 0.5f) * span;
                 float wz = ((y + 0.5f) / res - 0.5f) * span;
                 float hidden = Mathf.Max(Soft(FromPath(wx, wz) - 1.6f), Soft(FromPad(wx, wz) + 0.5f));
-                // Noise below 0.2 gives no mound, and the mound reaches full FloorRise at about
+                // Noise below 0.2 gives no mound, and the mound reaches full 0.6 at about
                 // 0.87 (0.2 + 1/1.5).
                 float mound = Mathf.Clamp01((SNoise(wx * 0.06f + 50f, wz * 0.06f + 50f) - 0.2f) * 1.5f)
-                              * FloorRise;
+                              * 0.6f;
                 // Red carries the mound and blue carries how hidden the floor is. Green is left at
                 // zero.
                 px[y * res + x] = new Color(mound, 0f, hidden, 1f);
@@ -90,13 +90,13 @@ namespace IslandsOfValheim
             for (int i = 0; i < 16; i++)
             {
                 // 2.39996 rad is the golden angle, and the square-root distance spreads the shafts
-                // evenly by area from DuelRadius out to about DuelRadius + 49 m.
+                // evenly by area from 10 out to about 10 + 49 m.
                 float a = i * 2.39996f + 0.7f;
-                float dist = DuelRadius + 50f * Mathf.Sqrt((i + 0.5f) / 16f);
+                float dist = 10f + 50f * Mathf.Sqrt((i + 0.5f) / 16f);
                 Vector3 at = new Vector3(Mathf.Cos(a) * dist, 0f, Mathf.Sin(a) * dist);
                 // The lean alternates in sign at 5, 8 or 11, and the strength runs 0.10, 0.13 or
                 // 0.16.
-                SeaShaft(at, LargeScale + (i % 4) * GlasirStature,
+                SeaShaft(at, 2.5f + (i % 4) * 1.2f,
                          (i % 2 == 0 ? 1f : -1f) * (5f + (i % 3) * 3f), 0.10f + (i % 3) * 0.03f);
             }
             // and a few marked ones at set spots
@@ -269,7 +269,7 @@ namespace IslandsOfValheim
             // bubbles at the throat, and a few more scattered over the floor
             SeaBubbles(new Vector3(ExitAt.x,
                                    SeabedAt(ExitAt.x, ExitAt.y), ExitAt.y),
-                       9f, GlasirStature, add, additive);
+                       9f, 1.2f, add, additive);
             for (int i = 0; i < 8; i++)
             {
                 float a = i * 2.39996f + 2.1f;
@@ -315,7 +315,7 @@ namespace IslandsOfValheim
             go.transform.localPosition = at;
             ParticleSystem system = go.AddComponent<ParticleSystem>();
             ParticleSystem.MainModule main = system.main;
-            main.duration = DuelRadius;
+            main.duration = 10f;
             main.loop = true;
             // Prewarm starts the system already full instead of filling from empty.
             main.prewarm = true;
@@ -350,8 +350,8 @@ namespace IslandsOfValheim
             Color tint = new Color(0.35f, 0.8f, 0.8f);
             HallLight(new Vector3(0f, 18f, -20f), tint, 45f, 0.7f).name = "IoV_SeabedLight";
             HallLight(new Vector3(0f, 18f, 20f), tint, 45f, 0.7f).name = "IoV_SeabedLight";
-            HallLight(new Vector3(Bottom, 18f, 0f), tint, 40f, 0.5f).name = "IoV_SeabedLight";
-            HallLight(new Vector3(CragAx, 18f, 0f), tint, 40f, 0.5f).name = "IoV_SeabedLight";
+            HallLight(new Vector3(-30f, 18f, 0f), tint, 40f, 0.5f).name = "IoV_SeabedLight";
+            HallLight(new Vector3(30f, 18f, 0f), tint, 40f, 0.5f).name = "IoV_SeabedLight";
         }
 
         // everything on the sea floor: the way out, markers along the path,
@@ -367,8 +367,8 @@ namespace IslandsOfValheim
             throat.transform.localPosition = new Vector3(ExitAt.x, SeabedAt(ExitAt.x, ExitAt.y), ExitAt.y);
             CapsuleCollider mouth = throat.AddComponent<CapsuleCollider>();
             mouth.radius = 1.4f;
-            mouth.height = FishLong + 3.2f;
-            mouth.center = new Vector3(0f, LargeScale, 0f);
+            mouth.height = 1.8f + 3.2f;
+            mouth.center = new Vector3(0f, 2.5f, 0f);
             throat.layer = UnityEngine.LayerMask.NameToLayer("piece_nonsolid");
             throat.AddComponent<AegirExit>();
             HallLight(throat.transform.localPosition + new Vector3(0f, 2f, 0f),
@@ -431,19 +431,19 @@ namespace IslandsOfValheim
             Strewn("Pickable_ForestCryptRemains02", 2, rng);
 
             // cover - stones scattered over the floor, clear of the path
-            for (int i = 0; i < StaveFront; i++)
+            for (int i = 0; i < 26f; i++)
             {
                 float a = i * 2.39996f;
-                float dist = 12f + 46f * Mathf.Sqrt((i + 0.5f) / StaveFront);
-                SeaRock(Mathf.Cos(a) * dist, Mathf.Sin(a) * dist, 2f + i % 5 * GlasirStature, i, true);
+                float dist = 12f + 46f * Mathf.Sqrt((i + 0.5f) / 26f);
+                SeaRock(Mathf.Cos(a) * dist, Mathf.Sin(a) * dist, 2f + i % 5 * 1.2f, i, true);
             }
 
             // a kelp forest all through it
             string[] weeds = { "YggaShoot1", "YggaShoot2", "YggaShoot3", "YggaShoot_small1" };
-            for (int i = 0; i < GlasirTallest; i++)
+            for (int i = 0; i < 22f; i++)
             {
                 float a = i * 2.39996f + 1.3f;
-                float dist = 9f + 50f * Mathf.Sqrt((i + 0.5f) / GlasirTallest);
+                float dist = 9f + 50f * Mathf.Sqrt((i + 0.5f) / 22f);
                 GameObject clump = Copy(new[] { weeds[i % weeds.Length] },
                                         new Vector3(0f, i * 53f, 0f), 0f, true);
                 if (clump == null) continue;
@@ -455,20 +455,20 @@ namespace IslandsOfValheim
                     UnityEngine.Object.DestroyImmediate(clump);
             }
             // and kelp beds between
-            for (int i = 0; i < StaveFront; i++)
+            for (int i = 0; i < 26f; i++)
             {
                 float a = i * 2.39996f + 2.6f;
-                float dist = DuelRadius + 46f * Mathf.Sqrt((i + 0.5f) / StaveFront);
+                float dist = 10f + 46f * Mathf.Sqrt((i + 0.5f) / 26f);
                 float x = Mathf.Cos(a) * dist, z = Mathf.Sin(a) * dist;
                 // FreeSpot may move x and z, and it claims the spot for the bed.
-                if (!FreeSpot(ref x, ref z, GlasirStature, 1f)) continue;
+                if (!FreeSpot(ref x, ref z, 1.2f, 1f)) continue;
                 KelpBed(x, z, 5 + i % 4, i);
             }
             // small life among the weed
             for (int i = 0; i < 16; i++)
             {
                 float a = i * 2.39996f + 0.4f;
-                float dist = 7f + SurfaceUp * Mathf.Sqrt((i + 0.5f) / 16f);
+                float dist = 7f + 48f * Mathf.Sqrt((i + 0.5f) / 16f);
                 float x = Mathf.Cos(a) * dist, z = Mathf.Sin(a) * dist;
                 if (!FreeSpot(ref x, ref z, 1.4f, 0.5f)) continue;
                 for (int k = 0; k < 5; k++)
@@ -508,7 +508,7 @@ namespace IslandsOfValheim
                 float d = ring == 0 ? 0f : 2f * Mathf.Sqrt(ring) + r * 0.2f * Mathf.Sqrt(ring);
                 if (d > reach) break;
                 float px = x + Mathf.Cos(a) * d, pz = z + Mathf.Sin(a) * d;
-                if (FromPath(px, pz) < r + SpiritsHeight || FromPad(px, pz) < r + 2f) continue;
+                if (FromPath(px, pz) < r + 4.5f || FromPad(px, pz) < r + 2f) continue;
                 // The floor items stay inside a 62 m circle, less their own radius and a 2 m
                 // margin.
                 if (Mathf.Sqrt(px * px + pz * pz) > 62f - r - 2f) continue; // keep in the wall

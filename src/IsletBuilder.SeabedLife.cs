@@ -257,15 +257,15 @@ namespace IslandsOfValheim
                 float ang = DaughterAt[i] * Mathf.Deg2Rad;
                 // The angle runs from +z toward +x, matching Atan2(dx, dz) below.
                 float x = RingAt.x + Mathf.Sin(ang) * RingR, z = RingAt.y + Mathf.Cos(ang) * RingR;
-                // Only the ninth stone is the altar, sized by NaveHalf and GlasirStature.
+                // Only the ninth stone is the altar, sized by 5.6 and 1.2.
                 bool altar = i == 8;
                 var b = Copy(new[] { i % 2 == 0 ? "rock4_coast" : "Rock_3", "Rock_3" }, Vector3.zero, 0f, true);
                 if (b == null) continue;
                 var ib = LocalBounds(b);
                 // The ordinary stones reach 3.9 to 5.1. For i = 3, 21 % 5 = 1 gives 4.2.
-                float reach = altar ? NaveHalf : 3.9f + (i * 7 % 5) * 0.3f;
+                float reach = altar ? 5.6f : 3.9f + (i * 7 % 5) * 0.3f;
                 float thickness = altar ? 1.9f : 1.5f;
-                float stature = altar ? GlasirStature : 1f;
+                float stature = altar ? 1.2f : 1f;
                 // This scales the local bounds to thickness × reach × stature, with reach along
                 // local y. The 0.1 floor guards against a flat axis.
                 b.transform.localScale = Vector3.Scale(b.transform.localScale, new Vector3(thickness / Mathf.Max(0.1f, ib.size.x), reach / Mathf.Max(0.1f, ib.size.y), stature / Mathf.Max(0.1f, ib.size.z)));
@@ -480,7 +480,7 @@ namespace IslandsOfValheim
 
             // one of the drowned, kneeling on the hall's side of it
             var inward = new Vector3(-netCentre.x, 0f, 0f).normalized;
-            var kneel = netCentre + inward * NaveHalf;
+            var kneel = netCentre + inward * 5.6f;
             AddDrowned(kneel.x, kneel.z, Yaw(-inward), 1, "kneel", "", default(Vector3));
         }
 

@@ -93,16 +93,16 @@ namespace IslandsOfValheim
             // stand on it, spread across that block's 3.4 width (x -5.2..-1.8 from the smithy).
             float shelf = G(Smithy.x - 3.5f, Smithy.y + 6.2f) + 0.4f;
 
-            float hammerTop = StoneBlock(stone, new Vector2(Smithy.x - 4.6f, Smithy.y + 6.2f), FloorRise, FloorRise, FloorRise, shelf);
+            float hammerTop = StoneBlock(stone, new Vector2(Smithy.x - 4.6f, Smithy.y + 6.2f), 0.6f, 0.6f, 0.6f, shelf);
             Vector3 hammerAt = new Vector3(Smithy.x - 4.6f, hammerTop, Smithy.y + 6.2f);
             GameObject hammer = SkyItem("SledgeIron", hammerAt, Vector3.back, Vector3.up, false, true);
             if (hammer != null)
             {
-                Grow(hammer, FloorRise, hammerAt);
+                Grow(hammer, 0.6f, hammerAt);
                 Plaque(hammer, "iov_mjolnir");
             }
 
-            float spearTop = StoneBlock(stone, new Vector2(Smithy.x - 3.5f, Smithy.y + 6.2f), FloorRise, FloorRise, FloorRise, shelf);
+            float spearTop = StoneBlock(stone, new Vector2(Smithy.x - 3.5f, Smithy.y + 6.2f), 0.6f, 0.6f, 0.6f, shelf);
             // The spear is sunk 0.15 into its pedestal.
             Vector3 spearAt = new Vector3(Smithy.x - 3.5f, spearTop - 0.15f, Smithy.y + 6.2f);
             // Falls back to SpearElderbark when there is no SpearWolfFang prefab.
@@ -114,7 +114,7 @@ namespace IslandsOfValheim
                 Plaque(spear, "iov_gungnir");
             }
 
-            float ringTop = StoneBlock(stone, new Vector2(Smithy.x - 2.4f, Smithy.y + 6.2f), FloorRise, FloorRise, FloorRise, shelf);
+            float ringTop = StoneBlock(stone, new Vector2(Smithy.x - 2.4f, Smithy.y + 6.2f), 0.6f, 0.6f, 0.6f, shelf);
             // The torus's outer radius is 0.245, so at 0.42 up its lowest point clears the
             // pedestal by about 0.175.
             GameObject ring = GoldRing(new Vector3(Smithy.x - 2.4f, ringTop + 0.42f, Smithy.y + 6.2f));
@@ -122,7 +122,7 @@ namespace IslandsOfValheim
 
             // Stands on the top of the right long block (ground at +3.5 plus 0.4), whatever
             // GullinburstiAt is.
-            StoneBlock(stone, new Vector2(Smithy.x + GullinburstiAt.x, Smithy.y + GullinburstiAt.y), LeafWide, 0.3f, 0.9f, G(Smithy.x + 3.5f, Smithy.y + 6.2f) + 0.4f);
+            StoneBlock(stone, new Vector2(Smithy.x + GullinburstiAt.x, Smithy.y + GullinburstiAt.y), 1.7f, 0.3f, 0.9f, G(Smithy.x + 3.5f, Smithy.y + 6.2f) + 0.4f);
         }
 
         /// <summary>
@@ -418,13 +418,13 @@ namespace IslandsOfValheim
             At(Planks, new Vector3(-2f, sill, -4f), Vector3.zero, false);
             At("wood_wall_half", new Vector3(2f, sill, -4f), Vector3.zero, false);
             At("wood_beam", new Vector3(0f, lintel, 3.6f), Vector3.zero, false);
-            At("wood_beam", new Vector3(0.8f, floor, FloorRise), new Vector3(0f, 35f, 0f), false);
+            At("wood_beam", new Vector3(0.8f, floor, 0.6f), new Vector3(0f, 35f, 0f), false);
             At("wood_beam", new Vector3(-1.2f, floor, -1.4f), new Vector3(0f, 100f, 0f), false);
             At(Planks, new Vector3(5.2f, PlateauHeight - 0.1f, 2.6f), new Vector3(0f, 80f, 84f), false);
             At("wood_beam", new Vector3(-4.6f, PlateauHeight - 0.05f, -2f), new Vector3(0f, 25f, 0f), false);
             if (!stilts)
-                Prop(new[] { "barrell_static", "barrell" }, new Vector2(-1.8f, 2.6f), CragAx, 0.05f);
-            Prop(new[] { "wood_stack" }, new Vector2(SmithyPostX, -1.2f), 90f, 0.05f);
+                Prop(new[] { "barrell_static", "barrell" }, new Vector2(-1.8f, 2.6f), 30f, 0.05f);
+            Prop(new[] { "wood_stack" }, new Vector2(4.4f, -1.2f), 90f, 0.05f);
         }
 
         /// <summary>A stone well with two poles and a crossbeam, and a barrel beside it.</summary>
@@ -446,11 +446,11 @@ namespace IslandsOfValheim
         private static void Campfire()
         {
             Prop(new[] { "fire_pit" }, Vector2.zero, 0f, 0.05f);
-            At("wood_beam", new Vector3(0f, PlateauHeight - 0.05f, FishLong), new Vector3(0f, 90f, 0f), false);
-            At("wood_beam", new Vector3(FishLong, PlateauHeight - 0.05f, -0.4f), new Vector3(0f, DuelRadius, 0f), false);
+            At("wood_beam", new Vector3(0f, PlateauHeight - 0.05f, 1.8f), new Vector3(0f, 90f, 0f), false);
+            At("wood_beam", new Vector3(1.8f, PlateauHeight - 0.05f, -0.4f), new Vector3(0f, 10f, 0f), false);
             At("wood_beam", new Vector3(-1.7f, PlateauHeight - 0.05f, -0.6f), new Vector3(0f, 160f, 0f), false);
             Prop(new[] { "barrell_static", "barrell" }, new Vector2(-2.4f, 1.6f), 40f, 0.05f);
-            Prop(new[] { "wood_stack" }, new Vector2(2.4f, FishLong), CragAx, 0.05f);
+            Prop(new[] { "wood_stack" }, new Vector2(2.4f, 1.8f), 30f, 0.05f);
         }
 
         /// <summary>Two rows of grave markers, a laid-out skeleton and a fence on three sides.</summary>
@@ -477,9 +477,9 @@ namespace IslandsOfValheim
             for (int post = 0; post < 30; post++)
             {
                 float angle = post * 12f;
-                // Leaves a gap within DuelRadius degrees of 270° for the gate, and skips posts 5,
+                // Leaves a gap within 10 degrees of 270° for the gate, and skips posts 5,
                 // 16 and 27 (60°, 192° and 324°).
-                if (Mathf.Abs(Mathf.DeltaAngle(angle, 270f)) < DuelRadius || post % 11 == 5) continue;
+                if (Mathf.Abs(Mathf.DeltaAngle(angle, 270f)) < 10f || post % 11 == 5) continue;
                 Vector2 spot = Polar(angle, 13f);
                 // Each post follows the terrain height at its spot, 0.2 down, rather than the flat
                 // plateau height.
@@ -495,14 +495,14 @@ namespace IslandsOfValheim
             At("goblin_banner", new Vector3(gate.x + 2.4f, ground, gate.y), new Vector3(0f, 180f, 0f), false);
 
             Village(40f, 8.5f, FulingHut);
-            Village(RockDepth, 8.5f, FulingHut);
+            Village(150f, 8.5f, FulingHut);
             Village(210f, 8.5f, FulingHut);
 
             Prop(new[] { "fire_pit" }, Vector2.zero, 0f, 0.05f);
             At("goblin_totempole", new Vector3(0f, ground, 2.6f), Vector3.zero, false);
-            Prop(new[] { "goblin_strawpile" }, new Vector2(-6f, -3f), CragAx, 0.1f);
+            Prop(new[] { "goblin_strawpile" }, new Vector2(-6f, -3f), 30f, 0.1f);
             Prop(new[] { "goblin_strawpile" }, new Vector2(5.5f, -4f), 200f, 0.1f);
-            Prop(new[] { "goblin_trashpile" }, new Vector2(-9f, SpiritsHeight), 60f, 0.1f);
+            Prop(new[] { "goblin_trashpile" }, new Vector2(-9f, 4.5f), 60f, 0.1f);
             Prop(new[] { "goblin_trashpile" }, new Vector2(9.5f, -1f), 140f, 0.1f);
 
             // Spawners sit 0.2 above the plateau.

@@ -66,7 +66,7 @@ namespace IslandsOfValheim
             })
             {
                 Vector3 at = offset;
-                SkyProp("bar_gold_stack", at, new Vector3(0f, 20 + n * FleetReach, 0f));
+                SkyProp("bar_gold_stack", at, new Vector3(0f, 20 + n * 70f, 0f));
                 for (int i = 0; i < 7; i++)
                 {
                     // The index runs on across heaps (n * 7 + i), so each heap continues the
@@ -76,7 +76,7 @@ namespace IslandsOfValheim
                     // gives a radius of about .87 and i = 6 about 1.18.
                     float rr = .75f + .45f * Mathf.Sqrt((i + .5f) / 7f);
                     Vector3 spot = OnDaisOrFloor(at + new Vector3(Mathf.Cos(ang) * rr, 0,
-                                                          Mathf.Sin(ang) * rr * FloorRise),
+                                                          Mathf.Sin(ang) * rr * 0.6f),
                                                  p, daisBase, daisZ, zEnd);
                     SkyProp(Riches[(n * 7 + i) % Riches.Length], spot, new Vector3(0, i * 47, 0));
                 }

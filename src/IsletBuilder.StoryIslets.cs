@@ -158,7 +158,7 @@ namespace IslandsOfValheim
                 SnapToWater = true,
                 RandomRotation = true,
                 ClearArea = false,
-                ExteriorRadius = CragAx,
+                ExteriorRadius = 30f,
                 MinAltitude = -1000, MaxAltitude = -6,
                 MinTerrainDelta = 0f, MaxTerrainDelta = 1000f,
                 MinDistance = minDistance,
@@ -182,7 +182,7 @@ namespace IslandsOfValheim
             StoneTower();
             RidgeGuard();
             float beaconDeg = cliffDeg - 28f;
-            Vector2 beaconAt = Polar(beaconDeg, PlateauAt(beaconDeg) + LargeScale);
+            Vector2 beaconAt = Polar(beaconDeg, PlateauAt(beaconDeg) + 2.5f);
             Vector3 beaconTurn = new Vector3(0, 90f - beaconDeg, 0);
             float beaconBottom = GroundMin(beaconAt.x, beaconAt.y, 1f) - 0.3f;
             // Base, pillar and beacon are stacked, each on the top of the one below. The fallbacks
@@ -192,7 +192,7 @@ namespace IslandsOfValheim
             beaconTop = Top(At(tier.BeaconPillar, new Vector3(beaconAt.x, beaconTop, beaconAt.y), beaconTurn, false), beaconTop + 2);
             At(IsletBeacons.PrefabName(tier), new Vector3(beaconAt.x, beaconTop, beaconAt.y), beaconTurn, false);
             float glasirDeg = cliffDeg - 52f;
-            PlaceNetworked(new[] { "IoV_StoryStone_Harbour" }, Polar(glasirDeg, PlateauAt(glasirDeg) + GlasirStature), 90f - glasirDeg, 0f);
+            PlaceNetworked(new[] { "IoV_StoryStone_Harbour" }, Polar(glasirDeg, PlateauAt(glasirDeg) + 1.2f), 90f - glasirDeg, 0f);
             PlaceDock(cliffDeg + 229f);
             PlaceWreck(cliffDeg + 194f);
             PlaceHints();
@@ -208,13 +208,13 @@ namespace IslandsOfValheim
             float plateauY = PlateauHeight;
             quietProps = true;
             Prop(new[] { "fire_pit" }, new Vector2(0.5f, -0.8f), 0, 0.05f);
-            Prop(new[] { "barrell_static", "barrell" }, new Vector2(-2.8f, 1.6f), FleetReach, 0.05f);
+            Prop(new[] { "barrell_static", "barrell" }, new Vector2(-2.8f, 1.6f), 70f, 0.05f);
             Prop(new[] { "CargoCrate", "dvergrprops_crate" }, new Vector2(2.6f, 2.4f), 25, 0.05f);
             Prop(new[] { "crypt_skeleton_laying" }, new Vector2(-1.6f, -2.6f), 40, 0.05f);
             Prop(new[] { "crypt_skeleton_laying" }, new Vector2(2.2f, -1.9f), 210, 0.05f);
             Prop(new[] { "bone_stack" }, new Vector2(-3.4f, -0.6f), 0, 0.1f);
-            Lying(new[] { "SwordBronze", "SwordIron" }, new Vector2(-0.9f, -2.2f), CragAx, 1.4f);
-            Lying(new[] { "AxeBronze", "AxeIron" }, new Vector2(1.6f, -1.2f), 140, GlasirStature);
+            Lying(new[] { "SwordBronze", "SwordIron" }, new Vector2(-0.9f, -2.2f), 30f, 1.4f);
+            Lying(new[] { "AxeBronze", "AxeIron" }, new Vector2(1.6f, -1.2f), 140, 1.2f);
             Lying(new[] { "SpearBronze", "SpearFlint" }, new Vector2(-2.4f, 0.4f), 80, 2f);
             // quietProps is set only for the loose props and is cleared before the networked
             // pieces.
@@ -272,10 +272,10 @@ namespace IslandsOfValheim
             StoryStones("IoV_StoryStone_Sigrun", 3);
             quietProps = true;
             float toward = cliffDeg + 205;
-            Prop(new[] { "crypt_skeleton_laying" }, Polar(toward, PlateauAt(toward) - GlasirStature), toward, 0.05f);
-            Lying(new[] { "SwordIron", "SwordBronze" }, Polar(toward + 9, PlateauAt(toward + 9) - FloorRise), toward + 60, 1.4f);
+            Prop(new[] { "crypt_skeleton_laying" }, Polar(toward, PlateauAt(toward) - 1.2f), toward, 0.05f);
+            Lying(new[] { "SwordIron", "SwordBronze" }, Polar(toward + 9, PlateauAt(toward + 9) - 0.6f), toward + 60, 1.4f);
             Prop(new[] { "crypt_skeleton_laying" }, Polar(toward - 150, PlateauAt(toward - 150) - 1.4f), toward + 100, 0.05f);
-            Lying(new[] { "AxeIron", "AxeBronze" }, Polar(toward - 141, PlateauAt(toward - 141) - 0.7f), toward + 20, GlasirStature);
+            Lying(new[] { "AxeIron", "AxeBronze" }, Polar(toward - 141, PlateauAt(toward - 141) - 0.7f), toward + 20, 1.2f);
             quietProps = false;
             PlaceNetworked(IsletFishing.PrefabName(tier), new Vector3(0, PlateauHeight, 0), 0f);
             PlaceNetworked("IoV_Story_SigrunWaters", new Vector3(0, PlateauHeight, 0), 0f);
@@ -292,7 +292,7 @@ namespace IslandsOfValheim
         {
             BeginStory("IoV_Story_Ormr", IsletTier.All[3], variant: 3, seedShift: 1000f);
             DvergrRuin();
-            PlaceNetworked("IoV_Story_OrmrChest", new Vector3(FishLong, FloorTop, -1.6f), 300f);
+            PlaceNetworked("IoV_Story_OrmrChest", new Vector3(1.8f, FloorTop, -1.6f), 300f);
             PlaceNetworked("IoV_Spawner_OrmrGuard", new Vector3(2.4f, FloorTop + 0.2f, 0.2f), 0f);
             StoryStones("IoV_StoryStone_Ormr", 3);
             OrmrsLastStone();
@@ -300,7 +300,7 @@ namespace IslandsOfValheim
             Prop(new[] { "crypt_skeleton_laying" }, new Vector2(5.8f, 2.4f), 200, 0.05f);
             Prop(new[] { "crypt_skeleton_laying" }, new Vector2(-5.2f, 4.2f), 30, 0.05f);
             Lying(new[] { "SwordSilver", "SwordIron" }, new Vector2(-3.2f, -5.6f), 110, 1.4f);
-            Lying(new[] { "MaceSilver", "MaceIron" }, new Vector2(3.6f, -5.4f), 20, GlasirStature);
+            Lying(new[] { "MaceSilver", "MaceIron" }, new Vector2(3.6f, -5.4f), 20, 1.2f);
             quietProps = false;
             DvergrColumn();
             RidgeGuard();
@@ -360,15 +360,15 @@ namespace IslandsOfValheim
             if (cache != null)
             {
                 Bounds far = SolidBounds(cache);
-                PlaceNetworked("IoV_Story_AshPiece", new Vector3(far.center.x, far.max.y + 0.08f, far.center.z), CragAx);
+                PlaceNetworked("IoV_Story_AshPiece", new Vector3(far.center.x, far.max.y + 0.08f, far.center.z), 30f);
             }
             else
             {
                 // Without the chest, the piece sits 0.3 m above the ground at the cache.
-                PlaceNetworked("IoV_Story_AshPiece", new Vector3(cachePos.x, Height(cachePos.x, cachePos.y) + 0.3f, cachePos.y), CragAx);
+                PlaceNetworked("IoV_Story_AshPiece", new Vector3(cachePos.x, Height(cachePos.x, cachePos.y) + 0.3f, cachePos.y), 30f);
             }
             EchoAt(1, cachePos, cacheDeg);
-            Prop(new[] { "grausten_pile" }, Polar(cacheDeg + 12f, PlateauAt(cacheDeg + 12f) - GlasirStature), 40, 0.2f);
+            Prop(new[] { "grausten_pile" }, Polar(cacheDeg + 12f, PlateauAt(cacheDeg + 12f) - 1.2f), 40, 0.2f);
             PlaceWreck(cliffDeg + 194f);
             PlaceDock(cliffDeg + 229f);
             PlaceHints();
@@ -647,11 +647,11 @@ namespace IslandsOfValheim
             {
                 taken.Add(instance.m_position);
             }
-            for (float radius = from; radius < 10000f; radius += ArenaReach)
+            for (float radius = from; radius < 10000f; radius += 64f)
             {
-                // The step count keeps samples about ArenaReach apart along each ring, with at
+                // The step count keeps samples about 64 m apart along each ring, with at
                 // least 16 per ring. At 900 m and a 50 m step that is 113 samples.
-                int steps = Mathf.Max(16, Mathf.RoundToInt(radius * 2f * Mathf.PI / ArenaReach));
+                int steps = Mathf.Max(16, Mathf.RoundToInt(radius * 2f * Mathf.PI / 64f));
                 for (int step = 0; step < steps; step++)
                 {
                     float angle = step * Mathf.PI * 2f / steps;

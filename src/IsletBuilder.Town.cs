@@ -56,11 +56,11 @@ internal static partial class IsletBuilder
 
         // How far out the water is deep enough under the whole hull.
         float depth = plateau + 4f;
-        while (depth < plateau + RockDepth && !Deep(u, side, depth, shipLong, keep, shipBeam)) depth += 0.5f;
+        while (depth < plateau + 150f && !Deep(u, side, depth, shipLong, keep, shipBeam)) depth += 0.5f;
         float center = depth + shipLong * 0.5f; // the ship's own center
-        // The pier runs at least DuelRadius out and reaches to 3 m short of the ship's far end.
+        // The pier runs at least 10 m out and reaches to 3 m short of the ship's far end.
         // Depth 30 and length 20 end it at 47.
-        float end = Mathf.Max(plateau + DuelRadius, depth + shipLong - 3f);
+        float end = Mathf.Max(plateau + 10f, depth + shipLong - 3f);
         float land = -1f; // the landing, where the shallows are clear, if there is one
         // Tries plateau+1, +3, +5, +7 and +9; each needs a 5 by 6 m patch below 0.8, from r-1 to
         // r+3 along and 1 to 3 m either side. The first clear one wins; otherwise land stays -1.
@@ -109,9 +109,9 @@ internal static partial class IsletBuilder
                 // each with a 0.6 chance, and draws from villageRandom only then. Adding or
                 // dropping a draw shifts every later random placement.
                 bool board = band > 0 || n < 3 && villageRandom.NextDouble() < 0.6; // a start is laid hard
-                // Near the landing, from 0.5 m before it to LargeScale past it, posts in bands 1
+                // Near the landing, from 0.5 m before it to 2.5 m past it, posts in bands 1
                 // and 2 stand taller.
-                bool mast = band > 0 && land > 0f && l > land - 0.5f && l < land + LargeScale;
+                bool mast = band > 0 && land > 0f && l > land - 0.5f && l < land + 2.5f;
                 Vector2 m = u * l;
                 if (board)
                 {
@@ -127,7 +127,7 @@ internal static partial class IsletBuilder
                         float ground = Height(q.x, q.y);
                         // A pole starts 0.3 m below ground and ends at this height. Band 0 with no
                         // board gets a stub no higher than the deck at 1.1.
-                        float point = band == 0 && !board ? Mathf.Min(1.1f, ground + GlasirStature) : mast ? LargeScale * 0.42f : LeafWide;
+                        float point = band == 0 && !board ? Mathf.Min(1.1f, ground + 1.2f) : mast ? 2.5f * 0.42f : 1.7f;
                         Pole(new Vector3(q.x, ground - 0.3f, q.y), point - ground + 0.3f, stage);
                     }
                 }
@@ -140,8 +140,8 @@ internal static partial class IsletBuilder
                 PlaceWreck(deg + 40f);
 
                 // A barrel at the pier's foot, off to its side.
-                Vector2 p = u * (plateau + 2f) + side * SpiritsHeight;
-                SpProp(new[] { "barrell" }, new Vector3(p.x, Height(p.x, p.y), p.y), FleetReach, false);
+                Vector2 p = u * (plateau + 2f) + side * 4.5f;
+                SpProp(new[] { "barrell" }, new Vector3(p.x, Height(p.x, p.y), p.y), 70f, false);
             }
             else
             {
@@ -159,12 +159,12 @@ internal static partial class IsletBuilder
                         {
                             Vector2 m = u * l + side * s * 2.9f;
                             float ground = Height(m.x, m.y);
-                            Pole(new Vector3(m.x, ground - 0.3f, m.y), LeafWide - ground + 0.3f, stage);
+                            Pole(new Vector3(m.x, ground - 0.3f, m.y), 1.7f - ground + 0.3f, stage);
                         }
 
                     // Two barrels and a chest on the landing.
                     Vector2 aBase = u * (land - 0.3f) + side * 2.2f, aShort = u * (land + 0.8f) + side * 2.3f, aLong = u * (land + 2.2f) + side * 2.2f;
-                    SpProp(new[] { "barrell" }, new Vector3(aBase.x, 1.1f, aBase.y), DuelRadius, false);
+                    SpProp(new[] { "barrell" }, new Vector3(aBase.x, 1.1f, aBase.y), 10f, false);
                     SpProp(new[] { "barrell" }, new Vector3(aShort.x, 1.1f, aShort.y), 50f, false);
                     SpProp(new[] { "piece_chest_wood" }, new Vector3(aLong.x, 1.1f, aLong.y), yaw + 90f, false);
                 }
@@ -195,7 +195,7 @@ internal static partial class IsletBuilder
                     }
 
                     // A fisher near the pier's end, looking across it.
-                    Vector2 mast = u * (end - 2.6f) - side * FloorRise;
+                    Vector2 mast = u * (end - 2.6f) - side * 0.6f;
                     // Stands on the side away from the ship and faces further away from it.
                     SoulSpot attendant = SoulAt(new Vector3(mast.x, 1.1f, mast.y), new Vector3(-side.x, 0f, -side.y), "FishingRod");
                     Talks(attendant, "$iov_brimsoul_talk1", "$iov_brimsoul_fisher1", "$iov_brimsoul_talk4", "$iov_brimsoul_fisher2");
@@ -212,7 +212,7 @@ internal static partial class IsletBuilder
                     else
                     {
                         // No landing: the talker stands at the pier's foot, facing the ship.
-                        Vector2 farSoul = u * (plateau + 2f) - side * FloorRise;
+                        Vector2 farSoul = u * (plateau + 2f) - side * 0.6f;
                         SoulSpot shortDuel = SoulAt(new Vector3(farSoul.x, 1.1f, farSoul.y), new Vector3(hull.x - farSoul.x, 0f, hull.y - farSoul.y));
                         shortDuel.who = 2;
                         shortDuel.talks = true;
@@ -224,7 +224,7 @@ internal static partial class IsletBuilder
         Taken(foot, 4f);
         // Circles every 3 m down the pier keep later pieces and posts off it.
         for (float r = plateau - 3f; r < end; r += 3f) Taken(u * r, 3.2f);
-        if (land > 0f) Taken(u * (land + 1f), SpiritsHeight);
+        if (land > 0f) Taken(u * (land + 1f), 4.5f);
 
         // A cleared way along the pier, wider at the landing.
         for (float r = plateau - 1f; r < end; r += 1.5f)
@@ -421,16 +421,16 @@ internal static partial class IsletBuilder
                         // is taken and of the lanes themselves; a rail joins two posts in a row.
                         Vector2 prev = Vector2.zero;
                         bool lit = false;
-                        // Posts every LargeScale, 1.5 m into the first stretch and GlasirStature
-                        // into later ones, stopping GlasirStature short of each stretch's end.
-                        for (float l = j == 1 ? 1.5f : GlasirStature; l <= points - GlasirStature; l += LargeScale)
+                        // Posts every 2.5 m, 1.5 m into the first stretch and 1.2 m
+                        // into later ones, stopping 1.2 m short of each stretch's end.
+                        for (float l = j == 1 ? 1.5f : 1.2f; l <= points - 1.2f; l += 2.5f)
                         {
-                            Vector2 pole = a + forward * l + river * side * (width + FloorRise);
-                            // Keeps the lane's last LargeScale free of posts, and posts off every
+                            Vector2 pole = a + forward * l + river * side * (width + 0.6f);
+                            // Keeps the lane's last 2.5 m free of posts, and posts off every
                             // painted lane.
-                            bool ok = along + l < total - LargeScale && PostFree(pole.x, pole.y) && OffLanes(pole.x, pole.y, width + 0.35f);
+                            bool ok = along + l < total - 2.5f && PostFree(pole.x, pole.y) && OffLanes(pole.x, pole.y, width + 0.35f);
                             bool here = ok && (band > 0 || villageRandom!.NextDouble() < 0.35);
-                            if (here) Pole(new Vector3(pole.x, Height(pole.x, pole.y) - 0.1f, pole.y), GlasirStature, stage);
+                            if (here) Pole(new Vector3(pole.x, Height(pole.x, pole.y) - 0.1f, pole.y), 1.2f, stage);
                             // A rail only between two placed posts in a row within one stretch;
                             // prev resets per stretch, so no rail crosses a corner.
                             if (here && lit && band > 0) Rail(new Vector3(prev.x, Height(prev.x, prev.y) + 0.85f, prev.y), new Vector3(pole.x, Height(pole.x, pole.y) + 0.85f, pole.y), stage);

@@ -11,7 +11,7 @@ namespace IslandsOfValheim
         {
             for (int i = 0; i < 10; i++)
             {
-                float a = i * Mathf.PI * 2f / DuelRadius;
+                float a = i * Mathf.PI * 2f / 10f;
                 Vector3 p = new Vector3(DuelRing.x + Mathf.Cos(a) * DuelRadius, 0f, DuelRing.y + Mathf.Sin(a) * DuelRadius);
                 GameObject col = SkyProp("blackmarble_column_3", p, new Vector3(0f, -a * Mathf.Rad2Deg, 0f));
                 if (col != null)
@@ -19,10 +19,10 @@ namespace IslandsOfValheim
             }
             for (int i = 0; i < 5; i++)
             {
-                // Odd multiples of PI/DuelRadius fall halfway between two column angles; i*4+1
+                // Odd multiples of PI/10 fall halfway between two column angles; i*4+1
                 // gives 1, 5, 9, 13, 17, so a torch stands in every second gap, 1.5 m outside the
                 // column circle.
-                float a = (i * 4 + 1f) * Mathf.PI / DuelRadius;   // between columns
+                float a = (i * 4 + 1f) * Mathf.PI / 10f;   // between columns
                 Lamp("piece_groundtorch_blue", "MountainKit_brazier",
                      new Vector3(DuelRing.x + Mathf.Cos(a) * (DuelRadius + 1.5f), 0f, DuelRing.y + Mathf.Sin(a) * (DuelRadius + 1.5f)));
             }
@@ -44,7 +44,7 @@ namespace IslandsOfValheim
             {
                 // (i*3+1) lands on the angles of columns 1, 4 and 7; the vector below points from
                 // the column toward the ring's centre.
-                float a = (i * 3 + 1f) * Mathf.PI * 2f / DuelRadius;
+                float a = (i * 3 + 1f) * Mathf.PI * 2f / 10f;
                 Vector3 outward = new Vector3(-Mathf.Cos(a), 0f, -Mathf.Sin(a));
                 // just inside a column, facing the middle of the ring
                 Vector3 p = new Vector3(DuelRing.x, 0f, DuelRing.y) - outward * 9.2f;
@@ -74,7 +74,7 @@ namespace IslandsOfValheim
             tree.transform.localScale = Vector3.Scale(tree.transform.localScale, new Vector3(grow, grow * GlasirStature, grow));
 
             // the leaves gold, the bark and wood left as they are
-            Recolor.Shift gold = Recolor.ToHue(0.115f, 0.9f, LeafWide);
+            Recolor.Shift gold = Recolor.ToHue(0.115f, 0.9f, 1.7f);
             List<string> leaves = new List<string>(), wood = new List<string>();
             foreach (var r in tree.GetComponentsInChildren<Renderer>(true))
             {
@@ -107,8 +107,8 @@ namespace IslandsOfValheim
             // two warm lights in the grown tree, measured on its new size
             Bounds now = SkyBounds(tree);
             float ground = G(GlasirAt.x, GlasirAt.y);
-            GlasirLight(tree, Mathf.Lerp(ground, now.max.y, 0.42f), NoBuildRadius, 1.4f);
-            GlasirLight(tree, Mathf.Lerp(ground, now.max.y, 0.72f), RingR, 1.9f);
+            GlasirLight(tree, Mathf.Lerp(ground, now.max.y, 0.42f), 15f, 1.4f);
+            GlasirLight(tree, Mathf.Lerp(ground, now.max.y, 0.72f), 11f, 1.9f);
             Plugin.Debug("Valhalla: Glasir, an oak " + crown.ToString("F1") + " m round and " + tip.ToString("F1") + " m tall, grown x"
                 + grow.ToString("F2") + " to " + (Mathf.Max(now.size.x, now.size.z) * 0.5f).ToString("F1") + " m round, "
                 + now.max.y.ToString("F1") + " m tall; gold: " + (leaves.Count > 0 ? string.Join(", ", leaves.ToArray()) : "nothing")
@@ -136,11 +136,11 @@ namespace IslandsOfValheim
             // trees, the real ones, each only on the rock
             Vector2[] at =
             {
-                new Vector2(-56f, GlasirTallest), new Vector2(-47f, 32f), new Vector2(Bottom, 28f),
-                new Vector2(-62f, 4f), new Vector2(-29f, GlasirTallest), new Vector2(-58f, -14f), new Vector2(-36f, -22f),
-                new Vector2(StaveFront, 46f),
+                new Vector2(-56f, 22f), new Vector2(-47f, 32f), new Vector2(-30f, 28f),
+                new Vector2(-62f, 4f), new Vector2(-29f, 22f), new Vector2(-58f, -14f), new Vector2(-36f, -22f),
+                new Vector2(26f, 46f),
                 new Vector2(50f, 34f), new Vector2(-22f, 50f),
-                new Vector2(FleetReach, 8f)
+                new Vector2(70f, 8f)
             };
             string[] tree = { "Birch1_aut", "Birch2_aut", "Birch1_aut", "Oak1", "Birch2_aut" };
             for (int i = 0; i < at.Length; i++)
@@ -148,7 +148,7 @@ namespace IslandsOfValheim
                     SkyPlant(tree[i % tree.Length], at[i].x, at[i].y, i * 67f, 0.1f);
             Vector3[] limbs =
             {
-                new Vector3(Yard.x + NoBuildRadius, 0f, Yard.y + 6f), new Vector3(Yard.x + 16f, 0f, Yard.y - 5f),
+                new Vector3(Yard.x + 15f, 0f, Yard.y + 6f), new Vector3(Yard.x + 16f, 0f, Yard.y - 5f),
                 new Vector3(Yard.x + 7f, 0f, Yard.y - 13f),
                 new Vector3(Yard.x - 6f, 0f, Yard.y - 13.5f), new Vector3(Yard.x - 18.5f, 0f, Yard.y - 12.5f)
             };
@@ -156,7 +156,7 @@ namespace IslandsOfValheim
             // limbs has points.
             string[] pair = { "Oak1", "Beech1", "Birch1", "Beech_small1", "Beech_small2" };
             for (int i = 0; i < limbs.Length; i++)
-                if (OnRock(limbs[i].x, limbs[i].z, DuelRadius) && !NearMemorial(limbs[i].x, limbs[i].z, 4f))
+                if (OnRock(limbs[i].x, limbs[i].z, 10f) && !NearMemorial(limbs[i].x, limbs[i].z, 4f))
                     SkyPlant(pair[i], limbs[i].x, limbs[i].z, i * 113f + 20f, 0.1f);
             // dandelions in a spiral round the yard
             for (int i = 0; i < 160; i++)
@@ -180,21 +180,21 @@ namespace IslandsOfValheim
                     // thin is a slow field, about 20 m to a feature, that chooses what grows. The
                     // offsets keep its sample apart from fine's.
                     float thin = Mathf.PerlinNoise(right * 0.05f + 300f, along * 0.05f + 77f);
-                    float fine = Mathf.PerlinNoise(right * 0.9f + RingR, along * 0.9f + 3f);   // the small-scale pattern over the field
+                    float fine = Mathf.PerlinNoise(right * 0.9f + 11f, along * 0.9f + 3f);   // the small-scale pattern over the field
                     if (fine < 0.35f) continue;                               // bare ground by the fine noise too
                     string prefab; float by = 0f;
                     // The bands of thin run: below 0.32 shrubs, then flax to 0.50, thistle to
                     // 0.58, rock to 0.65, mushroom to 0.72, then dandelions. fine is at least 0.35
                     // here, so the shrub index is never negative.
-                    if (thin < 0.32f) { prefab = shrubs[(int)(fine * DuelRadius) % shrubs.Length]; by = 0.1f; }   // shrubs
+                    if (thin < 0.32f) { prefab = shrubs[(int)(fine * 10f) % shrubs.Length]; by = 0.1f; }   // shrubs
                     else if (thin < 0.50f) prefab = "Pickable_Flax_Wild";
                     else if (thin < 0.58f) prefab = "Pickable_Thistle";
-                    else if (thin < 0.65f) { prefab = fine > FloorRise ? "Rock_4" : "Rock_7_meadows"; by = 0.15f; }
+                    else if (thin < 0.65f) { prefab = fine > 0.6f ? "Rock_4" : "Rock_7_meadows"; by = 0.15f; }
                     else if (thin < 0.72f) prefab = "Pickable_Mushroom";
                     else prefab = "Pickable_Dandelion";
                     // The yaw comes from the position, so a spot gets the same turn on every
                     // build, and Repeat keeps it within 0 to 360.
-                    SkyPlant(prefab, right, along, Mathf.Repeat(right * 37f + along * RingR, 360f), by);
+                    SkyPlant(prefab, right, along, Mathf.Repeat(right * 37f + along * 11f, 360f), by);
                     // flowers thicken: three more a pace or so away, for the flax and the dandelions
                     if (prefab == "Pickable_Flax_Wild" || prefab == "Pickable_Dandelion")
                         for (int k = 0; k < 3; k++)
@@ -238,13 +238,13 @@ namespace IslandsOfValheim
 
         internal static Vector2 MemorialAt(float t)
         {
-            return Bezier(new Vector2(-6f, ValhallaArrival.z + 4f), new Vector2(-34f, -46f), new Vector2(Feast.x + 9f, Feast.y - DuelRadius - 2f), t);
+            return Bezier(new Vector2(-6f, ValhallaArrival.z + 4f), new Vector2(-34f, -46f), new Vector2(Feast.x + 9f, Feast.y - 10f - 2f), t);
         }
 
         private static void Lookout()
         {
             float wz = LookoutZ;
-            float[] tiers = { 14f, RingR, 8f, 5f };
+            float[] tiers = { 14f, 11f, 8f, 5f };
             float[] top = new float[tiers.Length];
             float at = 0f;
             for (int i = 0; i < tiers.Length; i++)
@@ -304,9 +304,9 @@ namespace IslandsOfValheim
         // the feast: six oak tables with benches, a fire pit, torches and a shelter
         private static void BrimFeast()
         {
-            // Two rows at ±NetA, each with tables at z −6, 0 and 6. The 6.01 bound keeps the last
+            // Two rows at ±4.2, each with tables at z −6, 0 and 6. The 6.01 bound keeps the last
             // table if the sums round low.
-            foreach (float x in new[] { Feast.x - NetA, Feast.x + NetA })
+            foreach (float x in new[] { Feast.x - 4.2f, Feast.x + 4.2f })
                 for (float z = Feast.y - 6f; z <= Feast.y + 6.01f; z += 6f)
                 {
                     Vector3 at = new Vector3(x, 0f, z);

@@ -218,7 +218,7 @@ namespace IslandsOfValheim
       AlongZ(meal, at);
       // The cup offsets are capped at 2.2 along and 0.45 across, and kept in from the table's ends
       // and sides.
-      float dz = Mathf.Min(2.2f, b.size.z * 0.5f - FloorRise), dx = Mathf.Min(0.45f, b.size.x * 0.5f - 0.35f);
+      float dz = Mathf.Min(2.2f, b.size.z * 0.5f - 0.6f), dx = Mathf.Min(0.45f, b.size.x * 0.5f - 0.35f);
       int n = 0;
       foreach (float ze in new float[] { -dz, dz }) foreach (float xe in new float[] { -dx, dx })
         { string cup = (n + k) % 4 == 3 ? TankardNames[1] : TankardNames[0]; // one cup in four the second kind
@@ -324,7 +324,7 @@ namespace IslandsOfValheim
       Vector3 dock = at + new Vector3(0f, -0.5f, 0f) - face * 0.3f; dock.y = G(dock.x, dock.z) - 0.5f;
       GameObject spear = SkyItem(SpearNames[n % SpearNames.Length], dock, face, Vector3.up, false, true);
       float tip = spear != null ? SkySolid(spear).center.x : dock.x;
-      Vector3 lean = (face + Vector3.up * Thin).normalized;
+      Vector3 lean = (face + Vector3.up * 0.26f).normalized;
       Vector3 rest = at + new Vector3(0f, -0.05f, 0f);
       string shield = ShieldNames[(n * 3 + 1) % ShieldNames.Length];
       // Steps through the shields until a readable one is found. If none is, the last one tried is
@@ -352,7 +352,7 @@ namespace IslandsOfValheim
     }
 
     // Moves the leaning piece so its far tip rests against the support at the tip's height; where
-    // that would take more than FloorRise, it is left where it is and noted.
+    // that would take more than 0.6, it is left where it is and noted.
     private static void RestOn(GameObject leaning, GameObject support, Vector3 toward)
     {
       toward = new Vector3(toward.x, 0f, toward.z).normalized;
@@ -380,7 +380,7 @@ namespace IslandsOfValheim
       else { Bounds b = SkyBounds(support); centre = b.center; along = Vector3.Dot(centre, toward); how += ", the shaft's middle"; }
       // Moves along the way onto the face, and sideways to line up with the shaft's centre.
       Vector3 set = toward * (along - Vector3.Dot(hi, toward)) + across * Vector3.Dot(centre - hi, across);
-      if (set.magnitude > FloorRise) { checks.Add(leaning.name + ": would have to move " + set.magnitude.ToString("F2") + " m to rest on " + support.name + " (by " + how + "); left by its box"); return; }
+      if (set.magnitude > 0.6f) { checks.Add(leaning.name + ": would have to move " + set.magnitude.ToString("F2") + " m to rest on " + support.name + " (by " + how + "); left by its box"); return; }
       leaning.transform.localPosition += set;
       Plugin.Debug("Valhalla: " + leaning.name + " rests on " + support.name + " at " + hi.y.ToString("F2") + " m up, by " + how + " (moved " + set.magnitude.ToString("F3") + ")");
     }

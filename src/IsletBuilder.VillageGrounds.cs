@@ -114,7 +114,7 @@ static partial class IsletBuilder
                     // posts.
                     if (Mathf.Abs(dx) > 2.99f || Mathf.Abs(dz) > 2.99f)
                     {
-                        Pole(new Vector3(at.x + dx, railY, at.y + dz), DoorScale, wear);
+                        Pole(new Vector3(at.x + dx, railY, at.y + dz), 1.25f, wear);
                     }
                 }
             }
@@ -130,7 +130,7 @@ static partial class IsletBuilder
             }
 
             // The rail beams.
-            var beamY = railY + GlasirStature;
+            var beamY = railY + 1.2f;
             Beam(new Vector3(at.x - 3f, beamY, at.y - 3f), new Vector3(at.x + 3f, beamY, at.y - 3f), wear);
             Beam(new Vector3(at.x - 3f, beamY, at.y + 3f), new Vector3(at.x + 3f, beamY, at.y + 3f), wear);
             Beam(new Vector3(at.x - 3f, beamY, at.y - 3f), new Vector3(at.x - 3f, beamY, at.y + 3f), wear);
@@ -190,7 +190,7 @@ static partial class IsletBuilder
                 var light = lamplight.AddComponent<Light>();
                 light.type = LightType.Point;
                 light.color = new Color(1f, 0.75f, 0.45f);
-                light.range = LargeScale * 18f;
+                light.range = 2.5f * 18f;
                 light.intensity = 2.2f;
                 light.shadows = LightShadows.None;
             }
@@ -253,7 +253,7 @@ static partial class IsletBuilder
                 var pos = new Vector3(at.x + px, Height(at.x + px, at.y + pz), at.y + pz);
                 // rows is indexed by band modulo its length, so band must stay non-negative. C# %
                 // keeps a negative sign, and a negative index throws.
-                int band = Mathf.RoundToInt(pz + LargeScale);
+                int band = Mathf.RoundToInt(pz + 2.5f);
                 parent = stageGroups[2];  // every crop is Late-owned
                 SpProp(rows[band % rows.Length], pos, (float)villageRandom.NextDouble() * 360f);
                 if (villageRandom.NextDouble() < 0.25)

@@ -154,7 +154,7 @@ namespace IslandsOfValheim
                     break;
                 case Trade.Fisher:
                     Out(SpProp(new[] { "barrell" }, new Vector3(off + 1f, 0f, -1.5f), 0f, false, -1, false, false, null), +1f, off);
-                    Out(SpProp(new[] { "wood_stack" }, new Vector3(off + 1f, 0f, GlasirStature), 90f, false, -1, false, false, null), +1f, off);
+                    Out(SpProp(new[] { "wood_stack" }, new Vector3(off + 1f, 0f, 1.2f), 90f, false, -1, false, false, null), +1f, off);
                     break;
                 case Trade.Brewer:
                     // Yaws of -80, -32 and 16 degrees, so the barrels don't all stand alike.

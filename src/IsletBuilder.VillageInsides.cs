@@ -143,7 +143,7 @@ namespace IslandsOfValheim
 
                 // Sconces along the long walls.
                 foreach (char wall in new[] { 'L', 'R' })
-                foreach (float along in new[] { -side + 3f, -side + 9.7f, side - SpiritsHeight })
+                foreach (float along in new[] { -side + 3f, -side + 9.7f, side - 4.5f })
                 {
                     Sconce(wall, along, 2.2f, back, side);
                 }
@@ -207,25 +207,25 @@ namespace IslandsOfValheim
                 case Trade.Smith:
                     P(new[] { "forge" }, -1.6f, side - 1f, 180f, ' ', back, side, 'B');
                     GameObject grate = P(new[] { "forge_ext1", "forge_ext2" },
-                        -back + FloorRise, side - 3.5f, 90f, ' ', back, side, 'L');
+                        -back + 0.6f, side - 3.5f, 90f, ' ', back, side, 'L');
                     if (grate != null)
                     {
                         Bounds near = LocalBounds(grate);
-                        SoulSpot water = SoulAt(new Vector3(near.max.x + FloorRise, 0f, near.center.z), Vector3.left, "Hammer", 1.4f);
+                        SoulSpot water = SoulAt(new Vector3(near.max.x + 0.6f, 0f, near.center.z), Vector3.left, "Hammer", 1.4f);
                         water.chest = "ArmorLeatherChest";
                         Talks(water, "$iov_brimsoul_smith1", "$iov_brimsoul_smith2", "$iov_brimsoul_smith3");
                     }
                     P(new[] { "piece_workbench" }, back - 1f, 1f, -90f, 'z', back, side, 'R');
-                    P(chest, back - 0.5f, side - FloorRise, -90f, ' ', back, side, 'R', 'B');
+                    P(chest, back - 0.5f, side - 0.6f, -90f, ' ', back, side, 'R', 'B');
                     P(rest, back - 1f, -side + 2.4f, 0f, 'z', back, side, 'R');
-                    SpProp(torch, new Vector3(-back + FloorRise, 0f, -side + 0.8f), 0f, false, -1, true);
+                    SpProp(torch, new Vector3(-back + 0.6f, 0f, -side + 0.8f), 0f, false, -1, true);
                     Sconce('B', 1.3f, 1.6f, back, side);
                     Sconce('L', -1.5f, 1.6f, back, side);
                     SpProp(new[] { "rug_wolf", "rug_fur" }, new Vector3(0.5f, 0.02f, -0.8f));
                     break;
                 case Trade.Weaver:
                     P(rest, -back + 1.6f, side - 1f, 90f, 'x', back, side, 'L', 'B');
-                    P(chest, back - 0.5f, side - FloorRise, -90f, ' ', back, side, 'R', 'B');
+                    P(chest, back - 0.5f, side - 0.6f, -90f, ' ', back, side, 'R', 'B');
                     // The weaver stands at the wheel's inner side.
                     GameObject loom = P(new[] { "piece_spinningwheel" }, back - 1f, 0.5f, -90f, ' ', back, side, 'R');
                     if (loom != null)
@@ -242,7 +242,7 @@ namespace IslandsOfValheim
                     {
                         SpSeat(bench, new Vector3(LocalBounds(laid).center.x, 0f, LocalBounds(laid).max.z + 0.55f), Vector3.back);
                     }
-                    SpProp(torch, new Vector3(-back + FloorRise, 0f, -side + 0.8f), 0f, false, -1, true);
+                    SpProp(torch, new Vector3(-back + 0.6f, 0f, -side + 0.8f), 0f, false, -1, true);
                     Sconce('B', 1f, 1.6f, back, side);
                     Sconce('R', -2.2f, 1.6f, back, side);
                     SpProp(new[] { "rug_fur", "rug_deer" }, new Vector3(-0.5f, 0.02f, 1f), 90f);
@@ -256,8 +256,8 @@ namespace IslandsOfValheim
                     {
                         SoulOn(SpSeat(bench, new Vector3(LocalBounds(sawn).max.x + 0.55f, 0f, LocalBounds(sawn).center.z), Vector3.left), 0f, true, "");
                     }
-                    P(chest, back - 0.5f, GlasirStature, -90f, ' ', back, side, 'R');
-                    P(keg, back - 0.5f, -side + FloorRise, 0f, ' ', back, side, 'R', 'F');
+                    P(chest, back - 0.5f, 1.2f, -90f, ' ', back, side, 'R');
+                    P(keg, back - 0.5f, -side + 0.6f, 0f, ' ', back, side, 'R', 'F');
                     P(keg, back - 0.5f, -side + 1.6f, 40f, ' ', back, side, 'R');
                     SpProp(torch, new Vector3(-back + 0.5f, 0f, -side + 0.8f), 0f, false, -1, true);
                     Sconce('L', -2.5f, 1.6f, back, side);
@@ -265,13 +265,13 @@ namespace IslandsOfValheim
                     SpProp(new[] { "rug_deer", "rug_fur" }, new Vector3(0.3f, 0.02f, -1.2f));
                     break;
                 case Trade.Brewer:
-                    P(new[] { "fermenter" }, -back + GlasirStature, side - 1f, 180f, ' ', back, side, 'B', 'L');
-                    P(new[] { "fermenter" }, FloorRise, side - 1f, 180f, ' ', back, side, 'B');
+                    P(new[] { "fermenter" }, -back + 1.2f, side - 1f, 180f, ' ', back, side, 'B', 'L');
+                    P(new[] { "fermenter" }, 0.6f, side - 1f, 180f, ' ', back, side, 'B');
                     // Kegs stacked in the front corner.
-                    P(keg, -back + 0.5f, -side + FloorRise, 0f, ' ', back, side, 'L', 'F');
-                    P(keg, -back + 0.5f, -side + 1.6f, CragAx, ' ', back, side, 'L');
-                    P(keg, -back + 1.4f, -side + FloorRise, FleetReach, ' ', back, side, 'F');
-                    GameObject mead = P(table, -back + 1f, GlasirStature, 0f, 'z', back, side, 'L');
+                    P(keg, -back + 0.5f, -side + 0.6f, 0f, ' ', back, side, 'L', 'F');
+                    P(keg, -back + 0.5f, -side + 1.6f, 30f, ' ', back, side, 'L');
+                    P(keg, -back + 1.4f, -side + 0.6f, 70f, ' ', back, side, 'F');
+                    GameObject mead = P(table, -back + 1f, 1.2f, 0f, 'z', back, side, 'L');
                     SpLaid(mead, 13);
                     if (mead != null)
                     {
@@ -280,7 +280,7 @@ namespace IslandsOfValheim
                     }
                     P(rest, back - 1f, 2f, 0f, 'z', back, side, 'R');
                     P(chest, back - 0.5f, -1.2f, -90f, ' ', back, side, 'R');
-                    SpProp(torch, new Vector3(back - FloorRise, 0f, -side + 0.8f), 0f, false, -1, true);
+                    SpProp(torch, new Vector3(back - 0.6f, 0f, -side + 0.8f), 0f, false, -1, true);
                     Sconce('L', -2f, 1.6f, back, side);
                     Sconce('R', -3.5f, 1.6f, back, side);
                     SpProp(new[] { "rug_fur", "rug_wolf" }, new Vector3(1f, 0.02f, -3f));
@@ -306,10 +306,10 @@ namespace IslandsOfValheim
                         // Only pieces whose first prefab name is exactly bed give warmth.
                         if (piece.Prefab[0] == bed)
                         {
-                            Warmth(piece.At + Vector3.up * FloorRise, 2.2f);
+                            Warmth(piece.At + Vector3.up * 0.6f, 2.2f);
                         }
                     }
-                    SpProp(new[] { "rug_deer", "rug_fur" }, new Vector3(FloorRise, 0.02f, 1f));
+                    SpProp(new[] { "rug_deer", "rug_fur" }, new Vector3(0.6f, 0.02f, 1f));
                     break;
             }
         }
@@ -338,7 +338,7 @@ namespace IslandsOfValheim
 
         /// <summary>
         /// Called like P, with half the width as side and half the length as back. The piece sits
-        /// FloorRise in from the wall plane, which is 0.15 inside the half-size.
+        /// 0.6 in from the wall plane, which is 0.15 inside the half-size.
         /// </summary>
         private static GameObject Sconce(char wall, float along, float y,
             float side, float back)
@@ -348,7 +348,7 @@ namespace IslandsOfValheim
                 : wall == 'R' ? Vector3.left
                 : wall == 'B' ? Vector3.back : Vector3.forward;
             float wallZ = horizontal ? side - 0.15f : back - 0.15f;
-            Vector3 at = -toward * (wallZ - FloorRise)
+            Vector3 at = -toward * (wallZ - 0.6f)
                 + (horizontal ? new Vector3(0f, 0f, along) : new Vector3(along, 0f, 0f));
             // Without a wall sconce, a standing torch by the wall.
             Vector3 standing = SconceLean();

@@ -61,7 +61,7 @@ namespace IslandsOfValheim
             Vector2 spot;
             Quaternion turn;
             float unused;
-            RidgeSpot(LargeScale, out spot, out turn, out unused);
+            RidgeSpot(2.5f, out spot, out turn, out unused);
             // The offset is set in the ridge's frame: 0.6 m to its left and 1.7 m back, whichever
             // way the ridge faces.
             Vector3 off = turn * new Vector3(-0.6f, 0f, -1.7f);
@@ -73,7 +73,7 @@ namespace IslandsOfValheim
             GameObject holder = new GameObject("IoV_HrafnStone");
             holder.transform.SetParent(parent, false);
             float yaw = turn.eulerAngles.y + 180f;
-            holder.transform.localPosition = new Vector3(at.x, GroundMin(at.x, at.y, FloorRise), at.y);
+            holder.transform.localPosition = new Vector3(at.x, GroundMin(at.x, at.y, 0.6f), at.y);
             holder.transform.localRotation = Quaternion.Euler(0f, yaw, 0f);
 
             stone.transform.SetParent(holder.transform, false);
@@ -100,13 +100,13 @@ namespace IslandsOfValheim
         private static void OrmrsLastStone()
         {
             float deg = cliffDeg - 85f;
-            Vector2 at = Polar(deg, PlateauAt(deg) - FloorRise);
+            Vector2 at = Polar(deg, PlateauAt(deg) - 0.6f);
             GameObject stone = Copy(new[] { "RuneStone_Mistlands", "RuneStone_Meadows" }, new Vector3(0f, 90f - deg, 0f), 0f, true);
             if (stone == null) { Plugin.Debug("T2: no rune stone for Ormr"); return; }
 
             Bounds b = LocalBounds(stone);
             // Sunk 0.2 m below the lowest ground point.
-            Move(stone, b, new Vector3(at.x, GroundMin(at.x, at.y, FloorRise) - 0.2f, at.y), false);
+            Move(stone, b, new Vector3(at.x, GroundMin(at.x, at.y, 0.6f) - 0.2f, at.y), false);
             stone.name = "IoV_OrmrLastStone";
             OrmrsStone os = stone.AddComponent<OrmrsStone>();
             Vector2 ambush = Polar(deg, PlateauAt(deg) * 0.45f);
@@ -115,7 +115,7 @@ namespace IslandsOfValheim
             // two eggs beside it; a missing one is not worth a warning
             quietProps = true;
             Prop(new[] { "SeekerEgg" }, Polar(deg + 7f, PlateauAt(deg + 7f) - 1.4f), deg * 3f, 0.15f);
-            Prop(new[] { "SeekerEgg" }, Polar(deg - 6f, PlateauAt(deg - 6f) - FishLong), deg * 5f, 0.2f);
+            Prop(new[] { "SeekerEgg" }, Polar(deg - 6f, PlateauAt(deg - 6f) - 1.8f), deg * 5f, 0.2f);
             quietProps = false;
             Plugin.Debug("T2: Ormr's last stone at " + at.ToString("F1"));
         }
@@ -176,11 +176,11 @@ namespace IslandsOfValheim
             wolf.transform.localPosition = Vector3.zero;
             wolf.transform.localRotation = Quaternion.identity;
 
-            // scaled so its longer flat side is FloorRise across, then stood on the holder's origin
+            // scaled so its longer flat side is 0.6 across, then stood on the holder's origin
             Bounds b = DrawnBounds(toy.transform);
             // The 0.01 floor prevents a division by zero when the model has no drawn mesh. For
-            // example, a footprint of 1.6 by 0.5 is scaled by FloorRise / 1.6.
-            float scale = FloorRise / Mathf.Max(0.01f, Mathf.Max(b.size.x, b.size.z));
+            // example, a footprint of 1.6 by 0.5 is scaled by 0.6 / 1.6.
+            float scale = 0.6f / Mathf.Max(0.01f, Mathf.Max(b.size.x, b.size.z));
             wolf.transform.localScale *= scale;
             // Measured again after scaling, because the foot offset and collider size use the
             // scaled size.

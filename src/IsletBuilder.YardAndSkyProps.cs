@@ -14,11 +14,11 @@ namespace IslandsOfValheim
             // This is the yard-side face of the wall placed next, 0.25 m in front of its centre
             // line at Yard.y − 6.4. Shields are pushed back until their solid side meets it.
             float clearance = Yard.y - 6.4f + 0.25f;
-            float wallTop = Block(new Vector3(Yard.x, y, Yard.y - 6.4f), NoBuildRadius, 1.1f, 0.5f);
+            float wallTop = Block(new Vector3(Yard.x, y, Yard.y - 6.4f), 15f, 1.1f, 0.5f);
 
             for (int i = 0; i < 6; i++)
             {
-                var at = new Vector3(Yard.x - 6f + i * 2.4f, y, Yard.y - NaveHalf);
+                var at = new Vector3(Yard.x - 6f + i * 2.4f, y, Yard.y - 5.6f);
                 // The up component of 0.27 tilts each face about 15° upward, so the shield's top
                 // leans onto the wall.
                 var shield = SkyItem(ShieldNames[(i * 3 + 2) % ShieldNames.Length], at,
@@ -105,9 +105,9 @@ namespace IslandsOfValheim
                         {
                             // Rune stones alternate: even ones face back toward the start
                             // (−along), odd ones toward the far end. Subtracting
-                            // across·side·FloorRise also turns each one toward the path's middle.
+                            // across·side·0.6 also turns each one toward the path's middle.
                             bool inward = lit++ % 2 == 0;
-                            var look = (inward ? -along : along) - across * side * FloorRise;
+                            var look = (inward ? -along : along) - across * side * 0.6f;
                             FaceRune(piece, new Vector3(look.x, 0f, look.y), foot);
                             (inward ? comingIn : goingOut).Add(piece);
                         }
