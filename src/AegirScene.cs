@@ -23,9 +23,7 @@ namespace IslandsOfValheim;
     {
         internal const string SeenBase = "iovp3hallscene";
         /// <summary>
-        /// Line is the seconds each spoken line is given, and also the distance within which Rán
-        /// stops waiting in Play and the height of the middle lights in Lit, so changing it moves
-        /// all three.
+        /// Line is the seconds each spoken line is given.
         /// </summary>
         private const float Line = 6.5f;
         private const float AegirSize = 1.35f;
@@ -33,10 +31,6 @@ namespace IslandsOfValheim;
         private const float AegirYaw = 180f;
         private const float RanYaw = 188f;
         private const float KolgaYaw = 140f;
-        /// <summary>
-        /// Also the rate of the heart's glow in HeartFloats and part of the heart's fallback depth
-        /// in HeartSpot.
-        /// </summary>
         private const float CircleR = 1.1f;
         private const float CircleSpeed = 0.9f;
         private const float HeartSize = 5.5f;
@@ -57,13 +51,12 @@ namespace IslandsOfValheim;
         private Vector2 KolgaAt => new Vector2(-3.6f, hookZ - 2.3f);
         private Vector2 HafdisAt => new Vector2(0.3f, hookZ - 4.6f);
         /// <summary>
-        /// The third stop takes its x from CircleSpeed (0.9), so changing the raven's speed also
-        /// moves her path. The run starts at z 24.3, in front of the doors and outside what Inside
-        /// counts as the hall. A new array is built on every read.
+        /// The third stop is at x 0.9. The run starts at z 24.3, in front of the doors and outside
+        /// what Inside counts as the hall. A new array is built on every read.
         /// </summary>
         private Vector2[] HafdisRun => new Vector2[]
         {
-            new Vector2(0f, 24.3f), new Vector2(0f, 27.9f), new Vector2(CircleSpeed, 30.5f), HafdisAt
+            new Vector2(0f, 24.3f), new Vector2(0f, 27.9f), new Vector2(0.9f, 30.5f), HafdisAt
         };
 
         /// <summary>Where Hugin circles, above the hook.</summary>
@@ -94,7 +87,7 @@ namespace IslandsOfValheim;
         /// = 45.87. The heart hangs 6.6 above the plinth, its back at that line.
         /// </summary>
         private Vector3 HeartSpot =>
-            new Vector3(0f, plinth + 6.6f, (wallZ > 0f ? wallZ : seatZ + CircleR - 0.04f) - heartBack);
+            new Vector3(0f, plinth + 6.6f, (wallZ > 0f ? wallZ : seatZ + 1.1f - 0.04f) - heartBack);
         private Quaternion heartTurn = Quaternion.identity;
         /// <summary>
         /// The depth used until HangHeart measures it.
@@ -637,7 +630,7 @@ namespace IslandsOfValheim;
             heart.transform.localPosition = HeartSpot;
             heart.transform.localRotation = heartTurn;
             // Brightness swings between 2.1 and 3.1, about once every 5.7 seconds.
-            if (heartGlow != null) heartGlow.intensity = 2.6f + 0.5f * Mathf.Sin(Time.time * CircleR);
+            if (heartGlow != null) heartGlow.intensity = 2.6f + 0.5f * Mathf.Sin(Time.time * 1.1f);
         }
 
         /// <summary>The bounds of everything drawn under this, particles left out, and its middle — the
@@ -686,7 +679,7 @@ namespace IslandsOfValheim;
                 for (int row = 0; row < 4; row++)
                 {
                     float z = 28f + row * 5.2f;
-                    Gold(new Vector3(0f, plinth + Line, z), 16f, 1.4f);
+                    Gold(new Vector3(0f, plinth + 6.5f, z), 16f, 1.4f);
                     foreach (float side in new[] { -1f, 1f })
                         Gold(new Vector3(side * 7.8f, plinth + 3f, z), 9f, 1f);
                 }
@@ -1062,7 +1055,7 @@ namespace IslandsOfValheim;
                 Vector3 stood = transform.InverseTransformPoint(player.transform.position);
                 Vector3 spot = ran.transform.localPosition;
                 Vector2 between = new Vector2(stood.x - spot.x, stood.z - spot.z);
-                if (between.magnitude < Line) break;
+                if (between.magnitude < 6.5f) break;
                 yield return new WaitForSeconds(0.25f);
             }
             yield return new WaitForSeconds(0.6f);

@@ -311,7 +311,7 @@ class HafdisFight : BossFight
             {
                 var hit = new HitData();
                 hit.m_damage.m_pierce = FeatherPierce;
-                hit.m_pushForce = PullEveryStorm;
+                hit.m_pushForce = 10f;
                 hit.m_statusEffectHash = wet;
                 hit.SetAttacker(body);
 

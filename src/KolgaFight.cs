@@ -377,9 +377,9 @@ namespace IslandsOfValheim
             // eight splashes 45° apart, turned 44° further than the burst before.
             for (float t = 0f; t < HoldFor; t += 2.2f)
             {
-                Ship ship = NearestShip(around, StrikePush);
+                Ship ship = NearestShip(around, 30f);
                 Vector3 hull = ship != null ? ship.transform.position : around;
-                float reach = StrikeEveryFierce;
+                float reach = 12f;
                 float spin = t * 20f;
                 for (int i = 0; i < 8; i++)
                 {

@@ -174,7 +174,7 @@ namespace IslandsOfValheim
                 Vector3 p = transform.position + Quaternion.Euler(0f, Random.Range(0f, 360f), 0f) * Vector3.forward * 4f;
                 Vector3? ground = BossKit.Ground(p);
                 // Where there is no ground, his own position stands in.
-                spots[n++] = (ground ?? transform.position) + Vector3.up * VanishFor;
+                spots[n++] = (ground ?? transform.position) + Vector3.up * 1.2f;
                 BossKit.Effect("fx_summon_spirit_spawn", spots[n - 1]);
             }
 

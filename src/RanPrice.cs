@@ -229,12 +229,12 @@ namespace IslandsOfValheim
             // In the ocean, with no shallows within 60 m:
             if (WorldGenerator.instance.GetBiome(at) != Heightmap.Biome.Ocean) return false;
             // Eight points 45° apart on a 60 m circle. Each must have its floor at least
-            // FoamPoints (10) m below the water, and the point under the ship at least 12 m below.
+            // 10 m below the water, and the point under the ship at least 12 m below.
             for (var i = 0; i < 8; i++)
             {
                 var a = i * Mathf.PI / 4f;
                 var p = at + new Vector3(Mathf.Sin(a), 0f, Mathf.Cos(a)) * 60f;
-                if (SeaFloor(p.x, p.z) > water - FoamPoints) return false;
+                if (SeaFloor(p.x, p.z) > water - 10f) return false;
             }
             return SeaFloor(at.x, at.z) < water - 12f;
         }
@@ -497,7 +497,7 @@ namespace IslandsOfValheim
         }
 
         /// <summary>
-        /// The highest ground no more than Turn above near, from rays down from just above it;
+        /// The highest ground no more than 0.6 m above near, from rays down from just above it;
         /// near itself where nothing is hit.
         /// </summary>
         private static readonly int lowMask =
@@ -505,12 +505,12 @@ namespace IslandsOfValheim
         private static Vector3 LowGround(Vector3 p, float near)
         {
             var floor = float.MinValue;
-            // Rays go from near + 1.5 m down 4 m. Hits higher than near + Turn are dropped so a
+            // Rays go from near + 1.5 m down 4 m. Hits higher than near + 0.6 m are dropped so a
             // roof or overhang doesn't lift the ghost. For near = 30 the accepted hits lie from
             // 27.5 to 30.6.
             foreach (var hit in Physics.RaycastAll(new Vector3(p.x, near + 1.5f, p.z),
                 Vector3.down, 4f, lowMask))
-                if (hit.point.y <= near + Turn && hit.point.y > floor) floor = hit.point.y;
+                if (hit.point.y <= near + 0.6f && hit.point.y > floor) floor = hit.point.y;
             return new Vector3(p.x, floor > float.MinValue ? floor : near, p.z);
         }
 
@@ -602,11 +602,11 @@ namespace IslandsOfValheim
                 {
                     var k = t / wade;
                     var p = Vector3.Lerp(from, to, k);
-                    // Height follows SmoothStep of k × Pace, so he is fully up at k ≈ 0.77 (about
+                    // Height follows SmoothStep of k × 1.3, so he is fully up at k ≈ 0.77 (about
                     // 3.8 s of the 5 s wade). Max with from.y keeps him from going lower than he
                     // started.
                     p.y = Mathf.Max(
-                        Mathf.Lerp(from.y, to.y, Mathf.SmoothStep(0f, 1f, k * Pace)), from.y);
+                        Mathf.Lerp(from.y, to.y, Mathf.SmoothStep(0f, 1f, k * 1.3f)), from.y);
                     if (ormr)
                     {
                         ormr.transform.position = p;

@@ -203,7 +203,7 @@ namespace IslandsOfValheim
             // A foe standing on the player gives no direction, so world forward is used.
             towards = towards.sqrMagnitude > 0.01f ? towards.normalized : Vector3.forward;
             // The spawn point is 1.8 m toward the foe and 1.4 m to the player's right.
-            var p = player.transform.position + towards * 1.8f + Vector3.Cross(Vector3.up, towards) * Rise;
+            var p = player.transform.position + towards * 1.8f + Vector3.Cross(Vector3.up, towards) * 1.4f;
             var ground = BossKit.Ground(p + Vector3.up * 2f);
             // The ground is probed from 2 m above. If nothing is found, he comes at the player's
             // feet.
