@@ -240,7 +240,7 @@ namespace IslandsOfValheim;
             made = true;
             madeFor = Choice;
             bool earlier = RanPrice.Seen(player, SeenBase);
-            bool kept = RanPrice.Chosen;
+            bool chosen = RanPrice.Chosen;
             SpiritHuman.Look aegirLook = new SpiritHuman.Look
             {
                 Model = 0, Hair = "Hair6", Beard = "Beard10",
@@ -278,8 +278,8 @@ namespace IslandsOfValheim;
             kolga = Person(kolgaLook, KolgaAt, KolgaYaw);
             // Seen before and not yet chosen: Hafdís and Hugin are already in place, with no
             // run-in. Once chosen they have been called home and are left out.
-            if (earlier && !kept) { Hafdis(HafdisAt); Hugin(Perch, false); }
-            if (earlier || kept) Speakers();
+            if (earlier && !chosen) { Hafdis(HafdisAt); Hugin(Perch, false); }
+            if (earlier || chosen) Speakers();
             // Only when given: hung and lit at full strength at once, with no rising.
             if (RanPrice.Gave) { HangHeart(); Lit(1f); }
             // When not given this takes away any feast and puts the hall's life to sleep.
@@ -395,13 +395,13 @@ namespace IslandsOfValheim;
         private void Relines()
         {
             // Hafdís is left out: her lines do not change with the choice.
-            KeyValuePair<SpiritHuman, string[]>[] said =
+            KeyValuePair<SpiritHuman, string[]>[] speakers =
             {
                 new KeyValuePair<SpiritHuman, string[]>(aegir, AegirLines()),
                 new KeyValuePair<SpiritHuman, string[]>(ran, RanLines()),
                 new KeyValuePair<SpiritHuman, string[]>(kolga, KolgaLines()),
             };
-            foreach (var item in said)
+            foreach (var item in speakers)
             {
                 ValhallaSpeaker bubble = item.Key != null ? item.Key.GetComponent<ValhallaSpeaker>() : null;
                 if (bubble != null) bubble.lines = item.Value;
@@ -429,7 +429,7 @@ namespace IslandsOfValheim;
             if (on && feast.Count == 0)
             {
                 Feast();
-                if (fading) foreach (SpiritHuman given in feast) if (given != null) given.Fade(0f);
+                if (fading) foreach (SpiritHuman guest in feast) if (guest != null) guest.Fade(0f);
             }
             else if (!on)
             {
@@ -543,8 +543,8 @@ namespace IslandsOfValheim;
             for (int pass = 0; pass < 6; pass++)
             {
                 bool any = false;
-                var behind = heart.GetComponentsInChildren<MonoBehaviour>(true);
-                for (int d = behind.Length - 1; d >= 0; d--) { DestroyImmediate(behind[d]); any = true; }
+                var behaviours = heart.GetComponentsInChildren<MonoBehaviour>(true);
+                for (int d = behaviours.Length - 1; d >= 0; d--) { DestroyImmediate(behaviours[d]); any = true; }
                 if (!any) break;
             }
             // Without rigidbodies and colliders the copy neither falls nor gets in anyone's way.
@@ -578,11 +578,11 @@ namespace IslandsOfValheim;
                 // end.
                 if (!Drawn(heart, out Bounds bounds, out Vector3 middle)) break;
                 // The tallest turn wins, and of those the one with most of itself above its middle.
-                float lift = bounds.size.y * 10f + (bounds.center.y - middle.y);
+                float score = bounds.size.y * 10f + (bounds.center.y - middle.y);
                 // Height counts ten times over the offset: a turn 1.20 tall with its bounds 0.05
                 // above its middle scores 12.05 and beats one 1.19 tall at 0.10, which scores
                 // 12.0.
-                if (lift > best) { best = lift; bestTurn = turned; }
+                if (score > best) { best = score; bestTurn = turned; }
             }
             heartTurn = bestTurn;
             heart.transform.localRotation = bestTurn;
@@ -646,24 +646,24 @@ namespace IslandsOfValheim;
                 if (!any) { bounds = r.bounds; any = true; }
                 else bounds.Encapsulate(r.bounds);
             }
-            int how = 0;
+            int vertexCount = 0;
             foreach (MeshFilter mf in go.GetComponentsInChildren<MeshFilter>(true))
             {
                 // Meshes that cannot be read on the CPU are skipped; skinned meshes count in their
                 // shared, unposed shape.
                 if (mf.sharedMesh == null || !mf.sharedMesh.isReadable) continue;
                 foreach (Vector3 point in mf.sharedMesh.vertices)
-                { middle += mf.transform.TransformPoint(point); how++; }
+                { middle += mf.transform.TransformPoint(point); vertexCount++; }
             }
             foreach (SkinnedMeshRenderer smr in go.GetComponentsInChildren<SkinnedMeshRenderer>(true))
             {
                 if (smr.sharedMesh == null || !smr.sharedMesh.isReadable) continue;
                 foreach (Vector3 point in smr.sharedMesh.vertices)
-                { middle += smr.transform.TransformPoint(point); how++; }
+                { middle += smr.transform.TransformPoint(point); vertexCount++; }
             }
             // With no readable vertices the middle is the bounds' centre, and the turn is then
             // chosen by height alone.
-            middle = how > 0 ? middle / how : bounds.center;
+            middle = vertexCount > 0 ? middle / vertexCount : bounds.center;
             return any;
         }
 
@@ -1004,13 +1004,13 @@ namespace IslandsOfValheim;
             Vector3 top = place.position;
             // She is swapped for a pale, see-through shade of herself, with a flash where she was.
             SpiritHuman.NextTint = new Color(1f, 0.85f, 0.5f, 0.5f);
-            SpiritHuman replaced = SpiritHuman.MakeLocal(HafdisLook(), 0, "", 1, transform, top, place.rotation,
+            SpiritHuman shade = SpiritHuman.MakeLocal(HafdisLook(), 0, "", 1, transform, top, place.rotation,
                 "SpearElderbark", "ShieldSerpentscale");
             SpiritHuman.NextTint = null;
             // Kept so Clear can remove the shade too.
-            liftShade = replaced;
-            if (replaced != null)
-                foreach (Collider c in replaced.GetComponentsInChildren<Collider>()) c.enabled = false;
+            liftShade = shade;
+            if (shade != null)
+                foreach (Collider c in shade.GetComponentsInChildren<Collider>()) c.enabled = false;
             Destroy(her.gameObject);
             RanPrice.LocalFx("vfx_odin_despawn", top + Vector3.up * 1.0f);
             FirstFx(top + Vector3.up * 1.2f, "sfx_odin_despawn", "sfx_offering", "fx_guardstone_activate");
@@ -1019,14 +1019,14 @@ namespace IslandsOfValheim;
             {
                 float k = t / 1.3f;
                 if (shine != null) shine.intensity = 5f * (1f - k);
-                if (replaced != null)
+                if (shade != null)
                 {
-                    replaced.transform.position = top + Vector3.up * (0.8f * Mathf.SmoothStep(0f, 1f, k));
-                    replaced.Fade(1f - Mathf.SmoothStep(0f, 1f, k));
+                    shade.transform.position = top + Vector3.up * (0.8f * Mathf.SmoothStep(0f, 1f, k));
+                    shade.Fade(1f - Mathf.SmoothStep(0f, 1f, k));
                 }
                 yield return null;
             }
-            if (replaced != null) Destroy(replaced.gameObject);
+            if (shade != null) Destroy(shade.gameObject);
             if (spot != null) Destroy(spot);
         }
 
@@ -1070,8 +1070,8 @@ namespace IslandsOfValheim;
             Hafdis(HafdisRun[0]);
             // Her own collider is off while she runs and on again once she stands, so she is not
             // stopped on the way.
-            Collider drowned = hafdis != null ? hafdis.GetComponent<Collider>() : null;
-            if (drowned != null) drowned.enabled = false;
+            Collider herCollider = hafdis != null ? hafdis.GetComponent<Collider>() : null;
+            if (herCollider != null) herCollider.enabled = false;
             Say(hafdis, "$iov_p3_hall_hafdis", 2.4f);
             bool first = true;
             if (transform.parent != null)
@@ -1104,7 +1104,7 @@ namespace IslandsOfValheim;
             }
             // Each leg ends just short of its stop, so she is put on her spot here.
             if (hafdis != null) { hafdis.walking = 0f; hafdis.transform.localPosition = Floor(HafdisAt); }
-            if (drowned != null) drowned.enabled = true;
+            if (herCollider != null) herCollider.enabled = true;
             // The doors shut behind her a little later.
             StartCoroutine(ShutLater(1.2f));
             // The rest of a line's time after the run, never under 1.5 seconds: after a run of

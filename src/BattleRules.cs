@@ -33,15 +33,15 @@ namespace IslandsOfValheim {
             || (Object)__1 == null) {
           return true;
         }
-        bool zero = EinherjarFighter.Battle.TryGetValue(__0, out EinherjarFighter a);
-        bool one = EinherjarFighter.Battle.TryGetValue(__1, out EinherjarFighter b);
+        bool firstInBattle = EinherjarFighter.Battle.TryGetValue(__0, out EinherjarFighter a);
+        bool secondInBattle = EinherjarFighter.Battle.TryGetValue(__1, out EinherjarFighter b);
         // Neither side is of the court, so the game decides.
-        if (!zero && !one) {
+        if (!firstInBattle && !secondInBattle) {
           return true;
         }
         // One side of the court and one outside are never enemies, and neither is a fighter whose
         // entry has been destroyed.
-        __result = zero && one && (Object)a != null && (Object)b != null && a.Foes(b);
+        __result = firstInBattle && secondInBattle && (Object)a != null && (Object)b != null && a.Foes(b);
         return false;
       }
     }

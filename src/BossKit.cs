@@ -112,13 +112,13 @@ internal static class BossKit
     {
         // The light sits on a chest or spine bone where there is one, else at chest
         // height above the root.
-        Transform hips = Bone(go.transform, "Spine2") ?? Bone(go.transform, "Spine1")
+        Transform bone = Bone(go.transform, "Spine2") ?? Bone(go.transform, "Spine1")
             ?? Bone(go.transform, "Spine") ?? BoneLike(go.transform, "chest")
             ?? BoneLike(go.transform, "spine");
         GameObject holder = new GameObject(GlowChild);
-        if (hips != null)
+        if (bone != null)
         {
-            holder.transform.SetParent(hips, false);
+            holder.transform.SetParent(bone, false);
             holder.transform.localPosition = Vector3.zero;
         }
         else
@@ -135,7 +135,7 @@ internal static class BossKit
         light.range = range;
         light.intensity = intensity;
         light.shadows = LightShadows.None;
-        Plugin.Debug(who + "'s glow on " + (hips != null ? hips.name : "their root"));
+        Plugin.Debug(who + "'s glow on " + (bone != null ? bone.name : "their root"));
     }
 
     internal static Transform Bone(Transform root, string name)

@@ -333,13 +333,13 @@ namespace IslandsOfValheim
                 {
                     // One bucket is 15 s; a bite comes each time the bucket changes. A burp comes
                     // when the bucket count modulo 23 is 11, once in 23 bites.
-                    long minute = (long)(t / 15.0);
-                    if (minute != d.last)
+                    long bucket = (long)(t / 15.0);
+                    if (bucket != d.last)
                     {
                         // The first bucket is only recorded, so nobody eats the moment the crowd
                         // loads.
-                        if (d.last != long.MinValue) { d.who.Eat(); if (minute % 23 == 11) d.who.Burp(); }
-                        d.last = minute;
+                        if (d.last != long.MinValue) { d.who.Eat(); if (bucket % 23 == 11) d.who.Burp(); }
+                        d.last = bucket;
                     }
                 }
                 else
@@ -382,8 +382,8 @@ namespace IslandsOfValheim
             SpiritHuman who = mourner, who2 = brother;
             yield return new WaitForSeconds(3.5f);
             if (who == null || who2 == null) { goingHome = false; yield break; }
-            var forward = who.GetComponent<ValhallaSpeaker>();
-            if (forward != null) forward.Say(LeaveLine, 7f);
+            var speaker = who.GetComponent<ValhallaSpeaker>();
+            if (speaker != null) speaker.Say(LeaveLine, 7f);
             foreach (SpiritHuman h in new[] { who, who2 })
                 foreach (Collider c in h.GetComponents<Collider>()) c.enabled = false;   // nothing standing in the way of their walking
             yield return new WaitForSeconds(2.5f);

@@ -107,10 +107,10 @@ internal class ChampionAlly : MonoBehaviour
         LightBeam.Over(transform.position, 1.6f, 1.4f, 0.4f, 1f, true);
         LightBeam.Over(ground, 2f, 1.4f, 0.4f, 1.2f, true);
         transform.position = ground + Vector3.up * 0.1f;
-        Rigidbody body2 = GetComponent<Rigidbody>();
+        Rigidbody rigid = GetComponent<Rigidbody>();
         // The rigidbody is moved too and stilled, so physics neither carries her back nor keeps
         // her old momentum.
-        if(body2 != null) { body2.position = transform.position; body2.velocity = Vector3.zero; }
+        if(rigid != null) { rigid.position = transform.position; rigid.velocity = Vector3.zero; }
         // The jump itself must not count as movement at the next look.
         lastAt = transform.position;
         Plugin.Debug("Oath: Starkaðr " + (apart >= 18f ? "fell behind (" + apart.ToString("F0") + " m)" : "couldn't get on") + "; set down by the player again");

@@ -253,7 +253,7 @@ internal class BrimShip : MonoBehaviour
         float terrain = WorldGenerator.instance.GetHeight(p.x, p.z);
         // The higher of generated and loaded ground counts. The ray starts at 1000 m. Where it
         // hits nothing, only the generated height is used and the point is counted as missed.
-        if (ZoneSystem.instance.GetGroundHeight(new Vector3(p.x, 1000f, p.z), out float hits)) terrain = Mathf.Max(terrain, hits);
+        if (ZoneSystem.instance.GetGroundHeight(new Vector3(p.x, 1000f, p.z), out float loaded)) terrain = Mathf.Max(terrain, loaded);
         else missed++;
         return terrain < under;
     }
@@ -285,8 +285,8 @@ internal class BrimShip : MonoBehaviour
                         GameObject raft = Bare(prefab, transform.parent);
                         if (raft == null) continue;
                         // Its water planes are not shown
-                        foreach (Renderer drum in Stray(raft.transform, false, default))
-                            drum.enabled = false;
+                        foreach (Renderer plane in Stray(raft.transform, false, default))
+                            plane.enabled = false;
                         Vector3 at = spots[i];
                         Vector3 away = at - centre;
                         away.y = 0f;
@@ -496,10 +496,10 @@ internal class BrimShip : MonoBehaviour
         for (int pass = 0; pass < 6; pass++)
         {
             int removed = 0;
-            var look = bare.GetComponentsInChildren<MonoBehaviour>(true);
+            var scripts = bare.GetComponentsInChildren<MonoBehaviour>(true);
             // Each pass walks backwards, so components listed after the ones they require go
             // first.
-            for (int i = look.Length - 1; i >= 0; i--) { Object.DestroyImmediate(look[i]); removed++; }
+            for (int i = scripts.Length - 1; i >= 0; i--) { Object.DestroyImmediate(scripts[i]); removed++; }
             if (removed == 0) break;
         }
         foreach (Joint j in bare.GetComponentsInChildren<Joint>(true)) Object.DestroyImmediate(j);
@@ -526,17 +526,17 @@ internal class BrimShip : MonoBehaviour
         // This box is kept when the hull has no meshes.
         var o = new Bounds(Vector3.zero, new Vector3(4f, 2f, 16f));
         bool any = false;
-        Matrix4x4 them = transform.worldToLocalMatrix;
+        Matrix4x4 toLocal = transform.worldToLocalMatrix;
         // Inactive children are left out of the measure.
         foreach (MeshRenderer m in GetComponentsInChildren<MeshRenderer>())
         {
             var f = m.GetComponent<MeshFilter>();
             if (f == null || f.sharedMesh == null) continue;
             Bounds lb = f.sharedMesh.bounds;
-            Matrix4x4 it = them * f.transform.localToWorldMatrix;
+            Matrix4x4 meshToLocal = toLocal * f.transform.localToWorldMatrix;
             for (int i = 0; i < 8; i++)
             {
-                Vector3 w = it.MultiplyPoint3x4(lb.center + Vector3.Scale(lb.extents,
+                Vector3 w = meshToLocal.MultiplyPoint3x4(lb.center + Vector3.Scale(lb.extents,
                     new Vector3((i & 1) == 0 ? -1f : 1f, (i & 2) == 0 ? -1f : 1f, (i & 4) == 0 ? -1f : 1f)));
                 if (!any) { o = new Bounds(w, Vector3.zero); any = true; }
                 else o.Encapsulate(w);

@@ -366,10 +366,10 @@ namespace IslandsOfValheim
                 && Bout >= 0L && Bout == other.Bout && Slot >= 0 && other.Slot >= 0 && Slot != other.Slot;
         }
 
-        internal void Place(int index, long of, string gear, string hair, string beard, int model)
+        internal void Place(int index, long round, string gear, string hair, string beard, int model)
         {
             slot = index;
-            bout = of;
+            bout = round;
             modelWanted = model;
             hairWanted = hair;
             beardWanted = beard;
@@ -378,7 +378,7 @@ namespace IslandsOfValheim
             // The ZDO gets each index one higher than the field, matching how Slot, Bout and Dress
             // read them back. The fields above are set even when there is no ZDO yet.
             zdo.Set(SlotKey, index + 1);
-            zdo.Set(BoutKey, of + 1L);
+            zdo.Set(BoutKey, round + 1L);
             zdo.Set(GearKey, gear);
             zdo.Set(HairKey, hair);
             zdo.Set(BeardKey, beard);
@@ -900,10 +900,10 @@ namespace IslandsOfValheim
             slamCentre = base.transform.position + base.transform.forward * 1.2f;
             ring = SlamRing.Make(slamCentre, SlamReach, 2f);
             Emote("emote_challenge");
-            GameObject bezel = new GameObject("IoV_SlamGlow");
-            bezel.transform.SetParent(base.transform, false);
-            bezel.transform.localPosition = new Vector3(0f, 1.8f, 0.4f);
-            slamGlow = bezel.AddComponent<Light>();
+            GameObject glow = new GameObject("IoV_SlamGlow");
+            glow.transform.SetParent(base.transform, false);
+            glow.transform.localPosition = new Vector3(0f, 1.8f, 0.4f);
+            slamGlow = glow.AddComponent<Light>();
             slamGlow.type = LightType.Point;
             slamGlow.color = new Color(1f, 0.8f, 0.4f);
             slamGlow.range = 7f;

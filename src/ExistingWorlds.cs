@@ -504,7 +504,7 @@ namespace IslandsOfValheim
 
             bool large = location.m_prefabName.StartsWith("IoV_Large_");
             // Large islets keep 250 units from every other islet of the mod, others 150.
-            float minspacing = large ? PlayerDistance : IsletSpacing;
+            float minspacing = large ? 250f : IsletSpacing;
 
             foreach (Vector3 q in ours)
             {
@@ -523,10 +523,10 @@ namespace IslandsOfValheim
 
             // No location of the world in this zone, and none in its eight neighbours
             // closer than its radius and a margin.
-            Vector2s zonecenter = ZoneSystem.GetZone(p);
+            Vector2s zone = ZoneSystem.GetZone(p);
             for (int x = -1; x <= 1; x++)
                 for (int y = -1; y <= 1; y++)
-                    if (ZoneSystem.instance.m_locationInstances.TryGetValue(new Vector2s(zonecenter.x + x, zonecenter.y + y), out ZoneSystem.LocationInstance near) && near.m_location != null)
+                    if (ZoneSystem.instance.m_locationInstances.TryGetValue(new Vector2s(zone.x + x, zone.y + y), out ZoneSystem.LocationInstance near) && near.m_location != null)
                     {
                         if (x == 0 && y == 0) return false;
                         // A location in a neighbouring zone blocks the spot when it is closer than

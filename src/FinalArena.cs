@@ -153,15 +153,15 @@ namespace IslandsOfValheim
             // Only the owner of her view turns and holds her, so clients don't push her about
             // against each other.
             if (view == null || !view.IsValid() || !view.IsOwner()) return;
-            Story.Keeper shining = Story.KeeperOf(hafdis);
-            if (shining == null) return;
+            Story.Keeper keeper = Story.KeeperOf(hafdis);
+            if (keeper == null) return;
             // Kept within her hollow.
             Vector4 hollow = IsletBuilder.ArenaHollows[3];
             FinalStand.KeepInReach(hafdis, World(hollow.x, hollow.w, hollow.y));
             Player voyager = Player.m_localPlayer;
             // She stops turning toward the local player once her faction has left the keeper's own
             // faction.
-            if (voyager == null || hafdis.m_faction == shining.Faction) return;
+            if (voyager == null || hafdis.m_faction == keeper.Faction) return;
             Vector3 toward = voyager.transform.position - hafdis.transform.position;
             toward.y = 0f;
             // She only turns toward a player between 0.1 and 30 metres away; 900 is 30 squared.

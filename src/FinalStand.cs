@@ -207,9 +207,9 @@ namespace IslandsOfValheim
             body.position = at;
 
             // Upward speed is dropped while she is pulled down.
-            Vector3 fall = body.linearVelocity;
-            if (at.y < from.y && fall.y > 0f) fall.y = 0f;
-            body.linearVelocity = fall;
+            Vector3 velocity = body.linearVelocity;
+            if (at.y < from.y && velocity.y > 0f) velocity.y = 0f;
+            body.linearVelocity = velocity;
         }
 
         // A keeper speaks once when met by a player close by; Hafdís then makes her offer twice more

@@ -340,13 +340,13 @@ namespace IslandsOfValheim
         // nothing to call.
         private bool CallBack()
         {
-            ZDOID them = nview.GetZDO().GetZDOID(BeastHere);
-            if (them == ZDOID.None || ZDOMan.instance == null)
+            ZDOID beastId = nview.GetZDO().GetZDOID(BeastHere);
+            if (beastId == ZDOID.None || ZDOMan.instance == null)
             {
                 return false;
             }
 
-            ZDO zdo = ZDOMan.instance.GetZDO(them);
+            ZDO zdo = ZDOMan.instance.GetZDO(beastId);
             if (zdo == null)
             {
                 return false;
@@ -581,11 +581,11 @@ namespace IslandsOfValheim
                 double a = r.NextDouble() * Math.PI * 2.0;
                 double d = 6.0 + r.NextDouble() * 48.0;
 
-                GameObject feet = new GameObject("IoV_Soul");
-                feet.transform.SetParent(souls.transform, false);
-                feet.transform.localPosition = new Vector3((float)(Math.Cos(a) * d), -1.2f, (float)(Math.Sin(a) * d));
+                GameObject soul = new GameObject("IoV_Soul");
+                soul.transform.SetParent(souls.transform, false);
+                soul.transform.localPosition = new Vector3((float)(Math.Cos(a) * d), -1.2f, (float)(Math.Sin(a) * d));
 
-                Light light = feet.AddComponent<Light>();
+                Light light = soul.AddComponent<Light>();
                 light.type = LightType.Point;
                 light.color = RanNet.SoulColour;
                 light.range = 9f;
@@ -745,9 +745,9 @@ namespace IslandsOfValheim
             {
                 return;
             }
-            ZNetView sz = ship.GetComponent<ZNetView>();
+            ZNetView shipView = ship.GetComponent<ZNetView>();
             Rigidbody body = ship.GetComponent<Rigidbody>();
-            if (sz == null || !sz.IsValid() || !sz.IsOwner() || body == null)
+            if (shipView == null || !shipView.IsValid() || !shipView.IsOwner() || body == null)
             {
                 return;
             }

@@ -94,9 +94,9 @@ namespace IslandsOfValheim
             if (shield != null) return shield;
             // The staff of protection's shield.
             GameObject holder = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab("staff_shield_aoe") : null;
-            Aoe wielders = holder != null ? holder.GetComponentInChildren<Aoe>(true) : null;
-            SE_Shield original = wielders != null && ObjectDB.instance != null
-                ? ObjectDB.instance.GetStatusEffect(wielders.m_statusEffect.GetStableHashCode()) as SE_Shield
+            Aoe shieldAoe = holder != null ? holder.GetComponentInChildren<Aoe>(true) : null;
+            SE_Shield original = shieldAoe != null && ObjectDB.instance != null
+                ? ObjectDB.instance.GetStatusEffect(shieldAoe.m_statusEffect.GetStableHashCode()) as SE_Shield
                 : null;
             if (original == null)
             {

@@ -77,10 +77,10 @@ static class HafgufaLooks
         string creature = Utils.GetPrefabName(body.gameObject);
         if (!fallsAs.Contains(creature)) return;
 
-        var zdo = ragdoll.GetComponent<ZNetView>();
+        var nview = ragdoll.GetComponent<ZNetView>();
         // The name is written on the machine that makes the ragdoll; FallSeen reads it on the
         // others.
-        if (zdo != null && zdo.IsValid()) zdo.GetZDO().Set(FellKey, creature);
+        if (nview != null && nview.IsValid()) nview.GetZDO().Set(FellKey, creature);
 
         Dress(ragdoll, creature);
     }
@@ -111,7 +111,7 @@ static class HafgufaLooks
             if (r is ParticleSystemRenderer) continue;
             renderers++;
             var mats = r.sharedMaterials;
-            bool is_fake = false;
+            bool swapped = false;
             for (int i = 0; i < mats.Length; i++)
             {
                 if (mats[i] == null) continue;
@@ -121,10 +121,10 @@ static class HafgufaLooks
                 if (copies.TryGetValue(mats[i].name.Replace(" (Instance)", ""), out copy))
                 {
                     mats[i] = copy;
-                    is_fake = true;
+                    swapped = true;
                 }
             }
-            if (is_fake)
+            if (swapped)
             {
                 // sharedMaterials hands back a copy of the array, so the change counts only once
                 // it is assigned back.

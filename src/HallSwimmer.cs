@@ -167,13 +167,13 @@ namespace IslandsOfValheim
     {
       // Over the floor, the seabed height is used instead of a ray.
       if (overFloor) return IsletBuilder.SeabedAt(local.x, local.z);
-      Transform under = transform.parent;
-      if (under == null) return -100f;
+      Transform parent = transform.parent;
+      if (parent == null) return -100f;
       // The ray starts 80 units up in the parent's space and reaches 200. A miss gives -100, so
       // nothing holds the creature up.
-      Vector3 from = under.TransformPoint(new Vector3(local.x, 80f, local.z));
+      Vector3 from = parent.TransformPoint(new Vector3(local.x, 80f, local.z));
       // The hit is returned in the parent's space, the same space as the track.
-      return Physics.Raycast(from, Vector3.down, out RaycastHit hit, 200f, groundMask, QueryTriggerInteraction.Ignore) ? under.InverseTransformPoint(hit.point).y : -100f;
+      return Physics.Raycast(from, Vector3.down, out RaycastHit hit, 200f, groundMask, QueryTriggerInteraction.Ignore) ? parent.InverseTransformPoint(hit.point).y : -100f;
     }
 
     /**
@@ -272,9 +272,8 @@ namespace IslandsOfValheim
     {
       if (Time.time < nextTry || player.IsDead() || player.IsTeleporting() || !player.IsSwimming()) return;
       if (Utils.DistanceXZ(player.transform.position, pool) > DiveReach) return;
-      // After any check within reach, the next one waits 4 seconds, with DiveReach also serving as
-      // that wait.
-      nextTry = Time.time + DiveReach;
+      // After any check within reach, the next one waits 4 seconds.
+      nextTry = Time.time + 4f;
       if (!player.GetSEMan().HaveStatusEffect(Blessing)) { Throw(player, pool); return; }
       // Blessed, but no hall under the pool: try again after 2 seconds.
       if (!AegirHallHere.Under(pool)) { nextTry = Time.time + 2f; return; }
@@ -301,7 +300,7 @@ namespace IslandsOfValheim
     internal static void Surface(Player player, Vector3 pool)
     {
       float level = ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : pool.y;
-      Vector3 ashore = pool + new Vector3(0f, 0f, -22f);
+      Vector3 arrival = pool + new Vector3(0f, 0f, -22f);
       Ship moored = null;
       // Only ships nearer than 80 m count, and the nearest one wins.
       float best = 80f;
@@ -311,12 +310,12 @@ namespace IslandsOfValheim
         if (d < best) { best = d; moored = ship; }
       }
       // The player comes up 5 m off the ship's right side.
-      if (moored != null) ashore = moored.transform.position + moored.transform.right * 5f;
-      ashore.y = level + 0.3f;
-      Vector3 away = pool - ashore;
+      if (moored != null) arrival = moored.transform.position + moored.transform.right * 5f;
+      arrival.y = level + 0.3f;
+      Vector3 away = pool - arrival;
       away.y = 0f;
       // The player faces the pool. Standing right on it leaves the rotation at identity.
-      player.TeleportTo(ashore, away.sqrMagnitude > 0.01f ? Quaternion.LookRotation(away) : Quaternion.identity, true);
+      player.TeleportTo(arrival, away.sqrMagnitude > 0.01f ? Quaternion.LookRotation(away) : Quaternion.identity, true);
       nextTry = Time.time + 10f;
       Plugin.Log.LogInfo("Rán's price: back up out of Ægir's hall" + (moored != null ? ", beside the ship" : ""));
     }

@@ -278,11 +278,11 @@ namespace IslandsOfValheim
                                  Color? sun = null)
         {
             EnvSetup sunken = null, clear = null;
-            var asked = new List<string>();
+            var names = new List<string>();
             foreach (var env in __instance.m_environments)
             {
                 if (env == null) continue;
-                asked.Add(env.m_name);
+                names.Add(env.m_name);
                 if (env.m_name == "Clear") clear = env;
                 // SunkenCrypt wins over Crypt, and Crypt is taken only if nothing was found yet.
                 // Clear is the last fallback.
@@ -321,7 +321,7 @@ namespace IslandsOfValheim
             weather.m_musicMorning = weather.m_musicDay = weather.m_musicEvening = weather.m_musicNight = "";
             __instance.AppendEnvironment(weather);
             // The game's weather list is logged only once, for the usual weather.
-            Plugin.Debug("Ægir's hall: weather " + Name + " made from " + source.m_name + ", its sound " + (weather.m_ambientLoop != null ? weather.m_ambientLoop.name : "none") + (Name == AegirHallWeather.Name ? "; the game's weathers: " + string.Join(", ", asked.ToArray()) : ""));
+            Plugin.Debug("Ægir's hall: weather " + Name + " made from " + source.m_name + ", its sound " + (weather.m_ambientLoop != null ? weather.m_ambientLoop.name : "none") + (Name == AegirHallWeather.Name ? "; the game's weathers: " + string.Join(", ", names.ToArray()) : ""));
         }
     }
 

@@ -331,7 +331,7 @@ internal class DaughterRunes : MonoBehaviour
         Color[] pixels = new Color[atlas.width * atlas.height];
         for (int shape = 0; shape < Runes.Length; shape++)
         {
-            float[] by = Strokes[shape];
+            float[] strokes = Strokes[shape];
             for (int y = 0; y < CellH; y++)
             {
                 for (int x = 0; x < CellW; x++)
@@ -340,21 +340,21 @@ internal class DaughterRunes : MonoBehaviour
                     // across and 30 per unit up. The 1 by 2 cell then fills pixels 6 to 34 of 40
                     // and 6 to 66 of 72, leaving equal margins.
                     Vector2 ink = new Vector2((x + 0.5f - 6f) / 28f, (y + 0.5f - 6f) / 30f);
-                    float met = float.MaxValue;
+                    float nearest = float.MaxValue;
                     // A trailing group of fewer than four values is ignored.
-                    for (int i = 0; i + 3 < by.Length; i += 4)
+                    for (int i = 0; i + 3 < strokes.Length; i += 4)
                     {
-                        Vector2 a = new Vector2(by[i], by[i + 1]), b = new Vector2(by[i + 2], by[i + 3]), ab = b - a;
+                        Vector2 a = new Vector2(strokes[i], strokes[i + 1]), b = new Vector2(strokes[i + 2], strokes[i + 3]), ab = b - a;
                         // The nearest point on the segment. The Max keeps a zero-length segment
                         // from dividing by zero.
                         float t = Mathf.Clamp01(Vector2.Dot(ink - a, ab) / Mathf.Max(1e-5f, ab.sqrMagnitude));
                         Vector2 near = a + ab * t - ink;
-                        met = Mathf.Min(met, new Vector2(near.x * 28f, near.y * 30f).magnitude);
+                        nearest = Mathf.Min(nearest, new Vector2(near.x * 28f, near.y * 30f).magnitude);
                     }
                     // Solid within 2.2 pixels of a stroke, then a squared falloff to zero at 6.7
                     // pixels, capped at 0.55 as a soft halo. For example, 4.45 pixels gives (1 -
                     // 0.5)² * 0.55 ≈ 0.14.
-                    float alpha = met < 2.2f ? 1f : Mathf.Pow(Mathf.Max(0f, 1f - (met - 2.2f) / 4.5f), 2f) * 0.55f;
+                    float alpha = nearest < 2.2f ? 1f : Mathf.Pow(Mathf.Max(0f, 1f - (nearest - 2.2f) / 4.5f), 2f) * 0.55f;
                     pixels[y * atlas.width + shape * CellW + x] = new Color(1f, 1f, 1f, alpha);
                 }
             }
@@ -444,21 +444,21 @@ internal class DaughterRunes : MonoBehaviour
             // The normal is blended halfway toward outward, so runes follow the stone's general
             // facing instead of every bump.
             Vector3 normal = (hit.normal * 0.5f + outward).normalized;
-            // across lies along world up projected onto the face, and up is horizontal. height
+            // up lies along world up projected onto the face, and across is horizontal. height
             // (0.5 * pace each way) therefore runs vertically and width (0.3 * pace) horizontally,
             // close to the 40 by 72 cell shape.
-            Vector3 across = Vector3.ProjectOnPlane(Vector3.up, normal).normalized;
-            Vector3 up = Vector3.Cross(across, normal);
+            Vector3 up = Vector3.ProjectOnPlane(Vector3.up, normal).normalized;
+            Vector3 across = Vector3.Cross(up, normal);
             // Lifted 4 cm off the surface so the quad does not flicker into the stone.
             Vector3 wall = hit.point + normal * 0.04f;
             float width = pace * 0.3f, height = pace * 0.5f;
             int first = verts.Count;
             // Vertices are stored in parent space because made sits under parent with an identity
             // local transform.
-            verts.Add(parent.InverseTransformPoint(wall - up * width - across * height));
-            verts.Add(parent.InverseTransformPoint(wall + up * width - across * height));
-            verts.Add(parent.InverseTransformPoint(wall - up * width + across * height));
-            verts.Add(parent.InverseTransformPoint(wall + up * width + across * height));
+            verts.Add(parent.InverseTransformPoint(wall - across * width - up * height));
+            verts.Add(parent.InverseTransformPoint(wall + across * width - up * height));
+            verts.Add(parent.InverseTransformPoint(wall - across * width + up * height));
+            verts.Add(parent.InverseTransformPoint(wall + across * width + up * height));
             // The atlas is a texture strip.
             float cu = shape / (float)Runes.Length, cv = (shape + 1f) / Runes.Length;
             uvs.Add(new Vector2(cu, 0f)); uvs.Add(new Vector2(cv, 0f));

@@ -33,8 +33,7 @@ namespace IslandsOfValheim
         private const float OwnIsletRadius = 60f;
         private const float FogRadius = 300f;
         /// <summary>
-        /// Used for the glow's range, for how close a player must stand to ask for the reward, and
-        /// for the height of the shore raycasts above the water.
+        /// Used for the glow's range and for how close a player must stand to ask for the reward.
         /// </summary>
         internal const float VisitRadius = 30f;
         private const float MessageTime = 5f;
@@ -249,7 +248,7 @@ namespace IslandsOfValheim
                 for (float distance = 10f; distance < 36f; distance++)
                 {
                     Vector3 from = centre + direction * distance;
-                    from.y = water + VisitRadius;
+                    from.y = water + 30f;
                     RaycastHit hit;
                     // No ground below means this direction is given up.
                     if (!Physics.Raycast(from, Vector3.down, out hit, 80f, mask)) { break; }

@@ -99,7 +99,7 @@ namespace IslandsOfValheim
                 }
             };
 
-            Vector2 boardAt = At(-21f, 23f);
+            Vector2 lighthouseAt = At(-21f, 23f);
             Vector2 yardAt = At(21f, 23f);
             Vector2 memorialAt = At(17f, -22f);
             Vector2 fieldAt = At(-17f, -22f);
@@ -119,8 +119,8 @@ namespace IslandsOfValheim
                 Work(homeSites[i], homeTrades[i], 0.9f);
             }
 
-            float boardTop = Square();
-            Lighthouse(boardAt);
+            float squareTop = Square();
+            Lighthouse(lighthouseAt);
             SpiritYardAt = new Vector3(yardAt.x, Height(yardAt.x, yardAt.y), yardAt.y);
             SpYard(yardAt);
             Field(fieldAt);
@@ -129,14 +129,14 @@ namespace IslandsOfValheim
             // The plateau's centre, the lighthouse, the yard, the memorial and the field, so the outskirt plants keep
             // their distance.
             Taken(Vector2.zero, 9f);
-            Taken(boardAt, 5f);
+            Taken(lighthouseAt, 5f);
             Taken(yardAt, 7f);
             Taken(memorialAt, 5f);
             // The field takes a rectangle instead of a circle.
             occupied.Add(new Footprint { At = fieldAt, Yaw = 0f, Half = new Vector2(5.5f, 4.5f) });
 
             // The way from the pier in, turned away from the cliff.
-            float arrivalReach = Mathf.Abs(Mathf.DeltaAngle(270f, cliffDeg)) < 70f ? 90f : 270f;
+            float arrivalDeg = Mathf.Abs(Mathf.DeltaAngle(270f, cliffDeg)) < 70f ? 90f : 270f;
             Vector2 hanaBed = At(-11.4f, 14.35f);
             Vector2 arvidBed = At(11.4f, 14.35f);
             Vector2 sorrelHouse = At(-8.75f, -15.5f);
@@ -148,7 +148,7 @@ namespace IslandsOfValheim
             for (int i = 0; i < homeSites.Length; i++) {
                 Lane(i + 1, false, Vector2.zero, Door(homeSites[i], homeTrades[i]));
             }
-            Lane(6, false, Vector2.zero, hanaBed, boardAt - (boardAt - hanaBed).normalized * 4.5f);
+            Lane(6, false, Vector2.zero, hanaBed, lighthouseAt - (lighthouseAt - hanaBed).normalized * 4.5f);
             Lane(7, false, Vector2.zero, arvidBed, yardAt - (yardAt - arvidBed).normalized * 6.5f);
             Lane(8, false, Vector2.zero, sorrelHouse, fieldAt - (fieldAt - sorrelHouse).normalized * 5f);
             Lane(9, false, Vector2.zero, arnvaldarBed,
@@ -156,15 +156,15 @@ namespace IslandsOfValheim
             // The player's own house gets a path like every other, from its doorway to the altar.
             HomeWay(arnvaldarBed, Door(altarAt, altarHouse));
 
-            Vector2 pier = Pier(arrivalReach, village);
+            Vector2 pier = Pier(arrivalDeg, village);
             // Same choice as the pier lane and the ushers below. The pier's top and its feeder
             // house follow the side the way comes in from.
-            Vector2 pierTop = arrivalReach > 180f ? At(-6.5f, -31f) : At(-9.5f, 36f);
-            Lane(10, false, arrivalReach > 180f ? sorrelHouse : hanaBed, pierTop, pier);
+            Vector2 pierTop = arrivalDeg > 180f ? At(-6.5f, -31f) : At(-9.5f, 36f);
+            Lane(10, false, arrivalDeg > 180f ? sorrelHouse : hanaBed, pierTop, pier);
 
             DressLanes();
             Vector2 gate = Door(altarAt, altarHouse);
-            Vector2 ushers = arrivalReach > 180f ? sorrelHouse : hanaBed;
+            Vector2 ushers = arrivalDeg > 180f ? sorrelHouse : hanaBed;
             // Each walk starts 7.6 m out from the centre toward its goal, just inside the 9 m
             // circle kept clear around the middle.
             SoulWalk(0.9f, 5f, false, gate.normalized * 7.6f, gate);
@@ -172,7 +172,7 @@ namespace IslandsOfValheim
             SoulWalk(0.85f, 8f, false, arnvaldarBed.normalized * 7.6f, arnvaldarBed,
                 memorialAt - (memorialAt - arnvaldarBed).normalized * 4.5f);
             SoulWalk(0.9f, 5f, false, hanaBed.normalized * 7.6f, hanaBed,
-                boardAt - (boardAt - hanaBed).normalized * 4.5f);
+                lighthouseAt - (lighthouseAt - hanaBed).normalized * 4.5f);
 
             // Twelve points 30° apart on a 7.2 m circle form a closed loop, also inside the 9 m
             // clear circle.
@@ -202,7 +202,7 @@ namespace IslandsOfValheim
             parent = village;
 
             // The altar stands at the plan's centre on the top of the square.
-            SpiritAltarAt = new Vector3(0f, boardTop, 0f);
+            SpiritAltarAt = new Vector3(0f, squareTop, 0f);
             PlaceNetworked("IoV_SpiritAltar", SpiritAltarAt, 0f);
             Plugin.Debug(
                 $"Brim village: {frames.Count} frames, {HomePieces.Count} pieces of the player's house, {DoorPieces.Count} doors, altar at {SpiritAltarAt:F1}");
@@ -220,12 +220,12 @@ namespace IslandsOfValheim
         /// </summary>
         private static void Work(Vector2 at, Style style, float aside) {
             Vector2 outside = Door(at, style);
-            Vector2 outward = (at - outside).normalized;
-            Vector3 ringward = Quaternion.Euler(0f, style.Yaw, 0f) * Vector3.right;
+            Vector2 inward = (at - outside).normalized;
+            Vector3 alongFront = Quaternion.Euler(0f, style.Yaw, 0f) * Vector3.right;
             // Each entry holds the spot in x,y and, in z,w, the unit direction from the doorsill
             // toward the house's centre.
-            Vector2 spot = outside + outward * 0.6f + new Vector2(ringward.x, ringward.z) * aside;
-            WorkSpots.Add(new Vector4(spot.x, spot.y, outward.x, outward.y));
+            Vector2 spot = outside + inward * 0.6f + new Vector2(alongFront.x, alongFront.z) * aside;
+            WorkSpots.Add(new Vector4(spot.x, spot.y, inward.x, inward.y));
         }
 
         /// <returns>
@@ -234,9 +234,9 @@ namespace IslandsOfValheim
         private static Vector2 Door(Vector2 at, Style style) {
             // The front wall is at local -z. The sill is 1.5 m beyond it, so a 12 m long house has
             // it 7.5 m from the centre, turned by the yaw.
-            Vector3 corner = Quaternion.Euler(0f, style.Yaw, 0f)
+            Vector3 sill = Quaternion.Euler(0f, style.Yaw, 0f)
                              * new Vector3(0f, 0f, -style.Length * 0.5f - 1.5f);
-            return at + new Vector2(corner.x, corner.z);
+            return at + new Vector2(sill.x, sill.z);
         }
 
         /// <returns>A new group under the given transform, active or not.</returns>
@@ -455,26 +455,26 @@ namespace IslandsOfValheim
             string[] wall = { "Ashlands_Ruins_Wall_Broken3_4x6", "Ashlands_Ruins_Wall_Window_4x6_broken2" };
             // Four sides of five walls, 4 m apart at -8 to 8 and 10 m out. With the middle gap
             // that makes 19 pieces.
-            for (int angle = 0; angle < 4; angle++) {
-                float side = angle * 90f;
+            for (int sideIndex = 0; sideIndex < 4; sideIndex++) {
+                float side = sideIndex * 90f;
                 for (int leg = -2;
                      leg <= 2;
                      leg++) {
-                    if (angle == 0 && leg == 0) {
+                    if (sideIndex == 0 && leg == 0) {
                         continue;
                     }
 
-                    Vector3 choin = Quaternion.Euler(0f, side, 0f)
+                    Vector3 spot = Quaternion.Euler(0f, side, 0f)
                                     * new Vector3(leg * 4f, 0f, -10f);
                     // Now and then a fallen wall, pushed a little out past the line.
-                    if ((((angle * 5) + leg) + 10) % 7 == 3) {
-                        At("Piece_grausten_wall_2x2", new Vector3(choin.x * 1.12f, PlateauHeight - 0.15f,
-                            choin.z * 1.12f), new Vector3(0f, side + 20f, 85f));
+                    if ((((sideIndex * 5) + leg) + 10) % 7 == 3) {
+                        At("Piece_grausten_wall_2x2", new Vector3(spot.x * 1.12f, PlateauHeight - 0.15f,
+                            spot.z * 1.12f), new Vector3(0f, side + 20f, 85f));
                     } else {
-                        // The +4 keeps the index non-negative. With angle + leg as low as -2, a
+                        // The +4 keeps the index non-negative. With sideIndex + leg as low as -2, a
                         // negative operand would give a negative remainder in C# and fail the
                         // lookup.
-                        At(wall[(angle + leg + 4) % 2], new Vector3(choin.x, ground, choin.z),
+                        At(wall[(sideIndex + leg + 4) % 2], new Vector3(spot.x, ground, spot.z),
                             new Vector3(0f, side, 0f));
                     }
                 }
@@ -536,9 +536,9 @@ namespace IslandsOfValheim
             float ground = PlateauHeight - 0.05f;
             // First storey: the north wall and the two side walls, the south side left open.
             float wall = Top(At("stone_wall_4x2", new Vector3(0f, ground, 2f), Vector3.zero), ground + 2f);
-            float east = Top(
-                At("stone_wall_4x2", new Vector3(-2f, ground, 0f), new Vector3(0f, 90f, 0f)), ground + 2f);
             float west = Top(
+                At("stone_wall_4x2", new Vector3(-2f, ground, 0f), new Vector3(0f, 90f, 0f)), ground + 2f);
+            float east = Top(
                 At("stone_wall_4x2", new Vector3(2f, ground, 0f), new Vector3(0f, 90f, 0f)), ground + 2f);
             // Two stones on the south side, and a third laid on one of them.
             float inner = Top(At("stone_wall_1x1", new Vector3(-1.5f, ground, -2f)), ground + 1f);
@@ -546,14 +546,14 @@ namespace IslandsOfValheim
             At("stone_wall_1x1", new Vector3(-1.5f, inner, -2f));
             // Second storey on what it stands.
             wall = Top(At("stone_wall_4x2", new Vector3(0f, wall, 2f)), wall + 2f);
-            east = Top(At("stone_wall_4x2", new Vector3(-2f, east, 0f), new Vector3(0f, 90f, 0f)),
-                east + 2f);
-            west = Top(At("stone_wall_4x2", new Vector3(2f, west, 0f), new Vector3(0f, 90f, 0f)),
+            west = Top(At("stone_wall_4x2", new Vector3(-2f, west, 0f), new Vector3(0f, 90f, 0f)),
                 west + 2f);
+            east = Top(At("stone_wall_4x2", new Vector3(2f, east, 0f), new Vector3(0f, 90f, 0f)),
+                east + 2f);
             // The broken third: the north wall whole, the side walls only a half course.
             wall = Top(At("stone_wall_4x2", new Vector3(0f, wall, 2f)), wall + 2f);
-            east = Top(At(Stone, new Vector3(-2f, east, 1f), new Vector3(0f, 90f, 0f)), east + 1f);
-            At(Stone, new Vector3(2f, west, 1f), new Vector3(0f, 90f, 0f));
+            west = Top(At(Stone, new Vector3(-2f, west, 1f), new Vector3(0f, 90f, 0f)), west + 1f);
+            At(Stone, new Vector3(2f, east, 1f), new Vector3(0f, 90f, 0f));
             float arch = Top(At(Stone, new Vector3(-1f, wall, 2f)), wall + 1f);
             At("stone_pillar", new Vector3(-1.6f, arch, 2f));
             // Fallen stones on the ground about the tower.
@@ -626,18 +626,18 @@ namespace IslandsOfValheim
         /// </summary>
         private static void FleetParts() {
             foreach (Wreck ship in Fleet) {
-                Vector2 stern = Polar(ship.Deg, ship.Out);
+                Vector2 bow = Polar(ship.Deg, ship.Out);
                 // A unit step along the ship's length, at the heading 90 - Yaw.
-                Vector2 back = Polar(90f - ship.Yaw, 1f);
-                Sunk(new[] { "shipwreck_vikingship_front", "shipwreck_karve_bow" }, stern,
+                Vector2 ahead = Polar(90f - ship.Yaw, 1f);
+                Sunk(new[] { "shipwreck_vikingship_front", "shipwreck_karve_bow" }, bow,
                     new Vector3(ship.Pitch, ship.Yaw, ship.Roll), ship.BowTop);
                 // The mast lies behind the bow and off to one side.
-                Vector2 mast = stern - back * 4f + new Vector2(back.y, -back.x) * 1.5f;
+                Vector2 mast = bow - ahead * 4f + new Vector2(ahead.y, -ahead.x) * 1.5f;
                 SunkFoot(new[] { "shipwreck_vikingship_mast1" }, mast,
                     new Vector3(ship.MastLean, ship.Yaw + 70f, ship.MastLean * 0.4f), -2.5f, 1.6f);
                 if (ship.Stern) {
                     // The stern piece lies 11 m back along the same line.
-                    Sunk(new[] { "shipwreck_vikingship_rear", "shipwreck_karve_stern" }, stern - back * 11f,
+                    Sunk(new[] { "shipwreck_vikingship_rear", "shipwreck_karve_stern" }, bow - ahead * 11f,
                         new Vector3(-ship.Pitch * 0.6f, ship.Yaw, -ship.Roll), 1.6f);
                 }
             }
@@ -660,12 +660,12 @@ namespace IslandsOfValheim
                 piece.transform.localScale = piece.transform.localScale * scale;
             }
 
-            Bounds size = LocalBounds(piece);
+            Bounds bounds = LocalBounds(piece);
             // false places by the foot. Sunk passes true to place by the top.
-            Move(piece, size, new Vector3(at.x, foot, at.y), false);
+            Move(piece, bounds, new Vector3(at.x, foot, at.y), false);
             Plugin.Debug(
-                $"{locationName}: {piece.name} at {at:F0}, {size.size:F1} m, its top " +
-                $"{foot + size.size.y:F1} m over the water");
+                $"{locationName}: {piece.name} at {at:F0}, {bounds.size:F1} m, its top " +
+                $"{foot + bounds.size.y:F1} m over the water");
         }
 
         /// <summary>
@@ -696,10 +696,10 @@ namespace IslandsOfValheim
                 piece.transform.localScale = piece.transform.localScale * scale;
             }
 
-            Bounds size = LocalBounds(piece);
-            Move(piece, size, new Vector3(at.x, top, at.y), true);
+            Bounds bounds = LocalBounds(piece);
+            Move(piece, bounds, new Vector3(at.x, top, at.y), true);
             Plugin.Debug(
-                $"{locationName}: {piece.name} at {at:F0}, {size.size:F1} m, {size.size.y - top:F1} m under the water");
+                $"{locationName}: {piece.name} at {at:F0}, {bounds.size:F1} m, {bounds.size.y - top:F1} m under the water");
         }
 
         /////////////////////////////////////////// The Isle of Spirits

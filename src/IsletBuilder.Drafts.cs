@@ -352,12 +352,12 @@ namespace IslandsOfValheim
                 string cloudName = emitter.gameObject.name.ToLowerInvariant();
                 // Outside a large place, an emitter wide enough to cover a whole build is that
                 // build's fog volume, whatever it is named.
-                ParticleSystem.ShapeModule live = emitter.shape;
+                ParticleSystem.ShapeModule shape = emitter.shape;
                 // Inside a large place only emitters named as clouds go, since the size test is
                 // skipped there. A shape of radius 4, or of scale 7 on x or z, counts as wide.
-                bool env = !buildingLarge && live.enabled
-                    && (live.radius > 3f || Mathf.Max(live.scale.x, live.scale.z) > 6f);
-                if (cloudName.Contains("mist") || cloudName.Contains("fog") || cloudName.Contains("cloud") || env)
+                bool wide = !buildingLarge && shape.enabled
+                    && (shape.radius > 3f || Mathf.Max(shape.scale.x, shape.scale.z) > 6f);
+                if (cloudName.Contains("mist") || cloudName.Contains("fog") || cloudName.Contains("cloud") || wide)
                 {
                     Plugin.Debug(locationName + ": " + name + ": cloud " + emitter.gameObject.name + " left out");
                     UnityEngine.Object.DestroyImmediate(emitter.gameObject);
@@ -483,7 +483,7 @@ namespace IslandsOfValheim
                     // This is the mark's bearing in degrees from the +X axis toward +Z, so a mark
                     // at (0, 10) gives 90. Docks and wrecks take only this bearing, not the mark's
                     // distance.
-                    float r = Mathf.Atan2(e.Z, e.X) * Mathf.Rad2Deg;
+                    float bearing = Mathf.Atan2(e.Z, e.X) * Mathf.Rad2Deg;
                     switch (e.Prefab)
                     {
                         case "KEEPER":
@@ -492,8 +492,8 @@ namespace IslandsOfValheim
                             draftKeeper = true;
                             break;
 
-                        case "DOCK": PlaceDock(r); break;
-                        case "WRECK": PlaceWreck(r); break;
+                        case "DOCK": PlaceDock(bearing); break;
+                        case "WRECK": PlaceWreck(bearing); break;
                         // The fishing ground ignores the mark's position.
                         case "FISHING": PlaceFishingGround(); break;
                         default:

@@ -576,8 +576,8 @@ namespace IslandsOfValheim
             }
             Vector3 sleeping = rot * new Vector3(0.6f, 0, -1.4f);
             PropAtMost("FrozenSkeleton_Pose2", new Vector2(at.x + sleeping.x, at.y + sleeping.z), rot.eulerAngles.y + 180, 0.05f, 2f);
-            Vector3 forked = rot * new Vector3(-1.8f, 0, 1.2f);
-            Ice(new Vector2(at.x + forked.x, at.y + forked.z), rot.eulerAngles.y, 2.4f);
+            Vector3 ice = rot * new Vector3(-1.8f, 0, 1.2f);
+            Ice(new Vector2(at.x + ice.x, at.y + ice.z), rot.eulerAngles.y, 2.4f);
         }
 
         // An ice shard of at most `size`, picked by where it stands.

@@ -219,13 +219,13 @@ namespace IslandsOfValheim
             Material rock = null;
             //   terrain style: a copy of the zone heightmap's material with a
             //   plain cleared mask; otherwise the first stock rock's material
-            var dirt = ZoneSystem.instance != null && ZoneSystem.instance.m_zonePrefab != null
+            var zoneHeightmap = ZoneSystem.instance != null && ZoneSystem.instance.m_zonePrefab != null
                 ? ZoneSystem.instance.m_zonePrefab.GetComponentInChildren<Heightmap>(true) : null;
             // The style check is an exact, case-sensitive match of "Terrain".
-            if (dirt != null && dirt.m_material != null && Plugin.GroundStyle.Value == "Terrain")
+            if (zoneHeightmap != null && zoneHeightmap.m_material != null && Plugin.GroundStyle.Value == "Terrain")
             {
                 // This is a copy, so the zone heightmap's shared material is not changed.
-                rock = new Material(dirt.m_material) { name = "IoV_IsletTerrain" };
+                rock = new Material(zoneHeightmap.m_material) { name = "IoV_IsletTerrain" };
                 var clearing = new Texture2D(2, 2) { name = "IoV_IsletPaintMask", wrapMode = TextureWrapMode.Clamp };
                 var cleared = new Color(0f, 0f, 0f,
                     tier.Biome == Heightmap.Biome.AshLands || tier.Biome == Heightmap.Biome.Mistlands ? 0f : 1f);
@@ -235,7 +235,7 @@ namespace IslandsOfValheim
                 rock.SetFloat("_LodHideDistance", 10000f);
                 LogProperties(rock);
                 meshRenderer.sharedMaterial = rock;
-                Plugin.Debug("Ground uses the terrain material " + dirt.m_material.name);
+                Plugin.Debug("Ground uses the terrain material " + zoneHeightmap.m_material.name);
                 // The early return leaves the terrain material with the disc-wide UVs set above;
                 // only the rock fallback gets the rewrite below.
                 return rock;
@@ -372,10 +372,10 @@ namespace IslandsOfValheim
             if (strip)
             {
                 //   items are set pieces, not atmosphere: their particles go off
-                var thing = go.GetComponent<ItemDrop>() != null;
+                var isItem = go.GetComponent<ItemDrop>() != null;
                 Strip(go);
                 foreach (var ps in go.GetComponentsInChildren<ParticleSystem>(true))
-                    if (thing || quietProps)
+                    if (isItem || quietProps)
                     {
                         Plugin.Debug("  " + go.name + ": particles " + ps.name + " turned off");
                         // A system on a child is switched off with its object. One on the copy's
@@ -511,15 +511,15 @@ namespace IslandsOfValheim
             foreach (var col in go.GetComponentsInChildren<Collider>(true))
             {
                 if (col.isTrigger || !ActiveBelow(col.transform, go.transform)) continue;
-                Bounds arounds;
+                Bounds colliderBounds;
                 var box = col as BoxCollider;
                 var mesh = col as MeshCollider;
-                if (box != null) arounds = new Bounds(box.center, box.size);
-                else if (mesh != null && mesh.sharedMesh != null) arounds = mesh.sharedMesh.bounds;
+                if (box != null) colliderBounds = new Bounds(box.center, box.size);
+                else if (mesh != null && mesh.sharedMesh != null) colliderBounds = mesh.sharedMesh.bounds;
                 else continue;
                 for (int i = 0; i < 8; i++)
                 {
-                    var local = arounds.center + Vector3.Scale(arounds.extents,
+                    var local = colliderBounds.center + Vector3.Scale(colliderBounds.extents,
                         new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1));
                     var p = root.transform.InverseTransformPoint(col.transform.TransformPoint(local));
                     if (!any) { result = new Bounds(p, Vector3.zero); any = true; }
@@ -558,13 +558,13 @@ namespace IslandsOfValheim
             }
 
             //   rocks halfway down the slope
-            float[] cap = { 120f, 185f, 215f, 265f, 20f };
-            float[] capSize = { 4f, 5f, 4.5f, 3.5f, 3f };
-            for (int i = 0; i < cap.Length; i++)
+            float[] slopeAt = { 120f, 185f, 215f, 265f, 20f };
+            float[] slopeSize = { 4f, 5f, 4.5f, 3.5f, 3f };
+            for (int i = 0; i < slopeAt.Length; i++)
             {
-                float a = cap[i];
+                float a = slopeAt[i];
                 float r = (PlateauAt(a) + ShoreAt(a)) * 0.5f;
-                OnGround(tier.BigRocks, Polar(a, r), a * 2f, capSize[i], 0.5f);
+                OnGround(tier.BigRocks, Polar(a, r), a * 2f, slopeSize[i], 0.5f);
             }
 
             //   small stones along the shoreline
@@ -607,14 +607,14 @@ namespace IslandsOfValheim
             var rampEnd = dir * (shoreR - 2f);
             // The deck top sits 0.1 above the lowest ground at the landward end, but never below
             // 0.9.
-            float stem = Mathf.Max(0.9f,
+            float deckTop = Mathf.Max(0.9f,
                 GroundMin(rampEnd.x, rampEnd.y, 1f) + 0.1f);
             for (int side = 0; side < 2; side++)
             {
                 var p = dir * (shoreR - 1f + side * 2f);
                 // The two floor pieces are 2 m apart, centred 1 m inside and 1 m outside the
                 // shore. alignTop puts their top at deck height.
-                At(tier.JettyFloor, new Vector3(p.x, stem, p.y), new Vector3(0f, rot, 0f), true);
+                At(tier.JettyFloor, new Vector3(p.x, deckTop, p.y), new Vector3(0f, rot, 0f), true);
             }
             //   poles on both sides at three marks along the jetty, stacked
             //   every 2 m from the deck down to the seabed
@@ -625,17 +625,17 @@ namespace IslandsOfValheim
                     var p = dir * at[i] + across * (0.9f * sign);
                     // At the outer mark the poles stand above the deck, by 0.85 on one side and
                     // 0.35 on the other.
-                    float at2 = i == 2 ? stem + 0.6f - sign * 0.25f : stem;
-                    float sea = GroundMin(p.x, p.y, 0.2f);
-                    float depth = sea - 0.3f; //   reach 30 cm into the seabed
+                    float poleTop = i == 2 ? deckTop + 0.6f - sign * 0.25f : deckTop;
+                    float seabed = GroundMin(p.x, p.y, 0.2f);
+                    float depth = seabed - 0.3f; //   reach 30 cm into the seabed
                     // Poles are stacked 2 m apart down to 0.3 m into the seabed, with at least
                     // one. A deck at 0.9 and a seabed at -3 give a span of 4.2, so three poles
                     // with tops at -3.1, -1.1 and 0.9.
-                    int runners = Mathf.Max(1, Mathf.CeilToInt((at2 - depth) / 2f));
-                    for (int rung = 0; rung < runners; rung++)
+                    int poles = Mathf.Max(1, Mathf.CeilToInt((poleTop - depth) / 2f));
+                    for (int pole = 0; pole < poles; pole++)
                     {
-                        float y = at2 - 2f * (runners - 1 - rung);
-                        if (y < sea - 0.25f) continue; //   no pole whose top is buried
+                        float y = poleTop - 2f * (poles - 1 - pole);
+                        if (y < seabed - 0.25f) continue; //   no pole whose top is buried
                         At(tier.JettyPole, new Vector3(p.x, y, p.y), new Vector3(0f, rot, 0f), true);
                     }
                 }
@@ -732,11 +732,11 @@ namespace IslandsOfValheim
         private static void CourtyardGuardsAndChest(float floor, Vector3 chest, float chestRotY)
         {
             float top = floor + 0.2f;
-            var spawners = tier.Guards;
+            var guards = tier.Guards;
             // Guards needs at least three entries here, and four for PlaceOutsideGuard.
-            PlaceNetworked(IsletTier.SpawnerName(spawners[0]), new Vector3(1.5f, top, 0.5f), 0f);
-            PlaceNetworked(IsletTier.SpawnerName(spawners[1]), new Vector3(-1f, top, -1.5f), 0f);
-            PlaceNetworked(IsletTier.SpawnerName(spawners[2]), new Vector3(0f, top, 1.5f), 0f);
+            PlaceNetworked(IsletTier.SpawnerName(guards[0]), new Vector3(1.5f, top, 0.5f), 0f);
+            PlaceNetworked(IsletTier.SpawnerName(guards[1]), new Vector3(-1f, top, -1.5f), 0f);
+            PlaceNetworked(IsletTier.SpawnerName(guards[2]), new Vector3(0f, top, 1.5f), 0f);
             PlaceNetworked(tier.ChestName, chest, chestRotY);
         }
 

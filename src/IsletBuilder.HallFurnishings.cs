@@ -42,9 +42,9 @@ namespace IslandsOfValheim
             }
 
             // The other cauldron, turned a little, with its own steam.
-            GameObject second2 = SkyProp("piece_cauldron", second,
+            GameObject otherCauldron = SkyProp("piece_cauldron", second,
                 new Vector3(0f, 30f, 0f), false, Filled);
-            if (second2 != null)
+            if (otherCauldron != null)
             {
                 Steam(new Vector3(second.x, deck + 1.25f, second.z), 1f);
             }
@@ -67,7 +67,7 @@ namespace IslandsOfValheim
 
             Living(fire);
             Living(cauldron);
-            Living(second2);
+            Living(otherCauldron);
             Living(station);
 
             if (station != null && attachSlots != null)
@@ -93,16 +93,16 @@ namespace IslandsOfValheim
                     // index moves by two per hung slot. If slots 0, 1 and 2 are all hung, the
                     // indices are 0, 2 and 4, modulo the length of RackMeat.
                     GameObject prefab = PrefabManager.Instance.GetPrefab(RackMeat[(i + hung) % RackMeat.Length]);
-                    Transform board = prefab != null ? prefab.transform.Find("attach_cook") : null;
-                    if (board == null && prefab != null)
+                    Transform attachPart = prefab != null ? prefab.transform.Find("attach_cook") : null;
+                    if (attachPart == null && prefab != null)
                     {
-                        board = prefab.transform.Find("attach");
+                        attachPart = prefab.transform.Find("attach");
                     }
-                    if (board == null)
+                    if (attachPart == null)
                     {
                         continue;
                     }
-                    GameObject meat = Object.Instantiate(board.gameObject,
+                    GameObject meat = Object.Instantiate(attachPart.gameObject,
                         attachSlots[i], false);
                     meat.transform.localPosition = Vector3.zero;
                     meat.transform.localRotation = Quaternion.identity;
@@ -298,11 +298,11 @@ namespace IslandsOfValheim
             {
                 return;
             }
-            int cleared = 0;
-            List<string> sketched = new List<string>();
+            int coloured = 0;
+            List<string> systemNames = new List<string>();
             foreach (ParticleSystem ps in fire.GetComponentsInChildren<ParticleSystem>(true))
             {
-                sketched.Add(ps.name);
+                systemNames.Add(ps.name);
                 bool smoke = false;
                 // The walk runs from the system up to and including the fire's root, so a "smok"
                 // in any of those names counts. A fire root whose own name holds it leaves every
@@ -349,15 +349,15 @@ namespace IslandsOfValheim
                         });
                         col.color = hold;
                     }
-                    cleared++;
+                    coloured++;
                 }
             }
             foreach (Light li in fire.GetComponentsInChildren<Light>(true))
             {
                 li.color = new Color(0.35f, 1f, 0.8f);
             }
-            Plugin.Debug("Ægir's hall: the sea-fire under the cauldron, " + cleared
-                + " of its particle systems made green (" + string.Join(", ", sketched.ToArray()) + ")");
+            Plugin.Debug("Ægir's hall: the sea-fire under the cauldron, " + coloured
+                + " of its particle systems made green (" + string.Join(", ", systemNames.ToArray()) + ")");
         }
 
         // A rolled spot kept clear of the back wall: within the dais it goes onto the dais,
@@ -406,8 +406,8 @@ namespace IslandsOfValheim
             GameObject hingeStock = PrefabManager.Instance.GetPrefab("ashwood_door");
             // The stock door is read only for its name and effects. Without it, the title falls
             // back to "$piece_door" and no effects are set.
-            Door hung = hingeStock != null ? hingeStock.GetComponent<Door>() : null;
-            Piece stamp = hingeStock != null ? hingeStock.GetComponent<Piece>() : null;
+            Door stockDoor = hingeStock != null ? hingeStock.GetComponent<Door>() : null;
+            Piece stockPiece = hingeStock != null ? hingeStock.GetComponent<Piece>() : null;
             // Two leaves, one each side of the middle.
             HallDoor[] leaves = new HallDoor[2];
             for (int hinge = 0; hinge < 2; hinge++)
@@ -440,11 +440,11 @@ namespace IslandsOfValheim
                 // kept.
                 if (had.size.x > 0.1f && had.size.y > 0.1f)
                 {
-                    Vector3 wanted = leaf.transform.localScale;
+                    Vector3 scale = leaf.transform.localScale;
                     leaf.transform.localScale = new Vector3(
-                        wanted.x * 1.73f / had.size.x,
-                        wanted.y * 4.21f / had.size.y,
-                        wanted.z);
+                        scale.x * 1.73f / had.size.x,
+                        scale.y * 4.21f / had.size.y,
+                        scale.z);
                     had = KeptBounds(leaf);
                     // KeptBounds gives parent-frame coordinates, so adding -edge puts the leaf's
                     // inner edge on x = 0. Each leaf reaches 0.015 past the middle, so the pair
@@ -458,24 +458,24 @@ namespace IslandsOfValheim
                     }
                 }
                 // The piece door's name, effects and animator on the leaf.
-                HallDoor closed = leaf.AddComponent<HallDoor>();
-                closed.title = stamp != null ? stamp.m_name : "$piece_door";
-                if (hung != null)
+                HallDoor door = leaf.AddComponent<HallDoor>();
+                door.title = stockPiece != null ? stockPiece.m_name : "$piece_door";
+                if (stockDoor != null)
                 {
-                    closed.openFx = hung.m_openEffects;
-                    closed.closeFx = hung.m_closeEffects;
+                    door.openFx = stockDoor.m_openEffects;
+                    door.closeFx = stockDoor.m_closeEffects;
                 }
-                closed.animator = leaf.GetComponentInChildren<Animator>(true);
-                leaves[hinge] = closed;
+                door.animator = leaf.GetComponentInChildren<Animator>(true);
+                leaves[hinge] = door;
 
                 GameObject post = SkyProp("ashwood_pole_2m",
                     new Vector3(side * 1.82f, foot, pathEnd), Vector3.zero, false, null);
                 if (post != null)
                 {
-                    Bounds had2 = SkyBounds(post);
+                    Bounds postBounds = SkyBounds(post);
                     post.transform.localScale = Vector3.Scale(post.transform.localScale,
                         new Vector3(1.25f,
-                                    3.5f / Mathf.Max(0.1f, had2.size.y),
+                                    3.5f / Mathf.Max(0.1f, postBounds.size.y),
                                     1.25f));
                     Put(post, new Vector3(side * 1.82f, foot, pathEnd), false);
                     Soaked(post, Ash);
@@ -505,15 +505,15 @@ namespace IslandsOfValheim
                 {
                     break;
                 }
-                Bounds kept = SkyBounds(prop);
+                Bounds measured = SkyBounds(prop);
                 prop.transform.localScale = Vector3.Scale(prop.transform.localScale,
-                    new Vector3(4.2000003f / Mathf.Max(0.1f, kept.size.x), 1.05f, 1.2f));
+                    new Vector3(4.2000003f / Mathf.Max(0.1f, measured.size.x), 1.05f, 1.2f));
                 Put(prop, where, false);
                 Soaked(prop, Ash);
                 // The step is the beam's height measured before the 1.05 stretch in y. Each beam
                 // therefore stands 5% taller than the step and overlaps the one above it. The 0.2
                 // floor keeps the loop advancing when a beam measures flat.
-                rafter += Mathf.Max(0.2f, kept.size.y);
+                rafter += Mathf.Max(0.2f, measured.size.y);
             }
         }
 
@@ -648,21 +648,21 @@ namespace IslandsOfValheim
             }
             Vector3 lean = Downhill(prefab);
             // The snap points' own downhill wins where the prefab's disagrees with it.
-            Vector3 cornered = SnapDownhill(snaps);
+            Vector3 snapLean = SnapDownhill(snaps);
             // A dot below 0.7 means the two directions are more than about 45 degrees apart.
-            if (cornered != Vector3.zero && (lean == Vector3.zero || Vector3.Dot(lean, cornered) < 0.7f))
+            if (snapLean != Vector3.zero && (lean == Vector3.zero || Vector3.Dot(lean, snapLean) < 0.7f))
             {
-                lean = cornered;
+                lean = snapLean;
             }
             float yaw = lean != Vector3.zero ? YawFor(lean, side < 0f ? Vector3.left : Vector3.right)
                                              : (side < 0f ? 90f : -90f);
             Quaternion fit = Quaternion.Euler(0f, yaw, 0f);
             // Measured off the snap points in the laid rotation: the outward step and rise
             // between courses and the width of one shingle.
-            Edges(snaps, fit, out Vector3 centre, out Vector3 end1, out float tile);
-            Vector3 faces = end1 - centre;
-            float step = Mathf.Abs(faces.x);
-            float rise = faces.y;
+            Edges(snaps, fit, out Vector3 centre, out Vector3 upper, out float tile);
+            Vector3 lowToHigh = upper - centre;
+            float step = Mathf.Abs(lowToHigh.x);
+            float rise = lowToHigh.y;
             // If any measure is under 0.2, the snap points give nothing to lay by, and no shingle
             // is placed.
             if (step < 0.2f || rise < 0.2f || tile < 0.2f)
@@ -676,7 +676,7 @@ namespace IslandsOfValheim
             rise *= grow;
             tile *= grow;
             // The shingles of a course centred on the stretch, one shingle's overhang past its ends.
-            Vector3 halfAcross = Mid(snaps, true) * grow;
+            Vector3 snapMiddle = Mid(snaps, true) * grow;
             // Example: if end - start + 1.8 is 9 and the tile is 2, there are 5 shingles, and
             // the first sits 4 before the middle of the stretch.
             int lines = Mathf.CeilToInt((end - start + 1.8f) / tile);
@@ -688,11 +688,11 @@ namespace IslandsOfValheim
                     float along = first + line * tile;
                     // Each course sits `step` nearer x = 0 and `rise` higher than the one below
                     // it.
-                    Vector3 published = new Vector3(side * outer, eave, along)
+                    Vector3 spot = new Vector3(side * outer, eave, along)
                                       + new Vector3(-side * step, rise, 0f) * course;
                     // The pivot is offset by the scaled snap midpoint, turned by `fit`, so the
-                    // shingle's snap middle lands on `published`.
-                    GameObject part = SkyPivot(shingle, published - fit * halfAcross, fit,
+                    // shingle's snap middle lands on `spot`.
+                    GameObject part = SkyPivot(shingle, spot - fit * snapMiddle, fit,
                         g => g.transform.localScale *= grow);
                     if (part == null)
                     {

@@ -135,21 +135,21 @@ namespace IslandsOfValheim
             Prop(new string[] { "piece_cookingstation" }, fire, face + 90f, 0.02f);  // Cook
 
             // Each bench is turned to face the fire.
-            GameObject inn = Bench(fire, H(-7.6f, 4.8f));
+            GameObject firstBench = Bench(fire, H(-7.6f, 4.8f));
             GameObject seat = Bench(fire, H(-5.6f, 6.9f));
             // The cook's marker and the BrimSouls object exist only when the first bench could be
             // placed.
-            if (inn != null)
+            if (firstBench != null)
             {
-                GameObject yarn = new GameObject("IoV_Soul");
-                yarn.transform.SetParent(inn.transform, false);
-                SoulSpot cook = yarn.AddComponent<SoulSpot>();
+                GameObject soul = new GameObject("IoV_Soul");
+                soul.transform.SetParent(firstBench.transform, false);
+                SoulSpot cook = soul.AddComponent<SoulSpot>();
                 cook.kind = 0;
                 cook.who = 2;
                 cook.talks = true;
-                GameObject longer = new GameObject("IoV_BrimSouls");
-                longer.transform.SetParent(root.transform, false);
-                longer.AddComponent<BrimSouls>();
+                GameObject brimSouls = new GameObject("IoV_BrimSouls");
+                brimSouls.transform.SetParent(root.transform, false);
+                brimSouls.AddComponent<BrimSouls>();
             }
             FishersCorner(H(5.8f, 4.6f));
 
@@ -208,11 +208,11 @@ namespace IslandsOfValheim
             OnGround(tier.SmallTrees, Polar(cliffDeg + 275, PlateauAt(cliffDeg + 275) + 0.6f), 160f,
                 0f, 0.05f, false);
 
-            Vector2[] forget = new Vector2[] { H(-6.8f, -0.8f), H(6.8f, 1.2f), H(-3.4f, 7.6f),
+            Vector2[] dandelions = new Vector2[] { H(-6.8f, -0.8f), H(6.8f, 1.2f), H(-3.4f, 7.6f),
                 H(3.8f, 8f), H(-8f, 2) };
-            for (int i = 0; i < forget.Length; i++)
+            for (int i = 0; i < dandelions.Length; i++)
             {
-                PlaceNetworked("Pickable_Dandelion", Ground3(forget[i], 0f), i * 70f);
+                PlaceNetworked("Pickable_Dandelion", Ground3(dandelions[i], 0f), i * 70f);
             }
             Peace();
         }
@@ -409,9 +409,9 @@ namespace IslandsOfValheim
             // Six 2 m tiles at lx ±1 and lz -2, 0, 2 make the 4 m x 6 m floor centred on hc.
             for (int sxSign = -1; sxSign <= 1; sxSign += 2)
             {
-                for (int syy = -2; syy <= 2; syy += 2)
+                for (int lz = -2; lz <= 2; lz += 2)
                 {
-                    Vector2 p = H(sxSign, syy);
+                    Vector2 p = H(sxSign, lz);
                     Static("stone_floor_2x2", p, floorY, face, true);
                 }
             }
@@ -424,10 +424,10 @@ namespace IslandsOfValheim
                 // lz 3 stays open.
                 Static("woodwall", H(sxSign, -3), floorY, backYaw, false);
             }
-            for (int syy = -2; syy <= 2; syy += 2)
+            for (int lz = -2; lz <= 2; lz += 2)
             {
-                Static("woodwall", H(2f, syy), floorY, leftYaw, false);
-                Static("woodwall", H(-2f, syy), floorY, rightYaw, false);
+                Static("woodwall", H(2f, lz), floorY, leftYaw, false);
+                Static("woodwall", H(-2f, lz), floorY, rightYaw, false);
             }
             for (int sp = -1; sp <= 1; sp += 2)
             {
@@ -441,12 +441,12 @@ namespace IslandsOfValheim
             // Each roof half gets the yaw that slopes it down towards its own side wall.
             float rotL = RoofYaw(Thatch, leftYaw);
             float rotR = RoofYaw(Thatch, rightYaw);
-            for (int rx = -2; rx <= 2; rx += 2)
+            for (int lz = -2; lz <= 2; lz += 2)
             {
-                Static(Thatch, H(1f, rx), roofY - 0.05f, rotL, false);
-                Static(Thatch, H(-1f, rx), roofY - 0.05f, rotR, false);
+                Static(Thatch, H(1f, lz), roofY - 0.05f, rotL, false);
+                Static(Thatch, H(-1f, lz), roofY - 0.05f, rotR, false);
                 // The cap sits on the ridge at lx 0, 2.35 m above the eaves.
-                Static(ThatchCap, H(0f, rx), roofY + 2f + 0.35f, face + 90f, true);
+                Static(ThatchCap, H(0f, lz), roofY + 2f + 0.35f, face + 90f, true);
             }
             // The back gable is turned round, which reverses its local x; xSign carries that into
             // Gable.
@@ -527,7 +527,7 @@ namespace IslandsOfValheim
             GameObject prefab = PrefabManager.Instance.GetPrefab(name);
             // Default downhill direction when the prefab is missing or has no tilted solid
             // collider; it gives lean 180.
-            Vector3 up = new Vector3(0, 0, -1);
+            Vector3 downhill = new Vector3(0, 0, -1);
             if (prefab != null)
             {
                 foreach (Collider c in prefab.GetComponentsInChildren<Collider>(true))
@@ -542,13 +542,13 @@ namespace IslandsOfValheim
                     Vector2 down = new Vector2(u.x, u.z);
                     if (down.magnitude > 0.1f)
                     {
-                        up = new Vector3(u.x, 0, u.z).normalized;
+                        downhill = new Vector3(u.x, 0, u.z).normalized;
                         break;
                     }
                 }
             }
-            float lean = Mathf.Atan2(up.x, up.z) * Mathf.Rad2Deg;
-            Plugin.Debug("Roof " + name + " slopes down towards " + up.ToString("F2"));
+            float lean = Mathf.Atan2(downhill.x, downhill.z) * Mathf.Rad2Deg;
+            Plugin.Debug("Roof " + name + " slopes down towards " + downhill.ToString("F2"));
             // Unity yaw and Atan2(x, z) turn the same way, so face - lean brings the downhill side
             // round to face; e.g. lean 180 and face 60 give -120.
             return face - lean;
@@ -683,7 +683,7 @@ namespace IslandsOfValheim
             float baseline = ShoreAt(deg);
             Vector2 dir = Polar(deg, 1f);
             Vector2 lat = new Vector2(-dir.y, dir.x);
-            float across = 90f - deg;
+            float heading = 90f - deg;
             // Where the deck lands: the first point inside the shore where the ground is high
             // enough, or two metres in if there is none.
             jettyLand = baseline - 2f;
@@ -703,7 +703,7 @@ namespace IslandsOfValheim
             for (int i = 0; i < spans; i++)
             {
                 Vector2 p = dir * (jettyLand + 1f + i * 2f);
-                At(tier.JettyFloor, new Vector3(p.x, 1f, p.y), new Vector3(0f, across, 0f), true);
+                At(tier.JettyFloor, new Vector3(p.x, 1f, p.y), new Vector3(0f, heading, 0f), true);
             }
             // Poles on both sides, stacked down to the bottom.
             for (float a = jettyLand + 1.9f; a <= seaRun + 0.05f; a += 1.95f)
@@ -730,7 +730,7 @@ namespace IslandsOfValheim
                         {
                             continue;
                         }
-                        At(tier.JettyPole, new Vector3(p.x, y, p.y), new Vector3(0f, across, 0f), true);
+                        At(tier.JettyPole, new Vector3(p.x, y, p.y), new Vector3(0f, heading, 0f), true);
                     }
                 }
             }
@@ -738,7 +738,7 @@ namespace IslandsOfValheim
                 dir * (jettyLand - 0.8f) + lat * 1.5f, 0f, 0.05f);
             // The karve lies 4.5 m past the shore and 3 m off the centre line, turned like the
             // deck.
-            MooredKarve(dir * (baseline + 4.5f) + lat * 3f, across);
+            MooredKarve(dir * (baseline + 4.5f) + lat * 3f, heading);
         }
     }
 }

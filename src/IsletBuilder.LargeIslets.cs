@@ -89,10 +89,10 @@ namespace IslandsOfValheim
 
         private static void Glow(Transform on, float height)
         {
-            var body = new GameObject("IoV_HarbourGlow");
-            body.transform.SetParent(on, false);
-            body.transform.localPosition = new Vector3(0f, height, 0f);
-            var light = body.AddComponent<Light>();
+            var glow = new GameObject("IoV_HarbourGlow");
+            glow.transform.SetParent(on, false);
+            glow.transform.localPosition = new Vector3(0f, height, 0f);
+            var light = glow.AddComponent<Light>();
             light.type = LightType.Point;
             light.range = 30f;
             light.intensity = 2.5f;
@@ -121,16 +121,16 @@ namespace IslandsOfValheim
 
         private static void Peace()
         {
-            var id = new GameObject("IoV_HarbourPeace");
+            var area = new GameObject("IoV_HarbourPeace");
             // A 40 m trigger at plateau height around the location root, marking a player base
             // where monsters do not spawn.
-            id.layer = LayerMask.NameToLayer("character_trigger");
-            id.transform.SetParent(root.transform, false);
-            id.transform.localPosition = new Vector3(0f, PlateauHeight, 0f);
-            var sphere = id.AddComponent<SphereCollider>();
+            area.layer = LayerMask.NameToLayer("character_trigger");
+            area.transform.SetParent(root.transform, false);
+            area.transform.localPosition = new Vector3(0f, PlateauHeight, 0f);
+            var sphere = area.AddComponent<SphereCollider>();
             sphere.isTrigger = true;
             sphere.radius = 40f;
-            id.AddComponent<EffectArea>().m_type = EffectArea.Type.PlayerBase | EffectArea.Type.NoMonsters;
+            area.AddComponent<EffectArea>().m_type = EffectArea.Type.PlayerBase | EffectArea.Type.NoMonsters;
         }
 
         /***** Hints *****/
@@ -185,14 +185,14 @@ namespace IslandsOfValheim
 
         private static int QuantityOf(LargeKind kind)
         {
-            int shareOf = 0;
-            foreach (var other in LargeKinds) if (other.Tier == kind.Tier) shareOf++;
+            int kinds = 0;
+            foreach (var other in LargeKinds) if (other.Tier == kind.Tier) kinds++;
             var total = Plugin.LargeIslets.Value;
             // Splits the configured total among this tier's kinds, and the remainder goes to the
             // lowest Design numbers. With a total of 7 and three kinds, each gets 2 and Design 1
-            // gets 3. shareOf is at least 1 because the kind itself is in LargeKinds, and a total
+            // gets 3. kinds is at least 1 because the kind itself is in LargeKinds, and a total
             // of zero or less never gets here.
-            return total / shareOf + ((kind.Design - 1) < total % shareOf ? 1 : 0);
+            return total / kinds + ((kind.Design - 1) < total % kinds ? 1 : 0);
         }
 
         internal static void RegisterLargePrefabs()
@@ -343,7 +343,7 @@ namespace IslandsOfValheim
 
         private static void Inhabit(LargeKind kind, DungeonInterior interior)
         {
-            Vector2 orator;
+            Vector2 keeperAt;
             if (kind.Layout == Layout.Village)
             {
                 var items = VillageOf(kind);
@@ -361,17 +361,17 @@ namespace IslandsOfValheim
                 var degs = RingOf(ring, interior != null ? interior.DoorDeg : float.NaN, items);
                 if (tier.DvergrOutpost) PlaceDvergrWard();
                 // The keeper stands at the last item's bearing, 4.5 inside the ring.
-                orator = Polar(degs[degs.Length - 1], ring - 4.5f);
+                keeperAt = Polar(degs[degs.Length - 1], ring - 4.5f);
             }
             else
             {
                 if (kind.Layout == Layout.FulingStronghold) FulingStronghold();
                 else CharredFortress();
-                orator = Polar(cliffDeg + 200f, kind.Plateau - 3f);
+                keeperAt = Polar(cliffDeg + 200f, kind.Plateau - 3f);
             }
             RidgeDesign();
             RidgeGuard();
-            SetKeeper(kind, new Vector3(orator.x, PlateauHeight, orator.y));
+            SetKeeper(kind, new Vector3(keeperAt.x, PlateauHeight, keeperAt.y));
             // Every extra item is placed at the same point.
             if (kind.Extra != null) foreach (var item in kind.Extra) PlaceNetworked(new[] { item }, Polar(cliffDeg + 300f, kind.Plateau + 3f), cliffDeg, 0f);
             LargeNature(kind);
@@ -495,7 +495,7 @@ namespace IslandsOfValheim
             foreach (var item in items) spanned += item.Size * 2f + 3f;
             // Any slack is shared equally between items. When the ring is overfull this is zero
             // and the items crowd together instead.
-            var compressed = Mathf.Max(0f, span - spanned) / items.Length;
+            var spare = Mathf.Max(0f, span - spanned) / items.Length;
             if (spanned > span) Plugin.Log.LogWarning(locationName + ": its buildings need " + spanned.ToString("0") + " m of a " + span.ToString("0") + " m ring; some stand close.");
             var spots = new float[items.Length];
             int i = 0;
@@ -504,7 +504,7 @@ namespace IslandsOfValheim
             {
                 // Half the item's share of the ring, in degrees. Size 6 with no slack on a 20 m
                 // ring gives (6 + 1.5) / 20 * 57.3, about 21.5 degrees.
-                var width = (item.Size + (3f + compressed) * 0.5f) / ring * Mathf.Rad2Deg;
+                var width = (item.Size + (3f + spare) * 0.5f) / ring * Mathf.Rad2Deg;
                 // An item that would reach into the door gap is moved to the far side of it.
                 if (!float.IsNaN(arcFrom) && deg + width * 2f > arcFrom && deg < arcTo) deg = arcTo;
                 deg += width;

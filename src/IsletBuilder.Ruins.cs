@@ -266,12 +266,12 @@ namespace IslandsOfValheim
 
             float h = FloorTop - 0.05f;
             // Entries are matched by exact float equality against the angles tested below.
-            float[] outcrops = { 30f, 90f, 150f, 210f, 255f, 285f, 330f };
+            float[] columnBearings = { 30f, 90f, 150f, 210f, 255f, 285f, 330f };
             float archH = h + 4f;
-            for (int i = 0; i < outcrops.Length; i++)
+            for (int i = 0; i < columnBearings.Length; i++)
             {
-                Vector2 o = Polar(outcrops[i], 4.2f);
-                if (outcrops[i] == 150f)
+                Vector2 o = Polar(columnBearings[i], 4.2f);
+                if (columnBearings[i] == 150f)
                 {
                     // Mathf.Lerp(1f, 1.4f, 1f) is 1.4, so the fallen column lies 1.4 times further
                     // out than the standing ones.
@@ -281,11 +281,11 @@ namespace IslandsOfValheim
                 }
                 float top = Top(At("blackmarble_column_1", new Vector3(o.x, h, o.y), Vector3.zero, false), h + 2f);
                 // Only the columns at 90°, 255° and 285° get a second drum.
-                if (outcrops[i] == 90f || outcrops[i] == 255f || outcrops[i] == 285f)
+                if (columnBearings[i] == 90f || columnBearings[i] == 255f || columnBearings[i] == 285f)
                     top = Top(At("blackmarble_column_2", new Vector3(o.x, top, o.y), Vector3.zero, false), top + 2f);
                 // The arch height comes from the 255° column. Without that entry it stays at h +
                 // 4.
-                if (outcrops[i] == 255f) archH = top;
+                if (columnBearings[i] == 255f) archH = top;
             }
             // The 255° and 285° columns lie 15° either side of 270°. The midpoint of the chord
             // between them is at 270°, at radius 4.2 × cos 15° ≈ 0.966 × 4.2.

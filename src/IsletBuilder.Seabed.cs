@@ -475,10 +475,10 @@ namespace IslandsOfValheim
                 {
                     // The offsets grow from 0.4 to 1.4 m, the same 1.4 m radius claimed for the
                     // cluster.
-                    float oz = x + Mathf.Cos(k * 2.4f) * (0.4f + k * 0.25f);
-                    float ob = z + Mathf.Sin(k * 2.4f) * (0.4f + k * 0.25f);
+                    float px = x + Mathf.Cos(k * 2.4f) * (0.4f + k * 0.25f);
+                    float pz = z + Mathf.Sin(k * 2.4f) * (0.4f + k * 0.25f);
                     SkyProp("Pickable_Mushroom_Magecap",
-                        new Vector3(oz, SeabedAt(oz, ob) - 0.05f, ob), new Vector3(0f, k * 70f, 0f));
+                        new Vector3(px, SeabedAt(px, pz) - 0.05f, pz), new Vector3(0f, k * 70f, 0f));
                 }
             }
 

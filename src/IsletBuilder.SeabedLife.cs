@@ -44,20 +44,20 @@ namespace IslandsOfValheim
                         float along = s / 10f;
                         // The width tapers to nothing at the tip by 1 − along^2.2 and ripples by
                         // up to 15%. Halfway up it is about 0.78 of the base before the ripple.
-                        float dist = half * (1f - Mathf.Pow(along, 2.2f)) * (0.85f + 0.15f * Mathf.Sin(along * 31f + b));
+                        float halfWidth = half * (1f - Mathf.Pow(along, 2.2f)) * (0.85f + 0.15f * Mathf.Sin(along * 31f + b));
                         // Each ribbon twists a further 70° from holdfast to tip.
                         float heading = (winding + along * 70f) * Mathf.Deg2Rad;
                         // The floor of 0.01 keeps the two tip vertices apart instead of meeting in
                         // a point.
-                        Vector3 spread = new Vector3(Mathf.Cos(heading), 0f, Mathf.Sin(heading)) * Mathf.Max(0.01f, dist);
+                        Vector3 spread = new Vector3(Mathf.Cos(heading), 0f, Mathf.Sin(heading)) * Mathf.Max(0.01f, halfWidth);
                         // This is horizontal and square to the ribbon's width. Its sign flips for
                         // the back leaf, so the two leaves' normals face opposite ways.
-                        Vector3 along2 = new Vector3(-Mathf.Sin(heading), 0f, Mathf.Cos(heading)) * (leaf == 0 ? 1f : -1f);
+                        Vector3 normal = new Vector3(-Mathf.Sin(heading), 0f, Mathf.Cos(heading)) * (leaf == 0 ? 1f : -1f);
                         // The ribbon bows sideways by up to 0.15 along sin(along·3), which peaks
                         // just past halfway up.
-                        Vector3 c = at + new Vector3(0f, along * height, 0f) + along2 * Mathf.Sin(along * 3f) * 0.15f;
+                        Vector3 c = at + new Vector3(0f, along * height, 0f) + normal * Mathf.Sin(along * 3f) * 0.15f;
                         v.Add(c - spread); v.Add(c + spread);
-                        n.Add(along2); n.Add(along2);
+                        n.Add(normal); n.Add(normal);
                         uv.Add(new Vector2(0f, along)); uv.Add(new Vector2(1f, along));
                         // The second UV carries height above the holdfast and a per-blade value,
                         // the same for both vertices of a row.
@@ -275,11 +275,11 @@ namespace IslandsOfValheim
                 b.transform.localRotation = Quaternion.Euler(SNoise(i, 5f) * 5f, lean + SNoise(i, 6f) * 8f, SNoise(i, 7f) * 5f);
                 Seat(b, x, z, 0.1f);
                 b.AddComponent<WaveDaughter>().which = i;
-                var ride = new Vector2(RingAt.x - x, RingAt.y - z).normalized;    // toward the ring's middle
-                var armed = b.AddComponent<DaughterRunes>();
-                armed.which = i;
-                armed.angle = DaughterAt[i];
-                armed.inward = new Vector3(ride.x, 0f, ride.y);
+                var toRing = new Vector2(RingAt.x - x, RingAt.y - z).normalized;    // toward the ring's middle
+                var runes = b.AddComponent<DaughterRunes>();
+                runes.which = i;
+                runes.angle = DaughterAt[i];
+                runes.inward = new Vector3(toRing.x, 0f, toRing.y);
                 // three pickings in front, between her and the ring
                 int loot = (i * 3) % Riches.Length;
                 for (int g = 0; g < 3; g++)
@@ -287,8 +287,8 @@ namespace IslandsOfValheim
                     // The side stones sit 0.55 either way, 1.25 toward the ring. The middle one is
                     // 1.5 out.
                     float side = (g - 1) * 0.55f;
-                    float gx = x + ride.x * (1.25f + (g % 2) * 0.25f) - ride.y * side;
-                    float gz = z + ride.y * (1.25f + (g % 2) * 0.25f) + ride.x * side;
+                    float gx = x + toRing.x * (1.25f + (g % 2) * 0.25f) - toRing.y * side;
+                    float gz = z + toRing.y * (1.25f + (g % 2) * 0.25f) + toRing.x * side;
                     var part = Riches[(loot + g) % Riches.Length];
                     if (PrefabManager.Instance.GetPrefab(part) != null)
                         SkyProp(part, new Vector3(gx, SeabedAt(gx, gz), gz), new Vector3(0f, i * 40f + g * 70f, 0f), false);

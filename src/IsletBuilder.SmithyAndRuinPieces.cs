@@ -19,9 +19,9 @@ namespace IslandsOfValheim
         private static void SmithyBuild()
         {
             Vector3 hearth = new Vector3(Smithy.x, 0f, Smithy.y);
-            // float.MinValue marks "no floor tile placed". Otherwise ringside becomes the highest
+            // float.MinValue marks "no floor tile placed". Otherwise floorTop becomes the highest
             // tile top, so on uneven ground the floor level follows its highest tile.
-            float ringside = float.MinValue;
+            float floorTop = float.MinValue;
             string stone = PieceNamed("$piece_stonefloor2x2", "stone_floor_2x2");
             if (stone != null)
             {
@@ -31,32 +31,32 @@ namespace IslandsOfValheim
                 for (float dx = -4f; dx <= 4.01f; dx += 2f)
                     for (float dz = -4f; dz <= 4.01f; dz += 2f)
                     {
-                        GameObject pit = SkyProp(stone, hearth + new Vector3(dx, 0f, dz), Vector3.zero, false, null);
-                        if (pit != null) ringside = Mathf.Max(ringside, SkyBounds(pit).max.y);
+                        GameObject tile = SkyProp(stone, hearth + new Vector3(dx, 0f, dz), Vector3.zero, false, null);
+                        if (tile != null) floorTop = Mathf.Max(floorTop, SkyBounds(tile).max.y);
                     }
             }
             // With no tile placed, the smithy stands on the ground height at its centre.
-            if (ringside == float.MinValue) ringside = G(Smithy.x, Smithy.y);
-            Vector3 bench = new Vector3(hearth.x, ringside, hearth.z);
+            if (floorTop == float.MinValue) floorTop = G(Smithy.x, Smithy.y);
+            Vector3 bench = new Vector3(hearth.x, floorTop, hearth.z);
 
             GameObject forge = null;
-            string keystone = PieceNamed("$piece_forge", "forge");
-            if (keystone != null)
-                forge = SkyProp(keystone, bench + new Vector3(-3f, 0f, 2.2f), new Vector3(0f, 90f, 0f), false, delegate (GameObject go) {
+            string forgeName = PieceNamed("$piece_forge", "forge");
+            if (forgeName != null)
+                forge = SkyProp(forgeName, bench + new Vector3(-3f, 0f, 2.2f), new Vector3(0f, 90f, 0f), false, delegate (GameObject go) {
                     CraftingStation station = go.GetComponent<CraftingStation>();
                     if (station != null && station.m_haveFireObject != null) station.m_haveFireObject.SetActive(true);
                     if (station != null && station.m_inUseObject != null) station.m_inUseObject.SetActive(false);
                     if (station != null && station.m_areaMarker != null) station.m_areaMarker.SetActive(false);
                 });
-            GameObject smelter = Ext("$piece_forge_ext1", "forge_ext1", bench, SmithBellows, 90f);
-            if (forge != null && smelter != null)
+            GameObject extension = Ext("$piece_forge_ext1", "forge_ext1", bench, SmithBellows, 90f);
+            if (forge != null && extension != null)
             {
-                Bounds main = SkyBounds(forge), stack = SkyBounds(smelter);
-                // Slides the smelter to sit just behind the forge so their bounds never overlap:
+                Bounds main = SkyBounds(forge), extensionBounds = SkyBounds(extension);
+                // Slides the extension to sit just behind the forge so their bounds never overlap:
                 // same x as the forge centre, and its near face 0.05 past the forge's far z face.
-                // If the forge's max.z is 3.0 and the smelter's half-depth is 0.5, its centre goes
+                // If the forge's max.z is 3.0 and the extension's half-depth is 0.5, its centre goes
                 // to z 3.55.
-                Put(smelter, new Vector3(main.center.x, ringside, main.max.z + stack.extents.z + 0.05f), false);
+                Put(extension, new Vector3(main.center.x, floorTop, main.max.z + extensionBounds.extents.z + 0.05f), false);
             }
             Ext("$piece_forge_ext5", "forge_ext5", bench, new Vector2(-1.6f, -3.6f), 0f);
             Ext("$piece_forge_ext2", "forge_ext2", bench, new Vector2(-3.2f, -3f), 0f);
@@ -64,7 +64,7 @@ namespace IslandsOfValheim
             Ext("$piece_forge_ext3", "forge_ext3", bench, new Vector2(3f, -3f), 0f);
 
             string hood = PieceNamed("$piece_hoodedlantern", "piece_hoodedlantern");
-            float eaves = ringside + SmithyPosts;
+            float eaves = floorTop + SmithyPosts;
             if (hood != null)
             {
                 // Each lantern is aimed back toward the hearth.
@@ -74,9 +74,9 @@ namespace IslandsOfValheim
                 Hang(hood, new Vector3(hearth.x, eaves - 0.52f, hearth.z + 4f), Vector3.back);
             }
             if (stone != null)
-                foreach (Vector2 out2 in new[] { Vector2.right, Vector2.left, Vector2.up, Vector2.down })
-                    StoneSteps(stone, Smithy, out2, 5f, ringside, 2.4f);
-            Shelter(Smithy, ringside, SmithyPostX, new[] { -4f, 4f }, 3, SmithyPosts);
+                foreach (Vector2 way in new[] { Vector2.right, Vector2.left, Vector2.up, Vector2.down })
+                    StoneSteps(stone, Smithy, way, 5f, floorTop, 2.4f);
+            Shelter(Smithy, floorTop, SmithyPostX, new[] { -4f, 4f }, 3, SmithyPosts);
             if (stone != null) SmithWorks(stone);
         }
 
@@ -141,11 +141,11 @@ namespace IslandsOfValheim
             // Returns the intended top even when no block was placed, so items stacked on it keep
             // their height.
             if (block == null) return bottom + sy;
-            Bounds size = SkyBounds(block);
+            Bounds measured = SkyBounds(block);
             block.transform.localScale = new Vector3(
-                sx / Mathf.Max(0.1f, size.size.x),
-                (sy + 0.3f) / Mathf.Max(0.05f, size.size.y),
-                sz / Mathf.Max(0.1f, size.size.z));
+                sx / Mathf.Max(0.1f, measured.size.x),
+                (sy + 0.3f) / Mathf.Max(0.05f, measured.size.y),
+                sz / Mathf.Max(0.1f, measured.size.z));
             Put(block, at, false);
             return bottom + sy;
         }
@@ -280,11 +280,11 @@ namespace IslandsOfValheim
                 GameObject block = SkyProp(stone, at, Vector3.zero, false, null);
                 // If one step cannot be placed, the remaining lower steps are not attempted.
                 if (block == null) return;
-                Bounds size = SkyBounds(block);
+                Bounds measured = SkyBounds(block);
                 block.transform.localScale = new Vector3(
-                    (alongX ? 0.45f : width) / Mathf.Max(0.1f, size.size.x),
-                    (rise + 0.3f) / Mathf.Max(0.05f, size.size.y),
-                    (alongX ? width : 0.45f) / Mathf.Max(0.1f, size.size.z));
+                    (alongX ? 0.45f : width) / Mathf.Max(0.1f, measured.size.x),
+                    (rise + 0.3f) / Mathf.Max(0.05f, measured.size.y),
+                    (alongX ? width : 0.45f) / Mathf.Max(0.1f, measured.size.z));
                 Put(block, at, false);
             }
         }

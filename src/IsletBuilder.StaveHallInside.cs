@@ -280,9 +280,9 @@ namespace IslandsOfValheim
             Plugin.Debug("Ægir's hall: the back wall's face within at z " + backFace.ToString("F2") + ", " +
                 backThick.ToString("F2") + " thick; things hung on it at " + WallFace(fz).ToString("F2"));
             // Rugs down the middle.
-            for (int net = 0; net < 6; net++)
-                Rug("rug_seal", new Vector3(0f, p, 28.2f + net * 2.4f),
-                    net % 2 == 0 ? 0f : 180f);
+            for (int rug = 0; rug < 6; rug++)
+                Rug("rug_seal", new Vector3(0f, p, 28.2f + rug * 2.4f),
+                    rug % 2 == 0 ? 0f : 180f);
             // Rugs on either side of the middle.
             foreach (float s in new[] { -1f, 1f })
             foreach (float wz in new[] { 29.6f, 34.8f, 40f })

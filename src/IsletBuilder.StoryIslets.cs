@@ -319,24 +319,24 @@ namespace IslandsOfValheim
             DvergrCamp();
             PlaceDvergrWard();
             // the rune piece sits on top of the crate
-            float tawny = PlateauHeight - 0.05f;
-            GameObject chest = At("dvergrprops_crate", new Vector3(-0.6f, tawny, -3.6f), new Vector3(0, 8f, 0), false);
-            if (chest != null)
+            float ground = PlateauHeight - 0.05f;
+            GameObject crate = At("dvergrprops_crate", new Vector3(-0.6f, ground, -3.6f), new Vector3(0, 8f, 0), false);
+            if (crate != null)
             {
-                Bounds far = SolidBounds(chest);
+                Bounds box = SolidBounds(crate);
                 // Centred on the crate, 8 cm above its top.
-                PlaceNetworked("IoV_Story_RunePiece", new Vector3(far.center.x, far.max.y + 0.08f, far.center.z), 40);
+                PlaceNetworked("IoV_Story_RunePiece", new Vector3(box.center.x, box.max.y + 0.08f, box.center.z), 40);
             }
             DvergrWatch();
             RidgeGuard();
             // echo 2 goes just inside where the ground drops below the water along this direction
-            float thrall = cliffDeg + 214f, top = PlateauAt(thrall);
+            float echoDeg = cliffDeg + 214f, reach = PlateauAt(echoDeg);
             // Walks outward from the plateau edge in 0.5 m steps until the ground drops below -0.3
-            // or 60 m have been covered. If no drop is found, top ends about 60 m out and the echo
+            // or 60 m have been covered. If no drop is found, reach ends about 60 m out and the echo
             // lands about 58.5 m past the edge.
-            for (; top < PlateauAt(thrall) + 60f && Height(Polar(thrall, top).x, Polar(thrall, top).y) > -0.3f; top += 0.5f) {}
+            for (; reach < PlateauAt(echoDeg) + 60f && Height(Polar(echoDeg, reach).x, Polar(echoDeg, reach).y) > -0.3f; reach += 0.5f) {}
             // Stepping 1.5 m back keeps the echo on ground that is still above the water.
-            EchoAt(2, Polar(thrall, top - 1.5f), thrall);
+            EchoAt(2, Polar(echoDeg, reach - 1.5f), echoDeg);
             PlaceWreck(cliffDeg + 60f);
             PlaceDock(cliffDeg + 229f);
             PlaceHints();
@@ -359,8 +359,8 @@ namespace IslandsOfValheim
             GameObject cache = OnGround(new[] { "TreasureChest_charredfortress", "TreasureChest_meadows" }, cachePos, 270 - cacheDeg, 0f, 0.05f, true);
             if (cache != null)
             {
-                Bounds far = SolidBounds(cache);
-                PlaceNetworked("IoV_Story_AshPiece", new Vector3(far.center.x, far.max.y + 0.08f, far.center.z), 30f);
+                Bounds box = SolidBounds(cache);
+                PlaceNetworked("IoV_Story_AshPiece", new Vector3(box.center.x, box.max.y + 0.08f, box.center.z), 30f);
             }
             else
             {
@@ -417,8 +417,8 @@ namespace IslandsOfValheim
             Ice(new Vector2(6f, 3.2f), 310f, 1.8f);
             PlaceNetworked("IoV_Story_FinalStand", new Vector3(0, FloorTop, 0.2f), 0f);
             GrimrsToy(new Vector2(-1.5f, 3.3f), 200f, FloorTop, new Vector3(0, FloorTop, -5f));
-            float graves = cliffDeg + 180f;
-            PlaceNetworked(new[] { "IoV_StoryStone_Hidden" }, Polar(graves, PlateauAt(graves) - 0.8f), 90f - graves, 0f);
+            float stoneDeg = cliffDeg + 180f;
+            PlaceNetworked(new[] { "IoV_StoryStone_Hidden" }, Polar(stoneDeg, PlateauAt(stoneDeg) - 0.8f), 90f - stoneDeg, 0f);
             FrozenGraves();
             PlaceWreck(cliffDeg + 60f);
             PlaceDock(cliffDeg + 140f);
@@ -446,17 +446,17 @@ namespace IslandsOfValheim
             }
             locationName = ValhallaBase;
             root = ZoneManager.Instance.CreateLocationContainer(locationName);
-            GameObject roof = new GameObject(SkyFloorName);
-            roof.transform.SetParent(root.transform, false);
+            GameObject skyFloor = new GameObject(SkyFloorName);
+            skyFloor.transform.SetParent(root.transform, false);
             // Every rock piece hangs under this child, raised SkyHeight above the container. The
             // container snaps to water, so the rock floats SkyHeight above the sea.
-            roof.transform.localPosition = new Vector3(0f, SkyHeight, 0f);
-            parent = roof.transform;
+            skyFloor.transform.localPosition = new Vector3(0f, SkyHeight, 0f);
+            parent = skyFloor.transform;
             built = 0;
             missing = 0;
             // A fixed seed gives the same rock every run.
             seed = 911f;
-            BuildFloatingRock(roof.transform);
+            BuildFloatingRock(skyFloor.transform);
             UnderRocks();
             keepSounds = true;
             // keepSounds is set only while the layout builds, and it is cleared even if that
@@ -469,9 +469,9 @@ namespace IslandsOfValheim
             {
                 keepSounds = false;
             }
-            ValhallaClouds.Build(roof.transform);
-            ValhallaClouds.Motes(roof.transform);
-            roof.AddComponent<ValhallaSky>();
+            ValhallaClouds.Build(skyFloor.transform);
+            ValhallaClouds.Motes(skyFloor.transform);
+            skyFloor.AddComponent<ValhallaSky>();
             Location script = root.AddComponent<Location>();
             script.m_applyRandomDamage = false;
             script.m_noBuild = true;

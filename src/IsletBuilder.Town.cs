@@ -55,12 +55,12 @@ internal static partial class IsletBuilder
         float keep = 1.1f + shipBeam * 0.5f + 0.4f; // how far off the pier's line the hull's center lies
 
         // How far out the water is deep enough under the whole hull.
-        float depth = plateau + 4f;
-        while (depth < plateau + 150f && !Deep(u, side, depth, shipLong, keep, shipBeam)) depth += 0.5f;
-        float center = depth + shipLong * 0.5f; // the ship's own center
+        float deepFrom = plateau + 4f;
+        while (deepFrom < plateau + 150f && !Deep(u, side, deepFrom, shipLong, keep, shipBeam)) deepFrom += 0.5f;
+        float center = deepFrom + shipLong * 0.5f; // the ship's own center
         // The pier runs at least 10 m out and reaches to 3 m short of the ship's far end.
         // Depth 30 and length 20 end it at 47.
-        float end = Mathf.Max(plateau + 10f, depth + shipLong - 3f);
+        float end = Mathf.Max(plateau + 10f, deepFrom + shipLong - 3f);
         float land = -1f; // the landing, where the shallows are clear, if there is one
         // Tries plateau+1, +3, +5, +7 and +9; each needs a 5 by 6 m patch below 0.8, from r-1 to
         // r+3 along and 1 to 3 m either side. The first clear one wins; otherwise land stays -1.
@@ -77,7 +77,7 @@ internal static partial class IsletBuilder
             if (clear) land = r;
         }
 
-        Plugin.Debug($"Brim village: the pier from {plateau:F1} to {end:F1} m out, at {deg:F0} degrees; the ship {shipLong:F1} x {shipBeam:F1} m, from {depth:F1} m out (deep enough: {Deep(u, side, depth, shipLong, keep, shipBeam)}); the landing at {land:F1} m");
+        Plugin.Debug($"Brim village: the pier from {plateau:F1} to {end:F1} m out, at {deg:F0} degrees; the ship {shipLong:F1} x {shipBeam:F1} m, from {deepFrom:F1} m out (deep enough: {Deep(u, side, deepFrom, shipLong, keep, shipBeam)}); the landing at {land:F1} m");
 
         // Rocks that stand where the pier and its ship want to go.
         for (int i = top.childCount - 1; i >= 0; i--)
@@ -163,10 +163,10 @@ internal static partial class IsletBuilder
                         }
 
                     // Two barrels and a chest on the landing.
-                    Vector2 aBase = u * (land - 0.3f) + side * 2.2f, aShort = u * (land + 0.8f) + side * 2.3f, aLong = u * (land + 2.2f) + side * 2.2f;
-                    SpProp(new[] { "barrell" }, new Vector3(aBase.x, 1.1f, aBase.y), 10f, false);
-                    SpProp(new[] { "barrell" }, new Vector3(aShort.x, 1.1f, aShort.y), 50f, false);
-                    SpProp(new[] { "piece_chest_wood" }, new Vector3(aLong.x, 1.1f, aLong.y), yaw + 90f, false);
+                    Vector2 barrel1 = u * (land - 0.3f) + side * 2.2f, barrel2 = u * (land + 0.8f) + side * 2.3f, chestAt = u * (land + 2.2f) + side * 2.2f;
+                    SpProp(new[] { "barrell" }, new Vector3(barrel1.x, 1.1f, barrel1.y), 10f, false);
+                    SpProp(new[] { "barrell" }, new Vector3(barrel2.x, 1.1f, barrel2.y), 50f, false);
+                    SpProp(new[] { "piece_chest_wood" }, new Vector3(chestAt.x, 1.1f, chestAt.y), yaw + 90f, false);
                 }
 
                 // Torches at the pier's end, the moored ship, and the souls that keep the pier.
@@ -195,27 +195,27 @@ internal static partial class IsletBuilder
                     }
 
                     // A fisher near the pier's end, looking across it.
-                    Vector2 mast = u * (end - 2.6f) - side * 0.6f;
+                    Vector2 fisherAt = u * (end - 2.6f) - side * 0.6f;
                     // Stands on the side away from the ship and faces further away from it.
-                    SoulSpot attendant = SoulAt(new Vector3(mast.x, 1.1f, mast.y), new Vector3(-side.x, 0f, -side.y), "FishingRod");
+                    SoulSpot attendant = SoulAt(new Vector3(fisherAt.x, 1.1f, fisherAt.y), new Vector3(-side.x, 0f, -side.y), "FishingRod");
                     Talks(attendant, "$iov_brimsoul_talk1", "$iov_brimsoul_fisher1", "$iov_brimsoul_talk4", "$iov_brimsoul_fisher2");
                     Vector2 hull = u * center + side * keep;
                     if (land > 0f)
                     {
-                        Vector2 shortSoul = u * (land + 2.2f) - side * 2.4f;
-                        SoulAt(new Vector3(shortSoul.x, 1.1f, shortSoul.y), new Vector3(-side.x, 0f, -side.y), "FishingRod");
-                        Vector2 farSoul = u * land - side * 1.4f;
-                        SoulSpot shortDuel = SoulAt(new Vector3(farSoul.x, 1.1f, farSoul.y), new Vector3(hull.x - farSoul.x, 0f, hull.y - farSoul.y));
-                        shortDuel.who = 2;
-                        shortDuel.talks = true;
+                        Vector2 landingFisherAt = u * (land + 2.2f) - side * 2.4f;
+                        SoulAt(new Vector3(landingFisherAt.x, 1.1f, landingFisherAt.y), new Vector3(-side.x, 0f, -side.y), "FishingRod");
+                        Vector2 saevarAt = u * land - side * 1.4f;
+                        SoulSpot saevar = SoulAt(new Vector3(saevarAt.x, 1.1f, saevarAt.y), new Vector3(hull.x - saevarAt.x, 0f, hull.y - saevarAt.y));
+                        saevar.who = 2;
+                        saevar.talks = true;
                     }
                     else
                     {
                         // No landing: the talker stands at the pier's foot, facing the ship.
-                        Vector2 farSoul = u * (plateau + 2f) - side * 0.6f;
-                        SoulSpot shortDuel = SoulAt(new Vector3(farSoul.x, 1.1f, farSoul.y), new Vector3(hull.x - farSoul.x, 0f, hull.y - farSoul.y));
-                        shortDuel.who = 2;
-                        shortDuel.talks = true;
+                        Vector2 saevarAt = u * (plateau + 2f) - side * 0.6f;
+                        SoulSpot saevar = SoulAt(new Vector3(saevarAt.x, 1.1f, saevarAt.y), new Vector3(hull.x - saevarAt.x, 0f, hull.y - saevarAt.y));
+                        saevar.who = 2;
+                        saevar.talks = true;
                     }
                 }
             }
@@ -413,19 +413,19 @@ internal static partial class IsletBuilder
                     for (int j = 1; j < p.Count; j++)
                     {
                         Vector2 a = p[j - 1], c = p[j];
-                        float points = (c - a).magnitude;
-                        Vector2 forward = (c - a) / Mathf.Max(0.01f, points);
-                        Vector2 river = new Vector2(-forward.y, forward.x);
+                        float len = (c - a).magnitude;
+                        Vector2 forward = (c - a) / Mathf.Max(0.01f, len);
+                        Vector2 across = new Vector2(-forward.y, forward.x);
 
                         // A post on each side every 2.5 meters, short of the lane's end and clear of what
                         // is taken and of the lanes themselves; a rail joins two posts in a row.
                         Vector2 prev = Vector2.zero;
-                        bool lit = false;
+                        bool lastPlaced = false;
                         // Posts every 2.5 m, 1.5 m into the first stretch and 1.2 m
                         // into later ones, stopping 1.2 m short of each stretch's end.
-                        for (float l = j == 1 ? 1.5f : 1.2f; l <= points - 1.2f; l += 2.5f)
+                        for (float l = j == 1 ? 1.5f : 1.2f; l <= len - 1.2f; l += 2.5f)
                         {
-                            Vector2 pole = a + forward * l + river * side * (width + 0.6f);
+                            Vector2 pole = a + forward * l + across * side * (width + 0.6f);
                             // Keeps the lane's last 2.5 m free of posts, and posts off every
                             // painted lane.
                             bool ok = along + l < total - 2.5f && PostFree(pole.x, pole.y) && OffLanes(pole.x, pole.y, width + 0.35f);
@@ -433,12 +433,12 @@ internal static partial class IsletBuilder
                             if (here) Pole(new Vector3(pole.x, Height(pole.x, pole.y) - 0.1f, pole.y), 1.2f, stage);
                             // A rail only between two placed posts in a row within one stretch;
                             // prev resets per stretch, so no rail crosses a corner.
-                            if (here && lit && band > 0) Rail(new Vector3(prev.x, Height(prev.x, prev.y) + 0.85f, prev.y), new Vector3(pole.x, Height(pole.x, pole.y) + 0.85f, pole.y), stage);
+                            if (here && lastPlaced && band > 0) Rail(new Vector3(prev.x, Height(prev.x, prev.y) + 0.85f, prev.y), new Vector3(pole.x, Height(pole.x, pole.y) + 0.85f, pole.y), stage);
                             prev = pole;
-                            lit = here;
+                            lastPlaced = here;
                         }
 
-                        along += points;
+                        along += len;
                     }
                 }
             }
@@ -493,11 +493,11 @@ internal static partial class IsletBuilder
     /// <summary>A terrain paint of the given type and radius at a point on the ground.</summary>
     private static void SpPaint(float x, float z, float radius, TerrainModifier.PaintType paint)
     {
-        GameObject petal = new GameObject("IoV_Paint");
-        petal.transform.SetParent(groupAll, false);
-        petal.transform.localPosition = new Vector3(x, Height(x, z), z);
+        GameObject go = new GameObject("IoV_Paint");
+        go.transform.SetParent(groupAll, false);
+        go.transform.localPosition = new Vector3(x, Height(x, z), z);
 
-        TerrainModifier paintTool = petal.AddComponent<TerrainModifier>();
+        TerrainModifier paintTool = go.AddComponent<TerrainModifier>();
 
         // Paint only: no leveling, no smoothing.
         paintTool.m_level = false;
@@ -517,9 +517,9 @@ internal static partial class IsletBuilder
     {
         // Rebuilt from scratch, so calling again does not double the pieces.
         HomePieces.Clear();
-        Quaternion flip = Quaternion.Euler(0f, homePose.Yaw, 0f);
+        Quaternion turn = Quaternion.Euler(0f, homePose.Yaw, 0f);
         foreach (HomePiece h in homeLocal)
-            HomePieces.Add(new HomePiece { Prefab = h.Prefab, At = homePose.At + flip * h.At, Yaw = homePose.Yaw + h.Yaw, AlongZ = h.AlongZ });
+            HomePieces.Add(new HomePiece { Prefab = h.Prefab, At = homePose.At + turn * h.At, Yaw = homePose.Yaw + h.Yaw, AlongZ = h.AlongZ });
     }
 
     /// <summary>A plant on the meadow; a pickable one is kept to be placed later instead.</summary>
@@ -634,8 +634,8 @@ internal static partial class IsletBuilder
         if (lit) LightFires(go);
         else if (cold) Cold(go);
         first?.Invoke(go);
-        foreach (CraftingStation world in go.GetComponentsInChildren<CraftingStation>(true))
-            foreach (GameObject marker in new[] { world.m_areaMarker, world.m_inUseObject })
+        foreach (CraftingStation station in go.GetComponentsInChildren<CraftingStation>(true))
+            foreach (GameObject marker in new[] { station.m_areaMarker, station.m_inUseObject })
                 if (marker != null) marker.SetActive(false); // a station's own sign and its in-use haze
         Strip(go);
         // Zeroed so the bounds are taken at the origin before Move sets the place.

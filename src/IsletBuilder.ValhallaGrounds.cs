@@ -29,13 +29,13 @@ namespace IslandsOfValheim
             // the master's own rock, a plinth with a brazier either side, a little toward the ring
             Vector2 plinth = RingMasterAt;
             Block(new Vector3(plinth.x, G(plinth.x, plinth.y), plinth.y), 2.6f, 0.45f, 2.6f);
-            // anntonard points from the plinth to the ring's centre, and ud is it turned 90°. If
+            // toRing points from the plinth to the ring's centre, and across is it turned 90°. If
             // the plinth sits on the centre, normalized gives zero and both braziers land on the
             // plinth.
-            Vector2 anntonard = (DuelRing - plinth).normalized, ud = new Vector2(-anntonard.y, anntonard.x);
+            Vector2 toRing = (DuelRing - plinth).normalized, across = new Vector2(-toRing.y, toRing.x);
             foreach (float side in new[] { -1f, 1f })
             {
-                Vector2 xy = plinth + ud * side * 2.1f + anntonard * 0.3f;
+                Vector2 xy = plinth + across * side * 2.1f + toRing * 0.3f;
                 SkyProp("piece_brazierfloor01",
                         new Vector3(xy.x, G(xy.x, xy.y), xy.y), Vector3.zero);
             }
@@ -117,12 +117,12 @@ namespace IslandsOfValheim
         // a warm light in Glasir, without shadows
         private static void GlasirLight(GameObject tree, float y, float range, float intensity)
         {
-            GameObject lampgo = new GameObject("IoV_GlasirGlow");
+            GameObject lampObject = new GameObject("IoV_GlasirGlow");
             // Parented beside the tree, not to it, so GlasirAt is read in the tree's own placement
             // space and the tree's uneven scale does not move the light.
-            lampgo.transform.SetParent(tree.transform.parent, false);
-            lampgo.transform.localPosition = new Vector3(GlasirAt.x, y, GlasirAt.y);
-            Light lamp = lampgo.AddComponent<Light>();
+            lampObject.transform.SetParent(tree.transform.parent, false);
+            lampObject.transform.localPosition = new Vector3(GlasirAt.x, y, GlasirAt.y);
+            Light lamp = lampObject.AddComponent<Light>();
             lamp.type = LightType.Point;
             lamp.color = new Color(1f, 0.76f, 0.32f);
             lamp.range = range;
@@ -146,18 +146,18 @@ namespace IslandsOfValheim
             for (int i = 0; i < at.Length; i++)
                 if (OnRock(at[i].x, at[i].y, 12f))
                     SkyPlant(tree[i % tree.Length], at[i].x, at[i].y, i * 67f, 0.1f);
-            Vector3[] limbs =
+            Vector3[] yardAt =
             {
                 new Vector3(Yard.x + 15f, 0f, Yard.y + 6f), new Vector3(Yard.x + 16f, 0f, Yard.y - 5f),
                 new Vector3(Yard.x + 7f, 0f, Yard.y - 13f),
                 new Vector3(Yard.x - 6f, 0f, Yard.y - 13.5f), new Vector3(Yard.x - 18.5f, 0f, Yard.y - 12.5f)
             };
-            // pair is indexed by i without wrapping, so it must hold at least as many names as
-            // limbs has points.
-            string[] pair = { "Oak1", "Beech1", "Birch1", "Beech_small1", "Beech_small2" };
-            for (int i = 0; i < limbs.Length; i++)
-                if (OnRock(limbs[i].x, limbs[i].z, 10f) && !NearMemorial(limbs[i].x, limbs[i].z, 4f))
-                    SkyPlant(pair[i], limbs[i].x, limbs[i].z, i * 113f + 20f, 0.1f);
+            // yardTrees is indexed by i without wrapping, so it must hold at least as many names as
+            // yardAt has points.
+            string[] yardTrees = { "Oak1", "Beech1", "Birch1", "Beech_small1", "Beech_small2" };
+            for (int i = 0; i < yardAt.Length; i++)
+                if (OnRock(yardAt[i].x, yardAt[i].z, 10f) && !NearMemorial(yardAt[i].x, yardAt[i].z, 4f))
+                    SkyPlant(yardTrees[i], yardAt[i].x, yardAt[i].z, i * 113f + 20f, 0.1f);
             // dandelions in a spiral round the yard
             for (int i = 0; i < 160; i++)
             {
@@ -266,22 +266,22 @@ namespace IslandsOfValheim
             // This is only a warning; the braziers are placed regardless.
             if (seat == null) Plugin.Log.LogWarning("Valhalla: no high seat on Hlidskjalf");
             // a hall roof over the lowest tier on four 6 m posts
-            float arising = top[0] + 6f;
+            float postTop = top[0] + 6f;
             foreach (float sx in new[] { -6.1f, 6.1f })
                 foreach (float sz in new[] { -6.1f, 6.1f })
                     Pillar(new Vector3(sx, top[0], wz + sz), 6f);
             // the beams the roof bears on, along its length, over the posts
-            float crossbeamTop = arising + 0.3f, crossbeamWide = 6.25f;
-            foreach (float ax in new[] { -4f, 0f, 4f })
-                foreach (float aq in new[] { -1f, 1f })
+            float crossbeamTop = postTop + 0.3f, crossbeamWide = 6.25f;
+            foreach (float along in new[] { -4f, 0f, 4f })
+                foreach (float side in new[] { -1f, 1f })
                 {
-                    Vector3 w = new Vector3(aq * 6.1f, arising, wz + ax);
+                    Vector3 w = new Vector3(side * 6.1f, postTop, wz + along);
                     GameObject beam = SkyProp("darkwood_beam4x4", w, Vector3.zero);
                     AlongZ(beam, w);
-                    // Each east beam overwrites these, so the last one placed (ax = 4) decides.
+                    // Each east beam overwrites these, so the last one placed (along = 4) decides.
                     // max.x serves as the roof's half-width because the lookout is centred on x =
                     // 0.
-                    if (beam != null && aq >= 0f) { Bounds bb = SkyBounds(beam); crossbeamTop = bb.max.y; crossbeamWide = bb.max.x; }      // measured on an east beam, for the roof's seat and width
+                    if (beam != null && side >= 0f) { Bounds bb = SkyBounds(beam); crossbeamTop = bb.max.y; crossbeamWide = bb.max.x; }      // measured on an east beam, for the roof's seat and width
                 }
             float roofTop = Roof(crossbeamTop, crossbeamWide, wz - 6f, wz + 6f, DarkRoof, DarkCap, 0f);
             // With a NaN there is no ridge height to seat the ravens on, so they are skipped.
@@ -342,9 +342,9 @@ namespace IslandsOfValheim
             Vector3 fireAt = kitchen + new Vector3(0f, top, 0f);   // every part below is placed relative to the court's top
             // Falls back to the iron pit when fire_pit is not registered.
             GameObject fire = SkyProp(Jotunn.Managers.PrefabManager.Instance.GetPrefab("fire_pit") != null ? "fire_pit" : "fire_pit_iron", fireAt, Vector3.zero);
-            GameObject container = SkyProp("piece_cauldron", fireAt, Vector3.zero);
-            if (fire != null && container != null) Plugin.Debug("Valhalla: Eldhrímnir's fire " + SkyBounds(fire).size.ToString("F2") + " m, its top at " + SkyBounds(fire).max.y.ToString("F2") + "; the tripod's feet at " + SkyBounds(container).min.y.ToString("F2"));
-            if (container != null) Plugin.Debug("Valhalla: Eldhrímnir " + SkyBounds(container).size.ToString("F2") + " m over its fire");
+            GameObject cauldron = SkyProp("piece_cauldron", fireAt, Vector3.zero);
+            if (fire != null && cauldron != null) Plugin.Debug("Valhalla: Eldhrímnir's fire " + SkyBounds(fire).size.ToString("F2") + " m, its top at " + SkyBounds(fire).max.y.ToString("F2") + "; the tripod's feet at " + SkyBounds(cauldron).min.y.ToString("F2"));
+            if (cauldron != null) Plugin.Debug("Valhalla: Eldhrímnir " + SkyBounds(cauldron).size.ToString("F2") + " m over its fire");
             Vector3 stove = fireAt + new Vector3(0f, 0f, 3.4f);
             GameObject hearth = SkyProp("hearth", stove, Vector3.zero);
             // the cooking station's slots, where the boar goes
@@ -359,9 +359,9 @@ namespace IslandsOfValheim
             if (board != null && hearth != null && (SkyBounds(hearth).size.x > SkyBounds(hearth).size.z) != (SkyBounds(board).size.x > SkyBounds(board).size.z)) { board.transform.localRotation = Quaternion.Euler(0f, 90f, 0f) * board.transform.localRotation; Put(board, stove); }
             // the station's own fires are turned off, and the boar hung on the spit
             if (board != null) { foreach (var ps in board.GetComponentsInChildren<ParticleSystem>(true)) ps.gameObject.SetActive(false); RoastingBoar(board, boardSlots); }
-            GameObject over = SkyProp("piece_oven", fireAt + new Vector3(-3.9f, 0f, 2.2f), new Vector3(0f, 90f, 0f));
-            if (over != null)     // the oven's smoke thinned
-                foreach (var ps in over.GetComponentsInChildren<ParticleSystem>(true))
+            GameObject oven = SkyProp("piece_oven", fireAt + new Vector3(-3.9f, 0f, 2.2f), new Vector3(0f, 90f, 0f));
+            if (oven != null)     // the oven's smoke thinned
+                foreach (var ps in oven.GetComponentsInChildren<ParticleSystem>(true))
                     if (ps.name.IndexOf("smoke", StringComparison.OrdinalIgnoreCase) >= 0)
                     {
                         // The modules are handles on the particle system, so setting a multiplier
@@ -376,7 +376,7 @@ namespace IslandsOfValheim
             // Only the low x and z sides are checked, and the shift is never negative.
             if (wood != null) { Bounds sb = SkyBounds(wood); float sx = Mathf.Max(0f, kitchen.x - 4.8f - sb.min.x), sz = Mathf.Max(0f, kitchen.z - 4.8f - sb.min.z); if (sx > 0f || sz > 0f) wood.transform.localPosition += new Vector3(sx, 0f, sz); }   // put the whole stack back inside the court
             SkyProp("piece_chest_wood", fireAt + new Vector3(2.8f, 0f, 3.8f), new Vector3(0f, -90f, 0f));
-            GameObject vessel = SkyProp("piece_table", fireAt + new Vector3(0f, 0f, -3.2f), Vector3.zero); Laid(vessel, meals++);
+            GameObject table = SkyProp("piece_table", fireAt + new Vector3(0f, 0f, -3.2f), Vector3.zero); Laid(table, meals++);
             SkyProp("barrell", fireAt + new Vector3(2.3f, 0f, -3.3f), Vector3.zero);
             SkyProp("barrell", fireAt + new Vector3(2.5f, 0f, -2.3f), new Vector3(0f, 40f, 0f));
             SkyProp("barrell", fireAt + new Vector3(3.3f, 0f, -2.9f), new Vector3(0f, 75f, 0f));

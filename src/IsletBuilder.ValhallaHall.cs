@@ -13,13 +13,13 @@ namespace IslandsOfValheim
     // A dark-wood pole stood at its foot and scaled to the given height.
     private static GameObject Pillar(Vector3 foot, float height)
     {
-      GameObject tree = SkyProp("darkwood_pole4", foot, Vector3.zero, false); if (tree == null) return null;
-      Bounds at = SkyBounds(tree);
+      GameObject pole = SkyProp("darkwood_pole4", foot, Vector3.zero, false); if (pole == null) return null;
+      Bounds bounds = SkyBounds(pole);
       // Divides by the bounds' height, floored at 0.1 so a flat or empty bounds can't blow the
       // scale up. Put then sets the foot again, because scaling about the pivot moves the base.
-      tree.transform.localScale *= height / Mathf.Max(0.1f, at.size.y);
-      Put(tree, foot, false);
-      return tree;
+      pole.transform.localScale *= height / Mathf.Max(0.1f, bounds.size.y);
+      Put(pole, foot, false);
+      return pole;
     }
 
     // The roof: rows of shingles on both sides from the beams' top outer edge up towards the middle,
@@ -117,7 +117,7 @@ namespace IslandsOfValheim
       float ll = float.MaxValue, hh = float.MinValue;
       // Heights are taken after the turn. Points within 0.1 of the lowest or highest count as that
       // edge.
-      foreach (Vector3 p in snaps) { float along = (turn * p).y; ll = Mathf.Min(ll, along); hh = Mathf.Max(hh, along); }
+      foreach (Vector3 p in snaps) { float height = (turn * p).y; ll = Mathf.Min(ll, height); hh = Mathf.Max(hh, height); }
       Vector3 a = Vector3.zero, b = Vector3.zero; int na = 0, nb = 0;
       float lo = float.MaxValue, hi = float.MinValue;
       foreach (Vector3 p in snaps)
@@ -145,10 +145,10 @@ namespace IslandsOfValheim
 
     private static List<Vector3> SnapPoints(GameObject prefab)
     {
-      var land = new List<Vector3>();
+      var points = new List<Vector3>();
       foreach (Transform child in prefab.GetComponentsInChildren<Transform>(true))
-        if (child != prefab.transform && child.CompareTag("snappoint")) land.Add(prefab.transform.InverseTransformPoint(child.position));
-      return land;
+        if (child != prefab.transform && child.CompareTag("snappoint")) points.Add(prefab.transform.InverseTransformPoint(child.position));
+      return points;
     }
 
     // A fixed grid over whatever the roofing doesn't say about itself
@@ -159,16 +159,16 @@ namespace IslandsOfValheim
       Bounds b = SkyBounds(example);
       // The sample piece is only measured, so it is removed and taken off the built count.
       Object.DestroyImmediate(example); built--;
-      float rise = Grid(b.size.x), space = Grid(b.size.y), along = Grid(b.size.z);
-      // Pair p sits at offset - rise*(p+0.5), e.g. halfWidth 4 and rise 2 give pairs 2, offset 5,
+      float run = Grid(b.size.x), space = Grid(b.size.y), along = Grid(b.size.z);
+      // Pair p sits at offset - run*(p+0.5), e.g. halfWidth 4 and run 2 give pairs 2, offset 5,
       // and x = 4 then 2.
-      int pairs = Mathf.Max(1, Mathf.RoundToInt(halfWidth / rise)); float offset = pairs * rise + 1f;
+      int pairs = Mathf.Max(1, Mathf.RoundToInt(halfWidth / run)); float offset = pairs * run + 1f;
       for (int p = 0; p < pairs; p++)
         for (float z = start - 1f + along * 0.5f; z < end + 1f; z += along)
           foreach (float side in new float[] { -1f, 1f })
           {
-            float size = side;
-            SkyProp(DarkRoof, new Vector3(size * (offset - rise * (p + 0.5f)), eave + space * p, z), new Vector3(0f, size < 0f ? yawL : yawR, 0f), false);
+            float sign = side;
+            SkyProp(DarkRoof, new Vector3(sign * (offset - run * (p + 0.5f)), eave + space * p, z), new Vector3(0f, sign < 0f ? yawL : yawR, 0f), false);
           }
       for (float z = start - 1f + along * 0.5f; z < end + 1f; z += along) SkyProp(DarkCap, new Vector3(0f, eave + space * pairs - 0.4f, z), new Vector3(0f, yawL, 0f), false);
     }
@@ -410,11 +410,11 @@ namespace IslandsOfValheim
     // The far tip of the piece along the given way, from its own bounds, in builder space.
     private static Vector3 ItemTip(GameObject go, Vector3 toward)
     {
-      Bounds ship = OwnBounds(go); int long_, across; float sign; ItemAxes(ship, false, out long_, out across, out sign);
+      Bounds bounds = OwnBounds(go); int thin, along; float sign; ItemAxes(bounds, false, out thin, out along, out sign);
       Vector3 best = Vector3.zero; float far = float.MinValue;
-      foreach (float side in new float[] { ship.min[long_], ship.max[long_] })
+      foreach (float side in new float[] { bounds.min[thin], bounds.max[thin] })
       {
-        Vector3 corner = ship.center; corner[across] = sign > 0f ? ship.max[across] : ship.min[across]; corner[long_] = side;
+        Vector3 corner = bounds.center; corner[along] = sign > 0f ? bounds.max[along] : bounds.min[along]; corner[thin] = side;
         Vector3 mark = root.transform.InverseTransformPoint(go.transform.TransformPoint(corner));
         // Builder space leaves out SkyHeight, as SkyPoints does.
         mark.y -= SkyHeight;

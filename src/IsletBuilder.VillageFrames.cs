@@ -117,9 +117,9 @@ internal static partial class IsletBuilder
 
     private static float DoorX(float width, float piece)// The piece centre nearest the middle of the width.
     {
-        float at = 0f, met = float.MaxValue;
+        float at = 0f, best = float.MaxValue;
         for (float x = -width * 0.5f + piece * 0.5f; x < width * 0.5f; x += piece)
-            if (Mathf.Abs(x) < met - 0.01f) { met = Mathf.Abs(x); at = x; }
+            if (Mathf.Abs(x) < best - 0.01f) { best = Mathf.Abs(x); at = x; }
         return at;
     }
 
@@ -127,7 +127,7 @@ internal static partial class IsletBuilder
     private static void Gables(float length, float width, float wallTop, int wear)
     {
         float reach = width * 0.5f + 0.15f, piece = 0.5f;
-        Vector3 manyNastyGables = Size(Planks);
+        Vector3 plankSize = Size(Planks);
         foreach (float end in new[] { -length * 0.5f, length * 0.5f })
             for (float x = -reach + piece * 0.5f; x < reach; x += piece)
             {
@@ -135,14 +135,14 @@ internal static partial class IsletBuilder
                 // the strip at -1.4 rises 0.6, while the outermost strip (0.1) is dropped.
                 float rise = reach - (Mathf.Abs(x) + piece * 0.5f) + 0.10f;
                 if (rise < 0.15f) continue;
-                Wall(Planks, manyNastyGables, new Vector3(x, wallTop, end), Inward(x, end, false), wear, piece, rise);
+                Wall(Planks, plankSize, new Vector3(x, wallTop, end), Inward(x, end, false), wear, piece, rise);
             }
     }
 
     private static void SpRoof(string shingle, string capName, float beamTop, float beamOuter, float start, float end)
     {
         GameObject one = Find(new[] { shingle });
-        GameObject over = Find(new[] { capName });
+        GameObject capPiece = Find(new[] { capName });
         if (one == null) return;
         Vector3 fall = Downhill(one);
         // Turns the piece's downhill direction to face outward on each side; with no downhill
@@ -173,16 +173,16 @@ internal static partial class IsletBuilder
             // Last sits half a spacing past the final centre, so float drift in the loops below
             // neither drops nor adds a row.
             last = first + (rows - 0.5f) * spacing;
-            int over2 = Mathf.Max(1, Mathf.RoundToInt(beamOuter / reach));// Laid over the rise: one course starts at the beam, and a deep slope goes up in several.
+            int courses = Mathf.Max(1, Mathf.RoundToInt(beamOuter / reach));// Laid over the rise: one course starts at the beam, and a deep slope goes up in several.
             // Each course steps in by the piece's reach and up by its rise; the rotated snap
             // midpoint is subtracted so that midpoint, not the pivot, lands on the spot.
-            for (int course = 0; course < over2; course++)
+            for (int course = 0; course < courses; course++)
 
                 for (float at = first; at < last; at += spacing)
                     SkyPivot(shingle, new Vector3(side * beamOuter, beamTop, at) + new Vector3(-side * reach, rise, 0f) * course - look * Mid(edges, true), look);
         }
 
-        List<Vector3> capEdges = over != null ? SnapPoints(over) : new List<Vector3>();
+        List<Vector3> capEdges = capPiece != null ? SnapPoints(capPiece) : new List<Vector3>();
         if (capEdges.Count < 2) return;// No cap piece to lay along the ridge.
 
         Quaternion ridge = Quaternion.Euler(0f, left, 0f);

@@ -355,11 +355,11 @@ static partial class IsletBuilder
 
         SpPaint(at.x, at.y, 4.3f, TerrainModifier.PaintType.Paved);
         // The angle uses atan2(x, z), the same yaw convention as Quaternion.Euler rotating +z. A
-        // stone at angle attack would therefore point straight at from.
-        float attack = Mathf.Atan2(from.x - at.x, from.y - at.y) * Mathf.Rad2Deg;  // the road's side of the circle
+        // stone at angle roadAngle would therefore point straight at from.
+        float roadAngle = Mathf.Atan2(from.x - at.x, from.y - at.y) * Mathf.Rad2Deg;  // the road's side of the circle
         for (int n = 0; n < 7; n++)
         {
-            float ang = attack + (n + 0.5f) * (360f / 7f);  // half a step off, so no stone stands on the road's line
+            float ang = roadAngle + (n + 0.5f) * (360f / 7f);  // half a step off, so no stone stands on the road's line
             var c = new Vector3(at.x, 0f, at.y) + Quaternion.Euler(0, ang, 0) * new Vector3(0, 0, 3.9f);
             c.y = Height(c.x, c.z) - 0.2f;
             // Each stone is stretched to one of three heights.
@@ -400,15 +400,15 @@ static partial class IsletBuilder
         memorialMourner.home = 1;
 
         // Her brother stands beside her.
-        var swapSpot = new Vector2(-(at.y - seat.y), at.x - seat.x).normalized * 1.1f;
+        var brotherOffset = new Vector2(-(at.y - seat.y), at.x - seat.x).normalized * 1.1f;
         // The brother stands 1.1 to the side, perpendicular to the line from seat to centre.
-        var swapSeat = seat + swapSpot;
-        var swapAt = SoulAt(new Vector3(swapSeat.x, Height(swapSeat.x, swapSeat.y), swapSeat.y),
-            new Vector3(at.x - swapSeat.x, 0, at.y - swapSeat.y), "");
-        Talks(swapAt, "$iov_brimsoul_brother_home");
-        swapAt.onlyGiven = true;
-        swapAt.index = 40;
-        swapAt.home = 2;
+        var brotherSeat = seat + brotherOffset;
+        var brother = SoulAt(new Vector3(brotherSeat.x, Height(brotherSeat.x, brotherSeat.y), brotherSeat.y),
+            new Vector3(at.x - brotherSeat.x, 0, at.y - brotherSeat.y), "");
+        Talks(brother, "$iov_brimsoul_brother_home");
+        brother.onlyGiven = true;
+        brother.index = 40;
+        brother.home = 2;
         soulCount--;      // not part of the village's count
         if (keptMourner != null)
         {
@@ -421,7 +421,7 @@ static partial class IsletBuilder
 
         if (keptBrother != null)
         {
-            keptBrother.index = swapAt.index;
+            keptBrother.index = brother.index;
             keptBrother.onlyGiven = true;
             Talks(keptBrother, "$iov_brimsoul_brother_table");
         }
@@ -460,7 +460,7 @@ static partial class IsletBuilder
 
     // The mourner's route home: her own seat, out of the circle toward the given
     // point, round the ring to the hall door, and just inside it.
-    static void HomeWay(Vector2 se, Vector2 hallDoor)
+    static void HomeWay(Vector2 via, Vector2 hallDoor)
     {
         // HomeWay needs Memorial to have run first, since it reads memorialMourner, memorialAt and
         // memorialAside.
@@ -470,19 +470,19 @@ static partial class IsletBuilder
         }
 
         var at = memorialAt;
-        var gate = (se - at).normalized;
+        var gate = (via - at).normalized;
         var path = new List<Vector2>();
         path.Add(at + gate * 3.9f);            // out the circle's mouth
         path.Add(at + gate * 5.5f);
-        path.Add(se);
-        path.Add(se.normalized * 8.9f);        // out to the ring
+        path.Add(via);
+        path.Add(via.normalized * 8.9f);       // out to the ring
         var route = path;
         var stands = new List<Vector2>();
         stands.Add(at + memorialAside * 2.2f); // her own seat, sideways of the circle
         stands.AddRange(Beside(route, 0.9f));
 
         // Around the ring to the door's side, in short arcs.
-        float rim = Mathf.Atan2(se.y, se.x), door = Mathf.Atan2(hallDoor.y, hallDoor.x);
+        float rim = Mathf.Atan2(via.y, via.x), door = Mathf.Atan2(hallDoor.y, hallDoor.x);
         // DeltaAngle gives the shorter signed turn, so the arc never goes the long way round the
         // ring.
         float turn = Mathf.DeltaAngle(rim * Mathf.Rad2Deg, door * Mathf.Rad2Deg) * Mathf.Deg2Rad;

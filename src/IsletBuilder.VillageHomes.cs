@@ -31,7 +31,7 @@ namespace IslandsOfValheim
             parent = old;
             if (probe == null) return sconceLean;
             Bounds body = LocalBounds(probe);
-            Vector3 flame = Vector3.zero, here = Vector3.zero;
+            Vector3 flame = Vector3.zero, fromSnaps = Vector3.zero;
             Light light = probe.GetComponentInChildren<Light>(true);
             if (light != null)
                 flame = root.transform.InverseTransformPoint(light.transform.position) - body.center;
@@ -46,8 +46,8 @@ namespace IslandsOfValheim
                 // The mean snap point is carried through the probe's own transform into root
                 // space, so this runs from the snap points to the body's middle. It is used only
                 // when the flame gives no direction.
-                here = body.center - root.transform.InverseTransformPoint(probe.transform.TransformPoint(sum));
-                here.y = 0f;
+                fromSnaps = body.center - root.transform.InverseTransformPoint(probe.transform.TransformPoint(sum));
+                fromSnaps.y = 0f;
             }
             UnityEngine.Object.DestroyImmediate(probe);
             // The probe is not kept, so it comes off the count of built things again.
@@ -55,9 +55,9 @@ namespace IslandsOfValheim
             // A flame 0.3 m off the middle along +x gives (1, 0, 0). An offset of 0.05 m or less
             // counts as none, and a zero lean means torches stand by the walls instead.
             sconceLean = flame.magnitude > 0.05f ? flame.normalized
-                      : here.magnitude > 0.05f ? here.normalized : Vector3.zero;
+                      : fromSnaps.magnitude > 0.05f ? fromSnaps.normalized : Vector3.zero;
             Plugin.Debug("Brim village: the sconce is " + body.size.ToString("F2") + "; out from its middle to its flame " + flame.ToString("F2")
-                         + ", from its " + pegs.Count + " snap points to its middle " + here.ToString("F2")
+                         + ", from its " + pegs.Count + " snap points to its middle " + fromSnaps.ToString("F2")
                          + "; leans out along " + sconceLean.ToString("F2"));
             if (sconceLean == Vector3.zero)
                 Plugin.Log.LogWarning("Brim village: can't tell which way the sconce leans; standing torches by the walls instead");
@@ -97,20 +97,20 @@ namespace IslandsOfValheim
                 if (go == null) continue;
                 if (thing.Table) SpAlongZ(go, at);
                 SpAgainst(go, new Vector3(wall, 0f, 0f), side - 0.15f);
-                Bounds here = LocalBounds(go);
+                Bounds body = LocalBounds(go);
                 // Shifted so its +z face sits on `front`. The first guess of `front - 1` only
                 // matters until here.
-                go.transform.localPosition += new Vector3(0f, 0f, front - here.max.z);
-                here = LocalBounds(go);
+                go.transform.localPosition += new Vector3(0f, 0f, front - body.max.z);
+                body = LocalBounds(go);
                 // A thing reaching past `to` is removed and the run ends here. Nothing later in
                 // `things` is tried, even if it is shorter.
-                if (here.min.z < to)
+                if (body.min.z < to)
                 {
                     UnityEngine.Object.DestroyImmediate(go);
                     built--;
                     return;
                 }
-                front = here.min.z - 0.35f;
+                front = body.min.z - 0.35f;
                 if (thing.Table)
                 {
                     // Tables are numbered from 7. The first table (k = 7, odd) gets rows of
@@ -119,7 +119,7 @@ namespace IslandsOfValheim
                     // The bench stands 0.7 m clear of the table's room side, facing the wall. For
                     // wall = +1, side = 4 and a table 1 m deep it lands at x = 3.85 - 1.7 = 2.15.
                     SpSeat(new[] { "piece_bench01" },
-                        new Vector3(wall * (side - 0.15f) - wall * (here.size.x + 0.7f), 0f, here.center.z),
+                        new Vector3(wall * (side - 0.15f) - wall * (body.size.x + 0.7f), 0f, body.center.z),
                         new Vector3(wall, 0f, 0f));
                 }
             }
@@ -207,12 +207,12 @@ namespace IslandsOfValheim
             var chest = HomeSize("piece_chest");
             // The bed's shorter side goes against the side wall and its longer side runs along z,
             // both 0.05 m off the walls.
-            float beddeep = Mathf.Min(bed.x, bed.z), bedlong = Mathf.Max(bed.x, bed.z);
+            float bedWidth = Mathf.Min(bed.x, bed.z), bedlong = Mathf.Max(bed.x, bed.z);
             foreach (float s in new[] { -1f, +1f })
                 homeLocal.Add(new HomePiece
                 {
                     Prefab = new[] { "bed" },
-                    At = new Vector3(s * (across - beddeep * 0.5f - 0.05f), 0f,
+                    At = new Vector3(s * (across - bedWidth * 0.5f - 0.05f), 0f,
                                      reach - bedlong * 0.5f - 0.05f),
                     AlongZ = true, Yaw = 180f,
                 });
@@ -406,7 +406,7 @@ namespace IslandsOfValheim
             // n runs through plates, end tankards and ring tankards alike, so each item gets its
             // own food and yaw.
             int n = 0;
-            foreach (float across1 in new[] { -1f, +1f })
+            foreach (float end in new[] { -1f, +1f })
             {
                 // Plates start 0.4 m past the feast's end and tankards 0.65 m further, each row
                 // only if it stays short of the table's end. With along 6 and a feast half-length
@@ -416,7 +416,7 @@ namespace IslandsOfValheim
                     foreach (float aside in new[] { -platesStrip, +platesStrip })
                     {
                         SpQuiet(SpProp(TableFood[(k * 3 + n) % TableFood.Length],
-                                       OnBoard(mid, longZ, across1 * plateFront, aside),
+                                       OnBoard(mid, longZ, end * plateFront, aside),
                                        k * 53f + n * 71f, false, -1, false, false, null));
                         n++;
                     }
@@ -424,7 +424,7 @@ namespace IslandsOfValheim
                     foreach (float aside in new[] { -tankardsStrip, +tankardsStrip })
                     {
                         SpQuiet(SpProp(new[] { (n + k) % 4 == 3 ? TankardNames[1] : TankardNames[0], TankardNames[0] },
-                                       OnBoard(mid, longZ, across1 * tankardRow, aside),
+                                       OnBoard(mid, longZ, end * tankardRow, aside),
                                        k * 47f + n * 83f, false, -1, false, false, null));
                         n++;
                     }
@@ -499,11 +499,11 @@ namespace IslandsOfValheim
             }
             if (attach != null)
             {
-                Vector3 belt = root.transform.InverseTransformPoint(attach.position);
-                Bounds where = LocalBounds(go);
+                Vector3 attachAt = root.transform.InverseTransformPoint(attach.position);
+                Bounds bounds = LocalBounds(go);
                 // `n` points out to the wall, so an attach point on that side means the stand is
                 // turned half round to face the room.
-                if (Vector3.Dot(belt - where.center, n) > 0f)
+                if (Vector3.Dot(attachAt - bounds.center, n) > 0f)
                 {
                     go.transform.localRotation = Quaternion.Euler(0f, 180f, 0f) * go.transform.localRotation;
                     go.transform.localPosition = Vector3.zero;
@@ -514,12 +514,12 @@ namespace IslandsOfValheim
             // Shifted along `n` until its face on the wall side lies exactly at `inner`.
             go.transform.localPosition += n * (inner - (Vector3.Dot(b.center, n) + Vector3.Dot(b.extents, Abs(n))));
             string wall = n.x > 0.5f ? "right" : n.x < -0.5f ? "left" : n.z > 0.5f ? "back" : "front";
-            Transform belt2 = attach != null ? attach : go.transform;
-            Transform same = att.Find("attachobj");
+            Transform holder = attach != null ? attach : go.transform;
+            Transform attachObj = att.Find("attachobj");
             // The item's "attachobj" child is shown if it has one, otherwise its whole attach
             // child. Without the stand's attach point, it hangs off the stand 0.15 m along z.
-            GameObject shown = UnityEngine.Object.Instantiate(same != null ? same.gameObject : att.gameObject,
-                                                              belt2, false);
+            GameObject shown = UnityEngine.Object.Instantiate(attachObj != null ? attachObj.gameObject : att.gameObject,
+                                                              holder, false);
             shown.transform.localPosition = attach != null ? att.localPosition : new Vector3(0f, 0f, 0.15f);
             shown.transform.localRotation = att.localRotation;
             shown.transform.localScale = att.localScale;

@@ -211,9 +211,9 @@ namespace IslandsOfValheim
                     if (grate != null)
                     {
                         Bounds near = LocalBounds(grate);
-                        SoulSpot water = SoulAt(new Vector3(near.max.x + 0.6f, 0f, near.center.z), Vector3.left, "Hammer", 1.4f);
-                        water.chest = "ArmorLeatherChest";
-                        Talks(water, "$iov_brimsoul_smith1", "$iov_brimsoul_smith2", "$iov_brimsoul_smith3");
+                        SoulSpot smith = SoulAt(new Vector3(near.max.x + 0.6f, 0f, near.center.z), Vector3.left, "Hammer", 1.4f);
+                        smith.chest = "ArmorLeatherChest";
+                        Talks(smith, "$iov_brimsoul_smith1", "$iov_brimsoul_smith2", "$iov_brimsoul_smith3");
                     }
                     P(new[] { "piece_workbench" }, back - 1f, 1f, -90f, 'z', back, side, 'R');
                     P(chest, back - 0.5f, side - 0.6f, -90f, ' ', back, side, 'R', 'B');
@@ -250,11 +250,11 @@ namespace IslandsOfValheim
                 case Trade.Fisher:
                     P(rest, 0f, side - 1f, 90f, 'x', back, side, 'B');
                     // A bench with a seated spirit beside the table.
-                    GameObject sawn = P(table, -back + 1f, 0.3f, 0f, 'z', back, side, 'L');
-                    SpLaid(sawn, 12);
-                    if (sawn != null)
+                    GameObject fishTable = P(table, -back + 1f, 0.3f, 0f, 'z', back, side, 'L');
+                    SpLaid(fishTable, 12);
+                    if (fishTable != null)
                     {
-                        SoulOn(SpSeat(bench, new Vector3(LocalBounds(sawn).max.x + 0.55f, 0f, LocalBounds(sawn).center.z), Vector3.left), 0f, true, "");
+                        SoulOn(SpSeat(bench, new Vector3(LocalBounds(fishTable).max.x + 0.55f, 0f, LocalBounds(fishTable).center.z), Vector3.left), 0f, true, "");
                     }
                     P(chest, back - 0.5f, 1.2f, -90f, ' ', back, side, 'R');
                     P(keg, back - 0.5f, -side + 0.6f, 0f, ' ', back, side, 'R', 'F');
@@ -287,11 +287,11 @@ namespace IslandsOfValheim
                     break;
                 // Covers Trade.Home and any trade not named above.
                 default:
-                    GameObject tome = P(table, -back + 1f, -1.8f, 0f, 'z', back, side, 'L');
-                    SpLaid(tome, 14);
-                    if (tome != null)
+                    GameObject homeTable = P(table, -back + 1f, -1.8f, 0f, 'z', back, side, 'L');
+                    SpLaid(homeTable, 14);
+                    if (homeTable != null)
                     {
-                        SpSeat(bench, new Vector3(LocalBounds(tome).max.x + 0.55f, 0f, LocalBounds(tome).center.z), Vector3.left);
+                        SpSeat(bench, new Vector3(LocalBounds(homeTable).max.x + 0.55f, 0f, LocalBounds(homeTable).center.z), Vector3.left);
                     }
                     // Sconces either side of the door.
                     foreach (float hand in new[] { -1f, 1f })
@@ -351,16 +351,16 @@ namespace IslandsOfValheim
             Vector3 at = -toward * (wallZ - 0.6f)
                 + (horizontal ? new Vector3(0f, 0f, along) : new Vector3(along, 0f, 0f));
             // Without a wall sconce, a standing torch by the wall.
-            Vector3 standing = SconceLean();
+            Vector3 lean = SconceLean();
             // A zero lean means no wall sconce is available. A standing torch then goes on the
             // floor at y 0, pulled 0.1 further out from the wall.
-            if (standing == Vector3.zero)
+            if (lean == Vector3.zero)
             {
                 return SpAgainst(SpProp(new[] { "piece_groundtorch_wood" }, at, 0f, false, -1, true), -toward, wallZ - 0.1f);
             }
             at.y = y;
             // The sconce is lifted to y and turned by its lean toward the room.
-            return SpAgainst(SpProp(SconceNames, at, YawFor(standing, toward), false, -1, true), -toward, wallZ);
+            return SpAgainst(SpProp(SconceNames, at, YawFor(lean, toward), false, -1, true), -toward, wallZ);
         }
 
         // A warm area around a spot, as a fire gives.

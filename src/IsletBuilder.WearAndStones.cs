@@ -309,8 +309,8 @@ namespace IslandsOfValheim
             // taken before Strip, which removes the portal's own components
             GameObject glow = tw != null && tw.m_target_found != null ? tw.m_target_found.gameObject : null;
             MeshRenderer stoneMesh = tw != null ? tw.m_model : null;
-            Color darkie = tw != null ? tw.m_colorUnconnected : Color.black;
-            Color unmet = tw != null ? tw.m_colorTargetfound : Color.white;
+            Color darkColor = tw != null ? tw.m_colorUnconnected : Color.black;
+            Color litColor = tw != null ? tw.m_colorTargetfound : Color.white;
             GameObject way = trigger != null ? trigger.gameObject : null;
 
             Strip(stone);
@@ -333,8 +333,8 @@ namespace IslandsOfValheim
             gate.valhallaSide = valhallaSide;
             gate.glow = glow;
             gate.model = stoneMesh;
-            gate.dark = darkie;
-            gate.lit = unmet;
+            gate.dark = darkColor;
+            gate.lit = litColor;
             if (way != null) way.AddComponent<ValhallaGateTrigger>().gate = gate;
             else Plugin.Log.LogWarning("Gate: the stone portal has no way through");
 

@@ -31,11 +31,11 @@ namespace IslandsOfValheim
                 SkyProp(i % 2 == 0 ? "Morkhalla_Trainingdummy1" : "Morkhalla_Trainingdummy2",
                     new Vector3(Yard.x - 6f + i * 4f, y, Yard.y + 4f), new Vector3(0f, 180f + i * 12f, 0f));
 
-            // dz moves the stands along x. The stand at −8 turns 90° and the one at +8 turns −90°,
+            // dx moves the stands along x. The stand at −8 turns 90° and the one at +8 turns −90°,
             // so both face the middle.
-            foreach (float dz in new[] { -8f, 8f })
-                SkyProp("ArmorStand_Male", new Vector3(Yard.x + dz, y, Yard.y),
-                    new Vector3(0f, dz < 0f ? 90f : -90f, 0f));
+            foreach (float dx in new[] { -8f, 8f })
+                SkyProp("ArmorStand_Male", new Vector3(Yard.x + dx, y, Yard.y),
+                    new Vector3(0f, dx < 0f ? 90f : -90f, 0f));
 
             foreach (float dx in new[] { -2.15f, 2.15f })
                 SkyProp("darkwood_pole", new Vector3(Yard.x + dx, y, Yard.y - 1f), Vector3.zero);
@@ -60,7 +60,7 @@ namespace IslandsOfValheim
             var from = new Vector2(-6, ValhallaArrival.z + 4);
             var to = new Vector2(Feast.x + 9, Feast.y - 12);
             var bend = new Vector2(-34, -46);
-            int n = 0, lit = 0;
+            int n = 0, runeCount = 0;
             var comingIn = new List<GameObject>();
             var goingOut = new List<GameObject>();
             float t;
@@ -106,7 +106,7 @@ namespace IslandsOfValheim
                             // Rune stones alternate: even ones face back toward the start
                             // (−along), odd ones toward the far end. Subtracting
                             // across·side·0.6 also turns each one toward the path's middle.
-                            bool inward = lit++ % 2 == 0;
+                            bool inward = runeCount++ % 2 == 0;
                             var look = (inward ? -along : along) - across * side * 0.6f;
                             FaceRune(piece, new Vector3(look.x, 0f, look.y), foot);
                             (inward ? comingIn : goingOut).Add(piece);
@@ -367,8 +367,8 @@ namespace IslandsOfValheim
             var a = SkySolid(go); var p0 = go.transform.localPosition;
             bool along_x = Mathf.Abs(toward.x) > 0.5f;
             float s = along_x ? Mathf.Sign(toward.x) : Mathf.Sign(toward.z);
-            float drawn = along_x ? (s > 0 ? a.max.x : a.min.x) : (s > 0 ? a.max.z : a.min.z);
-            if (along_x) p0.x += contact - drawn; else p0.z += contact - drawn;
+            float solidSide = along_x ? (s > 0 ? a.max.x : a.min.x) : (s > 0 ? a.max.z : a.min.z);
+            if (along_x) p0.x += contact - solidSide; else p0.z += contact - solidSide;
             go.transform.localPosition = p0;
             var shown = SkyBounds(go);
             float reach = along_x ? (s > 0 ? shown.max.x : shown.min.x) : (s > 0 ? shown.max.z : shown.min.z);
@@ -409,7 +409,7 @@ namespace IslandsOfValheim
             {
                 var prefab = PrefabManager.Instance.GetPrefab(n);
                 if (prefab == null) continue;
-                var ownb = OwnBounds(prefab);
+                var drawn = OwnBounds(prefab);
                 var snaps = SnapPoints(prefab);
                 string snapTxt = "";
                 for (int i = 0; i < snaps.Count && i < 8; i++)
@@ -428,8 +428,8 @@ namespace IslandsOfValheim
                 }
                 var seat = SeatFacing(prefab);
                 var runs = Downhill(prefab);
-                Plugin.Log.LogInfo("Valhalla piece " + n + ": drawn " + ownb.size.ToString("F2")
-                    + " from " + ownb.min.ToString("F2") + " to " + ownb.max.ToString("F2")
+                Plugin.Log.LogInfo("Valhalla piece " + n + ": drawn " + drawn.size.ToString("F2")
+                    + " from " + drawn.min.ToString("F2") + " to " + drawn.max.ToString("F2")
                     + (solid.Count > 0 ? "; solid " + string.Join(", ", solid.ToArray()) : "; nothing solid")
                     + (seat != Vector3.zero ? "; seat looks " + seat.ToString("F2") : "")
                     + (runs != Vector3.zero ? "; runs down " + runs.ToString("F2") : "")
@@ -588,9 +588,9 @@ namespace IslandsOfValheim
                     // Each end board runs from the low outer edge, up across the middle, to 0.9 m
                     // beyond it. It sits 0.22 m above the roof line and 1.12 m outside zMin and
                     // zMax.
-                    var top = new Vector3(c.x + ox * halfSpan, bearerY + miss, rz);
-                    var bottom = new Vector3(c.x - ox * overhang, bearerY + (halfSpan + overhang) * slope + miss, rz);
-                    Stick(beamN, top, bottom, Thin * 0.9f);
+                    var lowEnd = new Vector3(c.x + ox * halfSpan, bearerY + miss, rz);
+                    var highEnd = new Vector3(c.x - ox * overhang, bearerY + (halfSpan + overhang) * slope + miss, rz);
+                    Stick(beamN, lowEnd, highEnd, Thin * 0.9f);
                 }
 
             Plugin.Debug("Valhalla: shelter at " + c + ": " + (zs.Length * 2) + " " + poleN + " posts to "

@@ -243,7 +243,7 @@ internal class FishingGround : MonoBehaviour {
 
   private IsletTier Tier => tierIndex >= 0 ? IsletTier.All[tierIndex] : null;
   private float Reach => large ? IsletFishing.LargeActiveRange : IsletFishing.ActiveRange;
-  private float Own => large ? IsletFishing.LargeRadius : IsletFishing.Radius;
+  private float Radius => large ? IsletFishing.LargeRadius : IsletFishing.Radius;
 
   private void Tick() {
     // Only the owner of the ground restocks, so two clients near it don't each spawn fish.
@@ -305,7 +305,7 @@ internal class FishingGround : MonoBehaviour {
     var kept = new List<Fish>();
     foreach (var fish in UnityEngine.Object.FindObjectsByType<Fish>(FindObjectsSortMode.None)) {
       // Distance is horizontal only; the depth of the fish doesn't matter.
-      if (Utils.DistanceXZ(fish.transform.position, transform.position) > Own) continue;
+      if (Utils.DistanceXZ(fish.transform.position, transform.position) > Radius) continue;
       var nview = fish.GetComponent<ZNetView>();
       if (nview != null && nview.IsValid() && nview.GetZDO().GetInt(IsletFishing.GroundKey, 0) > 0) kept.Add(fish);
     }

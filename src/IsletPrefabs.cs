@@ -27,13 +27,13 @@ internal static class IsletPrefabs
         // TierOf, not from the tier that named it first.
         foreach (var tier in IsletTier.All)
         {
-            var with = new List<string>(tier.Guards);
+            var creatures = new List<string>(tier.Guards);
             if (tier.Raiders != null)
             {
-                with.AddRange(tier.Raiders);
+                creatures.AddRange(tier.Raiders);
             }
 
-            foreach (var creature in with)
+            foreach (var creature in creatures)
             {
                 if (!created.Add(creature))
                 {
@@ -41,10 +41,10 @@ internal static class IsletPrefabs
                 }
 
                 // A raider that is in no tier's guards gets the first tier's level range.
-                var understanding = TierOf(creature);
+                var levelTier = TierOf(creature);
                 // No respawn time, spawns by night as well, wakes at 40 m.
-                AddSpawner(creature, IsletTier.SpawnerName(creature), understanding.MinLevel, understanding.MaxLevel,
-                    understanding.LevelUpChance, 0f, true, 40f);
+                AddSpawner(creature, IsletTier.SpawnerName(creature), levelTier.MinLevel, levelTier.MaxLevel,
+                    levelTier.LevelUpChance, 0f, true, 40f);
             }
 
             AddChest(tier);
@@ -257,7 +257,7 @@ internal static class IsletPrefabs
         table.m_dropMin += band;
         table.m_dropMax += band;
         // Band 2 scales stacks by 1.3: 4 becomes 5.
-        var stacks = 1f + 0.15f * band;
+        var stackScale = 1f + 0.15f * band;
 
         // The rarest entries: the lowest weight of the table.
         var prized = float.MaxValue;
@@ -269,8 +269,8 @@ internal static class IsletPrefabs
         for (var i = 0; i < table.m_drops.Count; i++)
         {
             var drop = table.m_drops[i];
-            drop.m_stackMin = Mathf.Max(1, Mathf.RoundToInt(drop.m_stackMin * stacks));
-            drop.m_stackMax = Mathf.Max(drop.m_stackMin, Mathf.RoundToInt(drop.m_stackMax * stacks));
+            drop.m_stackMin = Mathf.Max(1, Mathf.RoundToInt(drop.m_stackMin * stackScale));
+            drop.m_stackMax = Mathf.Max(drop.m_stackMin, Mathf.RoundToInt(drop.m_stackMax * stackScale));
             // Every entry tied at the lowest weight is raised. The sea chart's weight of 1 counts
             // here like any other entry.
             if (band == 2 && drop.m_weight <= prized + 0.01f)

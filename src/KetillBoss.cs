@@ -120,26 +120,26 @@ namespace IslandsOfValheim
             // look it up again by GlowChild, so that name must stay unique in the hierarchy.
             Transform chest = Bone(go.transform, "Spine2") ?? Bone(go.transform, "Spine1")
                               ?? Bone(go.transform, "Spine");
-            GameObject light = new GameObject(GlowChild);
+            GameObject glowObject = new GameObject(GlowChild);
             if (chest != null)
             {
-                light.transform.SetParent(chest, false);
-                light.transform.localPosition = Vector3.zero;
+                glowObject.transform.SetParent(chest, false);
+                glowObject.transform.localPosition = Vector3.zero;
             }
             else
             {
-                light.transform.SetParent(go.transform, false);
+                glowObject.transform.SetParent(go.transform, false);
                 // With no spine bone, the light is placed at rough chest height relative to the
                 // root.
-                light.transform.localPosition = new Vector3(0f, 1.4f, 0.25f);
+                glowObject.transform.localPosition = new Vector3(0f, 1.4f, 0.25f);
             }
 
-            Light light2 = light.AddComponent<Light>();
-            light2.type = LightType.Point;
-            light2.color = Glow;
-            light2.range = 3.5f;
-            light2.intensity = 1.4f;
-            light2.shadows = LightShadows.None;
+            Light light = glowObject.AddComponent<Light>();
+            light.type = LightType.Point;
+            light.color = Glow;
+            light.range = 3.5f;
+            light.intensity = 1.4f;
+            light.shadows = LightShadows.None;
             Plugin.Debug("Ketill's glow on " + (chest != null ? chest.name : "his root"));
         }
 

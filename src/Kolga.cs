@@ -508,8 +508,8 @@ internal static class Kolga
             // Hits she deals are blocked as well as hits she takes, so nothing lands on either
             // side while she is going.
             var at = hit?.GetAttacker();
-            var fists = at != null ? at.GetComponent<KolgaFight>() : null;
-            return fists == null || !fists.Going;
+            var attackerFight = at != null ? at.GetComponent<KolgaFight>() : null;
+            return attackerFight == null || !attackerFight.Going;
         }
     }
 

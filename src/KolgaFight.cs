@@ -59,17 +59,17 @@ namespace IslandsOfValheim
             Player me = Player.m_localPlayer;
             if (me == null || me.IsDead() || body == null) return;
             if (Vector3.Distance(me.transform.position, from) > reach) return;
-            float shield = me.GetBodyArmor();
+            float armour = me.GetBodyArmor();
             float wanted = me.GetMaxHealth() * share;
             // The branches undo the armour so that about `wanted` lands: if `wanted` is at least
             // the armour, the armour is added back (wanted 30, armour 20 gives 50); if not, the
             // hit is sqrt(4·armour·wanted) (wanted 10, armour 40 gives 40). At wanted == armour
             // both give 2·armour, so the switch does not jump.
-            float damage = shield <= 0f
+            float damage = armour <= 0f
                 ? wanted
-                : wanted >= shield
-                    ? wanted + shield
-                    : Mathf.Sqrt(4f * shield * wanted);
+                : wanted >= armour
+                    ? wanted + armour
+                    : Mathf.Sqrt(4f * armour * wanted);
             HitData hit = new HitData();
             hit.m_damage.m_blunt = damage;
             hit.m_pushForce = push;
@@ -400,8 +400,8 @@ namespace IslandsOfValheim
             // Kinematic, so physics does not fight the manual descent of 3 m/s for 4 s, about 12
             // m.
             if (body != null) body.isKinematic = true;
-            float floor = ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : transform.position.y;
-            Vector3 at = new Vector3(transform.position.x, floor, transform.position.z);
+            float level = ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : transform.position.y;
+            Vector3 at = new Vector3(transform.position.x, level, transform.position.z);
             for (int i = 0; i < 3; i++)
                 BossKit.Effect("vfx_WaterImpact_VikingShip", at + transform.forward * (i * 5f - 5f));
             for (float t = 0f; t < 4f; t += Time.deltaTime)

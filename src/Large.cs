@@ -343,7 +343,7 @@ internal static class OdinBlessing
     }
 
     // The start effect of the first of these guardian powers that has one marks the giving.
-    private static readonly string[] chant =
+    private static readonly string[] powers =
         { "GP_Eikthyr", "GP_TheElder", "GP_Bonemass", "GP_Moder" };
 
     private static IEnumerator Blessed(Player player, float after)
@@ -354,7 +354,7 @@ internal static class OdinBlessing
         player.Message(MessageHud.MessageType.Center, "$iov_blessing_given");
         player.AddKnownText("$iov_blessing_page", "$iov_blessing_page_text");
         if (ObjectDB.instance != null)
-            foreach (string s in chant)
+            foreach (string s in powers)
             {
                 StatusEffect gp = ObjectDB.instance.GetStatusEffect(StringExtensionMethods.GetStableHashCode(s));
                 if (gp == null || gp.m_startEffects == null || !gp.m_startEffects.HasEffects()) continue;

@@ -22,8 +22,7 @@ internal class LargeIslet : MonoBehaviour
 {
     private const float ActiveRange = 110f;
     /// <summary>
-    /// Counting reach around the centre, and also the length of the ground ray in Ground: from 60
-    /// above the water down to 30 below it.
+    /// Counting reach around the centre.
     /// </summary>
     private const float CountRange = 90f;
     private const float RespawnSeconds = 240f;
@@ -192,8 +191,8 @@ internal class LargeIslet : MonoBehaviour
         var chest = ZNetScene.instance.GetPrefab(kind.ChestName(band));
         // The chest spot is in the keeper's own frame. Ground lifts by 0.3 and 0.35 is taken off,
         // so the chest sits 0.05 into the surface.
-        var forTheKeeper = transform.position + transform.rotation * new Vector3(1.8f, 0.2f, 1.2f);
-        var on = Ground(forTheKeeper);
+        var chestSpot = transform.position + transform.rotation * new Vector3(1.8f, 0.2f, 1.2f);
+        var on = Ground(chestSpot);
         if (chest != null)
         {
             Instantiate(chest, on - Vector3.up * 0.35f, transform.rotation);
@@ -336,7 +335,7 @@ internal class LargeIslet : MonoBehaviour
     {
         var mask = LayerMask.GetMask("static_solid", "terrain");
         var hits = Physics.RaycastAll(new Vector3(q.x, ZoneSystem.instance.m_waterLevel + 60f, q.z),
-            Vector3.down, CountRange, mask, QueryTriggerInteraction.Ignore);
+            Vector3.down, 90f, mask, QueryTriggerInteraction.Ignore);
         System.Array.Sort(hits, (a, b) => a.distance.CompareTo(b.distance));
         foreach (var hit in hits)
         {

@@ -24,7 +24,7 @@ internal class LightBeam : MonoBehaviour
 
     internal static void Over(Vector3 foot, float seconds) => Over(foot, seconds, 1.6f, 4f);
 
-    internal static void Over(Vector3 foot, float seconds, float Width, float fade) => Over(foot, seconds, Width, fade, fade, false);
+    internal static void Over(Vector3 foot, float seconds, float width, float fade) => Over(foot, seconds, width, fade, fade, false);
 
     /// <summary>
     /// Builds one shared 32x128 alpha mask: fades in over the bottom 4%, fades out toward the top,
@@ -57,7 +57,7 @@ internal class LightBeam : MonoBehaviour
     /// <summary>
     /// Uses the first of these shaders that exists; with none, no beam is made.
     /// </summary>
-    internal static void Over(Vector3 foot, float seconds, float Width, float fadeIn, float fade, bool soft)
+    internal static void Over(Vector3 foot, float seconds, float width, float fadeIn, float fade, bool soft)
     {
         Shader shader = null;
         foreach (string name in new[] { "Sprites/Default", "Legacy Shaders/Particles/Additive", "Particles/Standard Unlit", "Unlit/Transparent" })
@@ -99,7 +99,7 @@ internal class LightBeam : MonoBehaviour
             bool diagonal = i >= 2;
             quad.transform.localPosition = new Vector3(0f, Height / 2f, 0f);
             quad.transform.localRotation = Quaternion.Euler(0f, i % 2 * 90f + (diagonal ? 45f : 0f), 0f);
-            quad.transform.localScale = new Vector3(diagonal ? Width * 0.45f : Width, Height, 1f);
+            quad.transform.localScale = new Vector3(diagonal ? width * 0.45f : width, Height, 1f);
             Renderer renderer = quad.GetComponent<Renderer>();
             renderer.sharedMaterial = beam.material;
             renderer.shadowCastingMode = ShadowCastingMode.Off;

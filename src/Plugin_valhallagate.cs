@@ -65,7 +65,7 @@ internal class ValhallaGate : MonoBehaviour
         if (player == null || player.IsTeleporting()) return;
 
         // Near an open gate: look up where the other side is ahead of time.
-        if (shown == 1 && Vector3.Distance(player.transform.position, transform.position) < ArrivingFor)
+        if (shown == 1 && Vector3.Distance(player.transform.position, transform.position) < 30f)
             ValhallaWhere.Prefetch(valhallaSide);
 
         // Arrived on this side: step out the front.
@@ -148,9 +148,9 @@ internal class ValhallaGate : MonoBehaviour
             leftAt = Time.time;
             player.SetSeenTutorial(ValhallaCall.EnteredKey);
             // Just above the sky ground in front of Valhalla's gate.
-            float pocket = IsletBuilder.ValhallaGateZ + 3f;
+            float gateZ = IsletBuilder.ValhallaGateZ + 3f;
             Vector3 doorway = new Vector3(high.x, ZoneSystem.instance.m_waterLevel + 2000f
-                + IsletBuilder.SkyGround(0f, pocket) + 0.3f, high.z + pocket);
+                + IsletBuilder.SkyGround(0f, gateZ) + 0.3f, high.z + gateZ);
             player.TeleportTo(doorway, Quaternion.identity, true);
         }
         Plugin.Debug("Gate: through " + (valhallaSide ? "Valhalla's gate to the harbour" : "the harbour's gate to Valhalla"));

@@ -690,10 +690,10 @@ namespace IslandsOfValheim
                     Legs = "ArmorCarapaceLegs",
                     Shoulder = "CapeFeather",
                 };
-                var north = spot.right; // the way she faces
+                var facing = spot.right; // the way she faces
                 var ground = spot.position.y;
                 var place = LowGround(spot.TransformPoint(new Vector3(2.6f, 0f, -1.1f)), ground);
-                var hafdis = Ghost(look, place, north,
+                var hafdis = Ghost(look, place, facing,
                     right: "SpearElderbark", left: "ShieldSerpentscale");
                 ghosts.Add(hafdis);
                 // The Brim Folk sitting by her, each on the highest ground under and beside it:
@@ -711,7 +711,7 @@ namespace IslandsOfValheim
                     yard.Add(Ghost(ValhallaPeople.BrimFolk(i * 2), new Vector3(p.x, floor + .1f, p.z),
                         dir, 1, "attach_bed"));
                 }
-                var voice = LowGround(place + north * 2.95f, ground);
+                var voice = LowGround(place + facing * 2.95f, ground);
                 for (var t = 0f; t < 3f; t += Time.deltaTime) // her first, her folk after
                 {
                     Keep(ghosts, Mathf.SmoothStep(0f, 1f, t / 2.5f));
@@ -812,7 +812,7 @@ namespace IslandsOfValheim
                 var pos = place + steer * (g * Pace);
                 // She rises from 2 m under the water to 0.05 m above it over Rise. Sinking takes
                 // her down 0.8 m while walking and another 1.6 m in the plunge.
-                var depth = water - 2f + 2.05f * Mathf.SmoothStep(0f, 1f, t / Rise) - (sinking ? s * 0.8f + fall * 1.6f : 0f);
+                var height = water - 2f + 2.05f * Mathf.SmoothStep(0f, 1f, t / Rise) - (sinking ? s * 0.8f + fall * 1.6f : 0f);
                 if (ghost)
                 {
                     if (!sinking) // facing the player while she speaks
@@ -820,7 +820,7 @@ namespace IslandsOfValheim
                     face.y = 0f;
                     var look = sinking ? Vector3.Slerp(face.sqrMagnitude > .01f ? face.normalized : steer,
                         steer, Mathf.Clamp01((t - span) / Turn)) : face;
-                    ghost.transform.SetPositionAndRotation(new Vector3(pos.x, depth, pos.z),
+                    ghost.transform.SetPositionAndRotation(new Vector3(pos.x, height, pos.z),
                         Quaternion.LookRotation(look.sqrMagnitude > .01f ? look : Vector3.forward));
                     // The walk pose runs from Turn to 6.16 s after span, past the end of the walk
                     // at 4.6 s and into the plunge.
@@ -836,10 +836,10 @@ namespace IslandsOfValheim
                 // s is the last, and it is 2.5 m wider.
                 if (ship && t >= foam && t < 9.1f)
                 {
-                    var rising = t + FoamEvery >= 9.1f;
+                    var last = t + FoamEvery >= 9.1f;
                     foam = t + FoamEvery;
                     var center = ship.transform.TransformPoint(bounds.center);
-                    var ringR = rising ? R + 2.5f : R; // the last ring wider
+                    var ringR = last ? R + 2.5f : R; // the last ring wider
                     // A ring of foam round the ship, turning a little each time:
                     var phase = t * 20f;
                     for (var i = 0; i < FoamPoints; i++)

@@ -178,12 +178,12 @@ internal static class Recolor
 
         RenderTexture previous = RenderTexture.active;
         RenderTexture.active = target;
-        Texture2D ok = new Texture2D(w, h, TextureFormat.RGBA32, mipmaps);
-        ok.ReadPixels(new Rect(0, 0, w, h), 0, 0);
+        Texture2D copy = new Texture2D(w, h, TextureFormat.RGBA32, mipmaps);
+        copy.ReadPixels(new Rect(0, 0, w, h), 0, 0);
         // The previously active render target is restored so the caller's rendering is not
         // redirected.
         RenderTexture.active = previous;
         RenderTexture.ReleaseTemporary(target);
-        return ok;
+        return copy;
     }
 }

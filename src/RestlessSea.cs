@@ -134,7 +134,7 @@ namespace IslandsOfValheim
                 Vector3 at = near + new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * SerpentDistance;
                 if (WorldGenerator.instance.GetBiome(at) != Heightmap.Biome.Ocean) continue;
                 // The ground there must lie at least twelve metres under the sea.
-                if (ZoneSystem.instance.GetGroundHeight(at) > sea - Blend) continue;
+                if (ZoneSystem.instance.GetGroundHeight(at) > sea - 12f) continue;
 
                 Object.Instantiate(serpent, new Vector3(at.x, sea - 1f, at.z), Quaternion.Euler(0f, Random.Range(0f, 360f), 0f));
                 Plugin.Debug("Restless sea: a serpent at " + at.ToString("F0"));

@@ -21,17 +21,17 @@ internal class RoastOnSpit : MonoBehaviour
 
         // What it draws, in world space.
         bool any = false;
-        Bounds weighed = default; int count = 0;
+        Bounds drawn = default; int count = 0;
         foreach (var r in carcass.GetComponentsInChildren<Renderer>(false))
         {
             if (r is ParticleSystemRenderer || !r.enabled) continue;
             count++;
-            if (!any) { weighed = r.bounds; any = true; } else weighed.Encapsulate(r.bounds);
+            if (!any) { drawn = r.bounds; any = true; } else drawn.Encapsulate(r.bounds);
         }
         if (!any) { Plugin.Debug("Valhalla: Sæhrímnir has nothing to draw"); return; }
 
         Vector3 spot = transform.TransformPoint(bar);
-        Plugin.Debug("Valhalla: Sæhrímnir drawn at " + weighed.center.ToString("F2") + ", " + weighed.size.ToString("F2") + " m (" + count + " parts); the bar at " + spot.ToString("F2"));
-        carcass.position += spot - weighed.center;
+        Plugin.Debug("Valhalla: Sæhrímnir drawn at " + drawn.center.ToString("F2") + ", " + drawn.size.ToString("F2") + " m (" + count + " parts); the bar at " + spot.ToString("F2"));
+        carcass.position += spot - drawn.center;
     }
 }

@@ -131,11 +131,11 @@ namespace IslandsOfValheim
             // Beacons plus a third of the unplaced islets, rounded down. With 4 beacons and 10
             // unplaced islets that is 4 + 3 = 7, so a quota of 6 stands and a quota of 9 would
             // drop to 7.
-            int bought = beacons + Mathf.FloorToInt(free * 0.33f);
+            int reachable = beacons + Mathf.FloorToInt(free * 0.33f);
 
-            // When there are no beacons and no unplaced islets, bought is 0, and the inner Max
+            // When there are no beacons and no unplaced islets, reachable is 0, and the inner Max
             // still keeps the quota at 1.
-            return Mathf.Clamp(enough, 1, Mathf.Max(1, bought));
+            return Mathf.Clamp(enough, 1, Mathf.Max(1, reachable));
         }
 
         // The kept tier whose band and waters hold this point, or null.
@@ -443,8 +443,8 @@ namespace IslandsOfValheim
                 known.Remove("$iov_kept_page");
             }
 
-            Ship now = Ship.GetLocalShip();
-            bool within = now != null && KeptAt(now.transform.position) != null;
+            Ship ship = Ship.GetLocalShip();
+            bool within = ship != null && KeptAt(ship.transform.position) != null;
             SEMan se = player.GetSEMan();
             // Judged from the local ship only. With no ship the kept effect is removed.
             if (within && !se.HaveStatusEffect(KeptHash))

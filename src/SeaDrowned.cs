@@ -95,9 +95,9 @@ namespace IslandsOfValheim
             float seabed = IsletBuilder.SeabedAt(x, z);
             // Starting 2.5 m up with a 3.5 m cast reaches 1 m below the seabed; Max keeps such low
             // hits from sinking the guard under it.
-            Vector3 oben = transform.TransformPoint(new Vector3(x, seabed + 2.5f, z));
+            Vector3 above = transform.TransformPoint(new Vector3(x, seabed + 2.5f, z));
             int layer = LayerMask.GetMask("Default", "static_solid", "piece", "terrain");
-            if (Physics.Raycast(oben, -transform.up, out RaycastHit hit, 3.5f, layer,
+            if (Physics.Raycast(above, -transform.up, out RaycastHit hit, 3.5f, layer,
                     QueryTriggerInteraction.Ignore))
                 return Mathf.Max(seabed, transform.InverseTransformPoint(hit.point).y);
             return seabed;
@@ -120,14 +120,14 @@ namespace IslandsOfValheim
             // behind one with z 0.
             float t = (float)((now + beats[o.index].z * cycle) % cycle);
             // This is zero when the two points coincide; the caller then keeps the facing it had.
-            Vector3 uber = (stand - seat).normalized;
-            Vector3 zurück = -uber;
+            Vector3 outward = (stand - seat).normalized;
+            Vector3 back = -outward;
             moving = false;
             Vector3 pos;
-            if (t < 5f) { pos = seat; face = uber; }
-            else if (t < 5f + walk) { pos = Vector3.Lerp(seat, stand, (t - 5f) / walk); face = uber; moving = true; }
-            else if (t < 10f + walk) { pos = stand; face = zurück; }
-            else { pos = Vector3.Lerp(stand, seat, (t - 10f - walk) / walk); face = zurück; moving = true; }
+            if (t < 5f) { pos = seat; face = outward; }
+            else if (t < 5f + walk) { pos = Vector3.Lerp(seat, stand, (t - 5f) / walk); face = outward; moving = true; }
+            else if (t < 10f + walk) { pos = stand; face = back; }
+            else { pos = Vector3.Lerp(stand, seat, (t - 10f - walk) / walk); face = back; moving = true; }
             // The height is the footing found at make time, not the seabed under the walked point.
             pos.y = o.lift;
             return pos;
@@ -143,14 +143,14 @@ namespace IslandsOfValheim
             bool valkyrie = i % 3 == 2;
             // 5 and 7 share no factor, so seven consecutive indices wear all seven outfits: i = 0,
             // 1, 2 get rows 1, 6, 4.
-            string[] loot = Gear[(i * 5 + 1) % Gear.Length];
+            string[] outfit = Gear[(i * 5 + 1) % Gear.Length];
             return new SpiritHuman.Look
             {
                 Model = valkyrie ? 1 : 0,
                 Hair = valkyrie ? WomenHair[i % WomenHair.Length] : MenHair[i * 3 % MenHair.Length],
                 Beard = valkyrie ? "" : Beards[i * 7 % Beards.Length],
                 HairColor = HairColours[(i * 5 + 2) % HairColours.Length],
-                Chest = loot[0], Legs = loot[1], Helmet = valkyrie ? "" : loot[2], Shoulder = loot[3],
+                Chest = outfit[0], Legs = outfit[1], Helmet = valkyrie ? "" : outfit[2], Shoulder = outfit[3],
                 GhostHairColour = true, GhostHairPale = 0.62f, GhostHairAlpha = 0.46f
             };
         }
@@ -206,10 +206,10 @@ namespace IslandsOfValheim
             {
                 // The brother leaving is moved by GoesHome alone.
                 if (o.who == null || o == goingHome) continue;
-                int notions = (int)o.spot.w;
+                int kind = (int)o.spot.w;
                 float x = o.spot.x, z = o.spot.y;
                 Vector3 pose; Quaternion aim;
-                if (notions == 2)
+                if (kind == 2)
                 {
                     // Circling at a radius by the shared clock, so every walker is in the same place for everyone:
                     // once about every two and a half minutes, always facing the way they go.
@@ -223,7 +223,7 @@ namespace IslandsOfValheim
                     // Matches the 0.55 m/s the circle is walked at.
                     o.who.walking = 0.55f;
                 }
-                else if (notions == 4)
+                else if (kind == 4)
                 {
                     // The searchers walk the route.
                     pose = Along(now, out Vector3 ahead);
@@ -233,7 +233,7 @@ namespace IslandsOfValheim
                     aim = o.facing;
                     o.who.walking = ahead != Vector3.zero ? 0.7f : 0f;
                 }
-                else if (notions == 7 && beats != null && o.index < beats.Length)
+                else if (kind == 7 && beats != null && o.index < beats.Length)
                 {
                     // A patroller walks out to its beat point and back.
                     pose = OnBeat(o, now, out Vector3 ahead, out bool moving);
@@ -242,18 +242,18 @@ namespace IslandsOfValheim
                     aim = o.facing;
                     o.who.walking = moving ? 0.6f : 0f;
                 }
-                else if (notions == 6 || notions == 7)
+                else if (kind == 6 || kind == 7)
                 {
                     // The guards stand at their post.
                     pose = new Vector3(x, o.lift, z);
                     aim = Quaternion.Euler(0f, o.spot.z, 0f);
                 }
-                else if (notions == 3 || notions == 1 || notions == 5)
+                else if (kind == 3 || kind == 1 || kind == 5)
                 {
                     // Set 2 cm above the seabed.
                     pose = new Vector3(x, IsletBuilder.SeabedAt(x, z) + 0.02f, z);
                     // One sitting by the bones is turned round.
-                    aim = Quaternion.Euler(0f, o.spot.z + (notions == 5 && o.act == "sit" ? 180f : 0f), 0f);
+                    aim = Quaternion.Euler(0f, o.spot.z + (kind == 5 && o.act == "sit" ? 180f : 0f), 0f);
                 }
                 else
                 {
@@ -388,12 +388,12 @@ namespace IslandsOfValheim
             for (int i = 0; i < spots.Length; i++)
             {
                 Vector4 spot = spots[i];
-                int notions = (int)spot.w;
+                int kind = (int)spot.w;
                 // A brother who has gone home is not made.
-                if (notions == 1 && BrotherHome(Player.m_localPlayer)) continue;
-                bool guard = notions == 6 || notions == 7;
+                if (kind == 1 && BrotherHome(Player.m_localPlayer)) continue;
+                bool guard = kind == 6 || kind == 7;
                 string spear = "", shield = "";
-                SpiritHuman.Look look = notions == 1 ? ValhallaPeople.BrimFolk(40)
+                SpiritHuman.Look look = kind == 1 ? ValhallaPeople.BrimFolk(40)
                     : (guard ? GuardDressed(i, spot.y > 15f, out spear, out shield) : Dressed(i - guards));
                 if (guard)
                     guards++;
@@ -406,13 +406,13 @@ namespace IslandsOfValheim
                 SpiritHuman.NextTint = null;
                 if (who == null)
                     continue;
-                if (notions != 0)
+                if (kind != 0)
                     who.keepMoving = true;
                 // A null emote is stored as empty.
                 if (acts != null && i < acts.Length) who.emote = acts[i] ?? "";
                 string line = talks != null && i < talks.Length ? talks[i] : "";
                 // The brother always speaks his own lines, whatever his talks entry says.
-                if (notions == 1) Speaks(who, BrotherTalk, "$iov_p3_brother", 0.65f);
+                if (kind == 1) Speaks(who, BrotherTalk, "$iov_p3_brother", 0.65f);
                 else if (!string.IsNullOrEmpty(line) && Talks.TryGetValue(line, out string[] lines))
                     Speaks(who, lines, "$iov_p3_drowned",
                         acts != null && i < acts.Length && acts[i] == "sit" ? 0.5f
@@ -420,7 +420,7 @@ namespace IslandsOfValheim
                 One o = new One { who = who, spot = spot, index = i, act = acts != null && i < acts.Length ? acts[i] ?? "" : "",
                     facing = Quaternion.Euler(0f, spot.z, 0f), lift = lift };
                 // Moves only the spot; Update then places the body there.
-                if (notions == 5) UpToBones(o);
+                if (kind == 5) UpToBones(o);
                 made.Add(o);
             }
         }

@@ -145,7 +145,7 @@ namespace IslandsOfValheim
             if (value < 0.06f) return c;
             Color gold = value > 0.5f
                 ? Color.HSVToRGB(0.11f, 0.12f, Mathf.Clamp01(value * 1.15f))
-                : Color.HSVToRGB(0.61f, 0.55f, Mathf.Clamp01(value * LureBite));
+                : Color.HSVToRGB(0.61f, 0.55f, Mathf.Clamp01(value * 0.85f));
             gold.a = c.a;
             return gold;
         }
@@ -173,7 +173,7 @@ namespace IslandsOfValheim
             // Rec. 601 luma weights. Brightness 0.625 or more lands fully on the off-white;
             // brightness 0.5 sits 0.2 of the way toward grey-blue.
             float brightness = c.r * 0.3f + c.g * 0.59f + c.b * 0.11f;
-            Color whitened = Color.Lerp(new Color(0.93f, 0.93f, 0.9f), new Color(0.58f, LureStarChance, 0.62f),
+            Color whitened = Color.Lerp(new Color(0.93f, 0.93f, 0.9f), new Color(0.58f, 0.6f, 0.62f),
                 1f - Mathf.Clamp01(brightness * 1.6f));
             whitened.a = c.a;
             return whitened;
@@ -235,8 +235,8 @@ namespace IslandsOfValheim
             if (value < 0.06f) return c;
             // Bright texels above 0.55 go gold at 0.9 of their value; darker ones go navy at 0.7.
             Color gold = value > 0.55f
-                ? Color.HSVToRGB(0.12f, LureStarChance, Mathf.Clamp01(value * 0.9f))
-                : Color.HSVToRGB(0.62f, LureStarChance, Mathf.Clamp01(value * 0.7f));
+                ? Color.HSVToRGB(0.12f, 0.6f, Mathf.Clamp01(value * 0.9f))
+                : Color.HSVToRGB(0.62f, 0.6f, Mathf.Clamp01(value * 0.7f));
             gold.a = c.a;
             return gold;
         }
@@ -257,7 +257,7 @@ namespace IslandsOfValheim
         {
             float brightness = c.r * 0.3f + c.g * 0.59f + c.b * 0.11f;
             // Each texel moves 0.85 of the way toward a dark teal, scaled by its own brightness.
-            Color oiled = Color.Lerp(c, new Color(0.13f, 0.34f, 0.3f) * (0.45f + brightness * 1.1f), LureBite);
+            Color oiled = Color.Lerp(c, new Color(0.13f, 0.34f, 0.3f) * (0.45f + brightness * 1.1f), 0.85f);
             oiled.a = c.a;
             return oiled;
         }

@@ -37,11 +37,11 @@ namespace IslandsOfValheim
             {
                 if (marker == null) continue;
 
-                float at = Utils.DistanceXZ(marker.transform.position, point);
+                float distance = Utils.DistanceXZ(marker.transform.position, point);
                 // At a tie the earlier marker in the list is kept.
-                if (at >= best) continue;
+                if (distance >= best) continue;
 
-                best = at;
+                best = distance;
                 middle = marker.transform.position;
                 found = true;
             }

@@ -62,10 +62,10 @@ namespace IslandsOfValheim {
         int Working {
             get {
                 if (view == null || !view.IsValid()) return 0;
-                long done = view.GetZDO().GetLong(WorkUntil, 0L);
+                long until = view.GetZDO().GetLong(WorkUntil, 0L);
                 // The stage under way, or 0 once its end time has passed, even before the owner
                 // clears it.
-                return done > 0 && Now * 1000 < done ? view.GetZDO().GetInt(WorkStage, 0) : 0;
+                return until > 0 && Now * 1000 < until ? view.GetZDO().GetInt(WorkStage, 0) : 0;
             }
         }
         /// <summary>
@@ -166,10 +166,10 @@ namespace IslandsOfValheim {
 
         // The spirits for the stage being built, at the work spots of the nearest village.
         void Workers(int stage) {
-            SpiritStages here = null; float bestH = float.MaxValue;
+            SpiritStages here = null; float bestD = float.MaxValue;
             foreach (SpiritStages s in FindObjectsByType<SpiritStages>(FindObjectsSortMode.None)) {
                 float d = Vector3.Distance(s.transform.position, transform.position);
-                if (d < bestH) { bestH = d; here = s; }
+                if (d < bestD) { bestD = d; here = s; }
             }
             Transform root = here != null ? here.transform.parent : null;
             // With no village found nothing is spawned, and the next check tries again.

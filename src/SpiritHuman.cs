@@ -320,8 +320,8 @@ namespace IslandsOfValheim
         internal void Burp()
         {
             if (!Near) return;
-            GameObject bottle = PrefabManager.Instance.GetPrefab("sfx_MeadBurp");
-            if (bottle != null) UnityEngine.Object.Instantiate(bottle, transform.position + Vector3.up * 1.5f, Quaternion.identity);
+            GameObject burpSound = PrefabManager.Instance.GetPrefab("sfx_MeadBurp");
+            if (burpSound != null) UnityEngine.Object.Instantiate(burpSound, transform.position + Vector3.up * 1.5f, Quaternion.identity);
         }
 
         private Vector3 Hand()
@@ -467,16 +467,16 @@ namespace IslandsOfValheim
                 return;
             }
 
-            ZDO body = nview.GetZDO();
+            ZDO zdo = nview.GetZDO();
             // Only the owner copies the Next fields into the ZDO, and only once: KeySet stops a
             // later load from overwriting them. Dress sets the items through VisEquipment, whose
             // item values BodyTexture reads back from the ZDO.
-            if (nview.IsOwner() && !body.GetBool(KeySet, false))
+            if (nview.IsOwner() && !zdo.GetBool(KeySet, false))
             {
-                body.Set(KeySet, true);
-                body.Set(KeyPose, NextPose);
-                body.Set(KeySitAnim, NextSitAnimation ?? "");
-                body.Set(KeyGhost, NextGhost);
+                zdo.Set(KeySet, true);
+                zdo.Set(KeyPose, NextPose);
+                zdo.Set(KeySitAnim, NextSitAnimation ?? "");
+                zdo.Set(KeyGhost, NextGhost);
                 Look chosen = NextLook ?? new Look { Hair = "Hair3", Beard = "Beard5" };
 
                 Dress(chosen);
@@ -486,9 +486,9 @@ namespace IslandsOfValheim
             // The tint is not stored in the ZDO, so one with a ZDO never has one. It is cleared in
             // any case so it cannot pass to the next spawn.
             NextTint = null;
-            pose = body.GetInt(KeyPose, Stand);
-            sitAnim = body.GetString(KeySitAnim, "");
-            ghost = body.GetInt(KeyGhost, GhostSoft);
+            pose = zdo.GetInt(KeyPose, Stand);
+            sitAnim = zdo.GetString(KeySitAnim, "");
+            ghost = zdo.GetInt(KeyGhost, GhostSoft);
             if (ghost != Solid) AddGlow();
         }
 
@@ -727,10 +727,10 @@ namespace IslandsOfValheim
                 // Reading materials gives this renderer its own copies.
                 Material[] slots = r.materials;
                 Mesh shared = r is SkinnedMeshRenderer skin ? skin.sharedMesh : r.GetComponent<MeshFilter>() != null ? r.GetComponent<MeshFilter>().sharedMesh : null;
-                int parts = shared != null ? Mathf.Max(1, shared.subMeshCount) : slots.Length;
+                int submeshes = shared != null ? Mathf.Max(1, shared.subMeshCount) : slots.Length;
                 // Slots beyond the submesh count would draw the last submesh again, so they are
                 // cut.
-                if (slots.Length > parts) Array.Resize(ref slots, parts);
+                if (slots.Length > submeshes) Array.Resize(ref slots, submeshes);
                 for (int i = 0; i < slots.Length; i++)
                 {
                     Material made = GhostMaterial(slots[i], ghost, BodyTexture(slots[i]), tint);
@@ -769,7 +769,7 @@ namespace IslandsOfValheim
                 r.receiveShadows = false;
 
                 // A soft ghost gets an invisible shell drawn first, so only its front surface shows.
-                Renderer depth = fades && HairOrBeard(r) ? null : DepthTwin(r, shared, parts, tint.HasValue ? GhostSoft : ghost);
+                Renderer depth = fades && HairOrBeard(r) ? null : DepthTwin(r, shared, submeshes, tint.HasValue ? GhostSoft : ghost);
                 // The shell and its material go with the ghost too.
                 if (depth != null) { ghosted.Add(depth); if (depth.sharedMaterial != null) made.Add(depth.sharedMaterial); }
             }
@@ -912,14 +912,14 @@ namespace IslandsOfValheim
             // Under id 1234, washed with no tint, over null and 5678 gives the key "1234w/0/5678".
             // A null over counts as 0.
             string key = under.GetInstanceID() + (wash ? "w" + (washWith.HasValue ? ColorUtility.ToHtmlStringRGB(tint) : "") : "");
-            foreach (Texture go in over) key += "/" + (go != null ? go.GetInstanceID() : 0);
+            foreach (Texture overlay in over) key += "/" + (overlay != null ? overlay.GetInstanceID() : 0);
             if (painted.TryGetValue(key, out Texture made) && made != null) return made;
             // Without the wash shader nothing is made or cached, and the texture is used as it is.
             if (wash && blend == null) return under;
             if (sprite == null) return under;
 
             int wide = under.width;
-            foreach (Texture go in over) if (go != null) wide = Mathf.Max(wide, go.width);
+            foreach (Texture overlay in over) if (overlay != null) wide = Mathf.Max(wide, overlay.width);
 
             // A 1024×512 texture alone stays 1024×512. With a 2048 overlay it becomes 2048×2048:
             // overlays make it square. Sides are kept within 16 to 2048.
@@ -933,11 +933,11 @@ namespace IslandsOfValheim
             RenderTexture.active = target;
             GL.PushMatrix();
             GL.LoadOrtho();
-            foreach (Texture go in over)
-                if (go != null)
+            foreach (Texture overlay in over)
+                if (overlay != null)
                 {
                     if (painter == null) painter = new Material(sprite);
-                    painter.mainTexture = go;
+                    painter.mainTexture = overlay;
                     painter.color = Color.white;
                     Quad(painter);
                 }

@@ -41,7 +41,7 @@ namespace IslandsOfValheim
             RegisterHafgufa();
             RegisterBuoy();
             RegisterDrowned();
-            BossKit.RegisterBeam(SoulBeam, Size, 0.7f, 1.2f);
+            BossKit.RegisterBeam(SoulBeam, 2.5f, 0.7f, 1.2f);
             BossKit.RegisterBeam(EndBeam, 4f, 3.5f, 1.8f);
             BossKit.RegisterLight(LastLight, SoulColour, 30f, 5f, 8f);
             GameObject stand = PrefabManager.Instance.CreateEmptyPrefab(Stand);
@@ -531,14 +531,14 @@ namespace IslandsOfValheim
             // Effects are placed on the sea surface under her, or at her height when there is no
             // zone system.
             float sea = ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : spot.y;
-            Vector3 lagoon = new Vector3(spot.x, sea, spot.z);
-            BossKit.Effect("vfx_serpent_death", lagoon);
+            Vector3 surface = new Vector3(spot.x, sea, spot.z);
+            BossKit.Effect("vfx_serpent_death", surface);
             for (int i = 0; i < 4; i++)
-                BossKit.Effect("vfx_WaterImpact_VikingShip", lagoon + transform.forward * (i * 6f - 6f));
+                BossKit.Effect("vfx_WaterImpact_VikingShip", surface + transform.forward * (i * 6f - 6f));
             GameObject beam = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(RanNet.EndBeam) : null;
-            if (beam != null) UnityEngine.Object.Instantiate(beam, lagoon, Quaternion.identity);
-            BossKit.Effect("sfx_frozenking_spirit_death", lagoon);
-            BossKit.Effect("sfx_deepnorth_gate_activate", lagoon);
+            if (beam != null) UnityEngine.Object.Instantiate(beam, surface, Quaternion.identity);
+            BossKit.Effect("sfx_frozenking_spirit_death", surface);
+            BossKit.Effect("sfx_deepnorth_gate_activate", surface);
             Plugin.Debug("T3: Hafgufa falls; the net is torn");
         }
     }

@@ -330,15 +330,15 @@ namespace IslandsOfValheim {
       float far = Vector2.Distance(new Vector2(eye.x, eye.z),
         new Vector2(at.x, at.z));
       // SmoothStep clamps its input, so within 300 this is 1 and beyond 1500 it is 0.
-      float swollen = 1f - Mathf.SmoothStep(0f, 1f, (far - Full) / (Seen - Full));
+      float nearness = 1f - Mathf.SmoothStep(0f, 1f, (far - Full) / (Seen - Full));
       // The breathing moves the two together.
       float breathe = .85f + .15f * Mathf.Sin(Time.time * .8f);
       if ((Object)material != null) {
         // Alpha peaks at 0.6, even close and at full breath.
-        material.color = new Color(1f, .9f, .68f, .6f * swollen * breathe);
+        material.color = new Color(1f, .9f, .68f, .6f * nearness * breathe);
       }
       if ((Object)glow != null) {
-        glow.intensity = 2.2f * swollen * breathe;
+        glow.intensity = 2.2f * nearness * breathe;
       }
       Vector3 to = eye - at;
       to.y = 0f;

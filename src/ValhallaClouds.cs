@@ -15,16 +15,16 @@ namespace IslandsOfValheim
 
         internal static void Build( Transform sky )
         {
-            Shader floatShader = Find( "Sprites/Default" );
-            if ( floatShader == null ) { Plugin.Log.LogWarning( "Valhalla: no see-through shader for the clouds" ); return; }
+            Shader cloudShader = Find( "Sprites/Default" );
+            if ( cloudShader == null ) { Plugin.Log.LogWarning( "Valhalla: no see-through shader for the clouds" ); return; }
 
             Texture2D stormy = CloudTexture( 256, 4.0f, 0.42f, 7.3f );
             Texture2D fair = CloudTexture( 256, 6.0f, 0.55f, 19.1f );
 
             //                  height  alpha  tint                              tile  texture  shader       queue floor  depth
-            Layer( sky, Layers[ 0 ], -72f, 0.97f, new Color( 0.78f, 0.64f, 0.74f ), 300f, stormy, floatShader, 2980, 0.62f, true );
-            Layer( sky, Layers[ 1 ], -56f, 0.8f,  new Color( 1.0f, 0.85f, 0.78f ),  190f, stormy, floatShader, 2981, 0f,    false );
-            Layer( sky, Layers[ 2 ], -38f, 0.38f, new Color( 1.0f, 0.93f, 0.86f ),  110f, fair,   floatShader, 2982, 0f,    false );
+            Layer( sky, Layers[ 0 ], -72f, 0.97f, new Color( 0.78f, 0.64f, 0.74f ), 300f, stormy, cloudShader, 2980, 0.62f, true );
+            Layer( sky, Layers[ 1 ], -56f, 0.8f,  new Color( 1.0f, 0.85f, 0.78f ),  190f, stormy, cloudShader, 2981, 0f,    false );
+            Layer( sky, Layers[ 2 ], -38f, 0.38f, new Color( 1.0f, 0.93f, 0.86f ),  110f, fair,   cloudShader, 2982, 0f,    false );
         }
 
         /// <summary>

@@ -643,10 +643,10 @@ namespace IslandsOfValheim
             }
             if (hafdisBout)
             {
-                Vector3 whereAs = centre + toward * 7.5f;
-                Later(whereAs, delegate
+                Vector3 where = centre + toward * 7.5f;
+                Later(where, delegate
                 {
-                    Character her = Fighter("IoV_HafdisDuelist", whereAs, player, tier, Health[tier] * 2.2f, model: 1,
+                    Character her = Fighter("IoV_HafdisDuelist", where, player, tier, Health[tier] * 2.2f, model: 1,
                         right: Pick(Spears, tier), left: Pick(RoundShields, tier), hair: "Hair20", beard: "", cape: "CapeFeather", armour: new[] { "", "ArmorCarapaceChest", "ArmorCarapaceLegs" });
                     EinherjarFighter hafdis = her != null ? her.GetComponent<EinherjarFighter>() : null;
                     if (hafdis != null)

@@ -440,17 +440,17 @@ namespace IslandsOfValheim
                 // under.
                 if (ship == null) break;   // the ship went first; they have to let her go
                 // Rise to the water, work, then SINK BACK UNDER
-                float wave = waterY - 1.8f
+                float height = waterY - 1.8f
                     + 1f * Mathf.Clamp01(t / Rise)
                     - (t > Rise + Work ? (t - Rise - Work) / Sink * 1.6f : 0f);
-                var ear = Utils.GetMainCamera() != null ? Utils.GetMainCamera().transform.position : ship.transform.position;
+                var eye = Utils.GetMainCamera() != null ? Utils.GetMainCamera().transform.position : ship.transform.position;
                 for (int i = 0; i < drowned.Count; i++)
                 {
                     if (drowned[i] == null) continue;
                     var world = ship.transform.TransformPoint(footing[i]);   // their seat follows the ship
-                    world.y = wave;
+                    world.y = height;
                     drowned[i].transform.SetPositionAndRotation(world, Facing(ship, world));
-                    drowned[i].Detail(Vector3.Distance(ear, world));
+                    drowned[i].Detail(Vector3.Distance(eye, world));
                 }
 
                 // While they work, one hammer stroke every 0.4 s, passed from one to the next.
@@ -458,18 +458,18 @@ namespace IslandsOfValheim
                 {
                     // The stroke count is the number of 0.4 s steps since work began. A 3.2 s Work
                     // gives strokes 0 to 7.
-                    long bout = (long)((t - Rise) / 0.4f);
-                    if (bout != strokes)
+                    long stroke = (long)((t - Rise) / 0.4f);
+                    if (stroke != strokes)
                     {
-                        strokes = bout;
+                        strokes = stroke;
                         // Strokes go round the spirits in turn, so stroke 5 with four of them
                         // falls to index 1. Max(1, ...) keeps an empty list from dividing by zero.
-                        int live = (int)(bout % Mathf.Max(1, drowned.Count));
-                        var who = drowned.Count > 0 ? drowned[live] : null;
+                        int turn = (int)(stroke % Mathf.Max(1, drowned.Count));
+                        var who = drowned.Count > 0 ? drowned[turn] : null;
                         if (who != null)
                         {
-                            // bout / 4 counts the full rounds of four strokes.
-                            who.Strike((int)(bout / 4L));
+                            // stroke / 4 counts the full rounds of four strokes.
+                            who.Strike((int)(stroke / 4L));
                             BossKit.Effect("sfx_build_hammer_wood", who.transform.position + Vector3.up * 1.2f
                                 + who.transform.forward * 0.5f);
                         }
@@ -508,7 +508,7 @@ namespace IslandsOfValheim
             // This 2 x 1 x 6 box is used only when the ship has no mesh renderers. The first
             // corner found replaces it.
             var bounds = new Bounds(Vector3.zero, new Vector3(2f, 1f, 6f));
-            bool first = false;
+            bool found = false;
             var toShip = ship.transform.worldToLocalMatrix;
             foreach (var rend in ship.GetComponentsInChildren<MeshRenderer>())
             {
@@ -524,7 +524,7 @@ namespace IslandsOfValheim
                     var corner = mb.center + Vector3.Scale(mb.extents,
                         new Vector3((i & 1) == 0 ? -1f : 1f, (i & 2) == 0 ? -1f : 1f, (i & 4) == 0 ? -1f : 1f));
                     var point = toLocal.MultiplyPoint3x4(corner);
-                    if (!first) { bounds = new Bounds(point, Vector3.zero); first = true; }
+                    if (!found) { bounds = new Bounds(point, Vector3.zero); found = true; }
                     else bounds.Encapsulate(point);
                 }
             }

@@ -229,11 +229,11 @@ namespace IslandsOfValheim
             return true;
         }
 
-        EinherjarFighter FighterOf(int seat, long of)
+        EinherjarFighter FighterOf(int seat, long round)
         {
             foreach (EinherjarFighter fighter in EinherjarFighter.Battle.Values)
             {
-                if (fighter != null && !fighter.gone && fighter.Slot == seat && fighter.Bout == of) return fighter;
+                if (fighter != null && !fighter.gone && fighter.Slot == seat && fighter.Bout == round) return fighter;
             }
 
             return null;
@@ -835,9 +835,9 @@ namespace IslandsOfValheim
                 Vector2 post = Yard + new Vector2(i < 2 ? -17.5f : 17.5f, i % 2 == 0 ? -11.8f : -25.4f);
                 Vector3 where = new Vector3(post.x, 0f, post.y);
                 Vector3 peer = new Vector3(Ring.x - post.x, 0f, Ring.y - post.y).normalized;
-                SpiritHuman yard = Stand(Guard(37 + i), where, peer, 4f, "KnifeFlint", "");
-                Speaks(yard, 4, 2.4f);
-                Act(yard, Watcher, 4f + i * 9.1f);
+                SpiritHuman watcher = Stand(Guard(37 + i), where, peer, 4f, "KnifeFlint", "");
+                Speaks(watcher, 4, 2.4f);
+                Act(watcher, Watcher, 4f + i * 9.1f);
             }
             Plugin.Debug("T5: the brotherhood at the yard's edge");
 
@@ -1093,10 +1093,10 @@ namespace IslandsOfValheim
             Vector3 at = piece.TransformPoint(point);
             if (along != 0f)
             {
-                Bounds size = Size(piece);
+                Bounds bounds = Size(piece);
                 // along moves the person along whichever world axis the piece's bounds are longest
                 // on.
-                Vector3 axis = size.size.x >= size.size.z ? Vector3.right : Vector3.forward;
+                Vector3 axis = bounds.size.x >= bounds.size.z ? Vector3.right : Vector3.forward;
                 at += axis * along;
             }
 
@@ -1258,11 +1258,11 @@ namespace IslandsOfValheim
             // The spear's longest axis, measured in its own space, is taken as its length.
             Bounds own = OwnBounds(spear);
             Vector3 size = own.size;
-            Vector3 length = size.x >= size.y && size.x >= size.z ? Vector3.right : size.y >= size.z ? Vector3.up : Vector3.forward;
-            float far = Vector3.Dot(own.max, length);
-            float near = Vector3.Dot(own.min, length);
+            Vector3 axis = size.x >= size.y && size.x >= size.z ? Vector3.right : size.y >= size.z ? Vector3.up : Vector3.forward;
+            float far = Vector3.Dot(own.max, axis);
+            float near = Vector3.Dot(own.min, axis);
             // Turned so the end farther from the model's pivot points down.
-            Vector3 point = Mathf.Abs(far) >= Mathf.Abs(near) ? -length : length;
+            Vector3 point = Mathf.Abs(far) >= Mathf.Abs(near) ? -axis : axis;
             spear.transform.localRotation = Quaternion.FromToRotation(point, Vector3.up);
 
             Bounds world = WorldBounds(spear);
@@ -1312,10 +1312,10 @@ namespace IslandsOfValheim
             {
                 if (filter.sharedMesh == null) continue;
 
-                Bounds mesh = filter.sharedMesh.bounds;
+                Bounds meshBounds = filter.sharedMesh.bounds;
                 for (int i = 0; i < 8; i++)
                 {
-                    Vector3 corner = mesh.center + Vector3.Scale(mesh.extents, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1));
+                    Vector3 corner = meshBounds.center + Vector3.Scale(meshBounds.extents, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1));
                     Vector3 p = go.transform.InverseTransformPoint(filter.transform.TransformPoint(corner));
                     if (!any)
                     {
@@ -2554,7 +2554,7 @@ namespace IslandsOfValheim
             if (her == null) yield break;
 
             Vector3 herAt = transform.InverseTransformPoint(her.transform.position);
-            Vector2 mine = new Vector2(herAt.x, herAt.z);
+            Vector2 centre = new Vector2(herAt.x, herAt.z);
             Vector2 sum = Vector2.zero;
             List<SpiritHuman> gathering = new List<SpiritHuman>();
             foreach (SpiritHuman w in witnesses)
@@ -2571,16 +2571,16 @@ namespace IslandsOfValheim
                 // Witnesses take places on a 120° arc, 2.8 m from her, on the side where they
                 // already stand on average. With five witnesses they stand at −60°, −30°, 0°, 30°
                 // and 60°.
-                Vector2 toward = (sum / gathering.Count - mine).normalized;
+                Vector2 toward = (sum / gathering.Count - centre).normalized;
                 if (toward == Vector2.zero) toward = Vector2.left;
-                Func<Vector2, float> round = p => Vector2.SignedAngle(toward, p - mine);
+                Func<Vector2, float> angleOf = p => Vector2.SignedAngle(toward, p - centre);
                 // Sorted by their current angle around her, so each one walks to the nearest place
                 // in the arc and paths don't cross.
                 gathering.Sort((a, b) =>
                 {
                     Vector3 pa = transform.InverseTransformPoint(a.transform.position);
                     Vector3 pb = transform.InverseTransformPoint(b.transform.position);
-                    return round(new Vector2(pa.x, pa.z)).CompareTo(round(new Vector2(pb.x, pb.z)));
+                    return angleOf(new Vector2(pa.x, pa.z)).CompareTo(angleOf(new Vector2(pb.x, pb.z)));
                 });
 
                 float step = gathering.Count > 1 ? 120f / (gathering.Count - 1) : 0f;
@@ -2588,7 +2588,7 @@ namespace IslandsOfValheim
                 {
                     float angle = (gathering.Count > 1 ? -60f + i * step : 0f) * Mathf.Deg2Rad;
                     Vector2 dir = new Vector2(toward.x * Mathf.Cos(angle) - toward.y * Mathf.Sin(angle), toward.x * Mathf.Sin(angle) + toward.y * Mathf.Cos(angle));
-                    Vector3 to = new Vector3(mine.x + dir.x * 2.8f, 0f, mine.y + dir.y * 2.8f);
+                    Vector3 to = new Vector3(centre.x + dir.x * 2.8f, 0f, centre.y + dir.y * 2.8f);
                     moves.Add(new Move
                     {
                         who = gathering[i], to = to,

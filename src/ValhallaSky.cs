@@ -192,9 +192,9 @@ internal class ValhallaSky : MonoBehaviour
 
     private static bool Grows(ClutterSystem.Clutter c, float x, float z, bool meadow, bool plains)
     {
-        float penX = Mathf.Sqrt(x * x + z * z);
+        float fromCentre = Mathf.Sqrt(x * x + z * z);
         // Kept 1.5 m inside the rock's edge, so no blade hangs over the drop.
-        if (penX > IsletBuilder.RockEdgeAt(x, z) - 1.5f)
+        if (fromCentre > IsletBuilder.RockEdgeAt(x, z) - 1.5f)
         {
             return false;
         }

@@ -316,8 +316,8 @@ internal class ValhallaSpeaker : MonoBehaviour, Hoverable, Interactable
         if (who == Valkyrie)
         {
             // Once the tale is done she may also speak of Hafdis
-            int more = ValkyrieTalk.Length + (TaleDone ? 1 : 0);
-            int pick = Random.Range(0, more);
+            int choices = ValkyrieTalk.Length + (TaleDone ? 1 : 0);
+            int pick = Random.Range(0, choices);
             Say(pick < ValkyrieTalk.Length ? ValkyrieTalk[pick] : "$iov_valkyrie_hafdis");
             return true;
         }
@@ -428,10 +428,10 @@ internal class ValhallaSpeaker : MonoBehaviour, Hoverable, Interactable
         if (who == SaevarHarbour || who == SaevarVillage)
         {
             // The after-choice talk takes precedence over any aside.
-            string rt = RanPrice.SaevarTalk(player, false);
-            if (rt != null)
+            string afterTalk = RanPrice.SaevarTalk(player, false);
+            if (afterTalk != null)
             {
-                Say(rt);
+                Say(afterTalk);
                 return true;
             }
         }

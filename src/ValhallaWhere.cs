@@ -162,7 +162,7 @@ internal static class ValhallaWhere
         }
 
         // Whether the asker wants Valhalla placed
-        bool valhallaSide = request.ReadBool();
+        bool place = request.ReadBool();
 
         Vector3 harbourAt, valhallaAt;
         bool placed;
@@ -172,7 +172,7 @@ internal static class ValhallaWhere
         if (!valhallaFound)
         {
             // Valhalla is placed only when asked for and once the global key is set.
-            if (valhallaSide && ZoneSystem.instance.GetGlobalKey("iovvalhallaopen") &&
+            if (place && ZoneSystem.instance.GetGlobalKey("iovvalhallaopen") &&
                 IsletBuilder.PlaceValhalla())
             {
                 valhallaFound = IsletBuilder.FindValhalla(out valhallaAt);

@@ -347,14 +347,14 @@ internal class Whirlpool : MonoBehaviour
         // m tall and centred at 45 m, spanning the whirlpool up to 90 m.
         for (int i = 0; i < 4; i++)
         {
-            var cube = GameObject.CreatePrimitive(PrimitiveType.Quad);
-            Object.Destroy(cube.GetComponent<Collider>());
-            cube.transform.SetParent(column.transform, false);
+            var quad = GameObject.CreatePrimitive(PrimitiveType.Quad);
+            Object.Destroy(quad.GetComponent<Collider>());
+            quad.transform.SetParent(column.transform, false);
             bool thin = i >= 2;
-            cube.transform.localPosition = new Vector3(0f, 45f, 0f);
-            cube.transform.localRotation = Quaternion.Euler(0f, (i % 2) * 90f + (thin ? 45f : 0f), 0f);
-            cube.transform.localScale = new Vector3(thin ? 1.44f : 3.2f, 90f, 1f);
-            var rend = cube.GetComponent<Renderer>();
+            quad.transform.localPosition = new Vector3(0f, 45f, 0f);
+            quad.transform.localRotation = Quaternion.Euler(0f, (i % 2) * 90f + (thin ? 45f : 0f), 0f);
+            quad.transform.localScale = new Vector3(thin ? 1.44f : 3.2f, 90f, 1f);
+            var rend = quad.GetComponent<Renderer>();
             // All four share one material, so the single colour change in Update fades them
             // together.
             rend.sharedMaterial = columnLook;
